@@ -69,7 +69,7 @@ namespace DivineWar
                 return minimap
                     ? GetSprite("Icon_MiniMap_Sanctuary.png", ref sanctuaryMiniSprite, ref sanctuaryMiniLoadAttempted, true)
                     : GetSprite("POI-sanctuary-overhead.png", ref sanctuaryPreviewSprite, ref sanctuaryPreviewLoadAttempted);
-            if (kind == TempleKind.Pact)
+            if (kind == TempleKind.Unit)
                 return minimap
                     ? GetSprite("Icon_MiniMap_PactTemple.png", ref templeMiniSprite, ref templeMiniLoadAttempted)
                     : GetSprite("POI-temple.png", ref sprite, ref loadAttempted);
@@ -179,11 +179,11 @@ namespace DivineWar
             Image image = markerTransform.GetComponent<Image>();
             if (image == null) return;
             RewardState.Location location = __instance.GetLocation();
-            // Pact and Spell temples count as used only after the run has moved past the node's
+            // Unit and Spell temples count as used only after the run has moved past the node's
             // distance. A null location or save manager keeps them unused. Boon and Hoard temples
             // count as soon as they are visited.
             bool visitedTemple = temple.HasBeenVisited(location, stateData.saveManager) &&
-                (temple.Kind != TempleKind.Pact && temple.Kind != TempleKind.Spell ||
+                (temple.Kind != TempleKind.Unit && temple.Kind != TempleKind.Spell ||
                     location != null && stateData.saveManager != null &&
                     stateData.saveManager.GetCurrentDistance() > location.Distance);
             // Used temples are dimmed, translucent and purple. Temples that cannot be activated

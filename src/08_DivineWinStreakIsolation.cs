@@ -10,7 +10,7 @@ namespace DivineWar
         [System.ThreadStatic] internal static bool Isolated;
         internal static bool IsDivine(SaveManager save) =>
             save != null && (SaveSlot.IsClassicDivine(save) && SaveSlot.IsClassicType(save.GetRunType()) ||
-                save.GetRunType() == RunType.SoulSavior &&
+                save.GetRunType() == RunType.RunRegion &&
                 (SaveSlot.IsRegionDivine(save) || DivineRunState.IsDivineData(DivineRunState.ActiveData(save))));
     }
 

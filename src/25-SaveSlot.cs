@@ -119,7 +119,7 @@ static class CheckDivineReplayDependency {
     static bool Prefix(SaveManager __instance, RunType runType) {
         if (!Allow(__instance, runType)) return false;
         if (DivineRunState.ActiveData(__instance)?
-                .GetGameSequence() == SaveData.GameSequence.INTO_BATTLE)
+                .GetGameSequence() == SaveData.GameSequence.InBattle)
             SaveSlot.BeginReplayTransition(
                 __instance, "battle resume", protectWrites: true);
         return true;
@@ -220,9 +220,9 @@ static class SaveSlot {
     internal static bool IsClassicDivine(SaveManager save) =>
         ModeFor(save) == DivineRunMode.DivineClassic;
     // Divine Region occupies a distinct run type; Classic Divine deliberately
-    // shares native Run1/Run3 types and therefore needs explicit markers.
+    // shares native Normal/Ascension types and therefore needs explicit markers.
     internal static bool IsClassicType(RunType type) =>
-        type is RunType.Run1 or RunType.Run3;
+        type is RunType.Normal or RunType.Ascension;
 
     /// <summary>
     /// Native matches no run type, so every helper guarded by this ignores native runs.
@@ -232,7 +232,7 @@ static class SaveSlot {
         : mode == DivineRunMode.DivineClassic && IsClassicType(type);
 
     /// <summary>
-    /// Only Run1/Run3 in Classic mode are redirected. Every other slot passes through unchanged.
+    /// Only Normal/Ascension in Classic mode are redirected. Every other slot passes through unchanged.
     /// </summary>
     internal static object RouteClassicSlot(SaveManager save,
         object nativeSlot, RunType type) => IsClassicType(type)
@@ -597,3 +597,5 @@ static class SaveSlot {
     internal const string RegionSaveName = "save-divineWar";
     internal const string ClassicSaveName = "save-divineWarClassic";
 }
+
+internal enum DivineRunMode { Native, DivineRegion, DivineClassic }

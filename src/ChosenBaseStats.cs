@@ -35,7 +35,7 @@ internal static class ChosenBaseStats
         DivineRunMode mode = SaveSlot.ModeFor(save);
         // In Normal mode, a profile is returned only when showGenerated is set and the unit is
         // generated.
-        if (mode == DivineRunMode.Normal &&
+        if (mode == DivineRunMode.Native &&
             (!showGenerated || !ClassicChosenCatalog.IsGenerated(unit.GetID())))
         {
             return null;
@@ -96,8 +96,7 @@ internal static class ChosenBaseStats
         HashSet<CharacterData> visible =
             PactShardWavePlan.WaveFields.ReferencedUnits(
                 data.GetBalanceData().GetRunData(includeDevOnly: false, isQuickRestart: false, !classic),
-                includeElites: true,
-                includeBoss: false);
+                includeBosses: false);
         visible.UnionWith(classic ? ClassicChosenCatalog.For(data).All : RegionUnits(data, document));
 
         // Ordinal key order keeps the written document in a stable order.
@@ -133,8 +132,7 @@ internal static class ChosenBaseStats
         RunData run = data.GetBalanceData().GetRunData(includeDevOnly: false, isQuickRestart: false, true);
         HashSet<CharacterData> native = PactShardWavePlan.WaveFields.ReferencedUnits(
             run,
-            includeElites: false,
-            includeBoss: false);
+            includeBosses: false);
         // Includes native wave units that are chosen or lifemother variants, plus any configured
         // elites and pact-shard variants.
         return data.GetAllCharacterData().Where(unit =>

@@ -31,7 +31,7 @@ sealed class ClassicChosenCatalog
             .GroupBy(unit => unit.GetAssetKey(), StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
         foreach (var unit in PactShardWavePlan.WaveFields.ReferencedUnits(
-            all.GetBalanceData().GetRunData(false, false, false), includeNotForRun: true))
+            all.GetBalanceData().GetRunData(false, false, false)))
         {
             if (unit == null) continue;
             string original = unit.GetAssetKey();

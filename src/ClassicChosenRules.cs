@@ -45,7 +45,7 @@ namespace DivineWar
                 // The default minimum of 1 means cost, weight and maxPerWave must each be at least
                 // 1 when present.
                 int? Number(string field, int min = 1) => row[field] == null
-                    ? null : (int?)ShardValue.Number(row[field], path + "." + field, min);
+                    ? null : (int?)ShardValue.Number(row[field], path + "." + field, min, true);
                 string Text(string field)
                 {
                     // An absent scenario or variant matches any value.

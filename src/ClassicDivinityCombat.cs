@@ -281,7 +281,7 @@ internal static class ClassicDivinityCombat
         List<CharacterState> allies = null;
         // The pooled list goes back to the pool when the using block ends, including on the early
         // yield break.
-        using (GenericPools.GetList(ref allies))
+        using (GenericPools.GetList(out allies))
         {
             for (int floor = 0; floor < attempt.Parts.Length; floor++)
             {

@@ -134,7 +134,7 @@ namespace DivineWar
                 active.Battle = ClassicDivinityBattle.CreateTest(save);
                 save.EnableEditorSaveGameLaunchTestScenario(
                     runType, shareCode, active.Battle.Scenario, false);
-                save.SetGameSequence(SaveData.GameSequence.PRE_BATTLE, false);
+                save.SetGameSequence(SaveData.GameSequence.BeginNewBattle, false);
                 save.LoadScenario();
             }
             catch (Exception error)
@@ -264,7 +264,7 @@ namespace DivineWar
                 __instance.LeaveGame();
                 ___screenManager.ShowNotificationDialog(
                     DivineText.Get("testing.divinityFinished"),
-                    () => ___screenManager.ShowScreen(ScreenName.MAIN_MENU, null),
+                    () => ___screenManager.ShowScreen(ScreenName.MainMenu, null),
                     Dialog.Anchor.CURRENT);
                 return false;
             }

@@ -53,7 +53,7 @@ namespace DivineWar
         private static void KeepEarnedShards(SaveManager save)
         {
             // 预览模式不动存档；只有常规流程的胜/负才结算，其他阶段跳过
-            if (save.PreviewMode || save.GetGameSequence() != SaveData.GameSequence.MAIN) return;
+            if (save.PreviewMode || save.GetGameSequence() != SaveData.GameSequence.InBattle) return;
             // Gain is the shards added since entry. Entering with 30 and looping three times at 5
             // settles 15 into the balance.
             ClassicTitanCycleState state = Current(save);
@@ -67,7 +67,7 @@ namespace DivineWar
             if (unit.GetID() != SavageryId || !ClassicDivineFinale.IsCustomTitan(save)
                 || Plugin.Settings.ClassicTitan.ShardsPerSavageryLoop <= 0) return triggers;
             // 在回合开始（OnTurnStart）这个时机挂效果，每回合循环都会加一次碎片
-            int index = triggers.ToList().FindIndex(trigger => trigger.GetTrigger() == CharacterTriggerData.Trigger.ON_TURN_START);
+            int index = triggers.ToList().FindIndex(trigger => trigger.GetTrigger() == CharacterTriggerData.Trigger.OnTurnStart);
             // If the unit has no turn-start trigger, the list is returned unchanged.
             if (index < 0) return triggers;
 
@@ -81,7 +81,7 @@ namespace DivineWar
                 "Gain [multistrike] [effect0.status0.power]. Gain " + amount + " shards and refresh enemy shard power.",
                 amount);
             // 创建一个自定义效果：命中敌对单位后执行循环碎片逻辑
-            var effect = new CardEffectData(typeof(ClassicTitanShardLoopEffect).AssemblyQualifiedName, unit, Team.Type.Enemy);
+            var effect = new CardEffectData(typeof(ClassicTitanShardLoopEffect).AssemblyQualifiedName, unit, Team.Type.Heroes);
             effect.Cheat_SetTargetMode(TargetMode.TargetAllSameSide);
 
             // Works on a copy, so the caller's list is never modified and only the turn-start
@@ -97,7 +97,7 @@ namespace DivineWar
             ClassicTitanCycleState state = Current(save);
             // 前置条件全满足才真正加碎片：有状态、非预览、来源存活且是敌对方、来源卡确是"野蛮"
             if (state == null || save.PreviewMode || source == null || !source.IsAlive
-            || source.GetTeamType() != Team.Type.Enemy
+            || source.GetTeamType() != Team.Type.Heroes
             || source.GetSourceCharacterData()?.GetID() != SavageryId
             // 同一回合只加一次（防止一个循环里被多次触发）；加碎片成功则标记需要刷新碎片数值
             || !state.AddLoopShards(managers.GetCombatManager().GetTurnCount(), Plugin.Settings.ClassicTitan.ShardsPerSavageryLoop)) return;

@@ -11,6 +11,12 @@ namespace DivineWar
     /// <summary>
     /// A parsed difficulty code: percentage overrides keyed by battle range, scenario and unit.
     /// </summary>
+    internal enum DifficultyField
+    {
+        BaseHealth, ChosenHealth, BossHealth, BaseAttack, ChosenAttack, BossAttack, ChosenBudget,
+        BaseHealthShardGrowth, BossHealthShardGrowth, HeavyHealthShardGrowth
+    }
+
     internal sealed class DifficultyRules
     {
         private static readonly DifficultyField[] Fields =
@@ -123,9 +129,9 @@ namespace DivineWar
                     if (!Keys.TryGetValue(property.Name, out field) || (classic && field == DifficultyField.HeavyHealthShardGrowth) ||
                         (unit != null && field == DifficultyField.ChosenBudget))
                         throw Invalid(property.Name);
-                    // Fields from DamagePercent onward may be 0, earlier fields must be at least
+                    // Fields from BaseAttack onward may be 0, earlier fields must be at least
                     // 1, and all are capped at 300.
-                    bool percent = field >= DifficultyField.DamagePercent;
+                    bool percent = field >= DifficultyField.BaseAttack;
                     values.Add(field, Integer(property.Value, property.Name, percent ? 0 : 1, 300));
                 }
                 // A rule with only a range and targets adds no row.

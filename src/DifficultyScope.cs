@@ -18,7 +18,7 @@ readonly struct DifficultyScope(DifficultyRules? rules, int battle, string scena
         // to 0.
         return (Scale(attack, Percent(attackField), 0), preserveHealth ? health : Scale(health, Percent(healthField), 1));
     }
-    internal (int health, int attack) Growth(bool boss, bool heavy, bool preserveHealth) {
+    internal (int Attack, int Health) Growth(bool boss, bool heavy, bool preserveHealth) {
         int basePercent = Percent(boss ? DifficultyField.BossHealthShardGrowth : DifficultyField.BaseHealthShardGrowth);
         return (basePercent, preserveHealth ? 100 : heavy ? Find(DifficultyField.HeavyHealthShardGrowth) ?? basePercent : basePercent);
     }

@@ -19,8 +19,8 @@ namespace DivineWar
 
         internal void Open(DivineServiceTestPanel ui, DivineRunMode mode)
         {
-            // Opens at most one overlay at a time. DivineRunMode.None opens nothing.
-            if (mode == DivineRunMode.None || overlay != null) return;
+            // Opens at most one overlay at a time. DivineRunMode.Native opens nothing.
+            if (mode == DivineRunMode.Native || overlay != null) return;
             classic = mode == DivineRunMode.DivineClassic;
             overlay = Rect("Difficulty code overlay", transform, 0, 0);
             overlay.anchorMin = Vector2.zero; overlay.anchorMax = Vector2.one;

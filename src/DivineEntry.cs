@@ -320,7 +320,7 @@ internal sealed class DivineModePicker
 
   private void Show()
   {
-    var region = ReadSnapshot("save-divineWar", RunType.Demo);
+    var region = ReadSnapshot("save-divineWar", RunType.RunRegion);
     var classic = ReadSnapshot("save-divineWarClassic", RunType.Normal);
     screens.ShowDialog(new()
     {
@@ -366,7 +366,7 @@ internal sealed class DivineModePicker
     nativeContent = Plugin.Field<RectTransform>(instance, "contentRoot");
     var source = Plugin.Field<TMPro.TextMeshProUGUI>(instance, "contentLabel");
     layout = new(nativeContent, DivineFont.Get(((TMPro.TMP_Text)source).font));
-    AddMode(DivineRunMode.DivineRegion, RunType.Demo, region);
+    AddMode(DivineRunMode.DivineRegion, RunType.RunRegion, region);
     AddMode(DivineRunMode.DivineClassic, RunType.Normal, classic);
     rows.Add((layout.AddBack(), null));
     // Navigation wraps around. With 3 rows, up from row 0 goes to row 2 and down from row 2 goes
@@ -384,7 +384,7 @@ internal sealed class DivineModePicker
 
   private void AddMode(DivineRunMode mode, RunType type, SaveData? snapshot)
   {
-    var region = type == RunType.Demo;
+    var region = type == RunType.RunRegion;
     var banner = layout!.AddBanner(region, snapshot != null);
     if (snapshot != null)
     {

@@ -209,7 +209,7 @@ namespace DivineWar {
 			// The old entry is cleared first so a run that fails the checks below keeps no earlier
 			// metrics.
 			History.Remove(run);
-			if (!DivineRunState.IsClassicData(save) && (!(run?.GetRunTypeEnum() == RunType.RealTimeAttack && SaveSlot.IsDivineRegionData(save)))) return;
+			if (!DivineRunState.IsClassicData(save) && (!(run?.GetRunTypeEnum() == RunType.RunRegion && SaveSlot.IsDivineRegionData(save)))) return;
 			var report = Read(save, create: true);
 			if (report == null) return;
 			int shards = DivineRunState.GetShards(save);

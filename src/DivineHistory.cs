@@ -22,7 +22,7 @@ namespace DivineWar
         {
             if (run == null) return false;
             if (IsClassic(run)) return true;
-            if (run.GetRunTypeEnum() != RunType.MAIN_DLC_CALM) return false;
+            if (run.GetRunTypeEnum() != RunType.RunRegion) return false;
             if (IsMarkedRegion(run)) return true;
             var saved = run.GetStartingConditionsCopy();
             return string.IsNullOrEmpty(run.GetChallengeId()) && (saved.Souls == null || saved.Souls.Count == 0) &&
@@ -31,7 +31,7 @@ namespace DivineWar
         internal static bool IsClassic(RunAggregateData run)
         { return run != null && SaveSlot.IsClassicType(run.GetRunTypeEnum()) && run.GetChallengeId() == ClassicMarker; }
         internal static bool IsMarkedRegion(RunAggregateData run)
-        { return run != null && run.GetRunTypeEnum() == RunType.MAIN_DLC_CALM && run.GetChallengeId() == Marker; }
+        { return run != null && run.GetRunTypeEnum() == RunType.RunRegion && run.GetChallengeId() == Marker; }
         internal static string Label(RunAggregateData run)
         { return IsClassic(run) ? DivineText.Get("mode.classic") : DivineText.Get("mode.title"); }
         /// <summary>
@@ -41,7 +41,7 @@ namespace DivineWar
         internal static void Mark(RunAggregateData run, SaveData saveData)
         {
             if (DivineRunState.IsClassicData(saveData)) run.SetChallengeId(ClassicMarker);
-            else if (run.GetRunTypeEnum() == RunType.MAIN_DLC_CALM && SaveSlot.IsDivineRegionData(saveData)) run.SetChallengeId(Marker);
+            else if (run.GetRunTypeEnum() == RunType.RunRegion && SaveSlot.IsDivineRegionData(saveData)) run.SetChallengeId(Marker);
         }
     }
 

@@ -61,7 +61,7 @@ internal sealed class DivineModeConfigUI : MonoBehaviour
     internal void Open()
     {
         DivineRunMode mode = SaveSlot.CurrentMode;
-        if (mode == DivineRunMode.None)
+        if (mode == DivineRunMode.Native)
         {
             return;
         }

@@ -114,7 +114,7 @@ internal sealed class DivineModePickerLayout
             new Color(0.97f, 0.92f, 0.84f), TextAlignmentOptions.Left);
     }
 
-    internal GameUISelectableButton AddModeAction(RectTransform banner, string caption, float y, bool resume)
+    internal GameUISelectableButton AddModeAction(RectTransform banner, string caption, float y, bool resume = false)
     {
         return ActionButton(banner, caption, new Vector2(1f, 0.5f),
             new Vector2(-109f, y), new Vector2(162f, 41f), resume);

@@ -61,7 +61,7 @@ namespace DivineWar
         {
             // Only daily-challenge saves that carry a shards or history-metrics marker count as
             // divine.
-            if (save == null || save.GetRunTypeEnum() != RunType.DailyChallenge) return false;
+            if (save == null || save.GetRunTypeEnum() != RunType.RunRegion) return false;
             var markers = GetMarkers(save);
             return markers != null && markers.Any(static value => value.StartsWith(ShardsMarker, StringComparison.Ordinal)
                 || value.StartsWith("tch.divinewar.historyMetrics=", StringComparison.Ordinal));
@@ -371,7 +371,7 @@ namespace DivineWar
         internal bool RandomPyre, TrueFinalBossUnlocked;
         internal string[] Mutators = Array.Empty<string>();
         internal int[] Dlcs = Array.Empty<int>();
-        internal (string, int)[] ClassLevels = Array.Empty<(string, int)>();
+        internal (string id, int level)[] ClassLevels = Array.Empty<(string, int)>();
         internal string GameVersion, ModVersion, Rules;
         internal bool RulesChanged;
 
@@ -589,7 +589,7 @@ namespace DivineWar
         internal static void Observe(SaveManager save)
         {
             var mode = SaveSlot.ModeFor(save);
-            if (mode == DivineRunMode.None || save == null || save.PreviewMode
+            if (mode == DivineRunMode.Native || save == null || save.PreviewMode
                 || save.InTestScenario)
                 return;
             var data = DivineRunState.ActiveData(save);
@@ -617,7 +617,7 @@ namespace DivineWar
                     var mode = SaveSlot.ModeFor(__instance);
                     // Only departures from the main menu are captured. Test, tutorial, endless and
                     // preview runs are excluded.
-                    if (mode == DivineRunMode.None || __instance.InTestScenario || __instance.IsFtueRun || __instance.IsEndlessRun || __instance.PreviewMode
+                    if (mode == DivineRunMode.Native || __instance.InTestScenario || __instance.IsFtueRun || __instance.IsEndlessRun || __instance.PreviewMode
                         || __instance.GetGameSequence() != SaveData.GameSequence.MainMenu)
                         return;
                     var data = DivineRunState.ActiveData(__instance);

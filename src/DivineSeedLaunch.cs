@@ -51,7 +51,7 @@ static class DivineSeedLaunch {
     internal static bool TryGetSetup(SaveManager save, ScreenManager screens, out ScreenName screen) {
         var mode = SaveSlot.ModeFor(save);
         screen = mode == DivineRunMode.DivineRegion ? ScreenName.ChapterSetup : ScreenName.SetupAdventure;
-        return mode != DivineRunMode.Standard && (screens?.GetScreenActive(screen) ?? false);
+        return mode != DivineRunMode.Native && (screens?.GetScreenActive(screen) ?? false);
     }
 
     internal static void Import(string text, SaveManager save, ScreenManager screens, GameStateManager game) {
@@ -95,12 +95,12 @@ static class DivineSeedLaunch {
             return;
         }
 
-        var originType = origin == DivineRunMode.DivineRegion ? RunType.DivineRegion : RunType.Divine;
+        var originType = origin == DivineRunMode.DivineRegion ? RunType.RunRegion : RunType.Normal;
         var mode = code.Classic ? DivineRunMode.DivineClassic : DivineRunMode.DivineRegion;
         // Non-classic maps to DivineRegion. Classic maps to Divine with no mutators and
         // DivineMutator with any.
-        var type = !code.Classic ? RunType.DivineRegion :
-            code.Mutators.Length == 0 ? RunType.Divine : RunType.DivineMutator;
+        var type = !code.Classic ? RunType.RunRegion :
+            code.Mutators.Length == 0 ? RunType.Normal : RunType.Ascension;
         bool Available() => screens.GetScreenActive(setup);
         void ReturnOrigin() {
             if (Available() && origin != mode) SaveSlot.ReturnToPreparedMode(save, origin, originType);
@@ -358,7 +358,7 @@ static class DivineSeedLaunch {
         /// </summary>
         static bool Prefix(SaveManager __instance) {
             if (!Departures.TryGetValue(__instance, out _) && SaveSlot.IsClassicDivine(__instance) &&
-                Occupied(__instance, RunType.Divine))
+                Occupied(__instance, RunType.Normal))
                 return !TryGetSetup(__instance, AllGameManagers.Instance?.GetScreenManager(), out _);
             return true;
         }

@@ -159,8 +159,8 @@ namespace DivineWar
                 writer.Write(context.ClassLevels.Length);
                 // Class levels and DLCs are sorted so that input order does not change the
                 // fingerprint. Mutators are written as given, so their order does change it.
-                foreach (var row in context.ClassLevels.OrderBy(row => row.Key, StringComparer.Ordinal))
-                { writer.Write(row.Key); writer.Write(row.Value); }
+                foreach (var row in context.ClassLevels.OrderBy(row => row.id, StringComparer.Ordinal))
+                { writer.Write(row.id); writer.Write(row.level); }
                 writer.Write(context.Dlcs.Length);
                 foreach (int dlc in context.Dlcs.OrderBy(dlc => dlc)) writer.Write(dlc);
                 writer.Write(context.Mutators.Length);

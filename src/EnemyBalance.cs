@@ -8,7 +8,7 @@ namespace DivineWar
     internal static class EnemyBalance
     {
         internal static bool IsActive(SaveManager save) =>
-            SaveSlot.IsRegionDivine(save) && save.GetRunType() == RunType.SoulSavior && save.GetRunState() != null;
+            SaveSlot.IsRegionDivine(save) && save.GetRunType() == RunType.RunRegion && save.GetRunState() != null;
 
         internal static bool UsesModStats(SaveManager save) => IsActive(save) || ClassicBossStats.IsActive(save);
 
@@ -85,7 +85,7 @@ namespace DivineWar
             var scope = DifficultyRuntime.At(save, true, unit);
             var stats = boss ? ClassicBossStats.Calculate(save, unit, attack, health, shards)
                 : (Stat(attack, 0), Stat(health, 1));
-            int bossGrowth = scope.Percent(DifficultyField.BossShardGrowth);
+            int bossGrowth = scope.Percent(DifficultyField.BossHealthShardGrowth);
             if (boss && shards != 0 && bossGrowth != 100)
             {
                 var baseStats = ClassicBossStats.Calculate(save, unit, attack, health, 0);

@@ -97,7 +97,7 @@ namespace DivineWar
             if(!official) {
                 ExternalEssenceResult external=ExternalEssenceProviders.Query(character,card);
                 if(external.Status==ExternalEssenceStatus.NoDefinition) return GenerateFallback(card,character);
-                if(external.Status!=ExternalEssenceStatus.Success) {
+                {
                     string unavailable=ExternalEssenceUpgrade.Unavailable(external);
                     // This definition carries only unavailableReason; its card and character ids
                     // stay unset.

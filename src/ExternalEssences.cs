@@ -7,6 +7,14 @@ using UnityEngine;
 
 namespace DivineWar
 {
+    public enum ExternalEssenceStatus { NotApplicable, NoDefinition, Unsupported, Initializing, Available }
+
+    public interface IExternalEssenceProvider
+    {
+        ExternalEssenceResult Query(CharacterData character, CardState card);
+        ExternalEssenceResult Restore(ExternalEssenceSource source);
+    }
+
     /// <summary>
     /// Identifies an essence supplied by a provider so Restore can rebuild it later.
     /// </summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using HarmonyLib;
@@ -30,11 +31,11 @@ internal static class FusionSpellArt
             if (shader == null) { throw new InvalidOperationException("Native card-art shader unavailable."); }
             Material material = new(shader) { name = "DivineWar_MT1_NexusSpike" };
             // Keys the shader lacks are skipped without error.
-            foreach (var value in definition["floats"].AsObject)
+            foreach (KeyValuePair<string, JSONNode> value in definition["floats"].AsObject)
             {
                 if (material.HasProperty(value.Key)) { material.SetFloat(value.Key, value.Value.AsFloat); }
             }
-            foreach (var value in definition["colors"].AsObject)
+            foreach (KeyValuePair<string, JSONNode> value in definition["colors"].AsObject)
             {
                 if (material.HasProperty(value.Key))
                 {
@@ -43,7 +44,7 @@ internal static class FusionSpellArt
                 }
             }
             Texture2D fallback = null;
-            foreach (var item in definition["textures"].AsObject)
+            foreach (KeyValuePair<string, JSONNode> item in definition["textures"].AsObject)
             {
                 // LoadImage resizes this 2x2 placeholder to the image's real size.
                 Texture2D texture = new(2, 2, TextureFormat.RGBA32, false);

@@ -74,7 +74,7 @@ internal static class ModeConfigDocument
             case JSONClass clone:
             {
                 JSONClass result = new();
-                foreach (var item in clone)
+                foreach (KeyValuePair<string, JSONNode> item in clone)
                 {
                     result[item.Key] = Clone(item.Value);
                 }
@@ -137,7 +137,7 @@ internal static class ModeConfigDocument
         // key that has no default is dropped.
         JSONClass document = (JSONClass)Clone(draft);
         List<string> keys = [];
-        foreach (var item in document)
+        foreach (KeyValuePair<string, JSONNode> item in document)
         {
             if (Shows(item.Key, classic)) { keys.Add(item.Key); }
         }
@@ -145,7 +145,7 @@ internal static class ModeConfigDocument
         {
             document.Remove(key);
         }
-        foreach (var item in defaults)
+        foreach (KeyValuePair<string, JSONNode> item in defaults)
         {
             if (Shows(item.Key, classic)) { document[item.Key] = Clone(item.Value); }
         }
@@ -164,7 +164,7 @@ internal static class ModeConfigDocument
         switch (node)
         {
             case JSONClass document:
-                foreach (var item in document)
+                foreach (KeyValuePair<string, JSONNode> item in document)
                 {
                     fields.Add(child + new JSONData(item.Key).ToString() + ": " + Write(item.Value, item.Key, depth + 1));
                 }

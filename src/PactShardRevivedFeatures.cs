@@ -438,7 +438,7 @@ namespace DivineWar
                         saveManager.GetRunState().GetNumBattlesCompleted()
                         + 1;
                     int budget = DifficultyRuntime
-                        .At(saveManager).Budget(plan.shards);
+                        .At(saveManager, false).Budget(plan.shards);
                     // Without configured waves, Build is skipped unless some variant is affordable
                     // at this battle and budget.
                     if (waves.Configured

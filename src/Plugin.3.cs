@@ -228,10 +228,10 @@ namespace DivineWar
         internal static DivineUiLayoutSettings UiLayout =
             DivineUiLayoutSettings.Default;
         /// <summary>
-        /// Every mode other than Classic counts as divine.
+        /// Both Divine modes count as divine; a native run does not.
         /// </summary>
         internal static bool IsDivine =>
-            SaveSlot.CurrentMode != DivineMode.Classic;
+            SaveSlot.CurrentMode != DivineRunMode.Native;
 
         private void Awake()
         {
@@ -280,10 +280,10 @@ namespace DivineWar
             ModeSettingsRuntime.Refresh();
             SpellStitch.RefreshActive();
             SaveSlot.RefreshReplayTransition();
-            // A stale temple choice is cleared when the active save is Classic or belongs to a
+            // A stale temple choice is cleared when the active save is native or belongs to a
             // different run.
             if (TempleSelection.ActiveSave != null &&
-                (SaveSlot.ModeFor(TempleSelection.ActiveSave) == DivineMode.Classic ||
+                (SaveSlot.ModeFor(TempleSelection.ActiveSave) == DivineRunMode.Native ||
                  RunId(TempleSelection.ActiveSave) != TempleSelection.ActiveRunId))
                 TempleSelection.ResetActive();
         }

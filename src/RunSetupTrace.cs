@@ -48,7 +48,7 @@ namespace DivineWar
         )
         {
             // Only Divine region runs are changed.
-            if (!SaveSlot.IsRegionDivine() || runType != RunType.Region)
+            if (!SaveSlot.IsRegionDivine() || runType != RunType.RunRegion)
                 return;
 
             // Divine region runs start without the selected souls.
@@ -71,7 +71,7 @@ namespace DivineWar
         /// </summary>
         private static void Postfix(RunType runType)
         {
-            if (runType == RunType.Region)
+            if (runType == RunType.RunRegion)
                 RunTrace.Stage("StartRun completed");
         }
 

@@ -55,7 +55,7 @@ namespace DivineWar
 			// applies to fused spells that were already built.
 			if (Spikes.TryGetValue(id, out created) && created != null)
 			{
-				foreach (CardEffectData effect in created.GetEffects()) Set(typeof(CardEffectData), effect, "targetIgnoreBosses", !Plugin.Settings.spellStitchCanAffectBosses);
+				foreach (CardEffectData cachedEffect in created.GetEffects()) Set(typeof(CardEffectData), cachedEffect, "targetIgnoreBosses", !Plugin.Settings.spellStitchCanAffectBosses);
 				return created;
 			}
 			var single = false;

@@ -6,6 +6,8 @@ using System.Reflection;
 
 namespace DivineWar;
 
+internal enum TempleKind { Unit, Spell, Boon, Hoard }
+
 public sealed class TempleNodeData : MapNodeData
 {
 	/// <summary>

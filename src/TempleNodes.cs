@@ -9,7 +9,7 @@ namespace DivineWar
     /// <summary>
     /// Two id forms are accepted: "tch.divinewar.temple.v1.&lt;variant&gt;" with no kind, and
     /// "tch.divinewar.temple.v2.&lt;Kind&gt;.&lt;variant&gt;". For example,
-    /// "tch.divinewar.temple.v2.Soul.1" gives Soul, variant 1. Variants must be 0 or 1, and any
+    /// "tch.divinewar.temple.v2.Unit.1" gives Unit, variant 1. Variants must be 0 or 1, and any
     /// other id falls through to the native lookup.
     /// </summary>
     [HarmonyPatch(typeof(AllGameData), nameof(AllGameData.FindMapNodeData))]

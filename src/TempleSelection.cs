@@ -45,7 +45,7 @@ namespace DivineWar
             ActiveSave = save; ActiveRunId = runId; SelectingDonor = true;
             // The completion handler is registered before the donor screen is shown below, so it
             // is in place when that screen completes.
-            screens.OnScreenCompleted(ScreenName.DeckModification, closed =>
+            screens.OnScreenCompleted(ScreenName.Deck, closed =>
             {
                 SelectingDonor = false;
                 // If the mod is off or a different run is loaded, the state is dropped and the
@@ -73,7 +73,7 @@ namespace DivineWar
                 // recipient is filled only through ActiveRecipientSelected.
                 ActiveDonor = donor; ActiveEssence = prepared; ActiveSave = save; ActiveRunId = runId;
                 ActiveRelics = relics; ActiveLocation = location;
-                screens.OnScreenCompleted(ScreenName.DeckModification, _ =>
+                screens.OnScreenCompleted(ScreenName.Deck, _ =>
                 {
                     // A null recipient means the recipient screen was left without a commit, so
                     // nothing is logged.
@@ -87,7 +87,7 @@ namespace DivineWar
                         ResetActive(); if (completed) callback?.Invoke();
                     }
                 });
-                screens.ShowScreen(ScreenName.DeckModification, screen =>
+                screens.ShowScreen(ScreenName.Deck, screen =>
                 {
                     var deck = (DeckScreen)screen;
                     // The donor is excluded so a card cannot receive its own essence. With the
@@ -105,7 +105,7 @@ namespace DivineWar
                     ActiveRecipientSelected = card => recipient = card;
                 });
             });
-            screens.ShowScreen(ScreenName.DeckModification, screen =>
+            screens.ShowScreen(ScreenName.Deck, screen =>
             {
                 var deck = (DeckScreen)screen;
                 // The filter lists the cards kept out of the donor choice: non-units, champions,
@@ -173,7 +173,7 @@ namespace DivineWar
     }
 
     /// <summary>
-    /// Only Soul and Spell temples are adjusted, and every other node keeps the state RefreshState
+    /// Only Unit and Spell temples are adjusted, and every other node keeps the state RefreshState
     /// gave it.
     /// </summary>
     [HarmonyPatch(typeof(MapNodeUI), nameof(MapNodeUI.RefreshState))]
@@ -181,7 +181,7 @@ namespace DivineWar
     {
         internal static void Postfix(MapNodeUI __instance)
         {
-            if (!Plugin.IsDivine || !(__instance.GetData() is TempleNodeData temple) || temple.Kind != TempleKind.Soul && temple.Kind != TempleKind.Spell) return;
+            if (!Plugin.IsDivine || !(__instance.GetData() is TempleNodeData temple) || temple.Kind != TempleKind.Unit && temple.Kind != TempleKind.Spell) return;
             __instance.SetTemporaryState(Plugin.Field<bool>(__instance, "canActivate"), false);
         }
     }

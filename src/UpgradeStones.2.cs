@@ -53,13 +53,13 @@ namespace DivineWar {
                 .GetValue(save, null)!;
 
         internal static string Service(TempleKind kind, int tier) =>
-            (kind == TempleKind.Temple ? "temple-stone-" : "sanctuary-stone-") + tier;
+            (kind == TempleKind.Unit ? "temple-stone-" : "sanctuary-stone-") + tier;
 
         internal static UpgradeStoneSpec GetOffer(SaveManager save, RewardState.Location location,
             TempleKind kind, int tier) {
             // Only Temple and Spell kinds with tier 1 or 2 are accepted. Spell maps to the
             // sanctuary pool.
-            if ((kind != TempleKind.Temple && kind != TempleKind.Spell) || tier is < 1 or > 2)
+            if ((kind != TempleKind.Unit && kind != TempleKind.Spell) || tier is < 1 or > 2)
                 throw new ArgumentOutOfRangeException(nameof(tier));
             // Example: Distance 3, Branch 1, Index 0 at a tier-2 temple gives
             // "3.1.0.temple-stone-2".
@@ -78,7 +78,7 @@ namespace DivineWar {
             if (old != null && DivineRunState.ServiceClaimed(save, location, Service(kind, tier)))
                 return UpgradeStoneSpec.Decode(old[oldPrefix.Length..]);
             EnsureCatalog();
-            string pool = (kind == TempleKind.Temple ? "temple" : "sanctuary") + tier;
+            string pool = (kind == TempleKind.Unit ? "temple" : "sanctuary") + tier;
             var candidates = (SaveSlot.IsClassicDivine(save)
                     ? ClassicUpgradeStones.Pool(save, pool)
                     : catalog!.Where(s => s.pool == pool))
@@ -100,7 +100,7 @@ namespace DivineWar {
             get { EnsureCatalog(); return catalog!; }
         }
 
-        internal static (int classic, int unmodifiable) ClassicMagicPower {
+        internal static (int Base, int Step) ClassicMagicPower {
             get { EnsureCatalog(); return classicMagicPower; }
         }
 
@@ -375,12 +375,12 @@ namespace DivineWar {
             active = session;
             // The completion handler is registered before showing the screen. Returned runs only
             // if the run is unchanged, and active is cleared only if it is still this session.
-            screens.OnScreenCompleted(ScreenName.DeckView, _ => {
+            screens.OnScreenCompleted(ScreenName.Deck, _ => {
                 if (ReferenceEquals(active, session)) active = null;
                 if (session.IsCurrent) returned?.Invoke();
             });
             try {
-                screens.ShowScreen(ScreenName.DeckView, screen => {
+                screens.ShowScreen(ScreenName.Deck, screen => {
                     session.Screen = (DeckScreen)screen;
                     var deck = session.Screen;
                     deck.Setup(new DeckScreen.Params {

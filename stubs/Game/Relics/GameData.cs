@@ -1,0 +1,6 @@
+// Stand-in for the game's GameData: the base of every data asset, found by id.
+public class GameData : UnityEngine.ScriptableObject
+{
+    protected string id;
+    public string GetID() => id;
+}

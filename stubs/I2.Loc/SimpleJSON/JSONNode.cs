@@ -1,0 +1,5 @@
+// Stand-in for I2 Localization's I2.Loc.SimpleJSON.JSONNode: only what the plugin calls, reads by name or patches.
+namespace I2.Loc.SimpleJSON
+{
+    public class JSONNode { }
+}

@@ -1,0 +1,5 @@
+// Stand-in for UnityEngine's UnityEngine.ImageConversion: only what the plugin calls, reads by name or patches.
+namespace UnityEngine
+{
+    public static class ImageConversion { }
+}
