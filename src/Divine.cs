@@ -86,7 +86,7 @@ namespace DivineWar
             // Cards are sorted by ordinal id so that a given Relics RNG value always selects the
             // same card, whatever order the data was loaded in.
             var cards = save.GetAllGameData().GetAllCardData().Where(card =>
-                card != null && !card.IsArchived && card.GetCardType() == CardType.Unit && card.GetRarity() == CollectableRarity.Common && card.GetSpawnCharacterData() != null &&
+                card != null && !card.IsArchived && card.GetCardType() == CardType.Monster && card.GetRarity() == CollectableRarity.Common && card.GetSpawnCharacterData() != null &&
                 !card.GetSpawnCharacterData().IsChampion() && card.GetSpawnCharacterData().GetSubtypes().Any(s => s.Key == "SubtypesData_BannerUnit") &&
                 save.IsDlcEnabledForCurrentRun(card.GetRequiredDLC())).OrderBy(c => c.GetID(), StringComparer.Ordinal).ToList();
             // With no eligible banner card, the relic neither adds a card nor reports a trigger.
@@ -212,13 +212,13 @@ namespace DivineWar
                     // Reduces both the normal and the X cost by 1, with the mask limiting it to
                     // unit cards.
                     var cost = Effect("RelicEffectAddTempUpgrade"); var costUpgrade=Upgrade(id+".upgrade.0",0,0,1,0); Set(costUpgrade,"xCostReduction",1);
-                    var costMask=New<CardUpgradeMaskData>(); Set(costMask,"cardType",CardType.Unit); Set(costUpgrade,"filters",new List<CardUpgradeMaskData>{costMask}); Set(cost,"paramCardUpgradeData",costUpgrade); effects.Add(cost); break;
+                    var costMask=New<CardUpgradeMaskData>(); Set(costMask,"cardType",CardType.Monster); Set(costUpgrade,"filters",new List<CardUpgradeMaskData>{costMask}); Set(cost,"paramCardUpgradeData",costUpgrade); effects.Add(cost); break;
                 case "Plating":
                     // Adds 5 health through the card effect and 5 more through the cardless
                     // effect. Describe reads only the first.
-                    var hp = Effect("RelicEffectModifyCardHealth",5); Set(hp,"paramCardType",CardType.Unit); effects.Add(hp); effects.Add(Effect(typeof(DivineCardlessHealthEffect).FullName+", DivineWar",5)); break;
+                    var hp = Effect("RelicEffectModifyCardHealth",5); Set(hp,"paramCardType",CardType.Monster); effects.Add(hp); effects.Add(Effect(typeof(DivineCardlessHealthEffect).FullName+", DivineWar",5)); break;
                 case "Grindstone":
-                    var attack = Effect("RelicEffectModifyCardAttack",5); Set(attack,"paramCardType",CardType.Unit); effects.Add(attack); effects.Add(Effect(typeof(DivineCardlessAttackEffect).FullName+", DivineWar",5)); break;
+                    var attack = Effect("RelicEffectModifyCardAttack",5); Set(attack,"paramCardType",CardType.Monster); effects.Add(attack); effects.Add(Effect(typeof(DivineCardlessAttackEffect).FullName+", DivineWar",5)); break;
                 case "EnemyAttack": effects.Add(Effect("RelicEffectModifyCharacterAttackDamage",-1,Team.Type.Heroes)); break;
                 case "HellBanner":
                     var banner=Effect("RelicEffectEnergyOnUnitSpawned",3); Set(banner,"effectConditions",new List<RelicEffectCondition>{Condition(CardStatistics.TrackedValueType.UnitsKilledByPyre,2)}); effects.Add(banner); break;
@@ -237,7 +237,7 @@ namespace DivineWar
                     Set(conscription,"paramCardUpgradeData",Upgrade(id+".upgrade.0",10,10,1,-1)); effects.Add(conscription); break;
                 case "StewardPrototype":
                     var prototype=Effect(typeof(DivineStewardPrototypeEffect).FullName+", DivineWar"); var target=Upgrade(id+".upgrade.0",5,5,0,0);
-                    var mask=New<CardUpgradeMaskData>(); Set(mask,"cardType",CardType.Unit); Set(mask,"requiredSubtypes",new List<string>{"SubtypesData_TrainSteward"}); Set(target,"filters",new List<CardUpgradeMaskData>{mask});
+                    var mask=New<CardUpgradeMaskData>(); Set(mask,"cardType",CardType.Monster); Set(mask,"requiredSubtypes",new List<string>{"SubtypesData_TrainSteward"}); Set(target,"filters",new List<CardUpgradeMaskData>{mask});
                     Set(target,"statusEffectUpgrades",new List<StatusEffectStackData>{new StatusEffectStackData{statusId="damage shield",count=2},new StatusEffectStackData{statusId="multistrike",count=1}});
                     Set(prototype,"paramCardUpgradeData",target); Set(prototype,"paramBool",true); effects.Add(prototype); break;
                 case "PyrePackage":

@@ -21,7 +21,7 @@ namespace DivineWar
                 StatusEffectState state = s.State; string id = state.GetStatusId();
                 // The "horde" status, hidden statuses and anything not shown as a buff are never
                 // copied.
-                if (id != "horde" && state.GetSourceStatusEffectData() != null && !state.GetSourceStatusEffectData().IsHidden() && state.GetDisplayCategory() == StatusEffectData.DisplayCategory.Buff)
+                if (id != "horde" && state.GetSourceStatusEffectData() != null && !state.GetSourceStatusEffectData().IsHidden() && state.GetDisplayCategory() == StatusEffectData.DisplayCategory.Positive)
                     copied.Add(new KeyValuePair<string, int>(id, s.Count));
             }
             foreach (var kv in copied)
@@ -29,7 +29,7 @@ namespace DivineWar
                 StatusEffectData data = managers.GetStatusEffectManager().GetStatusEffectDataById(kv.Key, true);
                 // Unknown ids are skipped; a non-stackable status is added only if the feeder
                 // lacks it.
-                if (data != null && (data.IsStackable() || !feeder.HasStatusEffect(kv.Key))) feeder.AddStatusEffect(kv.Key, kv.Value, eater);
+                if (data != null && (data.IsStackable() || !feeder.HasStatusEffect(kv.Key))) feeder.AddStatusEffect(kv.Key, kv.Value, null, eater);
             }
         }
     }

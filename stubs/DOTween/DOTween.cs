@@ -1,5 +1,7 @@
-// Stand-in for DOTween's DG.Tweening.DOTween: only what the plugin calls, reads by name or patches.
+// Stand-in for DOTween's DG.Tweening.DOTween: named by the plugin (namespace import), no member used.
 namespace DG.Tweening
 {
-    public static class DOTween { }
+    public static class DOTween
+    {
+    }
 }

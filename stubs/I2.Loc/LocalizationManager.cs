@@ -1,5 +1,10 @@
-// Stand-in for I2 Localization's I2.Loc.LocalizationManager: only what the plugin calls, reads by name or patches.
+// Stand-in for I2 Localization's I2.Loc.LocalizationManager: the registered language sources.
+using System.Collections.Generic;
+
 namespace I2.Loc
 {
-    public static class LocalizationManager { }
+    public static class LocalizationManager
+    {
+        public static List<LanguageSourceData> Sources = new List<LanguageSourceData>();
+    }
 }

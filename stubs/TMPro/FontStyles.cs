@@ -1,5 +1,12 @@
-// Stand-in for TextMesh Pro (TMPro)'s TMPro.FontStyles: only what the plugin calls, reads by name or patches.
+// Stand-in for TextMesh Pro's TMPro.FontStyles: text style flags.
+using System;
+
 namespace TMPro
 {
-    public enum FontStyles { }
+    [Flags]
+    public enum FontStyles
+    {
+        Normal = 0,
+        Bold = 1,
+    }
 }

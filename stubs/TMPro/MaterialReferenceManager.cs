@@ -1,5 +1,20 @@
-// Stand-in for TextMesh Pro (TMPro)'s TMPro.MaterialReferenceManager: only what the plugin calls, reads by name or patches.
+// Stand-in for TextMesh Pro's TMPro.MaterialReferenceManager: the registry of sprite assets by name hash.
+using System.Collections.Generic;
+
 namespace TMPro
 {
-    public static class MaterialReferenceManager { }
+    public static class MaterialReferenceManager
+    {
+        private static readonly Dictionary<int, TMP_SpriteAsset> spriteAssets = new Dictionary<int, TMP_SpriteAsset>();
+
+        public static void AddSpriteAsset(TMP_SpriteAsset spriteAsset)
+        {
+            if (spriteAsset == null) return;
+            if (!spriteAssets.TryGetValue(spriteAsset.hashCode, out TMP_SpriteAsset existing) || existing == null)
+                spriteAssets[spriteAsset.hashCode] = spriteAsset;
+        }
+
+        public static bool TryGetSpriteAsset(int hashCode, out TMP_SpriteAsset spriteAsset) =>
+            spriteAssets.TryGetValue(hashCode, out spriteAsset) && spriteAsset != null;
+    }
 }

@@ -1,5 +1,11 @@
-// Stand-in for TextMesh Pro (TMPro)'s TMPro.TextAlignmentOptions: only what the plugin calls, reads by name or patches.
+// Stand-in for TextMesh Pro's TMPro.TextAlignmentOptions: horizontal and vertical text alignment (TMP's values).
 namespace TMPro
 {
-    public enum TextAlignmentOptions { }
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257,
+        Left = 513,
+        Center = 514,
+        MidlineLeft = 4097,
+    }
 }

@@ -1,5 +1,7 @@
-// Stand-in for TextMesh Pro (TMPro)'s TMPro.TextMeshProUGUI: only what the plugin calls, reads by name or patches.
+// Stand-in for TextMesh Pro's TMPro.TextMeshProUGUI: the UI text component.
 namespace TMPro
 {
-    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshProUGUI : TMP_Text
+    {
+    }
 }

@@ -1,8 +1,9 @@
-// Stand-in for TextMesh Pro (TMPro)'s TMPro.TextOverflowModes: only what the plugin calls, reads by name or patches.
+// Stand-in for TextMesh Pro's TMPro.TextOverflowModes: what text does past its rect.
 namespace TMPro
 {
-    public enum TextOverflowModes 
-{
-    Ellipsis,
-}
+    public enum TextOverflowModes
+    {
+        Overflow = 0,
+        Ellipsis = 1,
+    }
 }

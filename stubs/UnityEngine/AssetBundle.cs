@@ -1,5 +1,16 @@
-// Stand-in for UnityEngine's UnityEngine.AssetBundle: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.AssetBundle: no bundle format can be read here, so LoadFromFile gives null for any file.
 namespace UnityEngine
 {
-    public class AssetBundle : Object { }
+    public sealed class AssetBundle : Object
+    {
+        private AssetBundle()
+        {
+        }
+
+        public static AssetBundle LoadFromFile(string path) => null;
+
+        public T LoadAsset<T>(string name) where T : Object => null;
+
+        public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
+    }
 }

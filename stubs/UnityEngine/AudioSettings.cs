@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.AudioSettings: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.AudioSettings: the DSP clock, following Time.time.
 namespace UnityEngine
 {
-    public static class AudioSettings { }
+    public static class AudioSettings
+    {
+        public static double dspTime => Time.time;
+    }
 }

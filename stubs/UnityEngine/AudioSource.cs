@@ -1,5 +1,22 @@
-// Stand-in for UnityEngine's UnityEngine.AudioSource: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.AudioSource: plays a clip (nothing is heard); Play and PlayScheduled record the start.
 namespace UnityEngine
 {
-    public class AudioSource : Behaviour { }
+    public sealed class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+
+        public bool loop { get; set; }
+
+        public bool isPlaying { get; private set; }
+
+        public void Play()
+        {
+            isPlaying = clip != null;
+        }
+
+        public void PlayScheduled(double time)
+        {
+            isPlaying = clip != null;
+        }
+    }
 }

@@ -1,5 +1,21 @@
-// Stand-in for UnityEngine's UnityEngine.Behaviour: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Behaviour: a component that can be enabled or disabled.
 namespace UnityEngine
 {
-    public class Behaviour : Component { }
+    public class Behaviour : Component
+    {
+        private bool m_Enabled = true;
+
+        public bool enabled
+        {
+            get => m_Enabled;
+            set
+            {
+                if (m_Enabled == value) return;
+                m_Enabled = value;
+                if (this is MonoBehaviour behaviour && !m_Destroyed) behaviour.Refresh();
+            }
+        }
+
+        public bool isActiveAndEnabled => m_Enabled && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy;
+    }
 }

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.Camera: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Camera: named by the plugin as a type only.
 namespace UnityEngine
 {
-    public class Camera : Behaviour { }
+    public class Camera : Behaviour
+    {
+    }
 }

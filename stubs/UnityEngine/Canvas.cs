@@ -1,5 +1,10 @@
-// Stand-in for UnityEngine's UnityEngine.Canvas: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Canvas: the UI root; layout is not computed, so ForceUpdateCanvases does nothing.
 namespace UnityEngine
 {
-    public class Canvas : Behaviour { }
+    public sealed class Canvas : Behaviour
+    {
+        public static void ForceUpdateCanvases()
+        {
+        }
+    }
 }

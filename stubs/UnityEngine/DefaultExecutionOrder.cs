@@ -1,10 +1,16 @@
-// Stand-in for UnityEngine's UnityEngine.DefaultExecutionOrder: marks a component's update order.
+// Stand-in for UnityEngine's UnityEngine.DefaultExecutionOrder: a component class's update order (lower runs first).
+using System;
+
 namespace UnityEngine
 {
-    [System.AttributeUsage(System.AttributeTargets.Class)]
-    public class DefaultExecutionOrder : System.Attribute
+    [AttributeUsage(AttributeTargets.Class)]
+    public class DefaultExecutionOrder : Attribute
     {
+        public DefaultExecutionOrder(int order)
+        {
+            this.order = order;
+        }
+
         public int order { get; }
-        public DefaultExecutionOrder(int order) { this.order = order; }
     }
 }

@@ -1,5 +1,10 @@
-// Stand-in for UnityEngine's UnityEngine.FilterMode: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.FilterMode: texture filtering.
 namespace UnityEngine
 {
-    public enum FilterMode { }
+    public enum FilterMode
+    {
+        Point = 0,
+        Bilinear = 1,
+        Trilinear = 2,
+    }
 }

@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine's UnityEngine.Font: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Font: a font placeholder; an OS font is named after the first name asked for.
 namespace UnityEngine
 {
-    public class Font : Object { }
+    public class Font : Object
+    {
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
+            fontnames == null || fontnames.Length == 0 ? null : new Font { name = fontnames[0] };
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.GL: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.GL: the sRGB write switch, held as a value.
 namespace UnityEngine
 {
-    public static class GL { }
+    public static class GL
+    {
+        public static bool sRGBWrite { get; set; }
+    }
 }

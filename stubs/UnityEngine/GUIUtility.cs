@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.GUIUtility: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.GUIUtility: the system clipboard, a plain string.
 namespace UnityEngine
 {
-    public static class GUIUtility { }
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+    }
 }

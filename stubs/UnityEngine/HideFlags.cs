@@ -1,5 +1,19 @@
-// Stand-in for UnityEngine's UnityEngine.HideFlags: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.HideFlags: flags on an object's visibility and saving.
+using System;
+
 namespace UnityEngine
 {
-    public enum HideFlags { }
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61,
+    }
 }

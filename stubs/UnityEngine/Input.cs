@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.Input: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Input: named by the plugin, no member used (there is no input).
 namespace UnityEngine
 {
-    public static class Input { }
+    public static class Input
+    {
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.Mesh: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Mesh: a placeholder with bounds.
 namespace UnityEngine
 {
-    public class Mesh : Object { }
+    public sealed class Mesh : Object
+    {
+        public Bounds bounds { get; set; }
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.MeshFilter: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.MeshFilter: holds the mesh a MeshRenderer draws.
 namespace UnityEngine
 {
-    public class MeshFilter : Component { }
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
 }

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.MeshRenderer: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.MeshRenderer: a Renderer for a MeshFilter's mesh.
 namespace UnityEngine
 {
-    public class MeshRenderer : Renderer { }
+    public class MeshRenderer : Renderer
+    {
+    }
 }

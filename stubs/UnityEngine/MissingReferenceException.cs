@@ -1,5 +1,12 @@
-// Stand-in for UnityEngine's UnityEngine.MissingReferenceException: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.MissingReferenceException: thrown when a destroyed object is used.
+using System;
+
 namespace UnityEngine
 {
-    public class MissingReferenceException : System.Exception { }
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message)
+        {
+        }
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.Physics: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Physics: the simulation mode, held as a value (nothing is simulated).
 namespace UnityEngine
 {
-    public static class Physics { }
+    public static class Physics
+    {
+        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
+    }
 }

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.Random: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Random: named by the plugin (as an alias) but no member is used.
 namespace UnityEngine
 {
-    public static class Random { }
+    public static class Random
+    {
+    }
 }

@@ -1,5 +1,10 @@
-// Stand-in for UnityEngine's UnityEngine.Screen: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Screen: a fixed 1920x1080 screen.
 namespace UnityEngine
 {
-    public static class Screen { }
+    public static class Screen
+    {
+        public static int width => 1920;
+
+        public static int height => 1080;
+    }
 }

@@ -1,5 +1,12 @@
-// Stand-in for UnityEngine's UnityEngine.ScriptableObject: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.ScriptableObject: a data object made by CreateInstance.
+using System;
+
 namespace UnityEngine
 {
-    public class ScriptableObject : Object { }
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+    }
 }

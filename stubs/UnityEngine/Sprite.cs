@@ -1,5 +1,48 @@
-// Stand-in for UnityEngine's UnityEngine.Sprite: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Sprite: a texture region with pivot and pixels-per-unit.
 namespace UnityEngine
 {
-    public class Sprite : Object { }
+    public sealed class Sprite : Object
+    {
+        private Sprite()
+        {
+        }
+
+        public Texture2D texture { get; private set; }
+
+        public Rect rect { get; private set; }
+
+        public Rect textureRect => rect;
+
+        public Vector2 pivot { get; private set; }
+
+        public float pixelsPerUnit { get; private set; }
+
+        public Vector4 border { get; private set; }
+
+        public Bounds bounds => new Bounds(
+            new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f),
+            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+            Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
+            SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
+            SpriteMeshType meshType, Vector4 border)
+        {
+            if (texture == null) return null;
+            return new Sprite
+            {
+                texture = texture,
+                rect = rect,
+                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit,
+                border = border,
+            };
+        }
+    }
 }

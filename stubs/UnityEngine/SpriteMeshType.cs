@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine's UnityEngine.SpriteMeshType: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.SpriteMeshType: the mesh a sprite is drawn with.
 namespace UnityEngine
 {
-    public enum SpriteMeshType { }
+    public enum SpriteMeshType
+    {
+        FullRect = 0,
+        Tight = 1,
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.SpriteRenderer: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.SpriteRenderer: a Renderer showing a sprite.
 namespace UnityEngine
 {
-    public class SpriteRenderer : Renderer { }
+    public sealed class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.TextureFormat: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.TextureFormat: the pixel formats a Texture2D is created with.
 namespace UnityEngine
 {
-    public enum TextureFormat { }
+    public enum TextureFormat
+    {
+        RGBA32 = 4,
+    }
 }

@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine's UnityEngine.TextureWrapMode: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.TextureWrapMode: texture wrapping.
 namespace UnityEngine
 {
-    public enum TextureWrapMode { }
+    public enum TextureWrapMode
+    {
+        Repeat = 0,
+        Clamp = 1,
+    }
 }

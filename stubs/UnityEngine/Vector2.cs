@@ -1,5 +1,74 @@
-// Stand-in for UnityEngine's UnityEngine.Vector2: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Vector2: a 2D vector with the usual arithmetic.
+using System;
+
 namespace UnityEngine
 {
-    public struct Vector2 { }
+    public struct Vector2 : IEquatable<Vector2>
+    {
+        public float x;
+        public float y;
+
+        public Vector2(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public static Vector2 zero => new Vector2(0f, 0f);
+
+        public static Vector2 one => new Vector2(1f, 1f);
+
+        public float this[int index]
+        {
+            get => index == 0 ? x : index == 1 ? y : throw new IndexOutOfRangeException("Invalid Vector2 index!");
+            set
+            {
+                if (index == 0) x = value;
+                else if (index == 1) y = value;
+                else throw new IndexOutOfRangeException("Invalid Vector2 index!");
+            }
+        }
+
+        public float magnitude => (float)Math.Sqrt(x * x + y * y);
+
+        public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
+
+        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+
+        public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
+
+        public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
+        }
+
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+
+        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+
+        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+
+        public static bool operator ==(Vector2 lhs, Vector2 rhs) => (lhs - rhs).magnitude < 1e-5f;
+
+        public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
+
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+
+        public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
+
+        public override bool Equals(object other) => other is Vector2 v && Equals(v);
+
+        public override int GetHashCode() => HashCode.Combine(x, y);
+
+        public override string ToString() => $"({x:F2}, {y:F2})";
+    }
 }

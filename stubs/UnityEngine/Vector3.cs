@@ -1,5 +1,60 @@
-// Stand-in for UnityEngine's UnityEngine.Vector3: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Vector3: a 3D vector with the usual arithmetic.
+using System;
+
 namespace UnityEngine
 {
-    public struct Vector3 { }
+    public struct Vector3 : IEquatable<Vector3>
+    {
+        public float x;
+        public float y;
+        public float z;
+
+        public Vector3(float x, float y, float z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
+
+        public Vector3(float x, float y)
+        {
+            this.x = x;
+            this.y = y;
+            z = 0f;
+        }
+
+        public static Vector3 zero => new Vector3(0f, 0f, 0f);
+
+        public static Vector3 one => new Vector3(1f, 1f, 1f);
+
+        public static Vector3 back => new Vector3(0f, 0f, -1f);
+
+        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+
+        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+
+        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
+
+        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+
+        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
+
+        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
+
+        public static bool operator ==(Vector3 lhs, Vector3 rhs) => (lhs - rhs).magnitude < 1e-5f;
+
+        public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
+
+        public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
+
+        public override bool Equals(object other) => other is Vector3 v && Equals(v);
+
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
+
+        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+    }
 }

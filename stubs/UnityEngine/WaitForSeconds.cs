@@ -1,5 +1,13 @@
-// Stand-in for UnityEngine's UnityEngine.WaitForSeconds: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.WaitForSeconds: a coroutine wait that ends once Time.time has moved on by the given seconds.
 namespace UnityEngine
 {
-    public class WaitForSeconds { }
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            m_Seconds = seconds;
+        }
+    }
 }

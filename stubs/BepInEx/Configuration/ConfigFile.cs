@@ -1,5 +1,7 @@
-// Stand-in for BepInEx's BepInEx.Configuration.ConfigFile: only what the plugin calls, reads by name or patches.
+// Stand-in for BepInEx's BepInEx.Configuration.ConfigFile: six plugin files import BepInEx.Configuration but use nothing from it, so this stays empty; it only gives the namespace a type.
 namespace BepInEx.Configuration
 {
-    public class ConfigFile { }
+    public class ConfigFile
+    {
+    }
 }

@@ -1,2 +1,4 @@
-// Stand-in for the game's CardEffectEnchant: only what the plugin calls, reads by name or patches.
-public class CardEffectEnchant { }
+// Stand-in for the game's CardEffectEnchant: gives its status effects to units in the room; only its name is used.
+public class CardEffectEnchant : CardEffectBase
+{
+}

@@ -1,2 +1,7 @@
-// Stand-in for the game's CardPile: only what the plugin calls, reads by name or patches.
-public enum CardPile { }
+// Stand-in for the game's CardPile: the piles a card can be put in.
+public enum CardPile
+{
+    Deck,
+    Hand,
+    Discard,
+}

@@ -1,5 +1,12 @@
-// Stand-in for the game's CardSetBuilder: only what the plugin calls, reads by name or patches.
-public class CardSetBuilder 
+// Stand-in for the game's CardSetBuilder: a data asset listing cards to put in a set (e.g. a starter deck).
+using System.Collections.Generic;
+
+public class CardSetBuilder : GameData
 {
-    public void CollectCards() { }
+    public List<CardData> cardsToAdd = new List<CardData>();
+
+    public void CollectCards(List<CardData> collectedCards)
+    {
+        collectedCards.AddRange(cardsToAdd);
+    }
 }

@@ -1,5 +1,19 @@
-// Stand-in for the game's CardStatistics: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's CardStatistics: tracked values of a run; only its enums are used.
 public class CardStatistics
 {
-    public enum TrackedValueType { }
+    public enum TrackedValueType
+    {
+        UnitsKilledByPyre,
+    }
+
+    public enum CardTypeTarget
+    {
+        Unit,
+    }
+
+    public enum EntryDuration
+    {
+        Battle,
+        Campaign,
+    }
 }

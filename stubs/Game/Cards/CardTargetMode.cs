@@ -1,2 +1,7 @@
-// Stand-in for the game's CardTargetMode: only what the plugin calls, reads by name or patches.
-public enum CardTargetMode { }
+// Stand-in for the game's CardTargetMode: how a card is aimed when played.
+public enum CardTargetMode
+{
+    Single,
+    Global,
+    Room,
+}

@@ -1,2 +1,4 @@
-// Stand-in for the game's CardTraitAddCardUpgradeOnMoonPhase: only what the plugin calls, reads by name or patches.
-public class CardTraitAddCardUpgradeOnMoonPhase { }
+// Stand-in for the game's CardTraitAddCardUpgradeOnMoonPhase: a card trait created by class name.
+public class CardTraitAddCardUpgradeOnMoonPhase : CardTraitState
+{
+}

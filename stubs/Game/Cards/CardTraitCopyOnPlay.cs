@@ -1,2 +1,4 @@
-// Stand-in for the game's CardTraitCopyOnPlay: only what the plugin calls, reads by name or patches.
-public class CardTraitCopyOnPlay { }
+// Stand-in for the game's CardTraitCopyOnPlay: a card trait created by class name.
+public class CardTraitCopyOnPlay : CardTraitState
+{
+}

@@ -1,2 +1,4 @@
-// Stand-in for the game's CardTraitCorruptState: only what the plugin calls, reads by name or patches.
-public class CardTraitCorruptState { }
+// Stand-in for the game's CardTraitCorruptState: a card trait created by class name.
+public class CardTraitCorruptState : CardTraitState
+{
+}

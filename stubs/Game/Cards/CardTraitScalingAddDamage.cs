@@ -1,5 +1,13 @@
-// Stand-in for the game's CardTraitScalingAddDamage: only what the plugin calls, reads by name or patches.
-public class CardTraitScalingAddDamage 
+// Stand-in for the game's CardTraitScalingAddDamage: the trait that adds damage to its card's hits.
+public class CardTraitScalingAddDamage : CardTraitState
 {
-    public void OnApplyingDamage() { }
+    public override int OnApplyingDamage(ApplyingDamageParameters damageParams, ICoreGameManagers coreGameManagers)
+    {
+        int damage = damageParams.damage;
+        if (damageParams.damageSourceCard == GetCard())
+        {
+            damage += GetParamInt();
+        }
+        return damage;
+    }
 }

@@ -1,2 +1,4 @@
-// Stand-in for the game's CardTraitTreasure: only what the plugin calls, reads by name or patches.
-public class CardTraitTreasure { }
+// Stand-in for the game's CardTraitTreasure: a card trait created by class name.
+public class CardTraitTreasure : CardTraitState
+{
+}

@@ -1,2 +1,13 @@
-// Stand-in for the game's CardTriggerEffectData: only what the plugin calls, reads by name or patches.
-public class CardTriggerEffectData { }
+// Stand-in for the game's CardTriggerEffectData: a card trigger and the effects it fires.
+using System.Collections.Generic;
+
+public class CardTriggerEffectData
+{
+    public CardTriggerType trigger;
+    public string descriptionKey;
+    public List<CardEffectData> cardEffects = new List<CardEffectData>();
+
+    public CardTriggerType GetTrigger() => trigger;
+    public string GetDescriptionKey() => descriptionKey;
+    public List<CardEffectData> GetCardEffects() => cardEffects;
+}

@@ -1,2 +1,5 @@
-// Stand-in for the game's CardTriggerType: only what the plugin calls, reads by name or patches.
-public enum CardTriggerType { }
+// Stand-in for the game's CardTriggerType: the moments a card trigger fires.
+public enum CardTriggerType
+{
+    EnemyConsumed,
+}

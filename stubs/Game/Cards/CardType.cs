@@ -1,2 +1,8 @@
-// Stand-in for the game's CardType: only what the plugin calls, reads by name or patches.
-public enum CardType { }
+// Stand-in for the game's CardType: the kind of a card.
+public enum CardType
+{
+    Invalid,
+    Spell,
+    Monster,
+    Any,
+}

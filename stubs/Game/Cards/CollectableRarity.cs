@@ -1,2 +1,6 @@
-// Stand-in for the game's CollectableRarity: only what the plugin calls, reads by name or patches.
-public enum CollectableRarity { }
+// Stand-in for the game's CollectableRarity: the rarity of cards and relics.
+public enum CollectableRarity
+{
+    Common,
+    Rare,
+}

@@ -1,2 +1,4 @@
-// Stand-in for the game's ICardEffectUiDialog: only what the plugin calls, reads by name or patches.
-public interface ICardEffectUiDialog { }
+// Stand-in for the game's ICardEffectUiDialog: marks card effects that open a choice for the player.
+public interface ICardEffectUiDialog
+{
+}

@@ -1,2 +1,5 @@
-// Stand-in for the game's PropDescriptions: only what the plugin calls, reads by name or patches.
-public class PropDescriptions { }
+// Stand-in for the game's PropDescriptions: editor descriptions of an effect's fields.
+public class PropDescriptions
+{
+    public static readonly PropDescriptions DisplayNone = new PropDescriptions();
+}

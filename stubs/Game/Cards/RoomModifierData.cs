@@ -1,2 +1,9 @@
-// Stand-in for the game's RoomModifierData: only what the plugin calls, reads by name or patches.
-public class RoomModifierData { }
+// Stand-in for the game's RoomModifierData: a room modifier of a character or upgrade; its fields are set by name.
+public class RoomModifierData
+{
+    public string descriptionKey;
+    public int paramInt;
+
+    public string GetDescriptionKey() => descriptionKey;
+    public int GetParamInt() => paramInt;
+}

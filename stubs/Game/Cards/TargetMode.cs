@@ -1,2 +1,14 @@
-// Stand-in for the game's TargetMode: only what the plugin calls, reads by name or patches.
-public enum TargetMode { }
+// Stand-in for the game's TargetMode: whom a card effect targets.
+public enum TargetMode
+{
+    None,
+    Single,
+    Character,
+    CharacterIgnoreRange,
+    DropTargetCharacter,
+    RandomCharacter,
+    Room,
+    AllEnemies,
+    PlayerAndEnemies,
+    TargetAllSameSide,
+}

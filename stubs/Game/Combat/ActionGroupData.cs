@@ -1,2 +1,7 @@
-// Stand-in for the game's ActionGroupData: only what the plugin calls, reads by name or patches.
-public class ActionGroupData { }
+// Stand-in for the game's ActionGroupData: one group of boss actions and how often it repeats.
+public class ActionGroupData
+{
+    public int _numRepeats = 1;
+
+    public int GetNumRepeats() => _numRepeats;
+}

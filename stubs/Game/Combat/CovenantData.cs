@@ -1,2 +1,4 @@
-// Stand-in for the game's CovenantData: only what the plugin calls, reads by name or patches.
-public class CovenantData { }
+// Stand-in for the game's CovenantData: a covenant is relic data.
+public class CovenantData : RelicData
+{
+}

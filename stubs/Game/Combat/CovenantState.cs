@@ -1,2 +1,9 @@
-// Stand-in for the game's CovenantState: only what the plugin calls, reads by name or patches.
-public class CovenantState { }
+// Stand-in for the game's CovenantState: a covenant held in the run is a relic state.
+public class CovenantState : RelicState
+{
+    public CharacterStatAdjustment GetCharacterStatAdjustmentsForPreview(CharacterData characterData,
+        CardStatistics cardStatistics, Team.Type team, RelicManager relicManager)
+    {
+        return new CharacterStatAdjustment();
+    }
+}

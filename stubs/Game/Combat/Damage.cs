@@ -1,5 +1,8 @@
-// Stand-in for the game's Damage: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's Damage: the kinds of damage.
 public class Damage
 {
-    public enum Type { }
+    public enum Type
+    {
+        Default
+    }
 }

@@ -1,6 +1,30 @@
-// Stand-in for the game's ScenarioData: only what the plugin calls, reads by name or patches.
-public class ScenarioData 
+// Stand-in for the game's ScenarioData: one battle's data asset; its getters return its fields.
+using System.Collections.Generic;
+
+public class ScenarioData : GameData
 {
-    public void GetEnemyRelicData() { }
-    public void GetTitanTrialSin() { }
+    public SpawnPatternData spawnPattern;
+    public string battleNameKey = "";
+    public string battleDescriptionKey = "";
+    public List<CharacterData> displayedEnemies = new List<CharacterData>();
+    public string bossSpawnSFXCue = "";
+    public string battleTrackNameData = "";
+    public ScenarioDifficulty difficulty;
+    public RelicData[] enemyRelicData = new RelicData[0];
+    public RelicData titanTrialSin;
+    public TrialDataList trialDataList;
+
+    public string GetBattleName() => battleNameKey.Localize();
+
+    public SpawnPatternData GetSpawnPattern() => spawnPattern;
+
+    public string GetBattleTrackNameData() => battleTrackNameData;
+
+    public ScenarioDifficulty GetDifficulty() => difficulty;
+
+    public RelicData[] GetEnemyRelicData() => enemyRelicData;
+
+    public RelicData GetTitanTrialSin() => titanTrialSin;
+
+    public TrialDataList GetTrialDataList() => trialDataList;
 }

@@ -1,7 +1,75 @@
-// Stand-in for the game's SpawnGroupData: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's SpawnGroupData: one wave's slots, each holding a unit or the boss.
+using System.Collections.Generic;
+
 public class SpawnGroupData
 {
-    public class CharacterDataContainer { }
-    public class CharacterDataContainerList : Malee.ReorderableArray<CharacterDataContainer> { }
-    public void GetCharacters() { }
+    public class CharacterDataContainer
+    {
+        public CharacterData characterData;
+        public bool useBossCharacter;
+
+        public CharacterData Character => characterData;
+
+        public bool UseBossCharacter => useBossCharacter;
+    }
+
+    public class CharacterDataContainerList : Malee.ReorderableArray<CharacterDataContainer>
+    {
+    }
+
+    public CharacterDataContainerList characterDataContainerList = new CharacterDataContainerList();
+
+    public List<CharacterData> GetCharacters(IReadOnlyList<CovenantState> covenantStates, SaveManager saveManager,
+        CharacterData bossCharacter)
+    {
+        var characters = new List<CharacterData>();
+        foreach (CharacterDataContainer container in characterDataContainerList)
+        {
+            if (container == null)
+            {
+                continue;
+            }
+            if (container.UseBossCharacter)
+            {
+                characters.Add(bossCharacter);
+                continue;
+            }
+            CharacterData character = GetCharacterToSpawnConsideringReplacements(container, covenantStates, saveManager);
+            if (character != null)
+            {
+                characters.Add(character);
+            }
+        }
+        return characters;
+    }
+
+    public bool HasBossCharacter()
+    {
+        foreach (CharacterDataContainer container in characterDataContainerList)
+        {
+            if (container != null && container.UseBossCharacter)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    internal void CollectReferencedCharacters(ICollection<CharacterData> collected)
+    {
+        foreach (CharacterDataContainer container in characterDataContainerList)
+        {
+            CharacterData character = container?.Character;
+            if (character != null && !collected.Contains(character))
+            {
+                collected.Add(character);
+            }
+        }
+    }
+
+    private CharacterData GetCharacterToSpawnConsideringReplacements(CharacterDataContainer container,
+        IReadOnlyList<CovenantState> covenantStates, SaveManager saveManager)
+    {
+        return container.Character;
+    }
 }

@@ -1,2 +1,6 @@
-// Stand-in for the game's SpawnMode: only what the plugin calls, reads by name or patches.
-public enum SpawnMode { }
+// Stand-in for the game's SpawnMode: how a unit enters a room.
+public enum SpawnMode
+{
+    Normal,
+    Summoned
+}

@@ -1,2 +1,14 @@
-// Stand-in for the game's StatusEffectStackData: only what the plugin calls, reads by name or patches.
-public class StatusEffectStackData { }
+// Stand-in for the game's StatusEffectStackData: a status id with a stack count.
+public class StatusEffectStackData
+{
+    public string statusId;
+    public int count;
+    public bool fromPermanentUpgrade;
+
+    public StatusEffectStackData Copy() => new StatusEffectStackData
+    {
+        statusId = statusId,
+        count = count,
+        fromPermanentUpgrade = fromPermanentUpgrade
+    };
+}

@@ -1,7 +1,10 @@
-// Stand-in for the game's Team: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's Team: the two sides of a battle.
 public class Team
 {
-    [System.Flags] public enum Type {
-        Monsters,
+    [System.Flags]
+    public enum Type
+    {
+        Heroes = 1,
+        Monsters = 2
     }
 }

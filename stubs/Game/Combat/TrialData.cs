@@ -1,2 +1,7 @@
-// Stand-in for the game's TrialData: only what the plugin calls, reads by name or patches.
-public class TrialData { }
+// Stand-in for the game's TrialData: a trial and the sin relic it brings.
+public class TrialData
+{
+    public RelicData sin;
+
+    public RelicData Sin => sin;
+}

@@ -1,2 +1,6 @@
-// Stand-in for the game's CharacterTriggerRelicEffectParams: only what the plugin calls, reads by name or patches.
-public class CharacterTriggerRelicEffectParams { }
+// Stand-in for the game's CharacterTriggerRelicEffectParams: the character and trigger a relic effect reacts to.
+public class CharacterTriggerRelicEffectParams : RelicEffectParams
+{
+    public CharacterState characterState;
+    public CharacterTriggerData.Trigger trigger;
+}

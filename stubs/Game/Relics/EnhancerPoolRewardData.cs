@@ -1,2 +1,5 @@
-// Stand-in for the game's EnhancerPoolRewardData: only what the plugin calls, reads by name or patches.
-public class EnhancerPoolRewardData { }
+// Stand-in for the game's EnhancerPoolRewardData: a shop reward drawn from an enhancer pool.
+public class EnhancerPoolRewardData : PoolRewardData
+{
+    public EnhancerPool relicPool;
+}

@@ -1,5 +1,12 @@
-// Stand-in for the game's EquipmentMergeRewardData: only what the plugin calls, reads by name or patches.
-public class EquipmentMergeRewardData 
+// Stand-in for the game's EquipmentMergeRewardData: a reward that merges equipment cards.
+using System;
+using System.Collections.Generic;
+
+public class EquipmentMergeRewardData : GrantableRewardData
 {
-    public void GrantTemporaryReward() { }
+    public void GrantTemporaryReward(SaveManager saveManager, Action<List<CardState>> cardsChosenCallback, List<CardState> chosenCards = null)
+    {
+        SetSaveManager(saveManager);
+        cardsChosenCallback?.Invoke(chosenCards ?? new List<CardState>());
+    }
 }

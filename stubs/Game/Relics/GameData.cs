@@ -3,4 +3,5 @@ public class GameData : UnityEngine.ScriptableObject
 {
     protected string id;
     public string GetID() => id;
+    public string GetAssetKey() => name;
 }

@@ -1,2 +1,15 @@
-// Stand-in for the game's GrantableRewardData: only what the plugin calls, reads by name or patches.
-public class GrantableRewardData { }
+// Stand-in for the game's GrantableRewardData: the base of every reward a node, battle or shop grants.
+public class GrantableRewardData : GameData
+{
+    public enum Source
+    {
+        Battle,
+        Shop,
+        RandomStartingChoice,
+    }
+
+    protected SaveManager saveManager;
+
+    public void SetSaveManager(SaveManager saveManager) => this.saveManager = saveManager;
+    public string GetRewardGiverID() => GetID();
+}

@@ -1,2 +1,5 @@
-// Stand-in for the game's ICardModifierRelicEffect: only what the plugin calls, reads by name or patches.
-public interface ICardModifierRelicEffect { }
+// Stand-in for the game's ICardModifierRelicEffect: a relic effect that modifies card states.
+public interface ICardModifierRelicEffect
+{
+    bool ApplyCardStateModifiers(CardState cardState, RelicManager relicManager, SaveManager saveManager, CardManager cardManager);
+}

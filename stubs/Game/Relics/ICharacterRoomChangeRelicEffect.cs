@@ -1,2 +1,5 @@
-// Stand-in for the game's ICharacterRoomChangeRelicEffect: only what the plugin calls, reads by name or patches.
-public interface ICharacterRoomChangeRelicEffect { }
+// Stand-in for the game's ICharacterRoomChangeRelicEffect: a relic effect that reacts to a unit changing rooms.
+public interface ICharacterRoomChangeRelicEffect
+{
+    bool TestCharacterRoomChangeEffect(RelicEffectParams parameters, CharacterState character, CharacterTriggerData.Trigger trigger, ICoreGameManagers managers);
+}

@@ -1,2 +1,4 @@
-// Stand-in for the game's IModifyCardUpgradeSlotCountRelicEffect: only what the plugin calls, reads by name or patches.
-public interface IModifyCardUpgradeSlotCountRelicEffect { }
+// Stand-in for the game's IModifyCardUpgradeSlotCountRelicEffect: a relic effect that changes a card's upgrade slot count.
+public interface IModifyCardUpgradeSlotCountRelicEffect
+{
+}

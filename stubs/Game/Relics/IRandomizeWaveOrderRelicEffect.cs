@@ -1,2 +1,7 @@
-// Stand-in for the game's IRandomizeWaveOrderRelicEffect: only what the plugin calls, reads by name or patches.
-public interface IRandomizeWaveOrderRelicEffect { }
+// Stand-in for the game's IRandomizeWaveOrderRelicEffect: a relic effect that reorders the enemy waves.
+using System.Collections.Generic;
+
+public interface IRandomizeWaveOrderRelicEffect
+{
+    IReadOnlyList<int> RandomWaveOrder { get; }
+}

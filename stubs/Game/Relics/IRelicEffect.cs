@@ -1,2 +1,4 @@
-// Stand-in for the game's IRelicEffect: only what the plugin calls, reads by name or patches.
-public interface IRelicEffect { }
+// Stand-in for the game's IRelicEffect: marks a class as a relic effect.
+public interface IRelicEffect
+{
+}

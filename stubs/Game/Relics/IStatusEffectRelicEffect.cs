@@ -1,2 +1,5 @@
-// Stand-in for the game's IStatusEffectRelicEffect: only what the plugin calls, reads by name or patches.
-public interface IStatusEffectRelicEffect { }
+// Stand-in for the game's IStatusEffectRelicEffect: a relic effect that names the statuses it applies.
+public interface IStatusEffectRelicEffect
+{
+    StatusEffectStackData[] GetStatusEffects();
+}

@@ -1,2 +1,4 @@
-// Stand-in for the game's RegionMutatorRewardData: only what the plugin calls, reads by name or patches.
-public class RegionMutatorRewardData { }
+// Stand-in for the game's RegionMutatorRewardData: a battle reward granting a region mutator.
+public class RegionMutatorRewardData : GrantableRewardData
+{
+}

@@ -1,5 +1,7 @@
-// Stand-in for the game's MapObjects.MapNodeData.RegionRewardUpgradeRewardData: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's MapObjects.MapNodeData.RegionRewardUpgradeRewardData: a region reward that upgrades another.
 namespace MapObjects.MapNodeData
 {
-    public class RegionRewardUpgradeRewardData : GrantableRewardData { }
+    public class RegionRewardUpgradeRewardData : GrantableRewardData
+    {
+    }
 }

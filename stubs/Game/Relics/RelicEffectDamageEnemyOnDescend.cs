@@ -1,2 +1,24 @@
-// Stand-in for the game's RelicEffectDamageEnemyOnDescend: only what the plugin calls, reads by name or patches.
-public class RelicEffectDamageEnemyOnDescend { }
+// Stand-in for the game's RelicEffectDamageEnemyOnDescend: a relic effect reacting when a unit descends (the trigger in paramTrigger).
+using System.Collections;
+
+public class RelicEffectDamageEnemyOnDescend : RelicEffectBase, ICharacterActionRelicEffect
+{
+    private CharacterTriggerData.Trigger trigger;
+
+    public override void Initialize(RelicState relicState, RelicData relicData, RelicEffectData relicEffectData)
+    {
+        base.Initialize(relicState, relicData, relicEffectData);
+        trigger = relicEffectData.GetParamTrigger();
+    }
+
+    public bool TestCharacterTriggerEffect(CharacterTriggerRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
+    {
+        return relicEffectParams?.characterState != null && relicEffectParams.trigger == trigger;
+    }
+
+    public IEnumerator ApplyCharacterTriggerEffect(CharacterTriggerRelicEffectParams relicEffectParams, ICoreGameManagers coreGameManagers)
+    {
+        NotifyRelicTriggered(coreGameManagers?.GetRelicManager(), relicEffectParams.characterState);
+        yield break;
+    }
+}

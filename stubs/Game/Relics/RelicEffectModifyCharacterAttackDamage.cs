@@ -1,2 +1,34 @@
-// Stand-in for the game's RelicEffectModifyCharacterAttackDamage: only what the plugin calls, reads by name or patches.
-public class RelicEffectModifyCharacterAttackDamage { }
+// Stand-in for the game's RelicEffectModifyCharacterAttackDamage: a relic effect adding attack to units of its team when they are added.
+using System.Collections;
+
+public class RelicEffectModifyCharacterAttackDamage : RelicEffectBase
+{
+    private Team.Type sourceTeam;
+    private int amount;
+
+    public override void Initialize(RelicState relicState, RelicData relicData, RelicEffectData relicEffectData)
+    {
+        base.Initialize(relicState, relicData, relicEffectData);
+        sourceTeam = relicEffectData.GetParamSourceTeam();
+        amount = relicEffectData.GetParamInt();
+    }
+
+    public override IEnumerator OnCharacterAdded(CharacterState character, CardState fromCard, ICoreGameManagers coreGameManagers)
+    {
+        if (character == null || (character.GetTeamType() & sourceTeam) == 0) yield break;
+        yield return ApplyEffectToCharacter(character);
+    }
+
+    public IEnumerator ApplyEffectToCharacter(CharacterState character)
+    {
+        character.BuffDamage(amount, _srcRelicState, false);
+        yield break;
+    }
+
+    public CharacterStatAdjustment GetStatAdjustment(CharacterData characterData, Team.Type team)
+    {
+        var adjustment = new CharacterStatAdjustment();
+        if ((team & sourceTeam) != 0) adjustment.attackAdjustment = amount;
+        return adjustment;
+    }
+}

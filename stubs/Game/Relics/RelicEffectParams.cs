@@ -1,4 +1,4 @@
-// Stand-in for the game's RelicEffectParams: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's RelicEffectParams: what a relic effect test is given.
 public class RelicEffectParams
 {
     [System.Flags]

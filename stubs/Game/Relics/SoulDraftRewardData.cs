@@ -1,2 +1,4 @@
-// Stand-in for the game's SoulDraftRewardData: only what the plugin calls, reads by name or patches.
-public class SoulDraftRewardData { }
+// Stand-in for the game's SoulDraftRewardData: a reward offering a draft of souls.
+public class SoulDraftRewardData : GrantableRewardData
+{
+}

@@ -1,2 +1,9 @@
-// Stand-in for the game's BuildVersion: only what the plugin calls, reads by name or patches.
-public class BuildVersion { }
+// Stand-in for the game's BuildVersion: the build number and commit of the running game.
+using System;
+
+[Serializable]
+public class BuildVersion
+{
+    public string number;
+    public string commitHash;
+}

@@ -1,2 +1,8 @@
-// Stand-in for the game's FollowupEventData: only what the plugin calls, reads by name or patches.
-public class FollowupEventData { }
+// Stand-in for the game's FollowupEventData: a link from a story event to the event that follows it.
+using System;
+
+[Serializable]
+public class FollowupEventData
+{
+    public StoryEventData StoryEventData;
+}

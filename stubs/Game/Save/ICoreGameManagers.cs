@@ -1,2 +1,13 @@
-// Stand-in for the game's ICoreGameManagers: only what the plugin calls, reads by name or patches.
-public interface ICoreGameManagers { }
+// Stand-in for the game's ICoreGameManagers: the managers a card or relic effect reaches during a run.
+public interface ICoreGameManagers
+{
+    SaveManager GetSaveManager();
+    AllGameData GetAllGameData();
+    RelicManager GetRelicManager();
+    RoomManager GetRoomManager();
+    CombatManager GetCombatManager();
+    StatusEffectManager GetStatusEffectManager();
+    CardManager GetCardManager();
+    MonsterManager GetMonsterManager();
+    HeroManager GetHeroManager();
+}

@@ -1,2 +1,4 @@
-// Stand-in for the game's ISystemManagers: only what the plugin calls, reads by name or patches.
-public interface ISystemManagers { }
+// Stand-in for the game's ISystemManagers: the system-level managers handed to effects; the plugin uses none of them.
+public interface ISystemManagers
+{
+}

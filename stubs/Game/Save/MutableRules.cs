@@ -1,2 +1,7 @@
-// Stand-in for the game's MutableRules: only what the plugin calls, reads by name or patches.
-public class MutableRules { }
+// Stand-in for the game's MutableRules: the run's rule set that tests may swap; it holds no rules the plugin reads.
+using System;
+
+[Serializable]
+public class MutableRules
+{
+}

@@ -1,6 +1,37 @@
-// Stand-in for the game's ReplayManager: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's ReplayManager: starts a replay playback and reports its verification result to the caller.
+using System;
+
 public class ReplayManager
 {
-    public class ReplayStartParams { }
-    public void StartPlayback() { }
+    public enum VerificationMode
+    {
+        None,
+        Verify,
+        VerifyComplete
+    }
+
+    public class ReplayStartParams
+    {
+        public VerificationMode verificationMode;
+        public Action<bool, string> verificationCallback;
+    }
+
+    public ReplayStartParams activePlayback;
+
+    public bool IsPlayingBack() => activePlayback != null;
+
+    public void StartPlayback(ReplayStartParams startParams)
+    {
+        activePlayback = startParams;
+    }
+
+    public void FinishPlayback(bool success, string reason)
+    {
+        ReplayStartParams finished = activePlayback;
+        activePlayback = null;
+        if (finished != null && finished.verificationMode != VerificationMode.None)
+        {
+            finished.verificationCallback?.Invoke(success, reason);
+        }
+    }
 }

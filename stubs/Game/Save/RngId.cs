@@ -1,2 +1,8 @@
-// Stand-in for the game's RngId: only what the plugin calls, reads by name or patches.
-public enum RngId { }
+// Stand-in for the game's RngId: the named random streams of a run.
+public enum RngId
+{
+    Engine,
+    Battle,
+    MapNode,
+    Relics
+}

@@ -1,2 +1,8 @@
-// Stand-in for the game's RunType: only what the plugin calls, reads by name or patches.
-public enum RunType { }
+// Stand-in for the game's RunType: the kind of run a save slot holds.
+public enum RunType
+{
+    Normal,
+    Ascension,
+    RunRegion,
+    Tutorial
+}

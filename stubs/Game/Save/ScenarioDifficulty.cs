@@ -1,2 +1,6 @@
-// Stand-in for the game's ScenarioDifficulty: only what the plugin calls, reads by name or patches.
-public enum ScenarioDifficulty { }
+// Stand-in for the game's ScenarioDifficulty: how hard a battle scenario is.
+public enum ScenarioDifficulty
+{
+    Normal,
+    Boss
+}

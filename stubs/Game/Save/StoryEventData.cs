@@ -1,2 +1,7 @@
-// Stand-in for the game's StoryEventData: only what the plugin calls, reads by name or patches.
-public class StoryEventData { }
+// Stand-in for the game's StoryEventData: a story event and the follow-up events it can lead to.
+using System.Collections.Generic;
+
+public class StoryEventData : GameData
+{
+    public List<FollowupEventData> FollowupEvents = new List<FollowupEventData>();
+}

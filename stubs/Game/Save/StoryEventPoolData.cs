@@ -1,2 +1,9 @@
-// Stand-in for the game's StoryEventPoolData: only what the plugin calls, reads by name or patches.
-public class StoryEventPoolData { }
+// Stand-in for the game's StoryEventPoolData: a map node that offers one story event drawn from its pool.
+using System.Collections.Generic;
+
+public class StoryEventPoolData : MapNodeData
+{
+    public List<StoryEventData> storyEvents = new List<StoryEventData>();
+
+    public List<StoryEventData> GetStoryEvents() => storyEvents;
+}

@@ -1,5 +1,13 @@
-// Stand-in for the game's ShinyShoe.CameraControls: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's ShinyShoe.CameraControls: the game camera's controller; pausing it only records the state.
 namespace ShinyShoe
 {
-    public class CameraControls { }
+    public class CameraControls : UnityEngine.MonoBehaviour
+    {
+        public bool isGameCameraPaused;
+
+        public void PauseGameCamera(bool pause)
+        {
+            isGameCameraPaused = pause;
+        }
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for the game's ShinyShoe.Audio.CoreAudioSystemData: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's ShinyShoe.Audio.CoreAudioSystemData: the audio system's data; the plugin reads its music data.
 namespace ShinyShoe.Audio
 {
-    public class CoreAudioSystemData { }
+    public class CoreAudioSystemData
+    {
+        public CoreMusicData MusicDefData;
+    }
 }

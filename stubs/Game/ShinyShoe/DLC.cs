@@ -1,5 +1,8 @@
-// Stand-in for the game's ShinyShoe.DLC: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's ShinyShoe.DLC: the game's downloadable content packs.
 namespace ShinyShoe
 {
-    public enum DLC { }
+    public enum DLC
+    {
+        None
+    }
 }

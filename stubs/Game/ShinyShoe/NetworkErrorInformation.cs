@@ -1,5 +1,7 @@
-// Stand-in for the game's ShinyShoe.Networking.NetworkErrorInformation: only what the plugin calls, reads by name or patches.
+// Stand-in for the game's ShinyShoe.Networking.NetworkErrorInformation: what a failed online request reports; the plugin only receives it.
 namespace ShinyShoe.Networking
 {
-    public class NetworkErrorInformation { }
+    public class NetworkErrorInformation
+    {
+    }
 }

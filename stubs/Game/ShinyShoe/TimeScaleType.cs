@@ -1,2 +1,5 @@
-// Stand-in for the game's TimeScaleType: only what the plugin calls, reads by name or patches.
-public enum TimeScaleType { }
+// Stand-in for the game's TimeScaleType: who asked for a time scale.
+public enum TimeScaleType
+{
+    SAVE_MANAGER
+}

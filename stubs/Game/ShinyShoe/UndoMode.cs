@@ -1,2 +1,6 @@
-// Stand-in for the game's UndoMode: only what the plugin calls, reads by name or patches.
-public enum UndoMode { }
+// Stand-in for the game's UndoMode: whether an undo is in progress and which kind (NONE is the resting state).
+public enum UndoMode
+{
+    NONE,
+    UNDO_EFFECTS
+}

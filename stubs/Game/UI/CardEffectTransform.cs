@@ -1,2 +1,9 @@
-// Stand-in for the game's CardEffectTransform: only what the plugin calls, reads by name or patches.
-public class CardEffectTransform { }
+// Stand-in for the game's CardEffectTransform: the position, rotation and scale of one card art effect layer.
+using UnityEngine;
+
+public class CardEffectTransform : MonoBehaviour
+{
+    public Vector3 position;
+    public Vector3 rotation;
+    public Vector3 scale;
+}

@@ -1,2 +1,5 @@
-// Stand-in for the game's CardEffectsMaterial: only what the plugin calls, reads by name or patches.
-public class CardEffectsMaterial { }
+// Stand-in for the game's CardEffectsMaterial: the layer count of the card art effect material.
+public class CardEffectsMaterial
+{
+    public const int NUM_LAYERS = 6;
+}

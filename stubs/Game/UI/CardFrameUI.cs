@@ -1,2 +1,14 @@
-// Stand-in for the game's CardFrameUI: only what the plugin calls, reads by name or patches.
-public class CardFrameUI { }
+// Stand-in for the game's CardFrameUI: a card's frame with its unit name label and nameplates.
+using TMPro;
+using UnityEngine;
+
+public class CardFrameUI : MonoBehaviour
+{
+    public TextMeshProUGUI nameLabelMonster;
+    public Transform nameplatesTransform;
+
+    public void SetName(string name)
+    {
+        TextMeshProHelper.SetTextSafe(nameLabelMonster, name);
+    }
+}

@@ -1,2 +1,21 @@
-// Stand-in for the game's CharacterButtonUI: only what the plugin calls, reads by name or patches.
-public class CharacterButtonUI { }
+// Stand-in for the game's CharacterButtonUI: one enemy button of the logbook.
+using UnityEngine;
+
+public class CharacterButtonUI : MonoBehaviour, IGameUIComponent
+{
+    public EnemyLogbookSortData.LogbookEnemyEntry characterEntry;
+    public bool isDiscovered;
+
+    public EnemyLogbookSortData.LogbookEnemyEntry CharacterEntry => characterEntry;
+
+    public void Set(EnemyLogbookSortData.LogbookEnemyEntry entry, bool discovered)
+    {
+        characterEntry = entry;
+        SetIsDiscovered(discovered);
+    }
+
+    public void SetIsDiscovered(bool discovered)
+    {
+        isDiscovered = discovered;
+    }
+}

@@ -1,2 +1,6 @@
-// Stand-in for the game's CharacterUIMeshBase: only what the plugin calls, reads by name or patches.
-public class CharacterUIMeshBase { }
+// Stand-in for the game's CharacterUIMeshBase: the base of a character's displayed mesh.
+using UnityEngine;
+
+public class CharacterUIMeshBase : MonoBehaviour
+{
+}

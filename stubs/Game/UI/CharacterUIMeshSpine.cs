@@ -1,2 +1,17 @@
-// Stand-in for the game's CharacterUIMeshSpine: only what the plugin calls, reads by name or patches.
-public class CharacterUIMeshSpine { }
+// Stand-in for the game's CharacterUIMeshSpine: a character's skeletal mesh with its renderer.
+using UnityEngine;
+
+public class CharacterUIMeshSpine : CharacterUIMeshBase
+{
+    public MeshRenderer meshRenderer;
+    public Mesh mesh;
+
+    public MeshRenderer MeshRenderer => meshRenderer != null ? meshRenderer : GetComponentInChildren<MeshRenderer>(true);
+
+    public Mesh Mesh => mesh;
+
+    public MeshRenderer GetMeshRenderer(CharacterUI.Anim anim)
+    {
+        return MeshRenderer;
+    }
+}

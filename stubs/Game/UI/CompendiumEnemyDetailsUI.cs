@@ -1,7 +1,56 @@
-// Stand-in for the game's CompendiumEnemyDetailsUI: only what the plugin calls, reads by name or patches.
-public class CompendiumEnemyDetailsUI 
+// Stand-in for the game's CompendiumEnemyDetailsUI: the logbook's detail panel for one enemy, with covenant-adjusted stats.
+using System;
+using TMPro;
+using UnityEngine;
+
+public class CompendiumEnemyDetailsUI : MonoBehaviour
 {
-    public void Clear() { }
-    public void GetCharacterSinDetails() { }
-    public void Set() { }
+    public GameObject statsContainer;
+    public TextMeshProUGUI nameLabel;
+    public EnemyLogbookSortData.LogbookEnemyEntry entry;
+    public CharacterData data;
+    public CovenantData covenantData;
+    public bool isDiscovered;
+    public int attack;
+    public int health;
+
+    public void Set(EnemyLogbookSortData.LogbookEnemyEntry entry, CharacterData data, bool isDiscovered, CovenantData covenantData, int modifyAttack, int modifyHealth, AllGameManagers allGameManagers)
+    {
+        this.entry = entry;
+        this.data = data;
+        this.isDiscovered = isDiscovered;
+        this.covenantData = covenantData;
+        attack = (data != null ? data.GetAttackDamage() : 0) + modifyAttack;
+        health = (data != null ? data.GetHealth() : 0) + modifyHealth;
+        TextMeshProHelper.SetTextSafe(nameLabel, isDiscovered && data != null ? data.GetName() : "?");
+        if (statsContainer != null)
+        {
+            statsContainer.SetActive(isDiscovered);
+        }
+    }
+
+    public void Clear()
+    {
+        entry = null;
+        data = null;
+        covenantData = null;
+        isDiscovered = false;
+        attack = 0;
+        health = 0;
+        TextMeshProHelper.SetTextSafe(nameLabel, string.Empty);
+        if (statsContainer != null)
+        {
+            statsContainer.SetActive(false);
+        }
+    }
+
+    public string GetCharacterSinDetails(CharacterState characterState)
+    {
+        RelicData relic = characterState?.GetSourceCharacterData()?.GetEnemyRelicData();
+        if (relic == null)
+        {
+            return string.Empty;
+        }
+        return relic.GetName() + Environment.NewLine + relic.GetDescription() + Environment.NewLine;
+    }
 }

@@ -1,5 +1,17 @@
-// Stand-in for the game's CompendiumSectionCards: only what the plugin calls, reads by name or patches.
-public class CompendiumSectionCards 
+// Stand-in for the game's CompendiumSectionCards: the logbook's card section with its filter toolbar.
+using UnityEngine;
+
+public class CompendiumSectionCards : MonoBehaviour
 {
-    public void InitializeImpl() { }
+    public FilterToolbar filterToolbar;
+    public bool initialized;
+
+    public void InitializeImpl()
+    {
+        initialized = true;
+        if (filterToolbar != null)
+        {
+            filterToolbar.gameObject.SetActive(true);
+        }
+    }
 }

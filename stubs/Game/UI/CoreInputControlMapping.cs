@@ -1,2 +1,4 @@
-// Stand-in for the game's CoreInputControlMapping: only what the plugin calls, reads by name or patches.
-public class CoreInputControlMapping { }
+// Stand-in for the game's CoreInputControlMapping: the input mapping an input event came from.
+public class CoreInputControlMapping
+{
+}

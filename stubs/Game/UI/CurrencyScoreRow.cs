@@ -1,2 +1,8 @@
-// Stand-in for the game's CurrencyScoreRow: only what the plugin calls, reads by name or patches.
-public class CurrencyScoreRow { }
+// Stand-in for the game's CurrencyScoreRow: a currency score row of the run summary.
+using TMPro;
+using UnityEngine;
+
+public class CurrencyScoreRow : MonoBehaviour
+{
+    public TextMeshProUGUI label;
+}

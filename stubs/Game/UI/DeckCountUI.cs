@@ -1,2 +1,4 @@
-// Stand-in for the game's DeckCountUI: only what the plugin calls, reads by name or patches.
-public class DeckCountUI { }
+// Stand-in for the game's DeckCountUI: the HUD deck button with its card count.
+public class DeckCountUI : HudCountUI
+{
+}

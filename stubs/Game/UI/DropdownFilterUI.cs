@@ -1,2 +1,7 @@
-// Stand-in for the game's DropdownFilterUI: only what the plugin calls, reads by name or patches.
-public class DropdownFilterUI { }
+// Stand-in for the game's DropdownFilterUI: a dropdown filter with its selected index.
+using UnityEngine;
+
+public class DropdownFilterUI : MonoBehaviour
+{
+    public int selectedIndex;
+}

@@ -1,2 +1,7 @@
-// Stand-in for the game's FilterToolbar: only what the plugin calls, reads by name or patches.
-public class FilterToolbar { }
+// Stand-in for the game's FilterToolbar: the compendium filter toolbar with its search filter.
+using UnityEngine;
+
+public class FilterToolbar : MonoBehaviour
+{
+    public SearchFilterUI searchFilterUI;
+}

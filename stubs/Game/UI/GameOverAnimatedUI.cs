@@ -1,2 +1,6 @@
-// Stand-in for the game's GameOverAnimatedUI: only what the plugin calls, reads by name or patches.
-public class GameOverAnimatedUI { }
+// Stand-in for the game's GameOverAnimatedUI: an animated block of the game-over screen.
+using UnityEngine;
+
+public class GameOverAnimatedUI : MonoBehaviour
+{
+}

@@ -1,2 +1,6 @@
-// Stand-in for the game's GameUISelectableWithNavigation: only what the plugin calls, reads by name or patches.
-public class GameUISelectableWithNavigation { }
+// Stand-in for the game's GameUISelectableWithNavigation: a selectable UI element without a click.
+using UnityEngine.UI;
+
+public class GameUISelectableWithNavigation : Selectable, IGameUIComponent
+{
+}

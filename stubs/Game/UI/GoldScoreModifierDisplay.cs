@@ -1,2 +1,8 @@
-// Stand-in for the game's GoldScoreModifierDisplay: only what the plugin calls, reads by name or patches.
-public class GoldScoreModifierDisplay { }
+// Stand-in for the game's GoldScoreModifierDisplay: the gold score line of the game-over screen.
+using TMPro;
+using UnityEngine;
+
+public class GoldScoreModifierDisplay : MonoBehaviour
+{
+    public TextMeshProUGUI goldLabel;
+}

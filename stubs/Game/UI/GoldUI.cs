@@ -1,2 +1,4 @@
-// Stand-in for the game's GoldUI: only what the plugin calls, reads by name or patches.
-public class GoldUI { }
+// Stand-in for the game's GoldUI: the HUD gold counter.
+public class GoldUI : HudCountUI
+{
+}

@@ -1,2 +1,4 @@
-// Stand-in for the game's IGameUIComponent: only what the plugin calls, reads by name or patches.
-public interface IGameUIComponent { }
+// Stand-in for the game's IGameUIComponent: a UI element that input can be routed to.
+public interface IGameUIComponent
+{
+}

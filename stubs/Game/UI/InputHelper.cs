@@ -1,2 +1,8 @@
-// Stand-in for the game's InputHelper: only what the plugin calls, reads by name or patches.
-public static class InputHelper { }
+// Stand-in for the game's InputHelper: small questions about controls.
+public static class InputHelper
+{
+    public static bool IsCloseInput(InputManager.Controls control)
+    {
+        return control == InputManager.Controls.Cancel;
+    }
+}

@@ -1,2 +1,6 @@
-// Stand-in for the game's MapNodeIcon: only what the plugin calls, reads by name or patches.
-public class MapNodeIcon { }
+// Stand-in for the game's MapNodeIcon: the icon object of a map node.
+using UnityEngine;
+
+public class MapNodeIcon : MonoBehaviour
+{
+}

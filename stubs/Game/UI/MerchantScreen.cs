@@ -1,2 +1,12 @@
-// Stand-in for the game's MerchantScreen: only what the plugin calls, reads by name or patches.
-public class MerchantScreen { }
+// Stand-in for the game's MerchantScreen: the merchant screen holding its content.
+using UnityEngine;
+
+public class MerchantScreen : MonoBehaviour, IScreen
+{
+    public MerchantScreenContent content;
+
+    public void SetScreenActive(bool active)
+    {
+        gameObject.SetActive(active);
+    }
+}

@@ -1,2 +1,9 @@
-// Stand-in for the game's MerchantScreenContent: only what the plugin calls, reads by name or patches.
-public class MerchantScreenContent { }
+// Stand-in for the game's MerchantScreenContent: the merchant screen's content with its back button.
+using UnityEngine;
+
+public class MerchantScreenContent : MonoBehaviour
+{
+    public GameUISelectableButton backButton;
+
+    public GameUISelectableButton BackButton => backButton;
+}

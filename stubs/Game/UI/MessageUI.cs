@@ -1,2 +1,13 @@
-// Stand-in for the game's MessageUI: only what the plugin calls, reads by name or patches.
-public class MessageUI { }
+// Stand-in for the game's MessageUI: the battle message banner.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class MessageUI : MonoBehaviour
+{
+    public List<string> shownMessages = new List<string>();
+
+    public void ShowMessage(string message)
+    {
+        shownMessages.Add(message);
+    }
+}

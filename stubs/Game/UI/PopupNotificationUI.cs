@@ -1,2 +1,10 @@
-// Stand-in for the game's PopupNotificationUI: only what the plugin calls, reads by name or patches.
-public class PopupNotificationUI { }
+// Stand-in for the game's PopupNotificationUI: the source kinds of a character's popup notification.
+using UnityEngine;
+
+public class PopupNotificationUI : MonoBehaviour
+{
+    public enum Source
+    {
+        StatusEffect
+    }
+}

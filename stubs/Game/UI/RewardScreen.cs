@@ -1,5 +1,30 @@
-// Stand-in for the game's RewardScreen: only what the plugin calls, reads by name or patches.
-public class RewardScreen 
+// Stand-in for the game's RewardScreen: a reward screen that can be skipped.
+using UnityEngine;
+
+public class RewardScreen : MonoBehaviour, IScreen
 {
-    public void DoSkip() { }
+    public ScreenManager screenManager;
+    public bool skipped;
+
+    public void DoSkip()
+    {
+        skipped = true;
+        if (screenManager != null)
+        {
+            screenManager.HideScreen(this);
+        }
+        else
+        {
+            SetScreenActive(false);
+        }
+    }
+
+    public void SetScreenActive(bool active)
+    {
+        if (active)
+        {
+            skipped = false;
+        }
+        gameObject.SetActive(active);
+    }
 }

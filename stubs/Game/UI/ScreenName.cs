@@ -1,2 +1,20 @@
-// Stand-in for the game's ScreenName: only what the plugin calls, reads by name or patches.
-public enum ScreenName { }
+// Stand-in for the game's ScreenName: the names of the screens the screen manager shows.
+public enum ScreenName
+{
+    MainMenu,
+    Map,
+    DivineMap,
+    Deck,
+    RelicDraft,
+    Merchant,
+    ItemCamp,
+    EquipmentReward,
+    Battle,
+    Defeat,
+    ChapterSetup,
+    SetupAdventure,
+    LAUNCH_FTUE,
+    LibraryRunSummaryScreen,
+    RunSummaryScreen,
+    RiftStation
+}

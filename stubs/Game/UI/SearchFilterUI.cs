@@ -1,2 +1,7 @@
-// Stand-in for the game's SearchFilterUI: only what the plugin calls, reads by name or patches.
-public class SearchFilterUI { }
+// Stand-in for the game's SearchFilterUI: the search box of a filter toolbar.
+using UnityEngine;
+
+public class SearchFilterUI : MonoBehaviour
+{
+    public string searchText = string.Empty;
+}

@@ -1,6 +1,19 @@
-// Stand-in for the game's SoulSaviorScreen: only what the plugin calls, reads by name or patches.
-public class SoulSaviorScreen 
+// Stand-in for the game's SoulSaviorScreen: the rift station screen.
+using UnityEngine;
+
+public class SoulSaviorScreen : MonoBehaviour, IScreen
 {
-    public void Initialize() { }
-    public void SetScreenActive() { }
+    public SaveManager saveManager;
+    public ScreenManager screenManager;
+
+    public void Initialize(SaveManager saveManager, ScreenManager screenManager)
+    {
+        this.saveManager = saveManager;
+        this.screenManager = screenManager;
+    }
+
+    public void SetScreenActive(bool active)
+    {
+        gameObject.SetActive(active);
+    }
 }

@@ -1,2 +1,9 @@
-// Stand-in for the game's TooltipDesigner: only what the plugin calls, reads by name or patches.
-public class TooltipDesigner { }
+// Stand-in for the game's TooltipDesigner: the tooltip design kinds.
+public class TooltipDesigner
+{
+    public enum TooltipDesignType
+    {
+        Design01,
+        TextOnly
+    }
+}

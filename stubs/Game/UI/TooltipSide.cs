@@ -1,2 +1,5 @@
-// Stand-in for the game's TooltipSide: only what the plugin calls, reads by name or patches.
-public enum TooltipSide { }
+// Stand-in for the game's TooltipSide: which side of its owner a tooltip opens on.
+public enum TooltipSide
+{
+    Bottom
+}

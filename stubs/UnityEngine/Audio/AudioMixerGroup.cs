@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.Audio.AudioMixerGroup: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Audio.AudioMixerGroup: an audio mixer group placeholder.
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : UnityEngine.Object { }
+    public class AudioMixerGroup : Object
+    {
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.EventSystems.IBeginDragHandler: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.EventSystems.IBeginDragHandler: a component receiving the OnBeginDrag drag event.
 namespace UnityEngine.EventSystems
 {
-    public interface IBeginDragHandler { }
+    public interface IBeginDragHandler
+    {
+        void OnBeginDrag(PointerEventData eventData);
+    }
 }

@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.EventSystems.IDragHandler: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.EventSystems.IDragHandler: a component receiving the OnDrag drag event.
 namespace UnityEngine.EventSystems
 {
-    public interface IDragHandler { }
+    public interface IDragHandler
+    {
+        void OnDrag(PointerEventData eventData);
+    }
 }

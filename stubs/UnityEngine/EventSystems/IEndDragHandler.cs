@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.EventSystems.IEndDragHandler: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.EventSystems.IEndDragHandler: a component receiving the OnEndDrag drag event.
 namespace UnityEngine.EventSystems
 {
-    public interface IEndDragHandler { }
+    public interface IEndDragHandler
+    {
+        void OnEndDrag(PointerEventData eventData);
+    }
 }

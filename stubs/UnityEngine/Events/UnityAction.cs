@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's UnityEngine.Events.UnityAction: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Events.UnityAction: the listener delegate of UnityEvent.
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();

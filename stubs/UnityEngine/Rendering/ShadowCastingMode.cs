@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine's UnityEngine.Rendering.ShadowCastingMode: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.Rendering.ShadowCastingMode: whether a renderer casts shadows.
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { }
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+    }
 }

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.SceneManagement.Scene: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.SceneManagement.Scene: named by the plugin (namespace import), no member used.
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { }
+    public struct Scene
+    {
+    }
 }

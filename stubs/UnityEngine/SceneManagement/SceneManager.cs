@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.SceneManagement.SceneManager: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.SceneManagement.SceneManager: named by the plugin (namespace import), no member used.
 namespace UnityEngine.SceneManagement
 {
-    public static class SceneManager { }
+    public static class SceneManager
+    {
+    }
 }

@@ -1,5 +1,14 @@
-// Stand-in for UnityEngine's UnityEngine.UI.Button: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.Button: a Selectable with an onClick event.
+using UnityEngine.Events;
+
 namespace UnityEngine.UI
 {
-    public class Button : Selectable { }
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent
+        {
+        }
+
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+    }
 }

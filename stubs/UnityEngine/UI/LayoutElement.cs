@@ -1,5 +1,15 @@
-// Stand-in for UnityEngine's UnityEngine.UI.LayoutElement: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.LayoutElement: size preferences for a layout group (-1 means unset).
 namespace UnityEngine.UI
 {
-    public class LayoutElement : UnityEngine.MonoBehaviour { }
+    [RequireComponent(typeof(RectTransform))]
+    public class LayoutElement : MonoBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+
+        public float minHeight { get; set; } = -1f;
+
+        public float preferredWidth { get; set; } = -1f;
+
+        public float preferredHeight { get; set; } = -1f;
+    }
 }

@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine's UnityEngine.UI.LayoutGroup: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.LayoutGroup: base of the layout groups, with padding (no layout is computed).
 namespace UnityEngine.UI
 {
-    public class LayoutGroup : UnityEngine.MonoBehaviour { }
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class LayoutGroup : MonoBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+    }
 }

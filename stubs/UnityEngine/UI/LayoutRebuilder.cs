@@ -1,5 +1,10 @@
-// Stand-in for UnityEngine's UnityEngine.UI.LayoutRebuilder: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.LayoutRebuilder: no layout is computed, so a rebuild does nothing.
 namespace UnityEngine.UI
 {
-    public static class LayoutRebuilder { }
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+        }
+    }
 }

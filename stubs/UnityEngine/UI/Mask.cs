@@ -1,5 +1,9 @@
-// Stand-in for UnityEngine's UnityEngine.UI.Mask: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.Mask: clips children to its graphic (nothing is drawn).
 namespace UnityEngine.UI
 {
-    public class Mask : UnityEngine.MonoBehaviour { }
+    [RequireComponent(typeof(RectTransform))]
+    public class Mask : MonoBehaviour
+    {
+        public bool showMaskGraphic { get; set; } = true;
+    }
 }

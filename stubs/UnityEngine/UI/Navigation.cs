@@ -1,5 +1,21 @@
-// Stand-in for UnityEngine's UnityEngine.UI.Navigation: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.Navigation: how a Selectable moves focus to its neighbours.
 namespace UnityEngine.UI
 {
-    public struct Navigation { }
+    public struct Navigation
+    {
+        public enum Mode
+        {
+            None = 0,
+            Horizontal = 1,
+            Vertical = 2,
+            Automatic = 3,
+            Explicit = 4,
+        }
+
+        public Mode mode { get; set; }
+
+        public Selectable selectOnUp { get; set; }
+
+        public Selectable selectOnDown { get; set; }
+    }
 }

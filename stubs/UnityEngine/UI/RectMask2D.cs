@@ -1,5 +1,8 @@
-// Stand-in for UnityEngine's UnityEngine.UI.RectMask2D: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.RectMask2D: clips children to its rect (nothing is drawn).
 namespace UnityEngine.UI
 {
-    public class RectMask2D : UnityEngine.MonoBehaviour { }
+    [RequireComponent(typeof(RectTransform))]
+    public class RectMask2D : MonoBehaviour
+    {
+    }
 }

@@ -1,5 +1,25 @@
-// Stand-in for UnityEngine's UnityEngine.UI.ScrollRect: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.ScrollRect: content, viewport and scroll settings held as values.
 namespace UnityEngine.UI
 {
-    public class ScrollRect : UnityEngine.MonoBehaviour { }
+    public class ScrollRect : MonoBehaviour
+    {
+        public enum MovementType
+        {
+            Unrestricted = 0,
+            Elastic = 1,
+            Clamped = 2,
+        }
+
+        public RectTransform content { get; set; }
+
+        public RectTransform viewport { get; set; }
+
+        public bool horizontal { get; set; } = true;
+
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+
+        public float scrollSensitivity { get; set; } = 1f;
+
+        public float verticalNormalizedPosition { get; set; }
+    }
 }

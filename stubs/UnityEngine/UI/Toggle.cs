@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's UnityEngine.UI.Toggle: only what the plugin calls, reads by name or patches.
+// Stand-in for UnityEngine's UnityEngine.UI.Toggle: named by the plugin, no member used.
 namespace UnityEngine.UI
 {
-    public class Toggle : Selectable { }
+    public class Toggle : Selectable
+    {
+    }
 }

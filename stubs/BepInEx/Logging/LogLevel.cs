@@ -1,0 +1,16 @@
+// Stand-in for BepInEx's BepInEx.Logging.LogLevel: the level of a log entry.
+namespace BepInEx.Logging
+{
+    [System.Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug
+    }
+}

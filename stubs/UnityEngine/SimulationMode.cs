@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine's UnityEngine.SimulationMode: when physics steps.
+namespace UnityEngine
+{
+    public enum SimulationMode
+    {
+        FixedUpdate = 0,
+        Update = 1,
+        Script = 2,
+    }
+}

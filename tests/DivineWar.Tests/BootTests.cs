@@ -1,0 +1,27 @@
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using Xunit;
+
+namespace DivineWar.Tests;
+
+public class BootTests
+{
+    // J-BOOT-1: the loader creates the plugin, Awake installs every patch and logs the loaded line.
+    [Fact]
+    public void PluginLoadsWithEveryPatchInstalled()
+    {
+        var plugin = PluginHost.Plugin;
+
+        Assert.True(plugin.enabled);
+        Assert.Contains(PluginHost.Log, entry => entry.Text == "Divine War 0.2.31 Punished prototype loaded");
+        Assert.Empty(PluginHost.Errors);
+        var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+            .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
+            .Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();
+        var patchClasses = typeof(Plugin).Assembly.GetTypes()
+            .Where(type => type.GetCustomAttributes<HarmonyPatch>().Any()).ToList();
+        Assert.NotEmpty(patchClasses);
+        Assert.Empty(patchClasses.Where(type => !applied.Contains(type)).Select(type => type.FullName));
+    }
+}
