@@ -1,6 +1,8 @@
-// Loads the plugin once, as the example does, and sets up the stand-in game's managers for each test.
+// Loads the plugin once, as the example does, and sets up a fresh stand-in game (managers, data, save folder)
+// for each test.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -12,10 +14,30 @@ using Xunit;
 
 namespace DivineWar.Tests;
 
+internal sealed class Game
+{
+    internal readonly AllGameData Data = new();
+    internal readonly RelicManager Relics = new();
+    internal SaveManager Save;
+    internal GameStateManager State;
+    internal ScreenManager Screens;
+    internal AllGameManagers Managers;
+    internal readonly List<GameObject> Objects = new();
+
+    /// <summary>A component on a new GameObject that the next NewGame destroys.</summary>
+    internal T Add<T>(string name = null) where T : Component
+    {
+        var gameObject = new GameObject(name ?? typeof(T).Name);
+        Objects.Add(gameObject);
+        return gameObject.AddComponent<T>();
+    }
+}
+
 internal static class PluginHost
 {
     internal static readonly List<(LogLevel Level, string Text)> Log = new();
     private static Plugin plugin;
+    private static Game current;
 
     internal static Plugin Plugin => plugin ??= Load();
 
@@ -28,6 +50,36 @@ internal static class PluginHost
     }
 
     internal static IEnumerable<string> Errors => Log.Where(entry => entry.Level <= LogLevel.Error).Select(entry => entry.Text);
+
+    internal static bool Logged(string text) => Log.Any(entry => entry.Text != null && entry.Text.Contains(text));
+
+    /// <summary>
+    /// The plugin loaded, and a new game: managers, empty data, a save manager whose files go to a new folder, no
+    /// Divine selection.
+    /// </summary>
+    internal static Game NewGame()
+    {
+        _ = Plugin;
+        if (current != null)
+            foreach (var gameObject in current.Objects) UnityEngine.Object.DestroyImmediate(gameObject);
+        var game = current = new Game();
+        SaveManager.saveFolder = Directory.CreateTempSubdirectory("divinewar-").FullName;
+        game.Save = new SaveManager { allGameData = game.Data, relicManager = game.Relics };
+        game.Save.metagameSaveData.hasSeenFtueScenario = true;
+        game.Relics.saveManager = game.Save;
+        game.Screens = game.Add<ScreenManager>();
+        game.State = new GameStateManager { saveManager = game.Save, screenManager = game.Screens };
+        game.Managers = game.Add<AllGameManagers>();
+        game.Managers.saveManager = game.Save;
+        game.Managers.gameStateManager = game.State;
+        game.Managers.screenManager = game.Screens;
+        game.Managers.relicManager = game.Relics;
+        game.Managers.inputManager = game.Add<InputManager>();
+        game.Managers.soundManager = game.Add<SoundManager>();
+        game.Managers.timeScaleManager = new TimeScaleManager();
+        game.Relics.coreGameManagers = game.Managers;
+        return game;
+    }
 
     internal static T Data<T>(string id) where T : GameData
     {

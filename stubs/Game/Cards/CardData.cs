@@ -41,9 +41,6 @@ public class CardData : GameData
     public int GetCost() => cost;
     public CostType GetCostType() => costType;
     public string GetOverrideDescriptionKey() => overrideDescriptionKey;
-    public ClassData GetLinkedClass() => linkedClass;
-    public List<string> GetCardLoreTooltipKeys() => cardLoreTooltipKeys;
-    public bool GetTargetless() => targetless;
     public bool GetTargetsRoom() => targetsRoom;
     public List<CardEffectData> GetEffects() => effects;
     public List<CharacterTriggerData> GetEffectTriggers() => effectTriggers;

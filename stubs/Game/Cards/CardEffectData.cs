@@ -81,12 +81,7 @@ public class CardEffectData
     public Team.Type GetTargetTeamType() => targetTeamType;
     public int GetParamInt() => paramInt;
     public int GetAdditionalParamInt() => additionalParamInt;
-    public int GetAdditionalParamInt1() => additionalParamInt1;
-    public int GetParamMinInt() => paramMinInt;
-    public int GetParamMaxInt() => paramMaxInt;
     public bool GetUseIntRange() => useIntRange;
-    public float GetParamFloat() => paramFloat;
-    public float GetParamMultiplier() => paramMultiplier;
     public bool GetParamBool() => paramBool;
     public bool GetParamBool2() => paramBool2;
     public CardType GetParamCardType() => paramCardType;

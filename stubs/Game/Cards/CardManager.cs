@@ -22,8 +22,6 @@ public class CardManager
     public bool isAddingCardsToHand;
 
     public List<CardState> GetHand() => handCards;
-    public List<CardState> GetDrawPile() => drawPile;
-    public List<CardState> GetDiscardPile() => discardPile;
 
     public int DrawCards(int numCards, List<CardState> drawnCards, CardType cardTypeFilter, int costFilter)
     {

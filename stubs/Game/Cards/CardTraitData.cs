@@ -16,5 +16,4 @@ public class CardTraitData
     public int GetParamInt() => paramInt;
     public bool GetParamBool() => paramBool;
     public CardUpgradeData GetCardUpgradeDataParam() => paramCardUpgradeData;
-    public StatusEffectStackData[] GetStatusEffects() => paramStatusEffects;
 }

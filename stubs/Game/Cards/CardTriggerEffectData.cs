@@ -7,7 +7,5 @@ public class CardTriggerEffectData
     public string descriptionKey;
     public List<CardEffectData> cardEffects = new List<CardEffectData>();
 
-    public CardTriggerType GetTrigger() => trigger;
-    public string GetDescriptionKey() => descriptionKey;
     public List<CardEffectData> GetCardEffects() => cardEffects;
 }

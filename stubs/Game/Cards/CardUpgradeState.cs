@@ -32,10 +32,8 @@ public class CardUpgradeState
     public CardUpgradeData GetCardUpgradeData() => cardUpgradeData;
     public int GetAttackDamage() => attackDamage;
     public int GetAdditionalHP() => additionalHP;
-    public int GetAdditionalHeal() => additionalHeal;
     public int GetAdditionalSize() => additionalSize;
     public int GetCostReduction() => costReduction;
-    public bool IsTemporary() => isTemporary;
     public List<CharacterTriggerData> GetTriggerUpgrades() => triggerUpgrades;
 
     public void SetAttackDamage(int attackDamage)

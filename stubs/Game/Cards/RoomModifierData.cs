@@ -3,7 +3,4 @@ public class RoomModifierData
 {
     public string descriptionKey;
     public int paramInt;
-
-    public string GetDescriptionKey() => descriptionKey;
-    public int GetParamInt() => paramInt;
 }

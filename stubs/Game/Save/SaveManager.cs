@@ -77,8 +77,6 @@ public class SaveManager
     public static int GetRunLengthWithoutTrueFinalBoss(bool includeDevOnly, bool isQuickRestart, bool isRegionRun, BalanceData balanceData) =>
         balanceData?.GetRunData(includeDevOnly, isQuickRestart, isRegionRun)?.GetRunLengthWithoutTrueFinalBoss() ?? 0;
 
-    // Save slots and the active data
-
     public SaveFileSlot GetSaveRunTypeDataImpl(RunType runType)
     {
         if (runType == RunType.RunRegion)
@@ -130,8 +128,6 @@ public class SaveManager
         GetSaveRunTypeDataImpl(runType)?.SetSaveData(data);
         return data;
     }
-
-    // Saving and loading
 
     public void Save(bool writeToFile, bool saveReplay)
     {
@@ -332,8 +328,6 @@ public class SaveManager
 
     public CharacterData GetActiveSavePyreCharacterData() => pyreCharacterData;
 
-    // Setting up a run
-
     public bool GetHasSeenFtueScenario() => metagameSaveData?.hasSeenFtueScenario ?? false;
 
     public void SetupRun()
@@ -482,8 +476,6 @@ public class SaveManager
         ActiveSaveData?.souls.Add(soulId);
     }
 
-    // Where the run is
-
     public RunState GetRunState() => ActiveSaveData?.GetRunState();
 
     public RunData GetRunData() => GetBalanceData()?.GetRunData(false, false, IsRegionRun);
@@ -603,8 +595,6 @@ public class SaveManager
 
     public int GetGold() => ActiveSaveData?.GetGold() ?? 0;
 
-    // Cards, relics, covenants
-
     public List<CardState> GetDeckState() => ActiveSaveData?.GetDeckState();
 
     public CardState AddCardToDeck(CardData cardData, CardStateModifiers startingModifiers, bool applyStartingUpgrades, int upgradeLevel,
@@ -664,8 +654,6 @@ public class SaveManager
     public BalanceData GetBalanceData() => allGameData?.GetBalanceData();
 
     public MetagameSaveData GetMetagameSave() => metagameSaveData;
-
-    // Run results
 
     public void TrackClassVictory(bool trueFinalBoss, bool maxAscensionRandom, bool noUndoOrRestart)
     {
