@@ -1,0 +1,180 @@
+// Issue 11: enemies and difficulty (J-ENM-1..7, J-DIFF-1..2).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DivineWar;
+using I2.Loc;
+using UnityEngine;
+using Xunit;
+
+namespace DivineWar.Tests;
+
+public class EnemyTests : IDisposable
+{
+    private static string ConfigDir => Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "config");
+    private static string ModePath => Path.Combine(ConfigDir, "mode.json");
+    private readonly List<LanguageSourceData> sources = LocalizationManager.Sources;
+
+    /// <summary>Each test gets a main language source (English), as the game always has.</summary>
+    public EnemyTests()
+    {
+        var source = new LanguageSourceData();
+        source.mLanguages.Add(new LanguageData { Code = "en" });
+        source.mLanguages.Add(new LanguageData { Code = "zh-CN" });
+        LocalizationManager.Sources = new List<LanguageSourceData> { source };
+    }
+
+    public void Dispose()
+    {
+        LocalizationManager.Sources = sources;
+        if (File.Exists(ModePath)) { File.Delete(ModePath); Plugin.Settings = ModeSettings.Load(); }
+    }
+
+    /// <summary>config/mode.json holds json, loaded as Awake loads it (Dispose restores the defaults).</summary>
+    private static void Mode(string json)
+    {
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllText(ModePath, json);
+        Plugin.Settings = ModeSettings.Load();
+    }
+
+    /// <summary>A new game bound to a Divine mode (P-C or P-R), with a run holding the shards marker.</summary>
+    private static Game DivineGame(bool classic, int shards)
+    {
+        var game = PluginHost.NewGame();
+        var run = classic ? RunType.Normal : RunType.RunRegion;
+        SaveSlot.OpenMenu(game.Save, classic ? DivineRunMode.DivineClassic : DivineRunMode.DivineRegion, run, (_, _) => { });
+        game.Save.SetActiveRunType(run);
+        var data = game.Save.CreateNewRunSaveData(run, new StartingConditions(), false);
+        if (classic) data.regionRunDefeatedBosses.Add("tch.divinewar.classic.v1");
+        data.regionRunDefeatedBosses.Add("tch.divinewar.shards=" + shards);
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        return game;
+    }
+
+    private static CharacterData Unit(string key, int attack, int health)
+    {
+        var unit = PluginHost.Data<CharacterData>("id-" + key);
+        unit.name = key;
+        unit.attackDamage = attack;
+        unit.health = health;
+        return unit;
+    }
+
+    /// <summary>The battle at distance 0: one wave per array, registered in the run data and the game data.</summary>
+    private static ScenarioData Battle(Game game, bool classic, ScenarioDifficulty difficulty, params CharacterData[][] waves)
+    {
+        var pattern = new SpawnPatternData();
+        foreach (var wave in waves)
+        {
+            var group = new SpawnGroupData();
+            foreach (var unit in wave)
+                group.characterDataContainerList.Add(new SpawnGroupData.CharacterDataContainer
+                    { characterData = unit, useBossCharacter = unit == null });
+            var pool = new SpawnGroupPoolData();
+            pool.possibleGroups.Add(group);
+            pattern.spawnGroupWaves.Add(pool);
+        }
+        var scenario = PluginHost.Data<ScenarioData>("scenario-1");
+        scenario.spawnPattern = pattern;
+        scenario.difficulty = difficulty;
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.distances.Add(new NodeDistanceData { scenario = scenario });
+        if (classic) game.Data.balanceData.runData = run; else game.Data.balanceData.regionRunData = run;
+        foreach (var unit in waves.SelectMany(w => w).Where(u => u != null).Distinct())
+            game.Data.characterDatas.Add(unit);
+        game.Data.scenarioDatas.Add(scenario);
+        return scenario;
+    }
+
+    /// <summary>Spawns every wave of the current battle the way the game does, and returns the units per wave.</summary>
+    private static List<List<CharacterState>> Fight(Game game, ScenarioData scenario, CharacterData boss = null)
+    {
+        var room = game.Add<RoomState>();
+        var hero = new HeroManager
+        {
+            allGameManagers = game.Managers, saveManager = game.Save, roomManager = new RoomManager(),
+            combatManager = new CombatManager(), bossCharacter = boss,
+        };
+        hero.roomManager.rooms.Add(room);
+        game.Managers.heroManager = hero;
+        hero.SetSpawnPattern(scenario.spawnPattern);
+        var waves = new List<List<CharacterState>>();
+        for (int i = 0; i < scenario.spawnPattern.spawnGroupWaves.Count; i++)
+        {
+            int before = hero.GetCharactersReadOnly().Count;
+            hero.DoSpawning();
+            waves.Add(hero.GetCharactersReadOnly().Skip(before).ToList());
+        }
+        return waves;
+    }
+
+    // J-ENM-1: Classic Chosen wave budget: Horde waves get Chosen units within shards x chosenBudgetPercent / 100;
+    // below the cheapest cost the native waves stay.
+    [Theory]
+    [InlineData(60)]
+    [InlineData(9)]
+    public void ClassicChosenWaveBudget(int shards)
+    {
+        Mode("{\"classicChosenCosts\":{\"small\":10,\"support\":15,\"frontline\":20}}");
+        var game = DivineGame(true, shards);
+        var horde = Unit("HordeT1_Grunt", 2, 6);
+        var mage = Unit("MageT1_Spark", 1, 4);
+        var scenario = Battle(game, true, ScenarioDifficulty.Normal,
+            new[] { horde, horde, mage }, new[] { horde, mage, horde }, new[] { horde, horde, horde });
+
+        var units = Fight(game, scenario).SelectMany(w => w).Select(s => s.characterData).ToList();
+
+        Assert.Equal(9, units.Count);
+        var chosen = units.Where(u => u.IsChosenVariant()).ToList();
+        Assert.All(chosen, u => Assert.StartsWith("tch.divinewar.classic.chosen.", u.GetID()));
+        Assert.All(chosen, u => Assert.EndsWith("_Chosen", u.name));
+        int cost = chosen.Sum(u => u.name.StartsWith("Horde") ? 10 : 15);
+        if (shards < 10) Assert.Empty(chosen);
+        else Assert.InRange(cost, 50, shards);
+    }
+
+    // J-ENM-2: generated Chosen units: found by id, +1 attack and more HP, named by enemy.chosenName, and listed
+    // (discovered) in the logbook right after their base unit.
+    [Fact]
+    public void GeneratedChosenUnitsAndLogbook()
+    {
+        var game = DivineGame(true, 0);
+        var grunt = Unit("HordeT1_Grunt", 2, 6);
+        grunt.nameEnglish = "Grunt";
+        var mage = Unit("MageT1_Spark", 0, 13);
+        var nativeChosen = Unit("CleaverT2_Axe_Chosen", 9, 30);
+        nativeChosen.chosenVariant = true;
+        var boss = Unit("BossT1_Big", 10, 100);
+        boss.isMiniboss = true;
+        Battle(game, true, ScenarioDifficulty.Normal, new[] { grunt, mage, Unit("CleaverT2_Axe", 8, 20), boss });
+        game.Data.characterDatas.Add(nativeChosen);
+
+        var chosen = game.Data.FindCharacterData("tch.divinewar.classic.chosen.id-HordeT1_Grunt");
+        Assert.Equal("HordeT1_Grunt_Chosen", chosen.name);
+        Assert.True(chosen.IsChosenVariant());
+        Assert.Equal((3, 8), (chosen.GetAttackDamage(), chosen.GetHealth()));
+        var mageChosen = game.Data.FindCharacterData("tch.divinewar.classic.chosen.id-MageT1_Spark");
+        Assert.Equal((0, 17), (mageChosen.GetAttackDamage(), mageChosen.GetHealth()));
+        Assert.Null(game.Data.FindCharacterData("tch.divinewar.classic.chosen.id-CleaverT2_Axe"));
+        Assert.Null(game.Data.FindCharacterData("tch.divinewar.classic.chosen.id-BossT1_Big"));
+        Assert.Null(game.Data.FindCharacterData("tch.divinewar.classic.chosen.unknown"));
+        Assert.Equal("Chosen Grunt", chosen.GetName());
+        Assert.Equal("神选Grunt", LocalizationManager.Sources[0].GetTermData(chosen.GetNameKey()).Languages[1]);
+
+        var sort = ScriptableObject.CreateInstance<EnemyLogbookSortData>();
+        foreach (var unit in new[] { grunt, mage })
+            sort.enemyCharacterDatas.Add(new EnemyLogbookSortData.LogbookEnemyEntry { CharacterData = unit, Scale = 2f });
+        var section = game.Add<CompendiumSectionEnemies>();
+        section.discoveredCharacters.Add(grunt);
+        for (int i = 0; i < 5; i++) section.baseGameCharacterButtons.Add(game.Add<CharacterButtonUI>());
+        section.Initialize(sort, game.Managers);
+
+        var buttons = section.baseGameCharacterButtons;
+        Assert.Equal(new[] { grunt, chosen, mage, mageChosen, null },
+            buttons.Select(b => b.CharacterEntry?.CharacterData));
+        Assert.Equal(new[] { true, true, false, true, false }, buttons.Select(b => b.isDiscovered));
+        Assert.Equal(2f, buttons[1].CharacterEntry.Scale);
+    }
+}
