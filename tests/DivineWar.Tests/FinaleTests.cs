@@ -40,6 +40,63 @@ public class FinaleTests
         return game;
     }
 
+    private static readonly string[] FloorAssets = { "Boss_Level9_Entropy_Bot_V2", "Boss_Level9_Entropy_Mid_V2", "Boss_Level9_Entropy_Top_V2" };
+
+    // The finale profile is read once per process (a Lazy), at the first Divinity build; every build here goes
+    // through Finale, which puts this config/classic-divinity.json beside the DLL for it.
+    private const string Profile = @"{
+      ""boss"": { ""health"": 5000, ""covenant4Health"": 0, ""covenant8Health"": 0, ""healthGrowthStartsAtShards"": 10, ""healthPerShardStep"": 200,
+        ""shardsPerHealthStep"": 3, ""maximumHealthSteps"": 5, ""pyreAttack"": 100, ""relentlessAttackBonus"": 3,
+        ""floors"": [ { ""attack"": 40, ""statuses"": [ { ""id"": ""immobile"", ""count"": 3 } ] }, { ""attack"": 41 }, { ""attack"": 42 } ] },
+      ""returningBosses"": [ { ""source"": ""DivineWarReturning"", ""attack"": 8, ""health"": 60, ""size"": 2,
+        ""armorPerTurn"": 4, ""armorTurns"": 2 } ],
+      ""waves"": [
+        { ""candidates"": [ { ""units"": [ ""DivineWarFinaleEnemy"", ""DivineWarReturning"" ], ""chosen"": [ ""DivineWarFinaleEnemy"" ] } ] },
+        { ""candidates"": [ { ""units"": [ ""DivineWarFinaleEnemy"" ] } ] } ] }";
+
+    /// <summary>
+    /// P-C at the finale marked divinity: the floor assets, the wave enemy (also met in an earlier battle, so it has
+    /// a Chosen variant) and a boarding miniboss registered.
+    /// </summary>
+    private static Game DivinityRun(int shards, int seed = 1234, bool waveEnemy = true)
+    {
+        var game = ClassicRun(shards, seed);
+        Markers(game).Add("tch.divinewar.classic.finale=divinity");
+        Markers(game).Add("tch.divinewar.classic.finaleStarted.v1");
+        if (I2.Loc.LocalizationManager.Sources.Count == 0)
+            I2.Loc.LocalizationManager.Sources.Add(new I2.Loc.LanguageSourceData
+                { mLanguages = { new I2.Loc.LanguageData { Code = "en" } } });
+        game.Managers.statusEffectManager = new StatusEffectManager();
+        game.Managers.statusEffectManager.GetAllStatusEffectsData().GetStatusEffectData()
+            .Add(new StatusEffectData { statusId = "damage shield" });
+        foreach (string key in FloorAssets.Append("DivineWarFinaleEnemy").Append("DivineWarReturning"))
+        {
+            var unit = PluginHost.Data<CharacterData>(key);
+            unit.attackDamage = 10;
+            unit.health = 50;
+            unit.isMiniboss = key == "DivineWarReturning";
+            if (waveEnemy || key != "DivineWarFinaleEnemy") game.Data.characterDatas.Add(unit);
+        }
+        var pool = new SpawnGroupPoolData();
+        var group = new SpawnGroupData();
+        group.characterDataContainerList.Add(new SpawnGroupData.CharacterDataContainer
+            { characterData = game.Data.characterDatas.FirstOrDefault(unit => unit.name == "DivineWarFinaleEnemy") });
+        pool.possibleGroups.Add(group);
+        var battle = game.Data.balanceData.runData.distances[0].scenario;
+        battle.spawnPattern = new SpawnPatternData();
+        battle.spawnPattern.spawnGroupWaves.Add(pool);
+        return game;
+    }
+
+    private static ScenarioData Finale(Game game)
+    {
+        string path = Path.Combine(PluginDir, "config", "classic-divinity.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, Profile);
+        try { return game.Save.GetScenarioData(FinalDistance); }
+        finally { File.Delete(path); }
+    }
+
     private static List<string> Markers(Game game) => game.Save.ActiveSaveData.regionRunDefeatedBosses;
 
     /// <summary>Writes config/mode.json with the Titan finale on or off and reloads the settings; dispose restores.</summary>
@@ -105,5 +162,59 @@ public class FinaleTests
         game.Save.CreateNewRunSaveData(RunType.Normal, null, false);
         game.Save.QueueTrueFinalBossStoryEvent();
         Assert.True(game.Save.ActiveSaveData.trueFinalBossStoryEventQueued);
+    }
+
+    // J-FIN-2: the Divinity Trial: three floor parts sharing one health value (grown by shards), the configured
+    // waves with a Chosen swap paid by shards, a returning boss as an ordinary enemy, an empty trailing pool; the
+    // same scenario comes back for the same run.
+    [Fact]
+    public void DivinityTrialIsBuiltAtTheFinale()
+    {
+        var game = DivinityRun(shards: 100);
+        ScenarioData scenario = Finale(game);
+        Assert.Equal("DivineWar_ClassicDivinity", scenario.name);
+        Assert.Equal("Divinity Trial", scenario.GetBattleName());
+        var parts = scenario.GetSpawnPattern().GetTrueFinalBosses().Single().characters;
+        Assert.Equal(Enumerable.Range(0, 3).Select(n => "tch.divinewar.classic.divinity.floor." + n), parts.Select(p => p.GetID()));
+        Assert.All(parts, part => Assert.Equal(6000, part.GetHealth()));
+        Assert.Equal(new[] { 40, 41, 42 }, parts.Select(part => part.GetAttackDamage()));
+        Assert.Equal(new[] { "immobile:3", "cleardebuff:1" }, parts[0].GetStartingStatusEffects().Select(s => s.statusId + ":" + s.count));
+        Assert.True(PluginHost.Logged("Classic Divinity finale ready. Planned waves: 2"));
+        var waves = scenario.GetSpawnPattern().spawnGroupWaves.Select(pool =>
+            pool.possibleGroups.SelectMany(g => g.characterDataContainerList).Select(slot => slot.characterData).ToList()).ToList();
+        Assert.Equal(3, waves.Count);
+        Assert.Empty(waves[2]);
+        Assert.Contains(waves[0], unit => unit.GetID() == "tch.divinewar.classic.chosen.DivineWarFinaleEnemy");
+        var returning = Assert.Single(waves[0], unit => unit.GetID() == "tch.divinewar.classic.divinity.returning.DivineWarReturning");
+        Assert.False(returning.IsMiniboss());
+        Assert.Equal((8, 60, 2), (returning.GetAttackDamage(), returning.GetHealth(), returning.GetSize()));
+        Assert.Equal("DivineWarFinaleEnemy", Assert.Single(waves[1]).GetID());
+        Assert.Same(scenario, Finale(game));
+        Assert.Same(parts[1], game.Data.FindCharacterData("tch.divinewar.classic.divinity.floor.1"));
+
+        // Without shards: base health and no Chosen swap.
+        var poor = Finale(DivinityRun(shards: 0, seed: 99)).GetSpawnPattern();
+        Assert.All(poor.GetTrueFinalBosses()[0].characters, part => Assert.Equal(5000, part.GetHealth()));
+        Assert.DoesNotContain(poor.spawnGroupWaves[0].possibleGroups[0].characterDataContainerList,
+            slot => slot.characterData.IsChosenVariant());
+    }
+
+    // J-FIN-2 (mistake): a wave enemy missing from the game data: the profile and the defaults both fail, the
+    // native scenario stays, and the run is not rebuilt on the next call.
+    [Fact]
+    public void DivinityTrialWithAnUnknownWaveEnemyKeepsTheNativeScenario()
+    {
+        int logged = PluginHost.Log.Count;
+        var game = DivinityRun(shards: 100, waveEnemy: false);
+        try
+        {
+            Assert.Equal(NativeFinaleId, Finale(game).GetID());
+            Assert.Equal(2, PluginHost.Log.Skip(logged).Count(entry => entry.Level == BepInEx.Logging.LogLevel.Error
+                && entry.Text.Contains("Unknown finale enemy DivineWarFinaleEnemy")));
+            Assert.Equal(NativeFinaleId, Finale(game).GetID());
+            Assert.Equal(2, PluginHost.Log.Skip(logged).Count(entry => entry.Text?.Contains("Unknown finale enemy") == true));
+            Assert.DoesNotContain(PluginHost.Log.Skip(logged), entry => entry.Text?.Contains("Classic Divinity finale ready") == true);
+        }
+        finally { PluginHost.Log.RemoveRange(logged, PluginHost.Log.Count - logged); }
     }
 }
