@@ -48,6 +48,71 @@ public class EntryTests
         return button;
     }
 
+    /// <summary>The main menu, initialised, with the Divine entry pressed: the mode picker dialog.</summary>
+    private static (MainMenuScreen Menu, Dialog Picker) OpenPicker(Game game)
+    {
+        var menu = Menu(game);
+        menu.Initialize(game.Save, game.State, game.Screens);
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        return (menu, game.Screens.dialog);
+    }
+
+    /// <summary>The picker's row with this caption, under the Region or Classic banner (or the Back row for null).</summary>
+    private static GameUISelectableButton Row(Dialog picker, string banner, string caption) =>
+        picker.GetComponentsInChildren<GameUISelectableButton>(true).Single(row => row.name == caption
+            && (banner == null ? row.transform.parent.name == "DivineWarModePicker" : row.transform.parent.name == banner));
+
+    private static void Choose(Dialog picker, string banner, string caption) =>
+        picker.ApplyScreenInput(new CoreInputControlMapping(), Row(picker, banner, caption), InputManager.Controls.Submit);
+
+    /// <summary>
+    /// Run layouts for Classic (3 distances) and Region (4 regions of 2 after an entry row) runs, the resource nodes
+    /// Region plans place, and clans (with their Sub ally) each with its banner node.
+    /// </summary>
+    private static void Layouts(Game game, params string[] clans)
+    {
+        var balance = ScriptableObject.CreateInstance<BalanceData>();
+        balance.runData = ScriptableObject.CreateInstance<RunData>();
+        balance.regionRunData = ScriptableObject.CreateInstance<RunData>();
+        balance.regionRunData.RegionRunData.IsRegionRun = true;
+        for (var distance = 0; distance < 9; distance++)
+        {
+            if (distance < 3) balance.runData.distances.Add(new NodeDistanceData());
+            balance.regionRunData.distances.Add(new NodeDistanceData());
+        }
+        game.Data.balanceData = balance;
+        foreach (var id in NodeIds)
+            game.Data.mapNodeDatas.Add(id == ArtifactMerchant ? PluginHost.Data<MerchantData>(id) : PluginHost.Data<MapNodeData>(id));
+        foreach (var id in clans.SelectMany(clan => new[] { clan, clan + "Sub" }))
+        {
+            var clan = PluginHost.Data<ClassData>(id);
+            clan.title = id;
+            game.Data.classDatas.Add(clan);
+            var banner = PluginHost.Data<RewardNodeData>(id + "Banner");
+            banner.isBannerNode = true;
+            banner.requiredClass = clan;
+            banner.mapIconPrefab = game.Add<MapNodeIcon>();
+            banner.rewards.Add(PluginHost.Data<GrantableRewardData>(id + "Reward"));
+            game.Data.mapNodeDatas.Add(banner);
+        }
+    }
+
+    private const string ArtifactMerchant = "f57bc1e9-4e86-4abf-af2a-0d56d2b3f59a";
+
+    /// <summary>The game's resource nodes (shops, forge, shrine, heal, gold, purge...) that Region plans place.</summary>
+    private static readonly string[] NodeIds =
+    {
+        "ed1b1cfa-9da2-4588-85fe-6360913ef41e", "9a70610f-8900-4900-b96d-4f88faa0f105", "e2c67b52-4d52-48b5-b20a-c6f4c12e44fa",
+        "f57bc1e9-4e86-4abf-af2a-0d56d2b3f59a", "3287b9bb-140d-4dbd-aea9-0f5f84027836", "a183b211-8a77-4dcb-8790-125884ca9373",
+        "c93db782-fb06-49f5-9075-e3abcafdeb82", "126c5cca-adee-457b-9e44-d59797d031ed", "be526e1d-45a2-4395-976f-1a621b6966e7",
+        "8b3b7ab6-eeac-4d59-bfcc-3810e4578aa1", "4bf25395-246f-41ac-a895-e5845cac63f5", "64346907-2874-4635-9b3b-4a4f33445e67",
+        "5133241e-f581-40b4-bcbd-507fb2477621",
+    };
+
+    private static StartingConditions Conditions(string clan) => new() { ClassId = clan, SubclassId = clan + "Sub", PyreOriginalCharacterId = "Pyre" };
+
+    private static string SaveFile(string name) => SaveManager.GetGameSavePath(name);
+
     private static void Press(MainMenuScreen menu, GameUISelectableButton button) =>
         menu.ApplyScreenInput(new CoreInputControlMapping(), button, InputManager.Controls.Submit);
 
@@ -123,5 +188,45 @@ public class EntryTests
         Assert.Single(menu.menuButtons, b => b.name == "DivineWarMenuButton");
         Assert.True(PluginHost.Logged("Divine War main-menu art missing: " + Path.Combine(Assets, "MainMenuGroundPatch.png")));
         Assert.Empty(menu.transform.Find("Background").Cast<Transform>());
+    }
+
+    // J-SLOT-1: a Divine run (Classic, then Region) chosen in the picker saves to its own file; the native saves stay
+    // as they were, and the native start-run dialog rebinds the native slot.
+    [Fact]
+    public void DivineRunsSaveToDedicatedFilesAndLeaveNativeSlotAlone()
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "NativeClan", "ClassicClan", "RegionClan");
+        game.State.StartRun(RunType.Normal, "", Conditions("NativeClan"), false);
+        var nativeData = game.Save.singlePlayerSave.GetSaveData();
+        var nativeFile = File.ReadAllText(SaveFile("save-singlePlayer"));
+
+        var (menu, picker) = OpenPicker(game);
+        Choose(picker, "Classic banner", "新的一局");
+        Assert.Equal(RunType.Normal, game.State.pendingNewRunType);
+        game.State.StartRun(RunType.Normal, "", Conditions("ClassicClan"), false);
+        game.Save.Save(true, false);
+
+        Assert.Equal(DivineRunMode.DivineClassic, SaveSlot.ModeFor(game.Save));
+        Assert.Contains("ClassicClan", File.ReadAllText(SaveFile("save-divineWarClassic")));
+        Assert.Equal(nativeFile, File.ReadAllText(SaveFile("save-singlePlayer")));
+        Assert.Same(nativeData, game.Save.singlePlayerSave.GetSaveData());
+
+        menu.Initialize(game.Save, game.State, game.Screens);
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Region banner", "新的一局");
+        game.State.StartRun(RunType.RunRegion, "", Conditions("RegionClan"), false);
+        game.Save.Save(true, false);
+
+        Assert.True(SaveSlot.IsRegionDivine(game.Save));
+        Assert.Contains("RegionClan", File.ReadAllText(SaveFile("save-divineWar")));
+        Assert.False(File.Exists(SaveFile("save-regionRun")));
+        Assert.Equal(nativeFile, File.ReadAllText(SaveFile("save-singlePlayer")));
+
+        Press(menu, menu.startRunButton.Button);
+
+        Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
+        Assert.Same(nativeData, game.Save.GetActiveSaveDataImpl(RunType.Normal));
+        Assert.Equal("save-regionRun", game.Save.regionRunSave.GetFileName());
     }
 }
