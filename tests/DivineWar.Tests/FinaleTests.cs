@@ -97,6 +97,46 @@ public class FinaleTests
         finally { File.Delete(path); }
     }
 
+    /// <summary>Runs a coroutine and the coroutines it yields to the end (other yields, such as waits, pass).</summary>
+    private static void Run(System.Collections.IEnumerator routine)
+    {
+        var stack = new Stack<System.Collections.IEnumerator>();
+        stack.Push(routine);
+        while (stack.Count > 0)
+        {
+            if (!stack.Peek().MoveNext()) stack.Pop();
+            else if (stack.Peek().Current is System.Collections.IEnumerator inner) stack.Push(inner);
+        }
+    }
+
+    /// <summary>The enemy side of a Divinity Trial battle: three floors and the pyre room, the pattern set.</summary>
+    private static HeroManager DivinityBattle(Game game, ScenarioData scenario)
+    {
+        var rooms = new RoomManager();
+        for (int index = 0; index < 4; index++)
+        {
+            var room = game.Add<RoomState>("Room" + index);
+            room.roomIndex = index;
+            rooms.rooms.Add(room);
+        }
+        var hero = new HeroManager
+        {
+            allGameManagers = game.Managers, saveManager = game.Save, combatManager = new CombatManager(),
+            roomManager = rooms, messageUI = game.Add<MessageUI>()
+        };
+        hero.SetSpawnPattern(scenario.GetSpawnPattern());
+        return hero;
+    }
+
+    private static CharacterState Unit(Game game, CharacterData data, Team.Type team, RoomState room)
+    {
+        var unit = game.Add<CharacterState>(data.name);
+        unit.InitialSetup(new CharacterState.CharacterStateSetup { characterData = data, characterTeam = team, allGameManagers = game.Managers });
+        unit.currentRoom = room;
+        room.AddCharacter(unit);
+        return unit;
+    }
+
     private static List<string> Markers(Game game) => game.Save.ActiveSaveData.regionRunDefeatedBosses;
 
     /// <summary>Writes config/mode.json with the Titan finale on or off and reloads the settings; dispose restores.</summary>
@@ -216,5 +256,62 @@ public class FinaleTests
             Assert.DoesNotContain(PluginHost.Log.Skip(logged), entry => entry.Text?.Contains("Classic Divinity finale ready") == true);
         }
         finally { PluginHost.Log.RemoveRange(logged, PluginHost.Log.Count - logged); }
+    }
+
+    // J-FIN-3: the three parts spawn on the floors, linked to the bottom one; returning bosses gain armour each turn
+    // (up to armorTurns); once the last wave is spawned the Relentless turn starts; a living defender holds the
+    // ascent, and with the floors cleared the Divinity starts up to the Pyre with its pyre attack.
+    [Fact]
+    public void DivinityCombatGoesFromRelentlessToThePyreAscent()
+    {
+        var game = DivinityRun(shards: 100);
+        var hero = DivinityBattle(game, Finale(game));
+        var timing = new BalanceData.TimingData();
+        Run(hero.DoSpawning());
+        Run(hero.DoSpawning());
+        hero.queuedTrueFinalBosses.Add(0);
+        Run(hero.DoTrueFinalBossSpawning(timing));
+        var parts = Enumerable.Range(0, 3).Select(floor => hero.roomManager.GetRoom(floor).trueFinalBoss).ToArray();
+        Assert.Equal(Enumerable.Range(0, 3).Select(n => "tch.divinewar.classic.divinity.floor." + n), parts.Select(p => p.characterData.GetID()));
+        Assert.Same(parts[2], hero.GetOuterTrainBossCharacter());
+        Assert.Same(parts[0], parts[1].GetLinkedCharacterState());
+        Assert.Empty(hero.queuedTrueFinalBosses);
+        Run(hero.DoTrueFinalBossSpawning(timing));
+        Assert.Equal(3, hero.activeHeroes.Count(unit => unit.isTrueFinalBoss));
+
+        var returning = hero.activeHeroes.Single(unit => unit.GetSourceCharacterData().GetID().EndsWith("returning.DivineWarReturning"));
+        foreach (int turn in new[] { 1, 1, 2, 3 })
+        {
+            hero.combatManager.turnCount = turn;
+            Run(hero.PreCombat());
+        }
+        Assert.Equal(8, returning.GetStatusEffectStacks("armor"));
+        Assert.Equal(4, hero.preCombatCount);
+
+        // The last (empty) wave is not spawned yet: no Relentless.
+        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.Planning_End));
+        Assert.False(PluginHost.Logged("Classic Divinity: Relentless player turn started."));
+        Run(hero.DoSpawning());
+        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.Planning_End));
+        Assert.True(PluginHost.Logged("Classic Divinity: Relentless player turn started."));
+        Assert.Single(hero.messageUI.shownMessages);
+        Assert.All(parts, part => Assert.Equal((0, 0, 3), (part.GetStatusEffectStacks("immobile"), part.GetStatusEffectStacks("cleardebuff"), part.attackBuff)));
+        Assert.All(parts, part => Assert.Equal(BossState.AttackPhase.TrueFinalBossRelentless, part.GetBossState().attackPhase));
+        Assert.Empty(hero.bossActionPhases);
+
+        var defender = Unit(game, game.Data.FindCharacterData("DivineWarFinaleEnemy"), Team.Type.Monsters, hero.roomManager.GetRoom(1));
+        var shielded = Unit(game, game.Data.FindCharacterData("DivineWarFinaleEnemy"), Team.Type.Monsters, hero.roomManager.GetRoom(0));
+        shielded.AddStatusEffect("untouchable", 1, null);
+        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
+        Assert.True(PluginHost.Logged("Classic Divinity: floor 2 still has a defender in combat."));
+        Assert.False(PluginHost.Logged("Classic Divinity: floor 1 still has a defender in combat."));
+        Assert.Equal(0, hero.relentlessActions);
+        Run(defender.Sacrifice(null, false, false, null));
+        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
+        Assert.True(PluginHost.Logged("Classic Divinity: all three floors cleared, starting the Pyre ascent."));
+        Assert.Equal(1, hero.relentlessActions);
+        Assert.Equal(100, parts[2].GetUnbuffedAttackDamage());
+        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
+        Assert.Equal(1, hero.relentlessActions);
     }
 }
