@@ -1,0 +1,132 @@
+// Issue 9: temple nodes, the service room and essence fusion (J-SVC-1..6).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DivineWar;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace DivineWar.Tests;
+
+public class TempleTests
+{
+    // P-R: the save slot bound to Divine Region the way the plugin's picker binds it, with a started run.
+    private static SaveData RegionRun(Game game, int shards = 0)
+    {
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineRegion, RunType.RunRegion, (_, _) => { });
+        game.Save.SetActiveRunType(RunType.RunRegion);
+        var data = game.Save.CreateNewRunSaveData(RunType.RunRegion, null, false);
+        data.SetIsSetUp(true);
+        data.regionRunDefeatedBosses.Add("tch.divinewar.shards=" + shards);
+        return data;
+    }
+
+    private static MapScreen Map(Game game)
+    {
+        var map = game.Add<MapScreen>();
+        map.Initialize(game.Save, game.Screens);
+        game.Screens.RegisterScreen(ScreenName.DivineMap, map);
+        game.Screens.SetScreenActive(ScreenName.DivineMap, true);
+        return map;
+    }
+
+    private static MapNodeUI Node(Game game, Transform parent, string id, RewardState.Location location)
+    {
+        var node = new GameObject(id).AddComponent<MapNodeUI>();
+        node.transform.SetParent(parent, false);
+        node.icon = new GameObject("icon").AddComponent<MapNodeIcon>();
+        node.icon.transform.SetParent(node.transform, false);
+        node.Set(game.Data.FindMapNodeData(id), location, null, game.Save);
+        return node;
+    }
+
+    private static Transform Child(Component root, string name) =>
+        root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+
+    private static string Text(Component root, string name) => Child(root, name)?.GetComponent<TextMeshProUGUI>()?.text;
+
+    // J-SVC-1: temple map nodes: the node type from its id, its art, its tooltip and its Used marker.
+    [Fact]
+    public void TempleNodesResolveFromTheirIdsAndShowTheirArt()
+    {
+        var game = PluginHost.NewGame();
+        var data = RegionRun(game);
+        var spell = Assert.IsType<TempleNodeData>(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Spell.1"));
+        Assert.Equal(TempleKind.Spell, spell.Kind);
+        Assert.Same(spell, game.Data.FindMapNodeData("tch.divinewar.temple.v2.Spell.1"));
+        Assert.Equal(TempleKind.Unit, Assert.IsType<TempleNodeData>(game.Data.FindMapNodeData("tch.divinewar.temple.v1.0")).Kind);
+        Assert.Equal(TempleKind.Boon, Assert.IsType<TempleNodeData>(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Boon.0")).Kind);
+        // Ids the nodes don't own fall through to the native lookup, which has none.
+        Assert.Null(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Spell.2"));
+        Assert.Null(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Shrine.0"));
+        Assert.Equal(DivineText.Get("node.sanctuary"), spell.GetTooltipTitle());
+        Assert.NotNull(spell.GetMapIcon());
+        Assert.NotNull(spell.GetMinimapIcon());
+
+        var map = Map(game);
+        var ui = Node(game, map.transform, "tch.divinewar.temple.v2.Spell.1", new RewardState.Location(2, 0, 0));
+        Assert.True(Child(ui, "DivineTempleMapArt").gameObject.activeSelf);
+        Assert.True(Child(ui, "DivineTempleStoneBase").gameObject.activeSelf);
+        Assert.False(ui.icon.gameObject.activeSelf);
+        var used = Child(ui, "DivineTempleUsedMarker");
+        Assert.Equal(DivineText.Get("common.used"), used.GetComponent<TextMeshProUGUI>().text);
+        Assert.False(used.gameObject.activeSelf);
+
+        // Claimed, but the run is still at the node's distance: not yet shown as used.
+        data.regionRunDefeatedBosses.Add("tch.divinewar.service.v3=2.0.0.spell-main");
+        ui.RefreshState(new MapNodeUI.RefreshStateData { saveManager = game.Save });
+        Assert.False(used.gameObject.activeSelf);
+        data.runState.SetDistance(3);
+        ui.RefreshState(new MapNodeUI.RefreshStateData { saveManager = game.Save });
+        Assert.True(used.gameObject.activeSelf);
+
+        // The same node object reused for a native node hides the temple art.
+        ui.Set(ScriptableObject.CreateInstance<MapNodeData>(), new RewardState.Location(3, 0, 0), null, game.Save);
+        Assert.False(Child(ui, "DivineTempleMapArt").gameObject.activeSelf);
+        Assert.False(Child(ui, "DivineTempleUsedMarker").gameObject.activeSelf);
+    }
+
+    // J-SVC-2: the temple/sanctuary service room opens from the map node, blocks map input and closes on the close input.
+    [Theory]
+    [InlineData("tch.divinewar.temple.v2.Unit.0", "Unit")]
+    [InlineData("tch.divinewar.temple.v2.Spell.0", "Spell")]
+    public void ServiceRoomOpensFromTheMapAndBlocksMapInput(string id, string kind)
+    {
+        var game = PluginHost.NewGame();
+        var data = RegionRun(game, shards: 7);
+        var map = Map(game);
+        var at = new RewardState.Location(1, 0, 0);
+        var node = Node(game, map.transform, id, at);
+        var other = Node(game, map.transform, "tch.divinewar.temple.v2.Boon.0", new RewardState.Location(1, 0, 1));
+
+        Assert.True(map.ApplyScreenInput(null, node, InputManager.Controls.Clicked));
+
+        var room = map.GetComponent<DivineTempleServiceUI>();
+        Assert.True(room.IsVisible);
+        Assert.NotNull(Child(map, "Divine service room"));
+        Assert.NotNull(Child(map, "Left stone service"));
+        Assert.NotNull(Child(map, "Right stone service"));
+        Assert.NotNull(Child(map, "Central synthesis service"));
+        Assert.Equal("7/" + Plugin.Settings.finalBossShardThreshold, Text(map, "Shard total"));
+        Assert.Contains("tch.divinewar.templeSeen.v2=1.0.0", data.regionRunDefeatedBosses);
+        Assert.True(PluginHost.Logged("Divine service room opened: " + kind + " at 1.0.0"));
+        // Viewed at its own distance, a Unit or Spell temple is not yet shown as used (GAPS C7).
+        node.RefreshState(new MapNodeUI.RefreshStateData { saveManager = game.Save });
+        Assert.False(Child(node, "DivineTempleUsedMarker").gameObject.activeSelf);
+
+        // While the room is open, input on another node is swallowed.
+        Assert.True(map.ApplyScreenInput(null, other, InputManager.Controls.Clicked));
+        Assert.DoesNotContain("tch.divinewar.service.v3=1.0.1.boon", data.regionRunDefeatedBosses);
+        Assert.Equal(0, data.GetGold());
+
+        Assert.True(map.ApplyScreenInput(null, null, InputManager.Controls.Cancel));
+        Assert.Null(map.GetComponent<DivineTempleServiceUI>());
+        Assert.Null(Child(map, "Divine service room"));
+        // With the room gone, the map handles input again.
+        Assert.True(map.ApplyScreenInput(null, other, InputManager.Controls.Clicked));
+        Assert.Contains("tch.divinewar.service.v3=1.0.1.boon", data.regionRunDefeatedBosses);
+    }
+}
