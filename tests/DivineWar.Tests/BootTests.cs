@@ -14,8 +14,10 @@ public class BootTests
         var plugin = PluginHost.Plugin;
 
         Assert.True(plugin.enabled);
-        Assert.Contains(PluginHost.Log, entry => entry.Text == "Divine War 0.2.31 Punished prototype loaded");
-        Assert.Empty(PluginHost.Errors);
+        // Errors logged while loading; later tests may log their own.
+        var loaded = PluginHost.Log.FindIndex(entry => entry.Text == "Divine War 0.2.31 Punished prototype loaded");
+        Assert.True(loaded >= 0);
+        Assert.DoesNotContain(PluginHost.Log.Take(loaded), entry => entry.Level <= BepInEx.Logging.LogLevel.Error);
         var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
             .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
             .Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();

@@ -170,7 +170,8 @@ public class EntryTests
         }
         finally
         {
-            Directory.Delete(Assets, true);
+            foreach (var file in new[] { "MainMenuGroundPatch.png", "MainMenuStation.png", "MainMenuStationHighlight.png" })
+                File.Delete(Path.Combine(Assets, file));
             ForgetArt();
         }
     }
