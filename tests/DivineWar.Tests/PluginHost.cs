@@ -61,7 +61,10 @@ internal static class PluginHost
     {
         _ = Plugin;
         if (current != null)
+        {
             foreach (var gameObject in current.Objects) UnityEngine.Object.DestroyImmediate(gameObject);
+            Directory.Delete(SaveManager.saveFolder, true);
+        }
         var game = current = new Game();
         SaveManager.saveFolder = Directory.CreateTempSubdirectory("divinewar-").FullName;
         game.Save = new SaveManager { allGameData = game.Data, relicManager = game.Relics };
