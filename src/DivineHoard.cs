@@ -48,7 +48,7 @@ namespace DivineWar {
 			bool classic = SaveSlot.IsClassicDivine(save);
 			var offered = classic ? ClassicHoard.Offers(save, location) : Offers(save, location);
 			if (offered.Count == 0) {
-				screens.ShowDialog(new Dialog.Data { content = DivineText.Get("hoard.empty"), button1Text = DivineText.Get("common.confirm"), callback1 = () => Finish(callback) });
+				screens.ShowDialog(new Dialog.Data { content = DivineText.Get("hoard.empty"), button1Text = DivineText.Get("common.confirm"), callbackClose = _ => Finish(callback) });
 				return;
 			}
 			active = true; activeSave = save; activeRun = run; activeLocation = location;

@@ -17,6 +17,10 @@ public class ServiceTests
     private static Game Divine(bool classic = false)
     {
         var game = PluginHost.NewGame();
+        // The game's main language source, which divine artifacts and stones register their text in.
+        if (I2.Loc.LocalizationManager.Sources.Count == 0)
+            I2.Loc.LocalizationManager.Sources.Add(new I2.Loc.LanguageSourceData
+                { mLanguages = { new I2.Loc.LanguageData { Code = "en" }, new I2.Loc.LanguageData { Code = "zh-CN" } } });
         var mode = classic ? DivineRunMode.DivineClassic : DivineRunMode.DivineRegion;
         var type = classic ? RunType.Normal : RunType.RunRegion;
         SaveSlot.OpenMenu(game.Save, mode, type, (_, _) => { });
@@ -65,5 +69,66 @@ public class ServiceTests
             Assert.Equal(2, done);
         }
         finally { Plugin.NodeSettings.BoonGold = gold; }
+    }
+
+    private static RelicDraftScreen Draft(Game game)
+    {
+        var draft = game.Add<RelicDraftScreen>();
+        draft.screenManager = game.Screens;
+        draft.relicManager = game.Relics;
+        game.Screens.RegisterScreen(ScreenName.RelicDraft, draft);
+        return draft;
+    }
+
+    // J-SVC-11: a Region hoard opens a RelicDraft titled node.hoard with hoardOfferCount divine artifacts; a pick
+    // adds the relic and hoardShards, claims the node and stores the offers.
+    [Fact]
+    public void HoardNodeOffersDivineArtifactsAndPaysShardsOnPick()
+    {
+        var game = Divine();
+        var draft = Draft(game);
+        var count = Plugin.NodeSettings.HoardOfferCount;
+        Plugin.NodeSettings.HoardOfferCount = 2;
+        try
+        {
+            var location = new RewardState.Location(3, 0, 1);
+            var done = 0;
+            Node(game, TempleKind.Hoard, 1).TriggerNode(location, game.Save, game.Screens, () => done++);
+
+            Assert.True(game.Screens.GetScreenActive(ScreenName.RelicDraft));
+            Assert.Equal(DivineText.Get("node.hoard"), draft.title);
+            Assert.Equal(2, draft.relics.Count);
+            Assert.All(draft.relics, relic => Assert.StartsWith(DivineArtifactPolicy.Prefix, relic.GetID()));
+            Assert.Contains(Markers(game), marker => marker.StartsWith("tch.divinewar.hoardOffers.v1=3.0.1=" + DivineArtifactPolicy.Prefix));
+
+            draft.ChooseRelic(1);
+            Assert.True(game.Save.GetHasRelic(draft.relics[1]));
+            Assert.False(game.Save.GetHasRelic(draft.relics[0]));
+            Assert.Equal(Plugin.NodeSettings.HoardShards, ShardCount(game));
+            Assert.Contains("tch.divinewar.service.v3=3.0.1.hoard", Markers(game));
+            Assert.Equal(1, done);
+            Assert.False(game.Screens.GetScreenActive(ScreenName.RelicDraft));
+        }
+        finally { Plugin.NodeSettings.HoardOfferCount = count; }
+    }
+
+    // J-SVC-11: a Classic hoard without its draft reward has no offers and shows hoard.empty; closing that dialog
+    // (not by its button) still continues the map (GAPS C14).
+    [Fact]
+    public void EmptyHoardDialogContinuesTheMapWhenClosed()
+    {
+        var game = Divine(classic: true);
+        Draft(game);
+        var done = 0;
+        Node(game, TempleKind.Hoard, 0).TriggerNode(new RewardState.Location(4, 0, 0), game.Save, game.Screens, () => done++);
+
+        var dialog = game.Screens.dialog;
+        Assert.True(dialog.IsOpen);
+        Assert.Equal(DivineText.Get("hoard.empty"), dialog.contentLabel.text);
+        Assert.False(game.Screens.GetScreenActive(ScreenName.RelicDraft));
+        Assert.DoesNotContain(Markers(game), marker => marker.StartsWith("tch.divinewar.classic.hoard.v1="));
+        dialog.ApplyScreenInput(null, null, InputManager.Controls.Cancel);
+        Assert.False(dialog.IsOpen);
+        Assert.Equal(1, done);
     }
 }

@@ -6,6 +6,7 @@ using UnityEngine;
 public class RelicDraftScreen : MonoBehaviour, IScreen
 {
     public ScreenManager screenManager;
+    public RelicManager relicManager;
     public List<CollectableRelicData> relics = new List<CollectableRelicData>();
     public string title;
     public bool canSkip;
@@ -37,6 +38,7 @@ public class RelicDraftScreen : MonoBehaviour, IScreen
         if (selectedRelic != null)
         {
             grantedRelics.Add(selectedRelic);
+            relicManager?.relicStates.Add(new RelicState(selectedRelic));
         }
         Close();
     }
