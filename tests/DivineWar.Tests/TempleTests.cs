@@ -48,6 +48,69 @@ public class TempleTests
 
     private static string Text(Component root, string name) => Child(root, name)?.GetComponent<TextMeshProUGUI>()?.text;
 
+    private static SubtypeData Subtype(string key)
+    {
+        var found = SubtypeManager.GetSubtypeData(key);
+        if (found != null) return found;
+        var subtype = PluginHost.Data<SubtypeData>(key);
+        subtype.key = key;
+        SubtypeManager.subtypes.Add(subtype);
+        return subtype;
+    }
+
+    private static CardData Unit(Game game, string characterId, int attack, int health, params string[] subtypes)
+    {
+        var character = game.Data.FindCharacterData(characterId) ?? PluginHost.Data<CharacterData>(characterId);
+        character.attackDamage = attack;
+        character.health = health;
+        foreach (var key in subtypes) character.subtypeKeys.Add(Subtype(key).Key);
+        var card = PluginHost.Data<CardData>("card-" + characterId);
+        card.cardType = CardType.Monster;
+        card.spawnCharacterData = character;
+        game.Data.characterDatas.Add(character);
+        game.Data.cardDatas.Add(card);
+        return card;
+    }
+
+    private static CardState AddToDeck(Game game, CardData card) =>
+        game.Save.AddCardToDeck(card, null, false, 0, false, false, false, false, false);
+
+    /// <summary>The deck screen the game shows for card picks, with its instruction labels.</summary>
+    private static DeckScreen DeckScreen(Game game)
+    {
+        var deck = game.Add<DeckScreen>();
+        deck.Initialize(game.Screens, game.Save, null);
+        deck.instructionsTitleLabel = new GameObject("title").AddComponent<TextMeshProUGUI>();
+        deck.instructionsDescriptionLabel = new GameObject("body").AddComponent<TextMeshProUGUI>();
+        deck.instructionsTitleLabel.transform.SetParent(deck.transform, false);
+        deck.instructionsDescriptionLabel.transform.SetParent(deck.transform, false);
+        game.Screens.RegisterScreen(ScreenName.Deck, deck);
+        return deck;
+    }
+
+    private static void Press(Component root, string name) =>
+        Child(root, name).GetComponent<GameUISelectableButton>().onClick.Invoke();
+
+    /// <summary>Picks the deck screen's card of the given unit and confirms it.</summary>
+    private static void Pick(DeckScreen deck, CardState card)
+    {
+        int index = deck.cardInfos.FindIndex(info => info.cardState == card);
+        Assert.True(index >= 0, "the card is offered");
+        deck.HandleCardFocusInput(index);
+        deck.SelectCard(index);
+        deck.ConfirmSelectedCard();
+    }
+
+    /// <summary>J-SVC-3 from the map: a unit temple's room opened at 1.0.0 and its centre plaque pressed.</summary>
+    private static MapScreen OpenUnitTemple(Game game)
+    {
+        var map = Map(game);
+        var node = Node(game, map.transform, "tch.divinewar.temple.v2.Unit.0", new RewardState.Location(1, 0, 0));
+        map.ApplyScreenInput(null, node, InputManager.Controls.Clicked);
+        Press(map, "Central synthesis service");
+        return map;
+    }
+
     // J-SVC-1: temple map nodes: the node type from its id, its art, its tooltip and its Used marker.
     [Fact]
     public void TempleNodesResolveFromTheirIdsAndShowTheirArt()
@@ -128,5 +191,49 @@ public class TempleTests
         // With the room gone, the map handles input again.
         Assert.True(map.ApplyScreenInput(null, other, InputManager.Controls.Clicked));
         Assert.Contains("tch.divinewar.service.v3=1.0.1.boon", data.regionRunDefeatedBosses);
+    }
+
+    // J-SVC-3: essence fusion from the unit temple's centre plaque: a donor unit into a recipient, shards, the claim.
+    [Fact]
+    public void EssenceFusionMovesTheDonorIntoTheRecipient()
+    {
+        var game = PluginHost.NewGame();
+        var data = RegionRun(game, shards: 3);
+        var deckScreen = DeckScreen(game);
+        var alpha = AddToDeck(game, Unit(game, "unit-alpha", 10, 20));
+        var beta = AddToDeck(game, Unit(game, "unit-beta", 4, 6));
+        var champion = Unit(game, "champion-alpha", 9, 9);
+        champion.spawnCharacterData.isChampion = true;
+        AddToDeck(game, champion);
+        var map = OpenUnitTemple(game);
+
+        // The donor pick lists the units but not the champion; leaving it takes nothing.
+        Assert.True(game.Screens.GetScreenActive(ScreenName.Deck));
+        Assert.Equal(new[] { alpha, beta }, deckScreen.cardInfos.Select(info => info.cardState));
+        deckScreen.Close();
+        Assert.Equal(3, game.Save.GetDeckState().Count);
+        Assert.Equal(3, DivineRunState.GetShards(game.Save));
+        Assert.Equal(DivineText.Get("service.unitEssenceFusion"), Text(Child(map, "Central synthesis service"), "Service name"));
+
+        Press(map, "Central synthesis service");
+        Pick(deckScreen, alpha);
+        Assert.Equal(new[] { beta }, deckScreen.cardInfos.Select(info => info.cardState));
+        Pick(deckScreen, beta);
+
+        Assert.DoesNotContain(alpha, game.Save.GetDeckState());
+        var upgrade = Assert.Single(beta.GetCardStateModifiers().GetCardUpgrades());
+        Assert.StartsWith("tch.divinewar.essence.v3|card-unit-alpha|unit-alpha|", upgrade.GetCardUpgradeDataId());
+        double ratio = Plugin.Settings.essenceOneSizeStatRatio;
+        Assert.Equal((int)Math.Round(10 * ratio, MidpointRounding.ToEven), upgrade.GetAttackDamage());
+        Assert.Equal((int)Math.Round(20 * ratio, MidpointRounding.ToEven), upgrade.GetAdditionalHP());
+        int shards = 3 + Plugin.Settings.shardsPerFusion;
+        Assert.Contains("tch.divinewar.shards=" + shards, data.regionRunDefeatedBosses);
+        Assert.Contains("tch.divinewar.service.v3=1.0.0.unit-main", data.regionRunDefeatedBosses);
+        Assert.True(PluginHost.Logged("Essence committed: card-unit-beta, shards=" + shards));
+        Assert.True(PluginHost.Logged("Loaded 0 essence definitions."));
+        Assert.True(File.Exists(SaveManager.GetGameSavePath(SaveSlot.RegionSaveName)));
+        // Back in the room, the centre plaque is used up.
+        Assert.Equal(DivineText.Get("common.used"), Text(Child(map, "Central synthesis service"), "Service name"));
+        Assert.False(Child(map, "Central synthesis service").GetComponent<GameUISelectableButton>().interactable);
     }
 }
