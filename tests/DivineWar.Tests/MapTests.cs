@@ -1,0 +1,222 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DivineWar;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace DivineWar.Tests;
+
+public class MapTests
+{
+    // The map-node ids ResourceNodePlan asks for (ResourceNodePlan.cs:16-29).
+    const string UnitShop = "ed1b1cfa-9da2-4588-85fe-6360913ef41e", SpellShop = "9a70610f-8900-4900-b96d-4f88faa0f105",
+        EquipmentShop = "e2c67b52-4d52-48b5-b20a-c6f4c12e44fa", ArtifactShop = "f57bc1e9-4e86-4abf-af2a-0d56d2b3f59a",
+        Forge = "3287b9bb-140d-4dbd-aea9-0f5f84027836", Shrine = "a183b211-8a77-4dcb-8790-125884ca9373",
+        Heal = "c93db782-fb06-49f5-9075-e3abcafdeb82", Gold = "126c5cca-adee-457b-9e44-d59797d031ed",
+        Purge = "be526e1d-45a2-4395-976f-1a621b6966e7", Duplicate = "8b3b7ab6-eeac-4d59-bfcc-3810e4578aa1",
+        Equipment = "4bf25395-246f-41ac-a895-e5845cac63f5", BannerMain = "64346907-2874-4635-9b3b-4a4f33445e67",
+        BannerSub = "5133241e-f581-40b4-bcbd-507fb2477621";
+    const string PlanMarker = "tch.divinewar.nodePlan.v5=";
+
+    static string ConfigDirectory => Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "config");
+
+    static T Node<T>(Game game, string id) where T : MapNodeData
+    {
+        var node = PluginHost.Data<T>(id);
+        game.Data.mapNodeDatas.Add(node);
+        return node;
+    }
+
+    /// <summary>Region-run data: every node id the plan asks for, two clans with banners, 10 distances.</summary>
+    static void RegionData(Game game, int startNodes = 2)
+    {
+        foreach (var id in new[] { UnitShop, SpellShop, EquipmentShop, ArtifactShop })
+            Node<MerchantData>(game, id);
+        foreach (var id in new[] { Forge, Shrine, Heal, Gold, Purge, Duplicate, Equipment, BannerMain, BannerSub })
+            Node<MapNodeData>(game, id);
+        foreach (var clan in new[] { "ClanMain", "ClanSub" })
+        {
+            var data = PluginHost.Data<ClassData>(clan);
+            game.Data.classDatas.Add(data);
+            var banner = Node<RewardNodeData>(game, "Banner" + clan);
+            banner.isBannerNode = true;
+            banner.requiredClass = data;
+            banner.mapIconPrefab = game.Add<MapNodeIcon>("BannerIcon");
+            banner.rewards.Add(PluginHost.Data<GrantableRewardData>("BannerReward" + clan));
+        }
+        var run = ScriptableObject.CreateInstance<RunData>();
+        run.RegionRunData.IsRegionRun = true;
+        run.RegionRunData.NumSelectableRegions = 4;
+        var native = new[] { Heal, Gold, Purge }.Select(game.Data.FindMapNodeData).ToArray();
+        for (int distance = 0; distance < 10; distance++)
+        {
+            var row = new NodeDistanceData { scenario = PluginHost.Data<ScenarioData>("Battle" + distance) };
+            // Row 0 is one branch; region rows have both branches with three native nodes in common.
+            row.leftBranchNodes.AddRange(distance == 0 ? native.Take(startNodes) : native);
+            if (distance > 0 && distance < 9) row.rightBranchNodes.AddRange(native.Reverse());
+            run.distances.Add(row);
+        }
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        game.Data.balanceData.regionRunData = run;
+    }
+
+    /// <summary>P-R: the Divine Region slot is bound and a new run with this seed is set up (SetupRun).</summary>
+    static SaveData StartRegion(Game game, int seed, Action<SaveData> before = null)
+    {
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineRegion, RunType.RunRegion, (_, _) => { });
+        game.Save.SetActiveRunType(RunType.RunRegion);
+        var data = game.Save.CreateNewRunSaveData(RunType.RunRegion, new StartingConditions
+            { Seed = seed, ClassId = "ClanMain", SubclassId = "ClanSub", PyreOriginalCharacterId = "Pyre" }, false);
+        before?.Invoke(data);
+        game.State.StartGame();
+        return data;
+    }
+
+    static GameObject Ui(string name, Transform parent, params Type[] components)
+    {
+        var gameObject = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
+        gameObject.transform.SetParent(parent, false);
+        return gameObject;
+    }
+
+    static T Ui<T>(string name, Transform parent) where T : Component => Ui(name, parent, typeof(T)).GetComponent<T>();
+
+    static int Count(string text) => PluginHost.Log.Count(entry => entry.Text != null && entry.Text.Contains(text));
+
+    /// <summary>Runs the body with config/mode.jsonc holding the json, loaded as Awake loads it.</summary>
+    static void WithModeFile(string json, Action body)
+    {
+        var path = Path.Combine(ConfigDirectory, "mode.jsonc");
+        Directory.CreateDirectory(ConfigDirectory);
+        File.WriteAllText(path, json);
+        try
+        {
+            Plugin.Settings = ModeSettings.Load();
+            body();
+        }
+        finally
+        {
+            File.Delete(path);
+            Plugin.Settings = ModeSettings.Load();
+        }
+    }
+
+    static List<MapNodeData> Branch(SaveManager save, int distance, int branch) =>
+        save.GetRunState().GetNodeStateAtDistance(distance).mapNodes[branch].Nodes;
+
+    // J-REG-1: entering region 0 applies the seeded entry plan (temple/shrine/forge plus the extra artifact merchant),
+    // saves all plans, and the region-choice preview shows the planned temple, sanctuary, boon and hoard nodes.
+    [Fact]
+    public void RegionEntryNodePlan()
+    {
+        var game = PluginHost.NewGame();
+        RegionData(game);
+        WithModeFile("{\"extraArtifactMerchantFromEntry\":1}", () =>
+        {
+            var data = StartRegion(game, 12345);
+            Assert.Equal(32, data.regionRunDefeatedBosses.Count(marker => marker.StartsWith(PlanMarker)));
+
+            // The region-choice screen previews the shared nodes of each unvisited region.
+            var previews = new List<MapNodeData>();
+            for (int region = 0; region < 4; region++)
+                RegionRunSetupHelper.GetCentralRewardsForRegion(region, game.Save, previews);
+            var display = game.Add<RegionSelectionMapNodeDisplay>();
+            display.icon = display.gameObject.AddComponent<Image>();
+            display.icon.color = Color.black;
+            var kinds = new HashSet<TempleKind>();
+            foreach (var temple in previews.OfType<TempleNodeData>())
+            {
+                display.Setup(temple);
+                Assert.Equal(Color.white, display.icon.color);
+                Assert.Same(temple.GetMapIcon(), display.icon.sprite);
+                kinds.Add(temple.Kind);
+            }
+            Assert.Equal(new[] { TempleKind.Unit, TempleKind.Spell, TempleKind.Boon, TempleKind.Hoard }.ToHashSet(), kinds);
+
+            game.State.MoveRegionRunToRegion(0);
+
+            Assert.True(PluginHost.Logged("Divine node plan: entry=1 region=0 distance=1"));
+            Assert.True(PluginHost.Logged("Divine node plan: entry=1 region=0 distance=2"));
+            for (int branch = 0; branch < 2; branch++)
+            {
+                Assert.IsType<TempleNodeData>(Branch(game.Save, 1, branch)[0]);
+                var post = Branch(game.Save, 2, branch);
+                Assert.IsType<TempleNodeData>(post[0]);
+                Assert.Contains(post[1].GetID(), new[] { Shrine, Forge });
+                Assert.Equal(RegionResourcePolicy.ExtraArtifactMerchantId, post[2].name);
+                Assert.Same(post[2], game.Data.FindMapNodeData(RegionResourcePolicy.ExtraArtifactMerchantId));
+            }
+            Assert.Contains(PlanMarker, File.ReadAllText(SaveManager.GetGameSavePath(SaveSlot.RegionSaveName)));
+
+            // The second entry (region 2) takes entry plan 2, without the extra merchant; a visited region is not re-planned.
+            game.State.MoveRegionRunToRegion(2);
+            Assert.True(PluginHost.Logged("Divine node plan: entry=2 region=2 distance=6 shared=2"));
+            Assert.DoesNotContain(Branch(game.Save, 6, 0), node => node.name == RegionResourcePolicy.ExtraArtifactMerchantId);
+            int plans = Count("Divine node plan:");
+            game.State.MoveRegionRunToRegion(0);
+            Assert.Equal(plans, Count("Divine node plan:"));
+            Assert.Equal(32, data.regionRunDefeatedBosses.Count(marker => marker.StartsWith(PlanMarker)));
+        });
+    }
+
+    // J-REG-2: after SetupNodes a Divine region run gets a boon/hoard on a plain start row, and the region-start rows
+    // lose their story events and pregenerated resource rewards (mutator reservations stay); LoadRegionMutatorRewards
+    // rebuilds a missing mutator reservation when exactly one scenario candidate exists.
+    [Theory]
+    [InlineData(2)]
+    [InlineData(1)]
+    public void RegionStartCleanupAndReservations(int startNodes)
+    {
+        var game = PluginHost.NewGame();
+        RegionData(game, startNodes);
+        var run = game.Data.balanceData.regionRunData;
+        var mutatorReward = new Dictionary<int, RegionMutatorRewardData>();
+        foreach (var distance in new[] { 2, 6, 8 })
+        {
+            mutatorReward[distance] = PluginHost.Data<RegionMutatorRewardData>("MutatorReward" + distance);
+            run.distances[distance].battleRewards.Add(mutatorReward[distance]);
+        }
+        var pool6 = new RunData.RegionMutatorPool { Scenario = run.distances[6].scenario };
+        pool6.Mutators.Add(PluginHost.Data<MutatorData>("MutatorA"));
+        var pool8 = new RunData.RegionMutatorPool { Scenario = run.distances[8].scenario };
+        pool8.Mutators.AddRange(new[] { PluginHost.Data<MutatorData>("MutatorB"), PluginHost.Data<MutatorData>("MutatorC") });
+        run.RegionRunData.RegionMutators.AddRange(new[] { pool6, pool8 });
+        var story = PluginHost.Data<StoryEventData>("Story");
+        static SaveData.PregeneratedRelicReward Reward(int distance, string giver)
+        {
+            var reward = new SaveData.PregeneratedRelicReward { relicDataID = "Relic" + giver };
+            reward.id.location = new RewardState.Location(distance, 0);
+            reward.id.rewardGiverID = giver;
+            return reward;
+        }
+
+        var data = StartRegion(game, 777, data =>
+        {
+            data.storyEventStates.Add(new StoryEventState(story, 3, 0));
+            data.storyEventStates.Add(new StoryEventState(story, 0, 0));
+            data.pregeneratedRelicRewards.AddRange(new[] { Reward(3, "Story"), Reward(2, "Shop"), Reward(0, "Shop"), Reward(2, "MutatorReward2") });
+        });
+
+        var start = Branch(game.Save, 0, 0);
+        if (startNodes >= 2)
+        {
+            var temple = Assert.IsType<TempleNodeData>(start.Last());
+            Assert.Contains(temple.Kind, new[] { TempleKind.Boon, TempleKind.Hoard });
+            Assert.True(PluginHost.Logged("Divine starting node: " + temple.Kind));
+        }
+        else Assert.DoesNotContain(start, node => node is TempleNodeData);
+        Assert.Equal(new[] { 0 }, data.storyEventStates.Select(state => state.distance));
+        Assert.Equal(new[] { "0.Shop", "2.MutatorReward2" },
+            data.pregeneratedRelicRewards.Select(reward => reward.id.location.Distance + "." + reward.id.rewardGiverID));
+
+        game.Save.LoadRegionMutatorRewards();
+        Assert.True(PluginHost.Logged("Restored Divine region mutator reservation at 6: MutatorA"));
+        Assert.True(PluginHost.Logged("Cannot restore Divine region mutator reward at 8: expected one scenario candidate, found 2"));
+        Assert.Contains(game.Save.loadedRegionMutatorRewards, reward => reward.id.rewardGiverID == "MutatorReward6" && reward.relicDataID == "MutatorA");
+        Assert.DoesNotContain(data.pregeneratedRelicRewards, reward => reward.id.rewardGiverID == "MutatorReward8");
+    }
+}
