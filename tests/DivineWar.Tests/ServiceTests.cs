@@ -33,6 +33,9 @@ public class ServiceTests
 
     private static List<string> Markers(Game game) => DivineRunState.ActiveData(game.Save).regionRunDefeatedBosses;
 
+    private static bool LoggedSince(int from, string text) =>
+        PluginHost.Log.Skip(from).Any(entry => entry.Text?.Contains(text) == true);
+
     private static int ShardCount(Game game) => DivineRunState.GetShards(game.Save);
 
     private static TempleNodeData Node(Game game, TempleKind kind, int slot) =>
@@ -130,5 +133,139 @@ public class ServiceTests
         dialog.ApplyScreenInput(null, null, InputManager.Controls.Cancel);
         Assert.False(dialog.IsOpen);
         Assert.Equal(1, done);
+    }
+
+    private static string ConfigPath(string name) =>
+        Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "config", name);
+
+    /// <summary>Runs body with config/divine-artifacts.json holding json, loaded by the plugin's own loader.</summary>
+    private static void WithArtifactCatalog(string json, Action body)
+    {
+        var path = ConfigPath("divine-artifacts.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, json);
+        try { ReloadArtifacts(); body(); }
+        finally { File.Delete(path); ReloadArtifacts(); }
+    }
+
+    private static void ReloadArtifacts()
+    {
+        AccessTools.Field(typeof(DivineArtifacts), "loaded").SetValue(null, false);
+        _ = DivineArtifacts.Catalog;
+    }
+
+    private static string Entry(string id, string sourceId, string asset, string effects, string patch, string port = null) =>
+        $@"{{""id"":""{id}"",""sourceId"":""{sourceId}"",""sourceAsset"":""{asset}"",""clanId"":""none"",""name"":""{id}"",
+          ""description"":""text"",{(port == null ? "" : $@"""port"":""{port}"",")}""enabled"":true,""weight"":10,
+          ""effectClasses"":[{effects}],""patches"":[{patch}]}}";
+
+    private static string Table(params string[] entries) =>
+        @"{""schema"":""divine-artifacts-1"",""entries"":[" + string.Join(",", entries) + "]}";
+
+    /// <summary>A game relic with one effect, as a divine artifact's source.</summary>
+    private static CollectableRelicData SourceRelic(Game game, string id, string asset, string effect, int paramInt)
+    {
+        var relic = PluginHost.Data<CollectableRelicData>(id);
+        relic.name = asset;
+        relic.icon = Sprite.Create(new Texture2D(64, 32), new Rect(0, 0, 64, 32), new Vector2(.5f, .5f));
+        relic.icon.name = asset + "Icon";
+        relic.effects.Add(new RelicEffectData { relicEffectClassName = effect, paramInt = paramInt });
+        game.Data.collectableRelicDatas.Add(relic);
+        return relic;
+    }
+
+    // J-SVC-12: a catalog entry patching paramInt 2 -> 3 resolves to a clone with paramInt 3 and a composite icon on
+    // the 256x256 background; it is published to the accessible relic pool, offered by the hoard and restored from
+    // a saved id.
+    [Fact]
+    public void DivineArtifactFromCatalogEntryIsCreatedPooledAndRestored()
+    {
+        const string sourceId = "6d1f0e52-0000-4000-8000-00000000a001";
+        var from = PluginHost.Log.Count;
+        WithArtifactCatalog(Table(
+            Entry("keen-edge", sourceId, "KeenEdge", @"""RelicEffectModifyCardAttack""",
+                @"{""effect"":0,""field"":""paramInt"",""expected"":2,""value"":3}"),
+            Entry("blunt-edge", "6d1f0e52-0000-4000-8000-00000000a002", "BluntEdge", @"""RelicEffectModifyCardAttack""",
+                @"{""effect"":0,""field"":""paramInt"",""expected"":2,""value"":3}")), () =>
+        {
+            var game = Divine();
+            var source = SourceRelic(game, sourceId, "KeenEdge", "RelicEffectModifyCardAttack", 2);
+            Assert.True(LoggedSince(from, "Divine artifact catalog: 2 entries, 2 enabled"));
+
+            var relic = game.Data.FindCollectableRelicData(DivineArtifactPolicy.Prefix + "keen-edge");
+            Assert.NotSame(source, relic);
+            Assert.Equal(3, relic.GetEffects()[0].GetParamInt());
+            Assert.Equal(2, source.GetEffects()[0].GetParamInt());
+            Assert.Equal(256, relic.GetIcon().texture.width);
+            Assert.Equal("DivineWar_KeenEdgeIcon", relic.GetIcon().texture.name);
+            Assert.True(LoggedSince(from, "Registered permanent divine artifact keen-edge"));
+
+            // The pool: only the entry whose source the game has is published and eligible.
+            var accessible = game.Data.CollectAllAccessibleRelicDatas();
+            Assert.Contains(accessible, x => x.GetID().StartsWith(DivineArtifactPolicy.Prefix + "keen-edge.snapshot."));
+            var eligible = DivineArtifacts.Eligible(game.Save);
+            Assert.Equal(new[] { "keen-edge" }, eligible.Select(x => x.id));
+
+            // Restore: the saved snapshot id loads back into the relic states.
+            DivineRunState.ActiveData(game.Save).relicIds.Add(DivineArtifacts.Id(eligible[0]));
+            game.Save.LoadRelicStatesFromFile();
+            Assert.Equal(3, game.Relics.relicStates.Single().relicData.GetEffects()[0].GetParamInt());
+            Assert.Empty(DivineArtifacts.Eligible(game.Save));
+        });
+    }
+
+    // J-SVC-12/13: an invalid user catalog (a port that does not exist, text that is not JSON) is reported and
+    // disables the hoard; the built-in ids stay loadable.
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void InvalidArtifactCatalogDisablesHoardButKeepsBuiltInIds(bool unknownPort)
+    {
+        var from = PluginHost.Log.Count;
+        WithArtifactCatalog(unknownPort ? Table(Entry("lost-port", "6d1f0e52-0000-4000-8000-00000000a003", "Lost",
+            @"""RelicEffectChangeStartingHandSize""", @"{""effect"":0,""field"":""paramInt"",""expected"":1,""value"":2}",
+            "NoSuchPort")) : "{ not json", () =>
+        {
+            var game = Divine();
+            Assert.Empty(DivineArtifacts.Eligible(game.Save));
+            Assert.NotNull(game.Data.FindCollectableRelicData(DivineArtifactPolicy.Prefix + "gold-vault"));
+        });
+        Assert.True(LoggedSince(from, "Divine artifact config invalid; hoard disabled"));
+    }
+
+    // J-SVC-13: ported entries (CheatersHand, ImprovedFirebox) are created from their port, published to the relic
+    // catalogs, described by artifact.port.<port>, and CheatersHand draws its extra cards into the deployment hand.
+    [Fact]
+    public void PortedArtifactsArePublishedDescribedAndCheatersHandDrawsMore()
+    {
+        WithArtifactCatalog(Table(
+            Entry("cheaters-hand", "6d1f0e52-0000-4000-8000-00000000b001", "CheatersHand",
+                @"""RelicEffectChangeStartingHandSize"",""RelicEffectCardsFromHandToDeck""",
+                @"{""effect"":0,""field"":""paramInt"",""expected"":1,""value"":2}", "CheatersHand"),
+            Entry("firebox", "6d1f0e52-0000-4000-8000-00000000b002", "ImprovedFirebox",
+                @"""RelicEffectModifyEnergyStartOfCombat""", @"{""effect"":0,""field"":""paramInt"",""expected"":7,""value"":8}",
+                "ImprovedFirebox")), () =>
+        {
+            var game = Divine();
+            SourceRelic(game, "6d1f0e52-0000-4000-8000-00000000b009", "Plain", "RelicEffectModifyCardAttack", 1);
+            var from = PluginHost.Log.Count;
+            var all = game.Data.GetAllCollectableRelicData();
+            Assert.True(LoggedSince(from, "Published 2 divine artifacts to native metadata catalogs; reward pools unchanged."));
+            var hand = all.Single(x => x.GetID().StartsWith(DivineArtifactPolicy.Prefix + "cheaters-hand.snapshot."));
+            var firebox = all.Single(x => x.GetID().StartsWith(DivineArtifactPolicy.Prefix + "firebox.snapshot."));
+            Assert.Equal(DivineText.FormatForLanguage("artifact.port.CheatersHand", "en", 2), hand.GetDescription());
+            Assert.Equal(DivineText.FormatForLanguage("artifact.port.ImprovedFirebox", "en", 8), firebox.GetDescription());
+            Assert.Contains("+2", hand.GetDescription());
+            Assert.True(firebox.disallowInDeploymentPhase);
+
+            var cards = new CardManager { relicManager = game.Relics, deploymentPhaseHandSize = 2 };
+            for (var i = 0; i < 6; i++) cards.drawPile.Add(new CardState());
+            game.Relics.relicStates.Add(new RelicState(firebox));
+            cards.DrawDeploymentPhaseHand();
+            Assert.Equal(2, cards.GetHand().Count);
+            game.Relics.relicStates.Add(new RelicState(hand));
+            cards.DrawDeploymentPhaseHand();
+            Assert.Equal(6, cards.GetHand().Count);
+        });
     }
 }
