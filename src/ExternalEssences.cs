@@ -142,8 +142,8 @@ namespace DivineWar
                 result.Upgrade.IsUnique() ? "isUnique" :
                 result.Upgrade.GetExcludeFromClones() ? "excludeFromClones" :
                 result.Upgrade.GetSkipDefaultStatusEffectNotif() ? "skipDefaultStatusEffectNotif" :
-                result.Upgrade.GetBonusSize() >= 0 ? "bonusSize" :
-                result.Upgrade.GetCostReduction() != int.MinValue ? "costReduction" :
+                result.Upgrade.GetBonusSize() < 0 ? "bonusSize" :
+                result.Upgrade.GetCostReduction() == int.MinValue ? "costReduction" :
                 result.Upgrade.GetStatusEffectUpgrades()?.Any(s => s == null ||
                     string.IsNullOrWhiteSpace(s.statusId)) == true ? "statusEffectUpgrades" :
                 result.Upgrade.GetTraitDataUpgrades()?.Any(t => t == null) == true ? "traitDataUpgrades" :

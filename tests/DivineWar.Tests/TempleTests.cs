@@ -236,4 +236,86 @@ public class TempleTests
         Assert.Equal(DivineText.Get("common.used"), Text(Child(map, "Central synthesis service"), "Service name"));
         Assert.False(Child(map, "Central synthesis service").GetComponent<GameUISelectableButton>().interactable);
     }
+
+    /// <summary>An outside plugin's essence provider: it answers every unit with the upgrade it was given.</summary>
+    private sealed class Provider : IExternalEssenceProvider
+    {
+        internal CardUpgradeData Upgrade;
+        internal int Queries, Restores;
+
+        public ExternalEssenceResult Query(CharacterData character, CardState card) { Queries++; return Answer(); }
+
+        public ExternalEssenceResult Restore(ExternalEssenceSource source) { Restores++; return Answer(); }
+
+        private ExternalEssenceResult Answer() => new(ExternalEssenceStatus.Available, Upgrade.GetID(), Upgrade);
+    }
+
+    private const string AdapterId = "tch.mt2.divinewar.conductoradapter";
+
+    // J-SVC-5: an outside provider registered under the one allowed id supplies the essence of a non-official unit.
+    [Fact]
+    public void ExternalProviderSuppliesTheEssenceOfANonOfficialUnit()
+    {
+        var game = PluginHost.NewGame();
+        RegionRun(game);
+        var deckScreen = DeckScreen(game);
+        var donor = AddToDeck(game, Unit(game, "modded-lancer", 5, 5));
+        var recipient = AddToDeck(game, Unit(game, "unit-beta", 4, 6));
+        var upgrade = PluginHost.Data<CardUpgradeData>("mod.lancer.essence");
+        upgrade.bonusDamage = 3;
+        upgrade.bonusHP = 4;
+        upgrade.costReduction = 1;
+        var provider = new Provider { Upgrade = upgrade };
+        Assert.Throws<ArgumentException>(() => ExternalEssenceProviders.Register("tch.mt2.someoneelse", provider));
+        ExternalEssenceProviders.Register(AdapterId, provider);
+        try
+        {
+            Assert.Throws<InvalidOperationException>(() => ExternalEssenceProviders.Register(AdapterId, new Provider()));
+            OpenUnitTemple(game);
+            deckScreen.HandleCardFocusInput(deckScreen.cardInfos.FindIndex(info => info.cardState == donor));
+            string preview = deckScreen.instructionsDescriptionLabel.text;
+            Assert.Contains("+3<sprite name=\"Attack\">", preview);
+            Assert.Contains("+4<sprite name=\"Health\">", preview);
+            Assert.Contains("-1<sprite name=\"Ember\">", preview);
+            Pick(deckScreen, donor);
+            Pick(deckScreen, recipient);
+
+            Assert.DoesNotContain(donor, game.Save.GetDeckState());
+            var fused = Assert.Single(recipient.GetCardStateModifiers().GetCardUpgrades());
+            Assert.StartsWith("tch.divinewar.essence.v4|card-modded-lancer|modded-lancer|", fused.GetCardUpgradeDataId());
+            Assert.EndsWith("|" + AdapterId + "|mod.lancer.essence", fused.GetCardUpgradeDataId());
+            Assert.Equal(3, fused.GetAttackDamage());
+            Assert.Equal(4, fused.GetAdditionalHP());
+            Assert.Equal(1, fused.GetCostReduction());
+            Assert.True(provider.Queries > 0);
+            // A save that names the fused id asks the provider to restore its upgrade.
+            Assert.Same(fused.GetCardUpgradeData(), game.Data.FindCardUpgradeData(fused.GetCardUpgradeDataId()));
+            Assert.True(provider.Restores > 0);
+        }
+        finally
+        {
+            Assert.False(ExternalEssenceProviders.Unregister(AdapterId, new Provider()));
+            Assert.True(ExternalEssenceProviders.Unregister(AdapterId, provider));
+        }
+    }
+
+    // J-SVC-5 rule: which provider answers can be used (GAPS C1: size 0 and any cost change are usable).
+    [Theory]
+    [InlineData(ExternalEssenceStatus.Available, 0, 0, null)]
+    [InlineData(ExternalEssenceStatus.Available, 2, -1, null)]
+    [InlineData(ExternalEssenceStatus.Available, -1, 0, "bonusSize")]
+    [InlineData(ExternalEssenceStatus.Available, 0, int.MinValue, "costReduction")]
+    [InlineData(ExternalEssenceStatus.Initializing, 0, 0, "essence.externalInitializing")]
+    [InlineData(ExternalEssenceStatus.NotApplicable, 0, 0, "essence.externalMissing")]
+    public void ExternalAnswersAreUsableUnlessTheyCarryWhatAFusionCannotHold(ExternalEssenceStatus status, int size, int cost, string reason)
+    {
+        PluginHost.NewGame();
+        var upgrade = PluginHost.Data<CardUpgradeData>("mod.rule.essence");
+        upgrade.bonusSize = size;
+        upgrade.costReduction = cost;
+        string result = ExternalEssenceUpgrade.Unavailable(new ExternalEssenceResult(status, "mod.rule.essence", upgrade));
+        if (reason == null) Assert.Null(result);
+        else if (reason.StartsWith("essence.")) Assert.Equal(DivineText.Get(reason), result);
+        else Assert.Equal(DivineText.Format("essence.externalUnsupported", reason), result);
+    }
 }
