@@ -268,4 +268,135 @@ public class ServiceTests
             Assert.Equal(6, cards.GetHand().Count);
         });
     }
+
+    private static CardData Card(Game game, string id, CardType type, int cost = 1)
+    {
+        var card = PluginHost.Data<CardData>(id);
+        card.nameKey = id;
+        card.cardType = type;
+        card.cost = cost;
+        game.Data.cardDatas.Add(card);
+        return card;
+    }
+
+    private static CardState AddToDeck(Game game, CardData card) =>
+        game.Save.AddCardToDeck(card, null, false, 0, false, false, false, false, false);
+
+    /// <summary>The map (Region's own or Classic's), a deck screen for card picks, and upgrade slots.</summary>
+    private static (MapScreen Map, DeckScreen Deck) Screens(Game game, int upgradeSlots = 2)
+    {
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        game.Data.balanceData.upgradeSlots = upgradeSlots;
+        var map = game.Add<MapScreen>();
+        map.Initialize(game.Save, game.Screens);
+        var name = game.Save.IsRegionRun ? ScreenName.DivineMap : ScreenName.Map;
+        game.Screens.RegisterScreen(name, map);
+        game.Screens.SetScreenActive(name, true);
+        var deck = game.Add<DeckScreen>();
+        deck.Initialize(game.Screens, game.Save, null);
+        deck.instructionsTitleLabel = deck.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+        game.Screens.RegisterScreen(ScreenName.Deck, deck);
+        return (map, deck);
+    }
+
+    /// <summary>Clicks the temple node of the given kind at location on the map, which opens its service room.</summary>
+    private static void Visit(Game game, MapScreen map, TempleKind kind, RewardState.Location location)
+    {
+        var node = new GameObject("node").AddComponent<MapNodeUI>();
+        node.transform.SetParent(map.transform, false);
+        node.icon = new GameObject("icon").AddComponent<MapNodeIcon>();
+        node.icon.transform.SetParent(node.transform, false);
+        node.Set(Node(game, kind, 0), location, null, game.Save);
+        map.ApplyScreenInput(null, node, InputManager.Controls.Clicked);
+    }
+
+    private static Transform Child(Component root, string name) =>
+        root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
+    private static string Text(Component root, string plaque, string label) =>
+        Child(Child(root, plaque), label).GetComponent<TMPro.TextMeshProUGUI>().text;
+
+    private static void Press(Component root, string name) =>
+        Child(root, name).GetComponent<GameUISelectableButton>().onClick.Invoke();
+
+    private static void Pick(DeckScreen deck, CardState card)
+    {
+        deck.SelectCard(deck.cardInfos.FindIndex(info => info.cardState == card));
+        deck.ConfirmSelectedCard();
+    }
+
+    // J-SVC-9: at a Region unit temple the tier-1 plaque offers the Region pool's stone; a spell at its upgrade limit
+    // is refused, an eligible spell gets the stone upgrade (titled through I2 terms), shards rise and the plaque is used.
+    [Fact]
+    public void RegionStonePlaqueUpgradesAnEligibleSpell()
+    {
+        var game = Divine();
+        var (map, deck) = Screens(game, upgradeSlots: 1);
+        var fire = AddToDeck(game, Card(game, "spell-fire", CardType.Spell, 2));
+        var full = AddToDeck(game, Card(game, "spell-full", CardType.Spell, 2));
+        var old = new CardUpgradeState();
+        old.Setup(PluginHost.Data<CardUpgradeData>("upgrade-old"), false, false);
+        full.ApplyPermanentUpgrade(old, game.Save);
+        AddToDeck(game, Card(game, "unit-alpha", CardType.Monster));
+        var at = new RewardState.Location(1, 0, 0);
+        Visit(game, map, TempleKind.Unit, at);
+        var offer = Markers(game).Single(x => x.StartsWith("tch.divinewar.stoneOffer.v2=1.0.0.temple-stone-1="));
+        Assert.Contains(UpgradeStoneSpec.Prefix, offer);
+        Assert.Contains("移除石", Text(map, "Left stone service", "Service name"));
+
+        Press(map, "Left stone service");
+        Assert.True(game.Screens.GetScreenActive(ScreenName.Deck));
+        Assert.Equal(new[] { fire, full }, deck.cardInfos.Select(info => info.cardState));
+        Assert.Equal(CardState.UpgradeDisabledReason.AlreadyUpgraded, full.CurrentDisabledReason);
+        Pick(deck, full);
+        Assert.Equal(DivineText.Get("stone.cardChanged"), game.Screens.dialog.contentLabel.text);
+        Assert.Equal(0, ShardCount(game));
+
+        Pick(deck, fire);
+        var upgrade = fire.GetCardStateModifiers().GetCardUpgrades().Single().GetCardUpgradeData();
+        Assert.Equal(offer.Substring(offer.IndexOf(UpgradeStoneSpec.Prefix)), upgrade.GetID());
+        Assert.Equal(1, upgrade.GetCostReduction());
+        Assert.Matches("^DivineWar_Stone_[0-9a-f]{16}_Title$", upgrade.GetUpgradeTitleKey());
+        Assert.Matches("^DivineWar_Stone_[0-9a-f]{16}_Description$", upgrade.GetUpgradeDescriptionKey());
+        Assert.Equal(DivineText.ForLanguage("stone.upgradedTitle.purge", "en"), upgrade.GetUpgradeTitleKey().Localize());
+        Assert.Equal(10, ShardCount(game));
+        Assert.Contains("tch.divinewar.service.v3=1.0.0.temple-stone-1", Markers(game));
+        Assert.True(PluginHost.Logged("Divine stone committed: temple-stone-1/purge, shards=10"));
+        Assert.False(game.Screens.GetScreenActive(ScreenName.Deck));
+        var spec = UpgradeStoneSpec.Decode(upgrade.GetID());
+        Assert.Equal(DivineText.Format("service.usedStoneDescription", spec.Description), Text(map, "Left stone service", "Service description"));
+        Assert.False(Child(map, "Left stone service").GetComponent<GameUISelectableButton>().interactable);
+    }
+
+    // J-SVC-9: Classic temples draw from the Classic pools; the tier-2 pool holds the game's own Emberstone+, and that
+    // native stone puts the game's own upgrade on the chosen spell.
+    [Fact]
+    public void ClassicStonePoolOffersTheNativeEmberstone()
+    {
+        var game = Divine(classic: true);
+        var (map, deck) = Screens(game);
+        var native = PluginHost.Data<CardUpgradeData>("6d1f0e52-0000-4000-8000-00000000c001");
+        native.costReduction = 1;
+        game.Data.cardUpgradeDatas.Add(native);
+        var ember = PluginHost.Data<EnhancerData>("aa091f01-0547-43a2-b34f-bd4800825423");
+        ember.effects.Add(new RelicEffectData { relicEffectClassName = "RelicEffectCardUpgrade", paramCardUpgradeData = native });
+        game.Data.enhancerDatas.Add(ember);
+        // A run seed whose tier-2 pick is the middle one of classic-chain, classic-ember-plus, classic-extreme.
+        var seed = Enumerable.Range(1, 100).First(x => UpgradeStoneSpec.PickIndex(x, "2.0.0.temple-stone-2", 3) == 1);
+        DivineRunState.ActiveData(game.Save).SetSeed(seed);
+        var spell = AddToDeck(game, Card(game, "spell-ice", CardType.Spell, 1));
+
+        Visit(game, map, TempleKind.Unit, new RewardState.Location(2, 0, 0));
+        Press(map, "Right stone service");
+        Pick(deck, spell);
+
+        Assert.Same(native, spell.GetCardStateModifiers().GetCardUpgrades().Single().GetCardUpgradeData());
+        Assert.Equal(20, ShardCount(game));
+        Assert.Contains("tch.divinewar.service.v3=2.0.0.temple-stone-2", Markers(game));
+        Assert.True(PluginHost.Logged("Divine stone committed: temple-stone-2/classic-ember-plus, shards=20"));
+        Assert.Contains("tch.divinewar.classic.v1", DivineRunState.GetMarkers(SaveSlotFile(SaveSlot.ClassicSaveName)));
+    }
+
+    private static SaveData SaveSlotFile(string name) =>
+        JsonUtility.FromJson<SaveData>(File.ReadAllText(SaveManager.GetGameSavePath(name)));
 }
