@@ -31,12 +31,12 @@ internal static class ChosenStartingStatuses
   }
 
   /// <summary>
-  /// Only monsters and logbook units get the adjusted list. Any other team spawns with the
-  /// unmodified base list.
+  /// Only enemies (the Heroes team) and logbook units get the adjusted list. Any other team spawns
+  /// with the unmodified base list.
   /// </summary>
   private static StatusEffectStackData[] ReadForSpawn(CharacterData unit, CharacterState state)
   {
-    return state.GetTeamType() == Team.Type.Monsters || ChosenBaseStats.IsLogbookUnit(unit)
+    return state.GetTeamType() == Team.Type.Heroes || ChosenBaseStats.IsLogbookUnit(unit)
       ? Read(unit)
       : unit.GetStartingStatusEffects();
   }

@@ -5,13 +5,13 @@ using HarmonyLib;
 
 namespace DivineWar
 {
-    // Overrides the repeat counts of a monster unit's boss action groups with
+    // Overrides the repeat counts of an enemy unit's boss action groups with
     // the values chosen for it, scaled by the current Pact Shards.
     [HarmonyPatch(typeof(CharacterState), nameof(CharacterState.InitialSetup))]
     internal static class EnemyBossActionGroups
     {
         /// <summary>
-        /// Stands in for GetBossActionData inside InitialSetup. Non-monster units, and units with
+        /// Stands in for GetBossActionData inside InitialSetup. Non-enemy units, and units with
         /// no chosen repeats, get the unit's own list back; otherwise a new list is returned, so
         /// the list from GetBossActionData is never modified here.
         /// </summary>
@@ -21,7 +21,7 @@ namespace DivineWar
         )
         {
             List<ActionGroupData> groups = unit.GetBossActionData();
-            if (state.GetTeamType() != Team.Type.Monsters)
+            if (state.GetTeamType() != Team.Type.Heroes)
                 return groups;
             var save = AllGameManagers.Instance?.GetSaveManager();
             Dictionary<int, ShardValue> repeats =

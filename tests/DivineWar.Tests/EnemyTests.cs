@@ -177,4 +177,63 @@ public class EnemyTests : IDisposable
         Assert.Equal(new[] { true, true, false, true, false }, buttons.Select(b => b.isDiscovered));
         Assert.Equal(2f, buttons[1].CharacterEntry.Scale);
     }
+
+    /// <summary>Registers status effect data by id with a new status effect manager.</summary>
+    private static void Statuses(Game game, params string[] ids)
+    {
+        game.Managers.statusEffectManager = new StatusEffectManager();
+        foreach (var id in ids)
+            game.Managers.statusEffectManager.allStatusEffectsData.statusEffectDatas.Add(new StatusEffectData { statusId = id });
+    }
+
+    // J-ENM-3: Chosen unit profiles: starting statuses (spawn and tooltip), a trigger upgrade override, an added
+    // trigger with its text, the silence aura switched off, and boss action repeats.
+    [Fact]
+    public void ChosenUnitProfiles()
+    {
+        Mode(@"{""classicChosenStats"":{
+            ""HordeT1_Grunt_Chosen"":{""startingStatuses"":[{""status"":""multistrike"",""stacks"":1},{""status"":""nosuch"",""stacks"":2}],
+              ""triggers"":[{""index"":0,""effects"":[{""index"":0,""cardUpgrade"":{""values"":{""bonusDamage"":7}}}]}]},
+            ""EnchanterT3_Silence_Chosen"":{""silenceAuraEnabled"":false}},
+          ""classicBossStats"":{""BossT1_Big"":{""bossActionGroups"":[{""index"":1,""repeats"":3}]}},
+          ""classicChosenAddedTriggers"":{""HordeT1_Grunt_Chosen"":[{""trigger"":1,""target"":0,""team"":1,
+            ""effect"":""CardEffectBuffDamage"",""amount"":2,""zh"":""获得{0}攻击"",""en"":""Gain {0} attack""}]}}");
+        var game = DivineGame(true, 0);
+        Statuses(game, "multistrike", "stealth", "silenced");
+        var grunt = Unit("HordeT1_Grunt", 2, 6);
+        grunt.triggers.Add(new CharacterTriggerData(CharacterTriggerData.Trigger.OnSpawned,
+            new CardEffectData { effectStateName = "CardEffectAddCardUpgradeToUnits", paramCardUpgradeData = PluginHost.Data<CardUpgradeData>("up") }));
+        var silence = Unit("EnchanterT3_Silence_Chosen", 0, 10);
+        silence.chosenVariant = true;
+        silence.triggers.Add(new CharacterTriggerData(CharacterTriggerData.Trigger.OnTurnStart,
+            new CardEffectData("CardEffectEnchant", null, Team.Type.Heroes, new StatusEffectStackData { statusId = "silenced", count = 1 })));
+        var boss = Unit("BossT1_Big", 10, 100);
+        boss.isMiniboss = true;
+        boss.bossActionGroups.AddRange(new[] { new ActionGroupData(), new ActionGroupData() });
+        var scenario = Battle(game, true, ScenarioDifficulty.Boss, new[] { grunt, silence }, new CharacterData[] { null });
+        var chosen = game.Data.FindCharacterData("tch.divinewar.classic.chosen.id-HordeT1_Grunt");
+        scenario.spawnPattern.spawnGroupWaves[0].possibleGroups[0].characterDataContainerList.Add(
+            new SpawnGroupData.CharacterDataContainer { characterData = chosen });
+
+        var units = Fight(game, scenario, boss).SelectMany(w => w).ToDictionary(s => s.characterData.name);
+
+        var state = units["HordeT1_Grunt_Chosen"];
+        Assert.Equal(1, state.GetStatusEffectStacks("multistrike"));
+        Assert.False(state.HasStatusEffect("nosuch"));
+        Assert.Empty(units["HordeT1_Grunt"].statusEffects);
+        Assert.Equal("multistrike 1", chosen.GetStartingStatusEffectText());
+        Assert.Equal(7, state.triggers[0].GetTriggerData().GetEffects()[0].paramCardUpgradeData.bonusDamage);
+        Assert.Equal(0, units["HordeT1_Grunt"].triggers[0].GetTriggerData().GetEffects()[0].paramCardUpgradeData.bonusDamage);
+        var added = state.triggers[1].GetTriggerData();
+        Assert.Equal(2, state.triggers.Count);
+        Assert.Equal(CharacterTriggerData.Trigger.OnTurnStart, added.GetTrigger());
+        Assert.Equal(2, added.GetEffects()[0].paramInt);
+        Assert.Equal("Gain 2 attack", added.descriptionKey.Localize());
+        Assert.Equal("获得2攻击", LocalizationManager.Sources[0].GetTermData(added.descriptionKey).Languages[1]);
+        Assert.Single(units["HordeT1_Grunt"].triggers);
+        Assert.Empty(units["EnchanterT3_Silence_Chosen"].triggers);
+        Assert.Equal(1, units["EnchanterT3_Silence_Chosen"].GetStatusEffectStacks("stealth"));
+        Assert.Equal(new[] { 1, 3 }, units["BossT1_Big"].GetBossState().actionGroups.Select(g => g.GetNumRepeats()));
+        Assert.Equal(new[] { 1, 1 }, boss.bossActionGroups.Select(g => g.GetNumRepeats()));
+    }
 }
