@@ -54,6 +54,11 @@ public class HudTests
         new[] { root }.Concat(Enumerable.Range(0, root.transform.childCount)
             .SelectMany(i => Tree(root.transform.GetChild(i).gameObject)));
 
+    static readonly string Assets = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "assets");
+
+    /// <summary>The plugin's private static <paramref name="name"/> of <paramref name="type"/>.</summary>
+    static HarmonyLib.Traverse Static(System.Type type, string name) => HarmonyLib.Traverse.Create(type).Field(name);
+
     static GameObject Named(GameObject root, string name) => Tree(root).FirstOrDefault(item => item.name == name);
 
     // J-UI-1: on a P-R run the Hud.Initialize postfix adds the shard badge with count/threshold, icon and tooltip.
@@ -107,5 +112,56 @@ public class HudTests
         var badge = Named(hud.gameObject, "Divine shards badge");
         Assert.Equal("20/100", Named(badge, "Shard value").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal(DivineText.Format("shards.titanLoopHint", 20), badge.GetComponent<TooltipProviderComponent>().body);
+    }
+
+    // J-UI-2: in English the mod text falls back to the zh-CN catalog; a shard sprite tag in a tooltip or dialog
+    // becomes the icon.shards text while PactShards.png is missing, and renders as the sprite once it is there; the
+    // badge font is the isolated CJK font.
+    [Fact]
+    public void ModTextShardTagAndFont()
+    {
+        var game = PluginHost.NewGame();
+        Assert.Equal("en", LocalizationUtil.CurrentLanguageCode);
+        var tooltip = Ui(game, "Tooltip").AddComponent<TooltipUI>();
+        tooltip.titleText = Ui(game, "Title", tooltip.transform).AddComponent<TextMeshProUGUI>();
+        tooltip.bodyText = Ui(game, "Body", tooltip.transform).AddComponent<TextMeshProUGUI>();
+        var dialog = Ui(game, "Dialog").AddComponent<Dialog>();
+        var png = Path.Combine(Assets, "PactShards.png");
+        var logged = PluginHost.Log.Count;
+        try
+        {
+            tooltip.Set(DivineText.Get("shards.title"), "5 " + DivineTextIcons.ShardTag, false);
+            dialog.Show(new Dialog.Data { content = DivineTextIcons.ShardTag + " 7" });
+            Assert.Equal("契约碎片", tooltip.titleText.text);
+            Assert.Equal("5 " + DivineText.Get("icon.shards"), tooltip.bodyText.text);
+            Assert.NotEqual("icon.shards", DivineText.Get("icon.shards"));
+            Assert.Equal(DivineText.Get("icon.shards") + " 7", dialog.contentLabel.text);
+            Assert.Null(tooltip.bodyText.spriteAsset);
+
+            Directory.CreateDirectory(Assets);
+            File.WriteAllBytes(png, new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82, 0, 0, 0, 64, 0, 0, 0, 64, 8, 6, 0, 0, 0 });
+            tooltip.Set("", "5 " + DivineTextIcons.ShardTag, false);
+            Assert.Equal("5 " + DivineTextIcons.ShardTag, tooltip.bodyText.text);
+            Assert.True(tooltip.bodyText.richText);
+            Assert.Equal(0, tooltip.bodyText.spriteAsset.GetSpriteIndexFromName("PactShards"));
+            Assert.Equal(64, tooltip.bodyText.spriteAsset.spriteSheet.width);
+            // Text without the tag gives the label its own sprite asset back.
+            tooltip.Set("", "plain", false);
+            Assert.Null(tooltip.bodyText.spriteAsset);
+        }
+        finally
+        {
+            File.Delete(png);
+            Static(typeof(DivineTextIcons), "shardOnly").SetValue(null);
+            // The missing-art error is the expected path here; it must not count against the boot check.
+            for (var i = PluginHost.Log.Count - 1; i >= logged; i--)
+                if (PluginHost.Log[i].Level <= BepInEx.Logging.LogLevel.Error) PluginHost.Log.RemoveAt(i);
+        }
+
+        var hud = NewHud(game);
+        hud.Initialize(game.Save);
+        var font = Named(hud.gameObject, "Shard value").GetComponent<TextMeshProUGUI>().font;
+        Assert.Equal("DivineWar Isolated Chinese Font", font.name);
+        Assert.True(PluginHost.Logged("Created isolated TMP font from Microsoft YaHei"));
     }
 }
