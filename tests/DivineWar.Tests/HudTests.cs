@@ -128,6 +128,8 @@ public class HudTests
         var dialog = Ui(game, "Dialog").AddComponent<Dialog>();
         var png = Path.Combine(Assets, "PactShards.png");
         var logged = PluginHost.Log.Count;
+        var shipped = File.Exists(png);
+        if (shipped) File.Move(png, png + ".test");
         try
         {
             tooltip.Set(DivineText.Get("shards.title"), "5 " + DivineTextIcons.ShardTag, false);
@@ -152,6 +154,7 @@ public class HudTests
         finally
         {
             File.Delete(png);
+            if (shipped) File.Move(png + ".test", png);
             Static(typeof(DivineTextIcons), "shardOnly").SetValue(null);
             // The missing-art error is the expected path here; it must not count against the boot check.
             for (var i = PluginHost.Log.Count - 1; i >= logged; i--)
