@@ -68,7 +68,7 @@ public class FinaleTests
                 { mLanguages = { new I2.Loc.LanguageData { Code = "en" } } });
         game.Managers.statusEffectManager = new StatusEffectManager();
         game.Managers.statusEffectManager.GetAllStatusEffectsData().GetStatusEffectData()
-            .Add(new StatusEffectData { statusId = "damage shield" });
+            .Add(new StatusEffectData { statusId = "damage shield", icon = Icon("DamageShield") });
         foreach (string key in FloorAssets.Append("DivineWarFinaleEnemy").Append("DivineWarReturning"))
         {
             var unit = PluginHost.Data<CharacterData>(key);
@@ -135,6 +135,57 @@ public class FinaleTests
         unit.currentRoom = room;
         room.AddCharacter(unit);
         return unit;
+    }
+
+    private static Sprite Icon(string name)
+    {
+        var sprite = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 100f);
+        sprite.name = name;
+        return sprite;
+    }
+
+    // A real 4x5 PNG.
+    private static readonly byte[] Png = Convert.FromBase64String(
+        "iVBORw0KGgoAAAANSUhEUgAAAAQAAAAFCAYAAABirU3bAAAAEklEQVR4nGP4z8DwHxkzUEEAAJ4LJ9lD6btFAAAAAElFTkSuQmCC");
+
+    /// <summary>
+    /// The Divinity art loads once per process: forget what was loaded, put the given files into assets/, and on
+    /// dispose delete them and put the loaded state back.
+    /// </summary>
+    private static IDisposable DivinityArt(params (string Path, byte[] Bytes)[] files)
+    {
+        var fields = new[] { "loadAttempted", "body", "portrait", "bodyMaterial" }.Select(name => AccessTools.Field(typeof(ClassicDivinityArt), name))
+            .Concat(new[] { "attempted", "original" }.Select(name => AccessTools.Field(typeof(ClassicDivinityCleanseArt), name))).ToArray();
+        object[] saved = fields.Select(field => field.GetValue(null)).ToArray();
+        foreach (var field in fields) field.SetValue(null, field.FieldType == typeof(bool) ? false : null);
+        var paths = files.Select(file => Path.Combine(PluginDir, "assets", file.Path)).ToArray();
+        for (int i = 0; i < files.Length; i++)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(paths[i]));
+            File.WriteAllBytes(paths[i], files[i].Bytes);
+        }
+        return new Cleanup(() =>
+        {
+            foreach (string path in paths) File.Delete(path);
+            for (int i = 0; i < fields.Length; i++) fields[i].SetValue(null, saved[i]);
+        });
+    }
+
+    /// <summary>A battle-intro slot whose prefab is a character display with a skeletal mesh.</summary>
+    private static BattleIntroEnemy IntroSlot(Game game)
+    {
+        var prefab = new GameObject("EnemyUI");
+        game.Objects.Add(prefab);
+        var ui = prefab.AddComponent<CharacterUI>();
+        ui.vfxTopAnchor.localPosition = new Vector3(0, 3, 0);
+        var mesh = new GameObject("Mesh");
+        mesh.transform.SetParent(prefab.transform, false);
+        var spine = mesh.AddComponent<CharacterUIMeshSpine>();
+        spine.meshRenderer = mesh.AddComponent<MeshRenderer>();
+        ui._characterMesh = spine;
+        var slot = game.Add<BattleIntroEnemy>();
+        slot.characterUIPrefab = prefab;
+        return slot;
     }
 
     private static List<string> Markers(Game game) => game.Save.ActiveSaveData.regionRunDefeatedBosses;
@@ -313,5 +364,78 @@ public class FinaleTests
         Assert.Equal(100, parts[2].GetUnbuffedAttackDamage());
         Run(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
         Assert.Equal(1, hero.relentlessActions);
+    }
+
+    // J-FIN-4: with the PNGs beside the DLL, the battle intro of a Divinity part shows the original artwork over
+    // the hidden mesh, the cleanse tooltip uses the DIVINEWARCLEANSE sprite asset, and the local music mix (its
+    // bundle can't be read here) falls back to the native track, played through the rewritten AudioSource.Play.
+    [Fact]
+    public void DivinityPresentationUsesLocalArtAndFallsBackToTheNativeTrack()
+    {
+        var game = DivinityRun(shards: 100);
+        using (DivinityArt(("DivinityArt/divinity-idle.png", Png), ("DivinityArt/divinity-cleanse.png", Png)))
+        {
+            ScenarioData scenario = Finale(game);
+            Assert.True(PluginHost.Logged("Loaded original Divinity artwork from the local art port."));
+            var slot = IntroSlot(game);
+            slot.Set(game.Data.FindCharacterData("DivineWarFinaleEnemy"));
+            Assert.Null(slot.instantiatedGameObject.transform.Find("Divinity original artwork"));
+            slot.Set(scenario.GetSpawnPattern().GetTrueFinalBosses()[0].characters[0]);
+            var art = slot.instantiatedGameObject.transform.Find("Divinity original artwork");
+            Assert.NotNull(art);
+            var display = art.GetComponent<SpriteRenderer>();
+            Assert.Equal((4f, 5f), (display.sprite.rect.width, display.sprite.rect.height));
+            Assert.True(slot.instantiatedGameObject.GetComponentInChildren<MeshRenderer>().forceRenderingOff);
+            Assert.False(display.enabled);
+            UnityHost.RunFrame();
+            Assert.True(display.enabled);
+            Assert.Equal("<sprite=\"DIVINEWARCLEANSE\" index=0>", game.Managers.statusEffectManager.GetTMPSpriteTag("cleardebuff"));
+            Assert.Equal("<sprite name=\"DamageShield\">", game.Managers.statusEffectManager.GetTMPSpriteTag("damage shield"));
+
+            var moveNext = AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(ShinyShoe.Audio.CoreAudioSystem), "PlayMusicInternal"));
+            Assert.Contains(Harmony.GetPatchInfo(moveNext).Transpilers, patch => patch.PatchMethod.DeclaringType.Name == "ScheduleIntroAndLoop");
+            Assert.True((bool)AccessTools.Field(typeof(ClassicDivinityMusic), "scheduleHookReady").GetValue(null));
+            var audio = game.Add<ShinyShoe.Audio.CoreAudioSystem>();
+            var mixer = new UnityEngine.Audio.AudioMixer { groups = { new UnityEngine.Audio.AudioMixerGroup { name = "Master" } } };
+            audio.AudioSystemData = new ShinyShoe.Audio.CoreAudioSystemData { MusicDefData = new ShinyShoe.Audio.CoreMusicData { Tracks = new[]
+            {
+                new ShinyShoe.Audio.CoreMusicData.MusicDefinition { Name = "BattleMusic_Titans", Mixer = mixer,
+                    Clips = new[] { new ShinyShoe.Audio.CoreMusicData.MusicClip { Clip = AudioClip.Create("titans", 44100, 2, 44100, false) } } }
+            } } };
+            var sound = game.Managers.soundManager;
+            sound.audioSystem = audio;
+            sound.saveManager = game.Save;
+            Assert.Equal("DivineWar_Divinity_BattleMusic_Titans", scenario.GetBattleTrackNameData());
+            sound.PlayBattleMusic(true, scenario.GetBattleTrackNameData());
+            UnityHost.RunFrame();
+            Assert.Equal("BattleMusic_Titans", sound.currentTrackName);
+            Assert.Equal("titans", Assert.Single(audio.musicSources).clip.name);
+            Assert.True(audio.musicSources[0].isPlaying);
+            Assert.Single(audio.AudioSystemData.MusicDefData.Tracks);
+            Assert.Empty(sound.bossBattleMusicTracks);
+        }
+    }
+
+    // J-FIN-4 (mistakes): an idle picture that is no PNG and a missing cleanse picture: no artwork, and the
+    // cleanse status keeps the damage shield icon.
+    [Fact]
+    public void DivinityPresentationWithBrokenArtKeepsTheNativeLook()
+    {
+        int logged = PluginHost.Log.Count;
+        var game = DivinityRun(shards: 100);
+        try
+        {
+            using (DivinityArt(("DivinityArt/divinity-idle.png", new byte[64])))
+            {
+                ScenarioData scenario = Finale(game);
+                Assert.Contains(PluginHost.Log.Skip(logged), entry => entry.Text.Contains("Could not decode Divinity artwork."));
+                var slot = IntroSlot(game);
+                slot.Set(scenario.GetSpawnPattern().GetTrueFinalBosses()[0].characters[0]);
+                Assert.Null(slot.instantiatedGameObject.transform.Find("Divinity original artwork"));
+                Assert.False(slot.instantiatedGameObject.GetComponentInChildren<MeshRenderer>().forceRenderingOff);
+                Assert.Equal("<sprite name=\"DamageShield\">", game.Managers.statusEffectManager.GetTMPSpriteTag("cleardebuff"));
+            }
+        }
+        finally { PluginHost.Log.RemoveRange(logged, PluginHost.Log.Count - logged); }
     }
 }
