@@ -68,4 +68,51 @@ public class SettingsTests
         }
         finally { Plugin.Settings = original; }
     }
+
+    // J-SET-2: config/divine-nodes.jsonc sets the Region boon's gold and shards and the hoard's offer count;
+    // invalid rules reject the file.
+    [Fact]
+    public void NodeSettingsFileSetsBoonAndHoard()
+    {
+        var game = PluginHost.NewGame();
+        RegionRun(game);
+        // The game's main language source, which divine artifacts register their text in.
+        if (I2.Loc.LocalizationManager.Sources.Count == 0)
+            I2.Loc.LocalizationManager.Sources.Add(new I2.Loc.LanguageSourceData { mLanguages = { new I2.Loc.LanguageData { Code = "en" } } });
+        var draft = game.Add<RelicDraftScreen>();
+        draft.screenManager = game.Screens;
+        draft.relicManager = game.Relics;
+        game.Screens.RegisterScreen(ScreenName.RelicDraft, draft);
+        var original = Plugin.NodeSettings;
+        try
+        {
+            WithConfig("divine-nodes.jsonc", "{\n  // fewer offers\n  \"boonGold\": 50, \"boonShards\": 7, \"hoardOfferCount\": 2,\n" +
+                "  /* both utility nodes */ \"initialNodePool\": [\"Hoard\", \"boon\"]\n}", () =>
+                Plugin.NodeSettings = DivineNodeSettings.Load());
+
+            Node(game, TempleKind.Boon).TriggerNode(new RewardState.Location(1, 0, 0), game.Save, game.Screens, null);
+            Assert.Equal(50, game.Save.GetGold());
+            Assert.Equal(7, DivineRunState.GetShards(game.Save));
+            Node(game, TempleKind.Hoard).TriggerNode(new RewardState.Location(2, 1, 0), game.Save, game.Screens, null);
+            Assert.Equal(2, draft.relics.Count);
+            Assert.True(PluginHost.Logged("Divine hoard offers at 2.1.0: 2 / requested 2"));
+
+            foreach (var (rules, message) in new[]
+            {
+                ("{\"initialNodePool\":[\"boon\",\"boon\"]}", "Invalid divine-nodes.jsonc node rules"),
+                ("{\"initialNodePool\":[\"boon\",\"temple\"]}", "Invalid divine-nodes.jsonc: initialNodePool"),
+                ("{\"hoardOfferCount\":0}", "Invalid divine-nodes.jsonc node rules"),
+                ("{\"boonGold\":\"lots\"}", "Invalid divine-nodes.jsonc: boonGold"),
+                ("{\"fusionDistributions\":[{\"unitTemples\":1,\"spellSanctuaries\":3,\"weight\":1}]}", "Invalid divine-nodes.jsonc fusion distribution"),
+                ("[1]", "Invalid divine-nodes.jsonc"),
+            })
+                WithConfig("divine-nodes.jsonc", rules, () =>
+                    Assert.Equal(message, Assert.Throws<InvalidDataException>(DivineNodeSettings.Load).Message));
+            Assert.Equal(100, DivineNodeSettings.Load().BoonGold);
+        }
+        finally { Plugin.NodeSettings = original; }
+    }
+
+    private static TempleNodeData Node(Game game, TempleKind kind) =>
+        (TempleNodeData)game.Data.FindMapNodeData(TempleNodeData.KindPrefix + kind + ".0");
 }
