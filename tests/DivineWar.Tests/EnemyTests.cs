@@ -236,4 +236,70 @@ public class EnemyTests : IDisposable
         Assert.Equal(new[] { 1, 3 }, units["BossT1_Big"].GetBossState().actionGroups.Select(g => g.GetNumRepeats()));
         Assert.Equal(new[] { 1, 1 }, boss.bossActionGroups.Select(g => g.GetNumRepeats()));
     }
+
+    /// <summary>Runs a coroutine and the coroutines it yields to the end.</summary>
+    private static void Drain(System.Collections.IEnumerator routine)
+    {
+        var stack = new Stack<System.Collections.IEnumerator>();
+        stack.Push(routine);
+        while (stack.Count > 0)
+            if (!stack.Peek().MoveNext()) stack.Pop();
+            else if (stack.Peek().Current is System.Collections.IEnumerator inner) stack.Push(inner);
+    }
+
+    private static RelicEffectData StatusOnSpawn(string status, int stacks) => new RelicEffectData
+    {
+        relicEffectClassName = nameof(RelicEffectAddStatusEffectOnSpawn), paramSourceTeam = Team.Type.Heroes,
+        paramStatusEffects = new[] { new StatusEffectStackData { statusId = status, count = stacks } },
+    };
+
+    // J-ENM-4: Classic boss relic and covenant tuning by shards: the boss relic handed to the enemy side and its
+    // preview are rescaled, and Stronger Bosses adds the tuned stacks from ascension 4 on.
+    [Theory]
+    [InlineData(4, 5)]
+    [InlineData(3, 2)]
+    public void ClassicBossRelicAndCovenantTuning(int ascension, int covenantArmor)
+    {
+        Mode(@"{""classicBossRelics"":{
+            ""BossRelic_Rage"":[{""index"":0,""values"":{""paramInt"":{""base"":2,""shardsPerStep"":10,""perStep"":1,""max"":9}},
+              ""statuses"":[{""status"":""armor"",""stacks"":{""base"":1,""shardsPerStep"":25,""perStep"":2,""max"":10}}]}],
+            ""Covenant04_StrongerBosses"":[{""index"":0,""kind"":""RelicEffectAddStatusEffectOnSpawn"",
+              ""statuses"":[{""status"":""armor"",""stacks"":{""base"":0,""shardsPerStep"":10,""perStep"":1,""max"":50}}]}]}}");
+        var game = DivineGame(true, 50);
+        game.Save.SetAscensionLevel(ascension);
+        Statuses(game, "armor");
+        var rage = PluginHost.Data<RelicData>("rage");
+        rage.name = "BossRelic_Rage";
+        var effect = StatusOnSpawn("armor", 3);
+        effect.paramInt = 4;
+        rage.effects.Add(effect);
+        var covenant = PluginHost.Data<CovenantData>("covenant4");
+        covenant.name = "Covenant04_StrongerBosses";
+        covenant.effects.Add(StatusOnSpawn("armor", 2));
+        var covenantState = new CovenantState();
+        covenantState.Setup(covenant);
+        game.Relics.relicStates.Add(covenantState);
+        var boss = Unit("BossT1_Big", 10, 100);
+        boss.isMiniboss = true;
+        var scenario = Battle(game, true, ScenarioDifficulty.Boss, new CharacterData[] { null });
+        scenario.enemyRelicData = new RelicData[] { rage, null };
+        scenario.titanTrialSin = rage;
+
+        var hero = new HeroManager { saveManager = game.Save };
+        hero.SetHeroBlessings(scenario.enemyRelicData);
+        var tuned = hero.heroBlessings[0];
+        Assert.NotSame(rage, tuned);
+        Assert.Null(hero.heroBlessings[1]);
+        Assert.Equal((7, 5), (tuned.GetEffects()[0].paramInt, tuned.GetEffects()[0].paramStatusEffects[0].count));
+        Assert.Equal((4, 3), (effect.paramInt, effect.paramStatusEffects[0].count));
+        Assert.Same(tuned, scenario.GetEnemyRelicData()[0]);
+        Assert.Same(tuned, scenario.GetTitanTrialSin());
+        var other = PluginHost.Data<ScenarioData>("other");
+        other.enemyRelicData = new RelicData[] { rage };
+        Assert.Same(rage, other.GetEnemyRelicData()[0]);
+
+        var state = Fight(game, scenario, boss)[0].Single();
+        Drain(game.Relics.CharacterAdded(state, null, true));
+        Assert.Equal(covenantArmor, state.GetStatusEffectStacks("armor"));
+    }
 }
