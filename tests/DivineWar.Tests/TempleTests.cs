@@ -111,6 +111,16 @@ public class TempleTests
         return map;
     }
 
+    /// <summary>J-SVC-3's fusion: the donor's essence into the recipient, from the unit temple at 1.0.0.</summary>
+    private static CardState Fuse(Game game, DeckScreen deck, CardState donor, CardState recipient)
+    {
+        OpenUnitTemple(game);
+        Pick(deck, donor);
+        Pick(deck, recipient);
+        Assert.DoesNotContain(donor, game.Save.GetDeckState());
+        return recipient;
+    }
+
     // J-SVC-1: temple map nodes: the node type from its id, its art, its tooltip and its Used marker.
     [Fact]
     public void TempleNodesResolveFromTheirIdsAndShowTheirArt()
@@ -317,5 +327,69 @@ public class TempleTests
         if (reason == null) Assert.Null(result);
         else if (reason.StartsWith("essence.")) Assert.Equal(DivineText.Get(reason), result);
         else Assert.Equal(DivineText.Format("essence.externalUnsupported", reason), result);
+    }
+
+    // J-SVC-4: a fused unit survives a reload of its save and shows what it gained: stats, subtypes and banner.
+    [Fact]
+    public void FusedUnitSurvivesAReloadAndShowsItsGains()
+    {
+        var game = PluginHost.NewGame();
+        var data = RegionRun(game);
+        var deckScreen = DeckScreen(game);
+        var donor = AddToDeck(game, Unit(game, "unit-alpha", 10, 20, "SubtypesData_Imp", "SubtypesData_BannerUnit"));
+        var recipient = Fuse(game, deckScreen, donor, AddToDeck(game, Unit(game, "unit-beta", 4, 6, "SubtypesData_Mech")));
+        var before = Assert.Single(recipient.GetCardStateModifiers().GetCardUpgrades());
+        // A run under way after a battle, saved; then the picker's Continue loads it again from the file.
+        data.SetGameSequence(SaveData.GameSequence.REWARD);
+        game.Save.Save(true, false);
+        SaveSlot.RegionMenuResult? result = null;
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineRegion, RunType.RunRegion, (_, answer) => result = answer);
+        Assert.Equal(SaveSlot.RegionMenuResult.CanContinue, result);
+        Assert.NotSame(data, DivineRunState.ActiveData(game.Save));
+        game.Save.ContinueRunWithReplay(RunType.RunRegion, "", null, false);
+
+        var card = Assert.Single(game.Save.loadedDeck);
+        var after = Assert.Single(card.GetCardStateModifiers().GetCardUpgrades());
+        Assert.Equal(before.GetCardUpgradeDataId(), after.GetCardUpgradeDataId());
+        Assert.Same(after.GetCardUpgradeData(), game.Data.FindCardUpgradeData(after.GetCardUpgradeDataId()));
+        Assert.Equal((before.GetAttackDamage(), before.GetAdditionalHP()), (after.GetAttackDamage(), after.GetAdditionalHP()));
+
+        string typeLine = "";
+        card.GetCardTypeCardText(ref typeLine);
+        Assert.Equal("SubtypesData_Mech, SubtypesData_BannerUnit, SubtypesData_Imp", typeLine);
+        var cards = new CardManager { saveManager = game.Save };
+        var cardUi = game.Add<CardUI>();
+        cardUi.cardManager = cards;
+        cardUi._bannerRoot = new GameObject("banner");
+        cardUi._bannerRoot.SetActive(false);
+        cardUi.UpdateBannerRoot(card);
+        Assert.True(cardUi._bannerRoot.activeSelf);
+        Assert.True(cards.IsBannerCard(card));
+        Assert.True(cards.DoesCardStatePassSubtypeCheck(card, Subtype("SubtypesData_Imp")));
+        Assert.False(cards.DoesCardStatePassSubtypeCheck(card, Subtype("SubtypesData_Dragon")));
+        var unit = game.Add<CharacterState>();
+        unit.spawnerCard = card;
+        unit.InitialSetup(new CharacterState.CharacterStateSetup { characterData = card.GetSpawnCharacterData(), allGameManagers = game.Managers });
+        Assert.Equal(new[] { "SubtypesData_Mech", "SubtypesData_BannerUnit", "SubtypesData_Imp" }, unit.GetSubtypes().Select(s => s.Key));
+    }
+
+    // J-SVC-4 with a save whose essence id cannot be rebuilt: the picker refuses to continue it.
+    [Fact]
+    public void SaveWithAnUnreadableEssenceIsNotContinued()
+    {
+        var game = PluginHost.NewGame();
+        var data = RegionRun(game);
+        var card = AddToDeck(game, Unit(game, "unit-beta", 4, 6));
+        var broken = new CardUpgradeState();
+        broken.Setup(PluginHost.Data<CardUpgradeData>("tch.divinewar.essence.v3|card-unit-alpha|unit-alpha|x|0|0|0|0|"), false, false);
+        card.GetCardStateModifiers().AddUpgrade(broken, null);
+        data.SetGameSequence(SaveData.GameSequence.REWARD);
+        game.Save.Save(true, false);
+
+        SaveSlot.RegionMenuResult? result = null;
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineRegion, RunType.RunRegion, (_, answer) => result = answer);
+
+        Assert.Equal(SaveSlot.RegionMenuResult.DependenciesMissing, result);
+        Assert.Equal(DivineText.Format("menu.missingUpgrade", broken.GetCardUpgradeDataId()), SaveSlot.BlockedReason(game.Save));
     }
 }
