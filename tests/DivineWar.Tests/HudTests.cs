@@ -167,4 +167,155 @@ public class HudTests
         Assert.Equal("DivineWar Isolated Chinese Font", font.name);
         Assert.True(PluginHost.Logged("Created isolated TMP font from Microsoft YaHei"));
     }
+
+    static CardState Unit(Game game, string id, int attack, int health, bool champion = false)
+    {
+        var character = PluginHost.Data<CharacterData>(id);
+        character.nameKey = id + "-name";
+        (character.attackDamage, character.health, character.isChampion) = (attack, health, champion);
+        var card = PluginHost.Data<CardData>("card-" + id);
+        card.cardType = CardType.Monster;
+        card.spawnCharacterData = character;
+        game.Data.characterDatas.Add(character);
+        game.Data.cardDatas.Add(card);
+        return game.Save.AddCardToDeck(card, null, false, 0, false, false, false, false, false);
+    }
+
+    /// <summary>A card view as the game builds it: frame, unit name label and nameplates, showing the card.</summary>
+    static CardUI CardView(Game game, Transform parent, CardState card)
+    {
+        var ui = Ui(game, "Card " + card.GetCardDataID(), parent).AddComponent<CardUI>();
+        ui._cardFrame = Ui(game, "Frame", ui.transform).AddComponent<CardFrameUI>();
+        ui._cardFrame.nameLabelMonster = Ui(game, "Name", ui._cardFrame.transform).AddComponent<TextMeshProUGUI>();
+        ui._cardFrame.nameplatesTransform = Ui(game, "Nameplates", ui._cardFrame.transform).transform;
+        ui.UpdateTextContent(card, null, false);
+        return ui;
+    }
+
+    static GameObject Overlay(CardUI ui) => ui.transform.Find("DivineEssenceEffectOverlay")?.gameObject;
+
+    static string Text(GameObject root, string name) => Named(root, name)?.GetComponent<TMP_Text>()?.text;
+
+    // J-UI-3: the Compendium cards get the essence toggle; pressing it lays the essence overlay on unit cards (not
+    // the champion), the fused card carries its source plaque, and a run-history row of it the source tag.
+    [Fact]
+    public void EssenceViewsOnCompendiumCardsAndHistory()
+    {
+        var game = PluginHost.NewGame();
+        Bind(game, 0);
+        var donor = Unit(game, "unit-alpha", 10, 20);
+        var fused = Unit(game, "unit-beta", 4, 6);
+        var champion = Unit(game, "champion-alpha", 9, 9, champion: true);
+        Assert.Null(EssenceFusion.TryFuse(game.Save, game.Relics, fused, donor));
+        var section = Ui(game, "Compendium cards").AddComponent<CompendiumSectionCards>();
+        section.filterToolbar = Ui(game, "Toolbar", section.transform).AddComponent<FilterToolbar>();
+        section.filterToolbar.searchFilterUI = Ui(game, "Search", section.filterToolbar.transform).AddComponent<SearchFilterUI>();
+        var views = new[] { donor, fused, champion }.Select(card => CardView(game, section.transform, card)).ToList();
+
+        section.InitializeImpl();
+        section.InitializeImpl();
+        var toggle = Assert.Single(Tree(section.gameObject), item => item.name == "DivineEssenceViewToggle");
+        Assert.Same(section.filterToolbar.searchFilterUI.transform, toggle.transform.parent);
+        Assert.Equal(DivineText.Format("essence.off", DivineText.Get("essence.preview")), Text(toggle, "Label"));
+        Assert.All(views, view => Assert.Null(Overlay(view)));
+        var plaque = Named(views[1].gameObject, "DivineEssenceNameplate");
+        Assert.True(plaque.activeSelf);
+        Assert.Equal("+ unit-alpha-name", Text(plaque, "Source"));
+        Assert.Null(Named(views[0].gameObject, "DivineEssenceNameplate"));
+
+        toggle.GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(DivineText.Format("essence.on", DivineText.Get("essence.preview")), Text(toggle, "Label"));
+        Assert.True(Overlay(views[0]).activeSelf);
+        Assert.False(string.IsNullOrEmpty(Text(Overlay(views[0]), "Essence effect")));
+        Assert.True(Overlay(views[1]).activeSelf);
+        Assert.Null(Overlay(views[2]));
+        // Back to the pool, the overlay goes; pressing again turns the view off.
+        views[0].SetInPool(true);
+        Assert.False(Overlay(views[0]).activeSelf);
+        toggle.GetComponent<Button>().onClick.Invoke();
+        Assert.False(Overlay(views[1]).activeSelf);
+
+        var row = Ui(game, "History row").AddComponent<CardSummaryItem>();
+        row.cardItemLayout = Ui(game, "Layout", row.transform).AddComponent<VerticalLayoutGroup>();
+        row.Set(new CardSummaryItem.Data { cardState = fused });
+        var tag = Named(row.gameObject, "DivineEssenceHistoryTag");
+        Assert.True(tag.activeSelf);
+        Assert.Equal(DivineText.Format("essence.source", "unit-alpha-name"), Text(tag, "Source"));
+        row.Clear();
+        Assert.False(tag.activeSelf);
+        row.Set(new CardSummaryItem.Data { cardState = champion });
+        Assert.False(tag.activeSelf);
+    }
+
+    static CharacterUI Character(Game game, CardState spawner, out MeshRenderer body)
+    {
+        var ui = Ui(game, "Character").AddComponent<CharacterUI>();
+        var spine = Ui(game, "Spine", ui.transform).AddComponent<CharacterUIMeshSpine>();
+        spine.mesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one) };
+        body = spine.gameObject.AddComponent<MeshRenderer>();
+        body.sharedMaterials = new[] { new Material(Shader.Find("Spine")), new Material(Shader.Find("Spine")) };
+        body.sortingOrder = 4;
+        spine.gameObject.AddComponent<MeshFilter>().sharedMesh = spine.mesh;
+        ui.Setup(new CharacterState { spawnerCard = spawner });
+        return ui;
+    }
+
+    // J-UI-3: the deck screen of a Divine run gets the essence toggle, a native one and a draft screen without its
+    // subheader do not; a fused unit on the field glows with the crystal material from the bundle, and without the
+    // bundle it is drawn as before.
+    [Fact]
+    public void EssenceToggleOnDeckScreensAndCrystalGlow()
+    {
+        var game = PluginHost.NewGame();
+        var deck = Ui(game, "Deck").AddComponent<DeckScreen>();
+        deck.Initialize(game.Screens, game.Save, null);
+        deck.Setup(new DeckScreen.Params());
+        Assert.Null(Named(deck.gameObject, "DivineEssenceViewToggle"));
+        Bind(game, 0);
+        deck.Setup(new DeckScreen.Params());
+        Assert.Equal(DivineText.Format("essence.off", DivineText.Get("essence.effects")),
+            Text(Named(deck.gameObject, "DivineEssenceViewToggle"), "Label"));
+        var draft = Ui(game, "Draft").AddComponent<CardDraftScreen>();
+        draft.Setup(new List<CardState>(), _ => { });
+        Assert.Null(Named(draft.gameObject, "DivineEssenceViewToggle"));
+
+        var donor = Unit(game, "unit-alpha", 6, 6);
+        var fused = Unit(game, "unit-beta", 3, 3);
+        Assert.Null(EssenceFusion.TryFuse(game.Save, game.Relics, fused, donor));
+        var bundle = Path.Combine(Assets, "FusedCrystals", "divinecrystals.bundle");
+        var crystal = new Material(Shader.Find("DivineWar/FusedCrystals"));
+        var loader = HarmonyLib.AccessTools.TypeByName("DivineWar.FusedCrystalMaterial");
+        var logged = PluginHost.Log.Count;
+        try
+        {
+            Static(loader, "failed").SetValue(false);
+            var unlit = Character(game, fused, out _);
+            Assert.Contains(PluginHost.Log.Skip(logged), entry => entry.Text.Contains("Fused crystal bundle could not be loaded."));
+            Assert.Null(Named(unlit.gameObject, "Divine fused character mesh"));
+
+            Static(loader, "failed").SetValue(false);
+            Directory.CreateDirectory(Path.GetDirectoryName(bundle));
+            File.WriteAllBytes(bundle, new byte[0]);
+            AssetBundle.registered[Path.GetFullPath(bundle)] = new() { ["Assets/FusedCrystals.mat"] = crystal };
+            var plain = Character(game, donor, out _);
+            var glowing = Character(game, fused, out var body);
+            UnityHost.RunFrame();
+            Assert.True(PluginHost.Logged("Fused character crystal shader loaded"));
+            Assert.Null(Named(plain.gameObject, "Divine fused character mesh"));
+            var overlay = Named(glowing.gameObject, "Divine fused character mesh").GetComponent<MeshRenderer>();
+            Assert.Same(body.transform, overlay.transform.parent);
+            Assert.True(overlay.enabled);
+            Assert.Equal(new[] { crystal, crystal }, overlay.sharedMaterials);
+            Assert.Equal(5, overlay.sortingOrder);
+        }
+        finally
+        {
+            AssetBundle.registered.Clear();
+            File.Delete(bundle);
+            Static(loader, "material").SetValue(null);
+            Static(loader, "failed").SetValue(false);
+            for (var i = PluginHost.Log.Count - 1; i >= logged; i--)
+                if (PluginHost.Log[i].Level <= BepInEx.Logging.LogLevel.Error) PluginHost.Log.RemoveAt(i);
+        }
+    }
 }
