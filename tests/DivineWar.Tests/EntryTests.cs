@@ -95,6 +95,7 @@ public class EntryTests
             banner.rewards.Add(PluginHost.Data<GrantableRewardData>(id + "Reward"));
             game.Data.mapNodeDatas.Add(banner);
         }
+        game.Data.characterDatas.Add(PluginHost.Data<CharacterData>("Pyre"));
     }
 
     private const string ArtifactMerchant = "f57bc1e9-4e86-4abf-af2a-0d56d2b3f59a";
@@ -110,6 +111,24 @@ public class EntryTests
     };
 
     private static StartingConditions Conditions(string clan) => new() { ClassId = clan, SubclassId = clan + "Sub", PyreOriginalCharacterId = "Pyre" };
+
+    /// <summary>
+    /// From the main menu, a new Divine run of the banner's mode, one battle won at the given distance, saved; then back
+    /// to the main menu.
+    /// </summary>
+    private static SaveData PlayDivine(Game game, MainMenuScreen menu, string banner, string clan, int distance)
+    {
+        menu.Initialize(game.Save, game.State, game.Screens);
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, banner, "新的一局");
+        game.State.StartRun(game.State.pendingNewRunType!.Value, "", Conditions(clan), false);
+        var data = game.Save.ActiveSaveData;
+        data.GetRunState().SetDistance(distance);
+        game.Save.BattleComplete(3, 3);
+        game.Save.Save(true, false);
+        menu.Initialize(game.Save, game.State, game.Screens);
+        return data;
+    }
 
     private static string SaveFile(string name) => SaveManager.GetGameSavePath(name);
 
@@ -229,5 +248,67 @@ public class EntryTests
         Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
         Assert.Same(nativeData, game.Save.GetActiveSaveDataImpl(RunType.Normal));
         Assert.Equal("save-regionRun", game.Save.regionRunSave.GetFileName());
+    }
+
+    // J-ENTRY-2: the picker shows both modes; a mode with a started run shows its progress and a Continue row that
+    // resumes it; Back closes the picker; New Run over an unreadable save says so and keeps the file, and otherwise
+    // opens that mode's setup.
+    [Fact]
+    public void ModePickerContinuesOrStartsEachMode()
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "RegionClan");
+        var menu = Menu(game);
+        game.Screens.RegisterScreen(ScreenName.SetupAdventure, game.Add<RunSetupScreen>());
+        var run = PlayDivine(game, menu, "Region banner", "RegionClan", 2);
+        File.WriteAllText(SaveFile("save-divineWarClassic"), "{ not json");
+
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        var picker = game.Screens.dialog;
+
+        Assert.Equal("选择神战模式", picker.contentLabel.text);
+        Assert.False(picker.contentRoot.gameObject.activeSelf);
+        var layout = picker.transform.Find("DivineWarModePicker");
+        Assert.NotNull(layout.Find("Region banner/Current run"));
+        Assert.Contains("第 3 站", layout.Find("Region banner/Current run").GetComponentsInChildren<TextMeshProUGUI>().Select(l => l.text).Single(t => t.Contains("RegionClan")));
+        Assert.Null(layout.Find("Classic banner/Current run"));
+        Assert.Null(layout.Find("Classic banner/继续"));
+        Assert.Same(Row(picker, "Region banner", "继续"), picker.GetDefaultGameUISelectable());
+        Assert.True(PluginHost.Logged("Could not read Divine run summary"));
+
+        Choose(picker, "Region banner", "继续");
+
+        Assert.False(picker.IsOpen);
+        Assert.True(picker.contentRoot.gameObject.activeSelf);
+        Assert.True(SaveSlot.IsRegionDivine(game.Save));
+        Assert.Equal(RunType.RunRegion, game.Save.GetRunType());
+        Assert.Equal(run.GetID(), game.Save.ActiveSaveData.GetID());
+        Assert.NotSame(run, game.Save.ActiveSaveData);
+        Assert.Equal(2, game.Save.GetCurrentDistance());
+
+        menu.Initialize(game.Save, game.State, game.Screens);
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, null, "返回");
+
+        Assert.False(game.Screens.dialog.IsOpen);
+        Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
+        Assert.Null(game.State.pendingNewRunType);
+
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Classic banner", "新的一局");
+
+        Assert.Equal("无法读取这局游戏的存档。", game.Screens.dialog.contentLabel.text);
+        Assert.False(game.Screens.GetScreenActive(ScreenName.SetupAdventure));
+        game.Screens.dialog.PressButton1();
+        Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
+        Assert.Equal("{ not json", File.ReadAllText(SaveFile("save-divineWarClassic")));
+
+        File.Delete(SaveFile("save-divineWarClassic"));
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Classic banner", "新的一局");
+
+        Assert.Equal(DivineRunMode.DivineClassic, SaveSlot.ModeFor(game.Save));
+        Assert.True(game.Screens.GetScreenActive(ScreenName.SetupAdventure));
+        Assert.Equal(RunType.Normal, game.State.pendingNewRunType);
     }
 }

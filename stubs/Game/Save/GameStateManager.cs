@@ -26,6 +26,7 @@ public class GameStateManager
         saveManager.SetActiveRunType(runType);
         saveManager.SetActiveSharecode("");
         pendingNewRunType = runType;
+        screenManager?.ShowScreen(runType == RunType.RunRegion ? ScreenName.ChapterSetup : ScreenName.SetupAdventure, null);
     }
 
     public void StartRun(RunType runType, string sharecode, StartingConditions startingConditions, bool isFtue)
