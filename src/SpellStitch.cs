@@ -203,6 +203,7 @@ namespace DivineWar
 				var card = save.AddCardToDeck(spike,modifiers,true,0,false,false,true,false,true);
 				// This throws so the catch rolls back the deck if the card was not really added.
 				if (card == null || !deck.Contains(card)) throw new InvalidOperationException("Fusion spell not added.");
+				save.RemoveCardFromDeck(first); save.RemoveCardFromDeck(second);
 				DivineRunState.AddShards(save,Plugin.Settings.shardsPerSpellStitch);
 				DivineRunState.ClaimService(save,location,Service);
 				// The lock must be released before this save. While the lock is held, the Save

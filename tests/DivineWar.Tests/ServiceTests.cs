@@ -399,4 +399,79 @@ public class ServiceTests
 
     private static SaveData SaveSlotFile(string name) =>
         JsonUtility.FromJson<SaveData>(File.ReadAllText(SaveManager.GetGameSavePath(name)));
+
+    /// <summary>A spell with a translated title whose single target is dropped on a character.</summary>
+    private static CardData Spell(Game game, string id, string title, params CardEffectData[] effects)
+    {
+        var card = Card(game, id, CardType.Spell, 1);
+        card.nameKey = "card." + id;
+        var source = I2.Loc.LocalizationManager.Sources[0];
+        var term = source.GetTermData(card.nameKey) ?? source.AddTerm(card.nameKey);
+        term.SetNumLanguages(source.mLanguages.Count);
+        term.Languages[0] = title;
+        card.effects.AddRange(effects);
+        return card;
+    }
+
+    private static CardEffectData Effect(string name, int amount, StatusEffectStackData status = null) =>
+        new CardEffectData(name, null, Team.Type.Heroes, status) { paramInt = amount, targetMode = TargetMode.DropTargetCharacter };
+
+    /// <summary>The game's template card the fused spell's art comes from.</summary>
+    private static void FusionTemplate(Game game) => Card(game, "a6a701f6-cb73-4880-b9b3-ed1abb3b23d4", CardType.Spell, 1);
+
+    /// <summary>
+    /// J-SVC-7 through the sanctuary's centre plaque: the first spell, the second, the preview, then confirm. Returns
+    /// the card added to the deck (or null).
+    /// </summary>
+    private static CardState Stitch(Game game, MapScreen map, DeckScreen deck, CardState first, CardState second,
+        RewardState.Location at)
+    {
+        var before = game.Save.GetDeckState().ToList();
+        Visit(game, map, TempleKind.Spell, at);
+        Press(map, "Central synthesis service");
+        Pick(deck, first);
+        UnityHost.RunFrame();
+        Pick(deck, second);
+        UnityHost.RunFrame();
+        Assert.Single(deck.cardInfos);
+        Pick(deck, deck.cardInfos[0].cardState);
+        UnityHost.RunFrame();
+        game.Screens.dialog.PressButton1();
+        return game.Save.GetDeckState().Except(before).SingleOrDefault();
+    }
+
+    // J-SVC-7: at a Region sanctuary two eligible spells are fused into a new 2-cost Exhaust card holding both as
+    // merged sources; shards rise by shardsPerSpellStitch and spell-main is claimed. A unit is never offered.
+    [Fact]
+    public void SpellStitchFusesTwoSpellsAtTheSanctuary()
+    {
+        var game = Divine();
+        var (map, deck) = Screens(game);
+        FusionTemplate(game);
+        var fire = AddToDeck(game, Spell(game, "spell-fire", "Fire Bolt", Effect("CardEffectDamage", 5)));
+        AddToDeck(game, Card(game, "unit-alpha", CardType.Monster));
+        var at = new RewardState.Location(2, 1, 0);
+        // With one spell there is no pair: a dialog says so, and closing it leaves the service unclaimed.
+        Visit(game, map, TempleKind.Spell, at);
+        Press(map, "Central synthesis service");
+        Assert.Equal(GameDescriptionText.Format(DivineText.Get("spell.requiresPair")), game.Screens.dialog.contentLabel.text);
+        game.Screens.dialog.ApplyScreenInput(null, null, InputManager.Controls.Cancel);
+        Assert.True(Child(map, "Central synthesis service").GetComponent<GameUISelectableButton>().interactable);
+        var ice = AddToDeck(game, Spell(game, "spell-ice", "Ice Lance", Effect("CardEffectDamage", 3)));
+
+        var fused = Stitch(game, map, deck, fire, ice, at);
+
+        Assert.NotNull(fused);
+        Assert.Equal("tch.divinewar.linkedSpike.v2.single.global", fused.GetCardDataID());
+        Assert.Equal(2, fused.GetCostWithoutTraits(true));
+        Assert.Contains(fused.GetTraitStates(), trait => trait is CardTraitExhaustState);
+        Assert.Equal(new[] { "spell-fire", "spell-ice" }, fused.GetCardStateModifiers().GetMergedCardStateIDs()
+            .Select(id => game.Save.GetMergedCardState(id).GetCardDataID()));
+        Assert.DoesNotContain(fire, game.Save.GetDeckState());
+        Assert.DoesNotContain(ice, game.Save.GetDeckState());
+        Assert.Equal(Plugin.Settings.shardsPerSpellStitch, ShardCount(game));
+        Assert.Contains("tch.divinewar.service.v3=2.1.0.spell-main", Markers(game));
+        Assert.True(PluginHost.Logged("Spell fusion committed: spell-fire + spell-ice"));
+        Assert.Equal(DivineText.Get("common.used"), Text(map, "Central synthesis service", "Service name"));
+    }
 }
