@@ -9,8 +9,16 @@ using Xunit;
 
 namespace DivineWar.Tests;
 
-public class FinaleTests
+public class FinaleTests : IDisposable
 {
+    private readonly List<I2.Loc.LanguageSourceData> sources = I2.Loc.LocalizationManager.Sources;
+
+    /// <summary>Each test gets a main language source (English), as the game always has.</summary>
+    public FinaleTests() => I2.Loc.LocalizationManager.Sources = new List<I2.Loc.LanguageSourceData>
+        { new() { mLanguages = { new I2.Loc.LanguageData { Code = "en" } } } };
+
+    public void Dispose() => I2.Loc.LocalizationManager.Sources = sources;
+
     private const string NativeFinaleId = "9928d002-921d-402e-ae3c-ceea3dd606bb";
     private const int FinalDistance = 3;
 
@@ -63,9 +71,6 @@ public class FinaleTests
         var game = ClassicRun(shards, seed);
         Markers(game).Add("tch.divinewar.classic.finale=divinity");
         Markers(game).Add("tch.divinewar.classic.finaleStarted.v1");
-        if (I2.Loc.LocalizationManager.Sources.Count == 0)
-            I2.Loc.LocalizationManager.Sources.Add(new I2.Loc.LanguageSourceData
-                { mLanguages = { new I2.Loc.LanguageData { Code = "en" } } });
         game.Managers.statusEffectManager = new StatusEffectManager();
         game.Managers.statusEffectManager.GetAllStatusEffectsData().GetStatusEffectData()
             .Add(new StatusEffectData { statusId = "damage shield", icon = Icon("DamageShield") });
@@ -190,14 +195,14 @@ public class FinaleTests
 
     private static List<string> Markers(Game game) => game.Save.ActiveSaveData.regionRunDefeatedBosses;
 
-    /// <summary>Writes config/mode.json with the Titan finale on or off and reloads the settings; dispose restores.</summary>
-    private static IDisposable TitanSetting(bool enabled, int musicChance = 30)
+    /// <summary>Writes config/mode.json (the Titan finale section, and more) and reloads the settings; dispose restores.</summary>
+    private static IDisposable TitanSetting(bool enabled, int musicChance = 30, int loopShards = 5, string more = "")
     {
         string path = Path.Combine(PluginDir, "config", "mode.json");
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, "{ \"classicTitanFinale\": { \"enabled\": " + (enabled ? "true" : "false")
             + ", \"divinityMusicChancePercent\": " + musicChance
-            + ", \"shardsPerSavageryLoop\": 5, \"spellShield\": 1, \"corruption\": 1 } }");
+            + ", \"shardsPerSavageryLoop\": " + loopShards + ", \"spellShield\": 1, \"corruption\": 1 }" + more + " }");
         Plugin.Settings = ModeSettings.Load();
         return new Cleanup(() => { File.Delete(path); Plugin.Settings = ModeSettings.Load(); });
     }
@@ -437,5 +442,108 @@ public class FinaleTests
             }
         }
         finally { PluginHost.Log.RemoveRange(logged, PluginHost.Log.Count - logged); }
+    }
+
+    private const string SavageryId = "f8c4fab5-c674-43f8-8ef5-e09047befa92";
+
+    /// <summary>
+    /// The Classic Titan battle: P-C at the finale, the Titan frozen at ShowingAgility, in battle; the native scenario
+    /// loops one wave holding the Savagery unit (a turn-start trigger), and the enemy side has the pattern set.
+    /// </summary>
+    private static HeroManager TitanBattle(Game game)
+    {
+        var savagery = PluginHost.Data<CharacterData>(SavageryId);
+        savagery.name = "TitanSavagery";
+        savagery.health = 30;
+        savagery.isMiniboss = true; // no Chosen variant takes its place in the waves
+        savagery.triggers.Add(new CharacterTriggerData(CharacterTriggerData.Trigger.OnTurnStart,
+            new CardEffectData("CardEffectBuffDamage", null, Team.Type.Heroes)));
+        game.Data.characterDatas.Add(savagery);
+        var finale = game.Data.FindScenarioDataByName("Level9TrueFinalBoss_V2");
+        finale.spawnPattern.isLoopingScenario = true;
+        var group = new SpawnGroupData();
+        group.characterDataContainerList.Add(new SpawnGroupData.CharacterDataContainer { characterData = savagery });
+        var pool = new SpawnGroupPoolData();
+        pool.possibleGroups.Add(group);
+        finale.spawnPattern.spawnGroupWaves.Add(pool);
+        game.Save.SetGameSequence(SaveData.GameSequence.ShowingAgility, false);
+        game.Save.SetGameSequence(SaveData.GameSequence.InBattle, false);
+        var hero = DivinityBattle(game, finale);
+        game.Managers.combatManager = hero.combatManager;
+        hero.combatManager.allGameManagers = game.Managers;
+        return hero;
+    }
+
+    // J-FIN-5: the Savagery unit's turn-start trigger gains the shard loop; each turn it fires adds 5 cycle shards
+    // (once per turn), the HUD shows the cycle's count, and the gain joins the run balance once, at battle end.
+    [Fact]
+    public void TitanSavageryLoopsAddShardsSettledAtBattleEnd()
+    {
+        var game = ClassicRun(shards: 100);
+        using (TitanSetting(enabled: true, more: ", \"classicBossStats\": { \"TitanSavagery\": {} }"))
+        {
+            var hero = TitanBattle(game);
+            T Ui<T>(Transform parent) where T : Component
+            {
+                var item = new GameObject(typeof(T).Name, typeof(RectTransform));
+                if (parent == null) game.Objects.Add(item);
+                else item.transform.SetParent(parent, false);
+                return item.AddComponent<T>();
+            }
+            var hud = Ui<Hud>(null);
+            hud.deckButton = Ui<DeckCountUI>(hud.transform);
+            hud.deckButton.countLabel = Ui<TMPro.TextMeshProUGUI>(hud.deckButton.transform);
+            hud.goldUI = Ui<GoldUI>(hud.transform);
+            hud.Initialize(game.Save);
+            Run(hero.DoSpawning());
+            var savagery = Assert.Single(hero.activeHeroes);
+            var turnStart = savagery.triggers.Single(trigger => trigger.GetTriggerData().GetTrigger() == CharacterTriggerData.Trigger.OnTurnStart);
+            var loop = turnStart.GetEffects(true).Last();
+            Assert.IsType<ClassicTitanShardLoopEffect>(loop.GetCardEffect());
+            Assert.Equal(2, turnStart.GetEffects(true).Count);
+            foreach (int turn in new[] { 1, 1, 2 })
+            {
+                hero.combatManager.turnCount = turn;
+                Run(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
+            }
+            Run(hero.PostAscensionCharacterTriggers());
+            UnityHost.RunFrame();
+            var badge = hud.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Single(label => label.name == "Shard value");
+            Assert.Equal("110/100", badge.text);
+            Assert.Equal(100, DivineRunState.GetShards(game.Save));
+            game.Save.BattleComplete(3, 3);
+            Assert.Equal(110, DivineRunState.GetShards(game.Save));
+            game.Save.SetGameSequence(SaveData.GameSequence.InBattle, false);
+            game.Save.BattleLost(3, 3);
+            Assert.Equal(110, DivineRunState.GetShards(game.Save));
+        }
+    }
+
+    // J-FIN-5 (branches): no loop with shardsPerSavageryLoop 0; a defeat also settles the gain; the loop of a dead
+    // Savagery adds nothing.
+    [Fact]
+    public void TitanSavageryLoopRules()
+    {
+        var game = ClassicRun(shards: 100);
+        using (TitanSetting(enabled: true, loopShards: 0, more: ", \"classicBossStats\": { \"TitanSavagery\": {} }"))
+        {
+            var hero = TitanBattle(game);
+            Run(hero.DoSpawning());
+            Assert.Single(Assert.Single(hero.activeHeroes).triggers.Single().GetEffects(true));
+        }
+        game = ClassicRun(shards: 40);
+        using (TitanSetting(enabled: true, more: ", \"classicBossStats\": { \"TitanSavagery\": {} }"))
+        {
+            var hero = TitanBattle(game);
+            Run(hero.DoSpawning());
+            var savagery = hero.activeHeroes.Single();
+            var loop = savagery.triggers.Single().GetEffects(true).Last();
+            Run(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
+            Run(savagery.Sacrifice(null, false, false, null));
+            hero.combatManager.turnCount = 1;
+            Run(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
+            game.Save.BattleLost(1, 1);
+            Assert.Equal(45, DivineRunState.GetShards(game.Save));
+        }
     }
 }
