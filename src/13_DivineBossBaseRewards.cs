@@ -12,11 +12,12 @@ namespace DivineWar
     internal static class BossBaseStatsSpawnPatch
     {
         /// <summary>
-        /// Only monsters are affected. Current and max health are both set to the effective value.
+        /// Only enemies (the Heroes team) are affected. Current and max health are both set to the
+        /// effective value.
         /// </summary>
         private static void Postfix(CharacterState __instance, CharacterState.CharacterStateSetup setup)
         {
-            if (setup.characterTeam != Team.Type.Monsters ||
+            if (setup.characterTeam != Team.Type.Heroes ||
                 !EnemyBalance.TryGetBaseStats(setup.allGameManagers.GetSaveManager(), setup.characterData, out var stats)) return;
             __instance.SetAttackDamage(stats.Item1);
             __instance.SetHealth(stats.Item2, stats.Item2);
@@ -34,7 +35,7 @@ namespace DivineWar
         private static void Postfix(CharacterData characterData, Team.Type team, float ___percentModification,
             CharacterStatAdjustment __result)
         {
-            if (__result == null || team != Team.Type.Monsters ||
+            if (__result == null || team != Team.Type.Heroes ||
                 !EnemyBalance.TryGetBaseStats(AllGameManagers.Instance?.GetSaveManager(), characterData, out var stats)) return;
             if (__result.attackAdjustment != 0)
                 __result.attackAdjustment = Mathf.CeilToInt(stats.Item1 * ___percentModification) - stats.Item1;

@@ -80,6 +80,7 @@ public class EnemyTests : IDisposable
         scenario.spawnPattern = pattern;
         scenario.difficulty = difficulty;
         var run = ScriptableObject.CreateInstance<RunData>();
+        run.hasTrueFinalBoss = false;
         run.distances.Add(new NodeDistanceData { scenario = scenario });
         if (classic) game.Data.balanceData.runData = run; else game.Data.balanceData.regionRunData = run;
         foreach (var unit in waves.SelectMany(w => w).Where(u => u != null).Distinct())
@@ -301,5 +302,44 @@ public class EnemyTests : IDisposable
         var state = Fight(game, scenario, boss)[0].Single();
         Drain(game.Relics.CharacterAdded(state, null, true));
         Assert.Equal(covenantArmor, state.GetStatusEffectStacks("armor"));
+    }
+
+    // J-ENM-5: Classic boss stats and the Shard Power status: the spawned boss carries the profile base, the shard
+    // growth and an attack relic exactly as the logbook preview shows, plus Shard Power stacks (none at 0 shards).
+    [Theory]
+    [InlineData(40, 19, 142)]
+    [InlineData(0, 18, 135)]
+    public void ClassicBossStatsAndShardPower(int shards, int attack, int health)
+    {
+        Mode(@"{""classicBossStats"":{""BossT1_Big"":{""attack"":12,""health"":150}}}");
+        var game = DivineGame(true, shards);
+        Statuses(game);
+        var boss = Unit("BossT1_Big", 10, 100);
+        boss.isMiniboss = true;
+        var fury = PluginHost.Data<RelicData>("fury");
+        fury.effects.Add(new RelicEffectData
+        {
+            relicEffectClassName = nameof(RelicEffectModifyCharacterAttackOrHealthPercentage),
+            paramSourceTeam = Team.Type.Heroes, paramBool = true, paramFloat = 1.5f,
+        });
+        game.Relics.relicStates.Add(new RelicState(fury));
+        var scenario = Battle(game, true, ScenarioDifficulty.Boss, new CharacterData[] { null });
+
+        var preview = game.Relics.GetEnemyStatAdjustmentsFromAllRelics(boss);
+        var state = Fight(game, scenario, boss)[0].Single();
+        Drain(game.Relics.CharacterAdded(state, null, false));
+        Drain(game.Relics.CharacterAdded(state, null, true));
+
+        Assert.Equal((attack, health), (state.GetAttackDamage(), state.GetMaxHP()));
+        Assert.Equal((attack, health), (boss.GetAttackDamage() + preview.attackAdjustment, boss.GetHealth() + preview.healthAdjustment));
+        const string power = "tch.divinewar.shardpower";
+        Assert.Equal(shards, state.GetStatusEffectStacks(power));
+        if (shards == 0) return;
+        var manager = game.Managers.statusEffectManager;
+        Assert.Equal("PactShards.png", manager.GetStatusEffectDataById(power).GetIcon().texture.name);
+        Assert.Equal("<sprite name=\"PactShards\">", manager.GetTMPSpriteTag(power));
+        Assert.True(StatusEffectManager.TryGetLocalizedName(power, out var name));
+        Assert.Equal("Shard Power", name);
+        Assert.Equal(DivineText.Get("shardStatus.name"), LocalizationManager.Sources[0].GetTermData("DivineWar/Status/ShardPower_CardText").Languages[1]);
     }
 }
