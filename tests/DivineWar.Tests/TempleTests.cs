@@ -1,9 +1,11 @@
 // Issue 9: temple nodes, the service room and essence fusion (J-SVC-1..6).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DivineWar;
+using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -391,5 +393,132 @@ public class TempleTests
 
         Assert.Equal(SaveSlot.RegionMenuResult.DependenciesMissing, result);
         Assert.Equal(DivineText.Format("menu.missingUpgrade", broken.GetCardUpgradeDataId()), SaveSlot.BlockedReason(game.Save));
+    }
+
+    /// <summary>Runs a coroutine and the coroutines it yields to their end.</summary>
+    private static void Drain(IEnumerator routine)
+    {
+        var stack = new Stack<IEnumerator>();
+        stack.Push(routine);
+        while (stack.Count > 0)
+        {
+            if (!stack.Peek().MoveNext()) stack.Pop();
+            else if (stack.Peek().Current is IEnumerator inner) stack.Push(inner);
+        }
+    }
+
+    private static readonly string[] EffectClasses =
+    {
+        "EssenceChompEffect", "EssenceFeedBuffsEffect", "EssenceFeedStatsEffect", "EssenceSummonCardlessEffect",
+        "EssenceSummonDeckUnitEffect", "EssenceSummonSpikedriverEffect", "EssencePostCombatStatsEffect",
+        "EssencePyregelGrowthEffect", "EssenceRandomGraftEffect",
+    };
+
+    // J-SVC-6: an essence entry names each effect class in its ability's effects; the fused unit's ability fires each.
+    [Fact]
+    public void EssenceEffectClassesNamedByDataFireInBattle()
+    {
+        var game = PluginHost.NewGame();
+        RegionRun(game);
+        var deckScreen = DeckScreen(game);
+        var template = PluginHost.Data<CardData>("ability-hydra");
+        template.isUnitAbility = true;
+        foreach (var _ in EffectClasses) template.effects.Add(new CardEffectData());
+        var statsTemplate = PluginHost.Data<CardUpgradeData>("upgrade-feed-template");
+        var spike = Unit(game, "spike-minion", 1, 1);
+        var gear = PluginHost.Data<CardData>("card-gear");
+        game.Data.cardDatas.AddRange(new[] { template, gear });
+        game.Data.cardUpgradeDatas.Add(statsTemplate);
+        var donor = AddToDeck(game, Unit(game, "unit-alpha", 10, 20));
+        var recipient = AddToDeck(game, Unit(game, "unit-beta", 4, 6));
+        var extra = new[]
+        {
+            "\"amount\":2", "", "\"upgradeId\":\"upgrade-feed-template\"", "\"characterId\":\"unit-beta\"", "",
+            "\"cardId\":\"card-spike-minion\"", "\"amount\":2,\"additionalAmount\":3", "", "\"poolCardIds\":[\"card-gear\"]",
+        };
+        string effects = string.Join(",", EffectClasses.Select((name, i) =>
+            "{\"index\":" + i + ",\"effect\":\"DivineWar." + name + ", DivineWar\"" + (extra[i].Length > 0 ? "," + extra[i] : "") + "}"));
+        string config = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "config");
+        string file = Path.Combine(config, "essences.reviewed.jsonc");
+        Directory.CreateDirectory(config);
+        File.WriteAllText(file, "// reviewed essences\n{\"schema\":\"divine-essence-1\",\"entries\":[{\"cardId\":\"card-unit-alpha\"," +
+            "\"characterId\":\"unit-alpha\",\"reviewed\":true,\"nativeMechanics\":false,\"bonusAttack\":1,\"bonusHealth\":2," +
+            "\"abilityTemplateId\":\"ability-hydra\",\"abilityEffects\":[" + effects + "]}]}");
+        var entries = (IDictionary)AccessTools.Field(typeof(EssenceCatalog), "entries").GetValue(Plugin.Essences);
+        try
+        {
+            Plugin.Essences.LoadAdjacentConfig();
+            Assert.True(PluginHost.Logged("Loaded 1 essence definitions."));
+            Fuse(game, deckScreen, donor, recipient);
+            var upgrade = Assert.Single(recipient.GetCardStateModifiers().GetCardUpgrades()).GetCardUpgradeData();
+            var ability = upgrade.GetUnitAbilityUpgrade();
+            Assert.StartsWith("tch.divinewar.essence.ability.v1|", ability.GetID());
+            Assert.Same(ability, game.Data.FindCardData(ability.GetID()));
+
+            // A battle: one floor with room for summons, the fused unit, a victim and a feeder.
+            var managers = game.Managers;
+            var room = game.Add<RoomState>();
+            for (int i = 0; i < 8; i++) room.spawnPoints.Add(new SpawnPoint { roomOwner = room, team = Team.Type.Monsters });
+            var combat = managers.combatManager = new CombatManager { allGameManagers = managers };
+            var rooms = managers.roomManager = new RoomManager { rooms = { room }, roomUI = game.Add<RoomUI>() };
+            var monsters = managers.monsterManager = new MonsterManager { allGameManagers = managers, saveManager = game.Save, roomManager = rooms };
+            managers.statusEffectManager = new StatusEffectManager();
+            managers.statusEffectManager.allStatusEffectsData.statusEffectDatas.Add(
+                new StatusEffectData { statusId = "armor", displayCategory = StatusEffectData.DisplayCategory.Positive });
+            managers.cardManager = new CardManager { saveManager = game.Save, relicManager = game.Relics };
+            CharacterState Spawn(CardData card, CardState spawner)
+            {
+                Drain(monsters.CreateMonsterState(card.spawnCharacterData, spawner, 0, null, SpawnMode.Summoned, null, null,
+                    false, null, null, null, false, null, false, null));
+                return monsters.activeMonsters.Last();
+            }
+            var unit = Spawn(recipient.cardData, recipient);
+            unit.characterUI = game.Add<CharacterUI>();
+            var victim = Spawn(donor.cardData, null);
+            var feeder = Spawn(donor.cardData, null);
+            unit.lastFeederCharacter = feeder;
+            unit.AddStatusEffect("armor", 3, null);
+            feeder.AddStatusEffect("pyregel", 4, null);
+
+            var abilityCard = new CardState(ability, game.Save, false, false);
+            var fired = new List<string>();
+            foreach (var effect in abilityCard.GetEffectStates())
+            {
+                string name = effect.GetCardEffect()?.GetType().Name;
+                fired.Add(name);
+                var parameters = new CardEffectParams { selfTarget = unit, playedCard = abilityCard };
+                parameters.targets.Add(name == "EssenceChompEffect" ? victim : feeder);
+                Drain(combat.FireCardEffectInternal(effect, parameters, () => throw new InvalidOperationException(name + " failed its test")));
+            }
+            Assert.Equal(EffectClasses, fired);
+
+            // Chomp: the victim is eaten, the popup shows, and two feedings fire.
+            Assert.False(victim.IsAlive);
+            Assert.Contains(DivineText.ForLanguage("essence.chomp.cast", DivineText.CurrentLanguage), unit.notifications);
+            Assert.Equal(2, combat.firedTriggers.Count(t => t.character == unit && t.trigger == CharacterTriggerData.Trigger.Feeding));
+            Assert.Equal(2, combat.appliedCardTriggers.Count(t => t == CardTriggerType.EnemyConsumed));
+            // Feed buffs and feed stats reach the feeder.
+            Assert.Equal(3, feeder.GetStatusEffectStacks("armor"));
+            var fed = Assert.Single(feeder.appliedUpgrades);
+            Assert.Equal((4, 6), (fed.GetAttackDamage(), fed.GetAdditionalHP()));
+            // Three summons: the cardless one, a deck unit and the spike minion.
+            var summoned = monsters.activeMonsters.Skip(3).ToList();
+            Assert.Equal(new[] { "unit-beta", "unit-beta", "spike-minion" }, summoned.Select(c => c.GetSourceCharacterData().GetID()));
+            Assert.Null(summoned[0].GetSpawnerCard());
+            Assert.NotSame(recipient, summoned[1].GetSpawnerCard());
+            // Post-combat stats (+2/+3) and pyregel growth (+4) on the unit; the stats stay on its card.
+            Assert.Equal(6, unit.attackBuff);
+            Assert.Equal(new[] { 2, 4 }, recipient.GetTemporaryCardStateModifiers().GetAdditionalDamage());
+            Assert.Equal(new[] { 3 }, recipient.GetTemporaryCardStateModifiers().GetAdditionalHP());
+            // Random graft: the pool's one card is grafted on the unit's card and equipped.
+            Assert.Equal("card-gear", recipient.GetCardStateModifiers().GraftedEquipmentCardState.GetCardDataID());
+            Assert.Equal("card-gear", Assert.Single(unit.equipment).GetCardDataID());
+        }
+        finally
+        {
+            File.Delete(file);
+            entries.Clear();
+            Plugin.Essences.LoadAdjacentConfig();
+        }
     }
 }
