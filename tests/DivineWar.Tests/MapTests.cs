@@ -219,4 +219,77 @@ public class MapTests
         Assert.Contains(game.Save.loadedRegionMutatorRewards, reward => reward.id.rewardGiverID == "MutatorReward6" && reward.relicDataID == "MutatorA");
         Assert.DoesNotContain(data.pregeneratedRelicRewards, reward => reward.id.rewardGiverID == "MutatorReward8");
     }
+
+    static MapSection MapSection(Transform map, string name, int sharedSlots = 2)
+    {
+        var section = Ui<MapSection>(name, map);
+        MapNodeUI Slot(string slot, float x, float y)
+        {
+            var node = Ui<MapNodeUI>(slot, section.transform);
+            ((RectTransform)node.transform).anchoredPosition = new Vector2(x, y);
+            return node;
+        }
+        for (int i = 0; i < sharedSlots; i++) section.sharedMapNodes.Add(Slot("Shared " + i, 200 * i, 0));
+        section.pactMapNodes.Add(Slot("Pact", 100, 300));
+        for (int i = 0; i < 3; i++)
+        {
+            section.leftMapNodes.Add(Slot("Left " + i, -300, -200 * i));
+            section.rightMapNodes.Add(Slot("Right " + i, 500, -200 * i));
+        }
+        return section;
+    }
+
+    // J-REG-3: map sections of a Divine region run lay the extra artifact merchant's row out as a column on native
+    // plates (with the overlay's own plates stripped), and other three-shared-node rows as a shared-node template.
+    [Fact]
+    public void RegionMapNodeLayoutAndPlates()
+    {
+        var game = PluginHost.NewGame();
+        RegionData(game);
+        var overlayTexture = new Texture2D(16, 32) { name = "SoulSaviorMap_Overlays" };
+        var plateSource = new Texture2D(40, 40) { name = "SoulSaviorMap_Limbo_Overlay" };
+        plateSource.SetPixels(Enumerable.Repeat(Color.white, 1600).ToArray());
+        WithModeFile("{\"extraArtifactMerchantFromEntry\":1}", () =>
+        {
+            StartRegion(game, 4242);
+            game.State.MoveRegionRunToRegion(0);
+            var map = new GameObject("Map", typeof(RectTransform));
+            game.Objects.Add(map);
+            var before = MapSection(map.transform, "Section 1");
+            var overlay = Ui<Image>("Overlay", before.transform);
+            overlay.material = new Material(Shader.Find("CardEffects"));
+            overlay.material.SetTexture("_Layer2Tex", overlayTexture);
+            overlay.gameObject.AddComponent<AnimateCardEffects>();
+            var column = MapSection(map.transform, "Section 2");
+            var template = MapSection(map.transform, "Section 3");
+            var narrow = MapSection(map.transform, "Section 4", 1);
+
+            column.Initialize(2, game.Managers, null);
+            column.Initialize(2, game.Managers, null);
+            template.Initialize(3, game.Managers, null);
+            narrow.Initialize(4, game.Managers, null);
+            UnityHost.RunFrames(2);
+
+            Assert.True(PluginHost.Logged("Divine fixed-shop shared column: distance=2"));
+            Assert.True(PluginHost.Logged("Fixed-shop background overlays: 1"));
+            Assert.True(PluginHost.Logged("Reused native map plate: SoulSaviorMap_Limbo_Overlay"));
+            Assert.True(PluginHost.Logged("Divine shared-node template: distance=3"));
+            Assert.Equal(new[] { new Vector2(100, -120), new Vector2(100, 0), new Vector2(100, 120) },
+                column.sharedMapNodes.Select(node => ((RectTransform)node.transform).anchoredPosition));
+            Assert.Empty(column.pactMapNodes);
+            foreach (var node in column.sharedMapNodes)
+            {
+                var plate = Assert.Single(node.GetComponentsInChildren<Image>(true), image => image.name.StartsWith("Divine"));
+                Assert.Equal(0, plate.transform.GetSiblingIndex());
+                Assert.Equal("Divine native map plate", plate.sprite.name);
+            }
+            Assert.Equal("Divine shared plates removed", overlay.material.GetTexture("_Layer2Tex").name);
+            Assert.True(template.sharedMapNodes[2].transform.Find("Divine shared node base").gameObject.activeSelf);
+            // A section with one shared slot keeps the native layout.
+            Assert.Single(narrow.pactMapNodes);
+            Assert.Single(narrow.sharedMapNodes);
+        });
+        UnityEngine.Object.Destroy(overlayTexture);
+        UnityEngine.Object.Destroy(plateSource);
+    }
 }
