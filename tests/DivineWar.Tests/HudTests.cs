@@ -130,6 +130,8 @@ public class HudTests
         var logged = PluginHost.Log.Count;
         var shipped = File.Exists(png);
         if (shipped) File.Move(png, png + ".test");
+        // A shipped icon may already sit in the cache from an earlier test.
+        Static(typeof(DivineTextIcons), "shardOnly").SetValue(null);
         try
         {
             tooltip.Set(DivineText.Get("shards.title"), "5 " + DivineTextIcons.ShardTag, false);
