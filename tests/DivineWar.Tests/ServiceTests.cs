@@ -474,4 +474,110 @@ public class ServiceTests
         Assert.True(PluginHost.Logged("Spell fusion committed: spell-fire + spell-ice"));
         Assert.Equal(DivineText.Get("common.used"), Text(map, "Central synthesis service", "Service name"));
     }
+
+    private static CharacterState Enemy(Game game, string id, int health, bool boss = false)
+    {
+        var data = PluginHost.Data<CharacterData>(id);
+        data.health = health;
+        data.isMiniboss = boss;
+        var character = game.Add<CharacterState>(id);
+        character.InitialSetup(new CharacterState.CharacterStateSetup
+            { characterData = data, characterTeam = Team.Type.Heroes, allGameManagers = game.Managers });
+        return character;
+    }
+
+    /// <summary>
+    /// Plays card at pick: each of its effects is fired through the combat manager in turn against the candidates,
+    /// in one coroutine (as the game runs a card). Returns the controller and, per effect, the damage the candidates took.
+    /// </summary>
+    private static (CoroutineController Run, List<int> Hits) Play(CombatManager combat, CardState card, CharacterState pick,
+        params CharacterState[] candidates)
+    {
+        var hits = new List<int>();
+        var parameters = new CardEffectParams { playedCard = card, overrideTargetCharacter = pick };
+        System.Collections.IEnumerator Routine()
+        {
+            foreach (var effect in card.GetEffectStates().ToList())
+            {
+                parameters.targets.Clear();
+                parameters.targets.AddRange(candidates);
+                var before = candidates.Sum(x => x.GetHP());
+                yield return combat.FireCardEffectInternal(effect, parameters, () => { });
+                hits.Add(before - candidates.Sum(x => x.GetHP()));
+            }
+        }
+        var run = new CoroutineController(Routine());
+        run.RunToCompletion(20);
+        return (run, hits);
+    }
+
+    // J-SVC-8: a spell fused from two damage spells (one adding Fragile, one scaling its damage and duplicating a hand
+    // card) with spellStitchCanAffectBosses=false: the title combines the sources, the text lists the statuses blocked
+    // on bosses, the boss can't be targeted, the scaling trait raises only its own fragment's damage, and leaving the
+    // battle ends the open hand selection.
+    [Fact]
+    public void FusedSpellPlaysWithBossRestrictionsAndPerFragmentScaling()
+    {
+        var game = Divine();
+        var bosses = Plugin.Settings.spellStitchCanAffectBosses;
+        Plugin.Settings.spellStitchCanAffectBosses = false;
+        try
+        {
+            var (map, deck) = Screens(game);
+            FusionTemplate(game);
+            var fire = AddToDeck(game, Spell(game, "spell-fire", "Fire Bolt", Effect("CardEffectDamage", 5),
+                Effect("CardEffectAddStatusEffect", 0, new StatusEffectStackData { statusId = "fragile", count = 2 })));
+            var iceData = Spell(game, "spell-ice", "Ice Lance", Effect("CardEffectDamage", 3), Effect("CardEffectDuplicateCardInHand", 0));
+            iceData.traits.Add(new CardTraitData { traitStateName = nameof(CardTraitScalingAddDamage), paramInt = 4 });
+            var ice = AddToDeck(game, iceData);
+            var fused = Stitch(game, map, deck, fire, ice, new RewardState.Location(1, 0, 0));
+
+            Assert.Equal("Fire Lance", fused.GetTitle());
+            var blocked = string.Join(DivineText.Get("common.listSeparator"), DivineText.Get("spell.fragile"), DivineText.Get("spell.burnout"));
+            Assert.EndsWith(DivineText.Format("spell.bossRestriction", blocked), fused.GetCardText(null, game.Save, true));
+            Assert.DoesNotContain(DivineText.Format("spell.bossRestriction", blocked), ice.GetCardText(null, game.Save, true));
+
+            var combat = game.Managers.combatManager = new CombatManager { allGameManagers = game.Managers };
+            var hand = game.Add<HandUI>();
+            hand.selectionBehaviour = new CardSelectionBehaviour();
+            var cards = game.Managers.cardManager = hand.cardManager =
+                new CardManager { handUI = hand, saveManager = game.Save, relicManager = game.Relics };
+            var spare = new CardState(Card(game, "spell-spare", CardType.Spell), game.Save, false, false);
+            cards.handCards.Add(spare);
+            var boss = Enemy(game, "boss", 50, boss: true);
+            var grunt = Enemy(game, "grunt", 50);
+
+            // At the boss: no fragment reaches it; the duplicate's hand pick still works.
+            var (run, hits) = Play(combat, fused, boss, boss, grunt);
+            Assert.True(combat.AllowHandUiInputOutsidePlayerActionPhase);
+            new CoroutineController(hand.ChooseCard(spare)).RunToCompletion();
+            run.RunToCompletion(20);
+            Assert.True(run.IsDone);
+            Assert.Equal(new[] { 0, 0, 0, 0, 0 }, hits);
+            Assert.Equal(50, boss.GetHP());
+            Assert.False(boss.HasStatusEffect("fragile"));
+            Assert.Equal(2, cards.GetHand().Count);
+
+            // At the grunt: Fire deals its own 5, Ice 3 + its trait's 4; Fragile lands (traced when testing is on); the
+            // duplicate's hand pick stays open.
+            Plugin.Settings.enableServiceTesting = true;
+            (run, hits) = Play(combat, fused, grunt, boss, grunt);
+            Plugin.Settings.enableServiceTesting = false;
+            Assert.Equal(new[] { 0, 5, 0, 7 }, hits);
+            Assert.False(run.IsDone);
+            Assert.Equal(2, grunt.GetStatusEffectStacks("fragile"));
+            Assert.True(PluginHost.Logged("Fusion status applied: fragile base=2 before=0 after=2"));
+
+            // Leaving the battle while its hand pick is open ends it: hand input is given back, a late pick does nothing.
+            game.State.LeaveGame();
+            Assert.False(combat.AllowHandUiInputOutsidePlayerActionPhase);
+            new CoroutineController(hand.ChooseCard(spare)).RunToCompletion();
+            Assert.Equal(2, cards.GetHand().Count);
+        }
+        finally
+        {
+            Plugin.Settings.spellStitchCanAffectBosses = bosses;
+            Plugin.Settings.enableServiceTesting = false;
+        }
+    }
 }

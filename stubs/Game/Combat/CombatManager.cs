@@ -1,4 +1,4 @@
-// Stand-in for the game's CombatManager: the battle's turn count, phases, damage and queued triggers.
+// Stand-in for the game's CombatManager: the battle's turn count, phases, damage (with the played card's traits), firing a card effect (collect targets, test, apply) and queued triggers.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -55,6 +55,20 @@ public class CombatManager
 
     public IEnumerator ApplyDamageToTarget(int damage, CharacterState target, ApplyDamageToTargetParameters parameters)
     {
+        if (parameters?.playedCard != null)
+        {
+            foreach (CardTraitState trait in parameters.playedCard.GetTraitStates())
+            {
+                damage = trait.OnApplyingDamage(new CardTraitState.ApplyingDamageParameters
+                {
+                    damage = damage,
+                    damageSourceCard = parameters.playedCard,
+                    targetCharacter = target,
+                    attacker = parameters.selfTarget,
+                    damageType = parameters.damageType,
+                }, allGameManagers);
+            }
+        }
         if (target != null && target.IsAlive && damage > 0)
         {
             target.SetHealth(Math.Max(0, target.GetHP() - damage), target.GetMaxHP());
@@ -70,12 +84,13 @@ public class CombatManager
         {
             return Completed();
         }
+        TargetHelper.CollectTargets(cardEffectState, cardEffectParams, allGameManagers, false);
         if (!effect.TestEffect(cardEffectState, cardEffectParams, allGameManagers))
         {
             effectsFailedAction?.Invoke();
             return Completed();
         }
-        return effect.ApplyEffect(cardEffectState, cardEffectParams, allGameManagers, allGameManagers);
+        return GameEffectHelper.ApplyEffect(cardEffectState, cardEffectParams, allGameManagers, allGameManagers);
     }
 
     public void Cheat_QueueEffectOnCharacter(CardEffectState effect, CharacterState target, CardState playedCard)
