@@ -24,16 +24,16 @@ internal static class ClassicShardPower
         internal bool Boss;
     }
 
-    /// <summary>Applies the initial classic power to monster spawns that are not tracked yet.</summary>
+    /// <summary>Applies the initial classic power to enemy spawns that are not tracked yet.</summary>
     [HarmonyPatch(typeof(CharacterState), "OnSpawn")]
     private static class TrackOtherEnemySpawns
     {
         private static void Prefix(CharacterState __instance, SaveManager ___saveManager)
         {
-            // Only live monsters with no snapshot yet, outside preview and in a run with a titan
+            // Only live enemies (Heroes) with no snapshot yet, outside preview and in a run with a titan
             // cycle.
             if (ClassicTitanCycles.Current(___saveManager) == null || ___saveManager.PreviewMode ||
-                __instance.GetTeamType() != Team.Type.Monsters || !__instance.IsAlive ||
+                __instance.GetTeamType() != Team.Type.Heroes || !__instance.IsAlive ||
                 Powers.TryGetValue(__instance, out _)) return;
             var data = __instance.GetSourceCharacterData();
             if (data == null) return;

@@ -62,8 +62,14 @@ public class EnemyTests : IDisposable
         return unit;
     }
 
-    /// <summary>The battle at distance 0: one wave per array, registered in the run data and the game data.</summary>
+    /// <summary>
+    /// The battle at distance 0: one wave per array (null: the boss), registered in the run data and the game data;
+    /// with titan, the native looping finale scenario at the run's last distance.
+    /// </summary>
     private static ScenarioData Battle(Game game, bool classic, ScenarioDifficulty difficulty, params CharacterData[][] waves)
+        => Battle(game, classic, difficulty, false, waves);
+
+    private static ScenarioData Battle(Game game, bool classic, ScenarioDifficulty difficulty, bool titan, params CharacterData[][] waves)
     {
         var pattern = new SpawnPatternData();
         foreach (var wave in waves)
@@ -76,11 +82,12 @@ public class EnemyTests : IDisposable
             pool.possibleGroups.Add(group);
             pattern.spawnGroupWaves.Add(pool);
         }
-        var scenario = PluginHost.Data<ScenarioData>("scenario-1");
+        var scenario = PluginHost.Data<ScenarioData>(titan ? ClassicDivineFinale.NativeScenarioId : "scenario-1");
         scenario.spawnPattern = pattern;
+        pattern.isLoopingScenario = titan;
         scenario.difficulty = difficulty;
         var run = ScriptableObject.CreateInstance<RunData>();
-        run.hasTrueFinalBoss = false;
+        run.hasTrueFinalBoss = titan;
         run.distances.Add(new NodeDistanceData { scenario = scenario });
         if (classic) game.Data.balanceData.runData = run; else game.Data.balanceData.regionRunData = run;
         foreach (var unit in waves.SelectMany(w => w).Where(u => u != null).Distinct())
@@ -341,5 +348,21 @@ public class EnemyTests : IDisposable
         Assert.True(StatusEffectManager.TryGetLocalizedName(power, out var name));
         Assert.Equal("Shard Power", name);
         Assert.Equal(DivineText.Get("shardStatus.name"), LocalizationManager.Sources[0].GetTermData("DivineWar/Status/ShardPower_CardText").Languages[1]);
+    }
+
+    // J-ENM-5: in a Classic Titan cycle, an enemy that spawns outside the covenant pass still gets its Shard Power.
+    [Fact]
+    public void TitanCycleSpawnGetsShardPower()
+    {
+        var game = DivineGame(true, 30);
+        Statuses(game);
+        var boss = Unit("BossT1_Big", 10, 100);
+        boss.isMiniboss = true;
+        var scenario = Battle(game, true, ScenarioDifficulty.Boss, true, new CharacterData[] { null });
+
+        var state = Fight(game, scenario, boss)[0].Single();
+
+        Assert.Equal(30, state.GetStatusEffectStacks("tch.divinewar.shardpower"));
+        Assert.Equal(11, state.GetAttackDamage());
     }
 }
