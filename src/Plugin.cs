@@ -106,8 +106,8 @@ namespace DivineWar
             var scroll = Plugin.Field<ScrollRect>(__instance, "scrollRect");
             if (sections == null || scroll == null) return;
             // This is the inverse of the scroll formula. With 10 sections, 0.571 gives round(0.429
-            // × 7) = 3.
-            var focus = Mathf.RoundToInt((1 - scroll.verticalNormalizedPosition) * (sections.Count - 3));
+            // × 7) = 3. Max(1, …) matches the guard of the scroll formula.
+            var focus = Mathf.RoundToInt((1 - scroll.verticalNormalizedPosition) * Math.Max(1, sections.Count - 3));
             AccessTools.Field(typeof(MinimapScreen), "focusedSectionIndex").SetValue(__instance, focus);
         }
     }

@@ -292,4 +292,96 @@ public class MapTests
         UnityEngine.Object.Destroy(overlayTexture);
         UnityEngine.Object.Destroy(plateSource);
     }
+
+    static MinimapScreen Minimap(Game game, int rows)
+    {
+        var screen = new GameObject("Minimap", typeof(RectTransform)).AddComponent<MinimapScreen>();
+        game.Objects.Add(screen.gameObject);
+        screen.scrollRect = Ui<ScrollRect>("Scroll", screen.transform);
+        screen.playerMarker = Ui("Player", screen.transform).transform;
+        screen.mapDisplayData = ScriptableObject.CreateInstance<MapDisplayData>();
+        for (int i = 0; i < rows; i++)
+        {
+            var section = Ui<MinimapSection>("Section " + i, screen.scrollRect.transform);
+            var label = Ui("Label", Ui("Title group", section.transform).transform);
+            Ui("Bg", label.transform);
+            section.sectionNameLabel = Ui<TMPro.TextMeshProUGUI>("Title", label.transform);
+            section.sectionNumberLabel = Ui<TMPro.TextMeshProUGUI>("Number", section.transform);
+            section.splitTrack = Ui("Split", section.transform);
+            section.singleTrack = Ui("Single", section.transform);
+            section.finalTrack = Ui("Final", section.transform);
+            section.bottomBorder = Ui("Border", section.transform);
+            section.leftNodeLayout = Ui<VerticalLayoutGroup>("Left", section.transform);
+            section.rightNodeLayout = Ui<VerticalLayoutGroup>("Right", section.transform);
+            section.centerNode = Ui<MinimapNodeMarker>("Center", section.transform);
+            section.pactNode = Ui<MinimapNodeMarker>("Pact", section.transform);
+            section.battleNode = Ui<MinimapBattleNode>("Battle", section.transform);
+            section.battleNode.battleIcon = Ui<Image>("Battle icon", section.battleNode.transform);
+            section.battleNode.bossIcon = Ui<Image>("Boss icon", section.battleNode.transform);
+            section.battleNode.tooltipProvider = section.battleNode.gameObject.AddComponent<TooltipProviderComponent>();
+            section.battleAnchor = Ui("Battle anchor", section.transform).transform;
+            section.centerAnchor = Ui("Center anchor", section.transform).transform;
+            section.leftAnchor = Ui("Left anchor", section.transform).transform;
+            section.rightAnchor = Ui("Right anchor", section.transform).transform;
+            // The native region minimap has fewer rows than sections.
+            if (i < 6) screen.mapDisplayData.sectionDisplayData.Add(new MapDisplayData.SectionDisplayData { sectionNameKey = "Native" + i });
+        }
+        return screen;
+    }
+
+    static string Title(MinimapScreen screen, int row) => screen.sections[row].sectionNameLabel.text;
+
+    // J-REG-4: the minimap of a Divine region run shows ten rows (start, eight region halves, final boss); a visited
+    // region shows its own nodes, an unvisited one "？" and hidden shared stops; the HUD shows the minimap button.
+    [Fact]
+    public void RegionMinimapRelayout()
+    {
+        var game = PluginHost.NewGame();
+        RegionData(game);
+        StartRegion(game, 99);
+        game.State.MoveRegionRunToRegion(2);
+        var hud = game.Add<Hud>();
+        hud.minimapButtonRoot = Ui("Minimap button", hud.transform);
+        hud.minimapButtonRoot.SetActive(false);
+        hud.RefreshBossTargetUIs();
+        Assert.True(hud.minimapButtonRoot.activeSelf);
+
+        var screen = Minimap(game, 10);
+        screen.PreloadingInitialize(game.Save);
+        screen.SetScreenActive(true);
+        UnityHost.RunFrame();
+
+        Assert.Equal(10, screen.mapDisplayData.DisplayData.Count);
+        Assert.Equal(DivineText.Get("map.start"), Title(screen, 0));
+        Assert.Equal(DivineText.Format("map.regionNumber", 3), Title(screen, 1));
+        Assert.Equal(new[] { "", "？", "", "？", "", "？", "" }, Enumerable.Range(2, 7).Select(row => Title(screen, row)));
+        Assert.Equal(DivineText.Get("map.finalBoss"), Title(screen, 9));
+        Assert.Equal(Enumerable.Range(1, 10).Select(n => n.ToString()), screen.sections.Select(section => section.sectionNumberLabel.text));
+        Assert.Equal(Enumerable.Range(0, 10), screen.sections.Select(section => section.transform.GetSiblingIndex()));
+        for (int row = 0; row < 9; row++) Assert.NotNull(screen.sections[row].transform.Find("Divine boundary lines"));
+        // Row 1 (visited region 2) shows its planned temple; row 3 (unvisited) hides its shared stop.
+        var visitedStop = screen.sections[1].transform.Find("Divine shared markers/Shared 0");
+        Assert.Same(Branch(game.Save, 5, 0)[0].GetMinimapIcon(), visitedStop.GetComponent<Image>().sprite);
+        var hiddenStop = screen.sections[3].transform.Find("Divine shared markers/Shared 0");
+        Assert.Equal("？", hiddenStop.GetComponent<TooltipProviderComponent>().title);
+        Assert.Equal("?", hiddenStop.Find("Unknown marker").GetComponent<TMPro.TextMeshProUGUI>().text);
+        Assert.Equal(2, screen.sections[1].leftNodeMarkers.Count); // entry 1, pre-boss: a shop and a banner per side
+        Assert.True(screen.playerMarker.IsChildOf(screen.sections[0].transform));
+        Assert.Equal(1f, screen.scrollRect.verticalNormalizedPosition);
+    }
+
+    // C13: the manual-scroll focus is the inverse of ScrollToSection's formula, guarded for fewer than four rows.
+    [Theory]
+    [InlineData(10, 0.571f, 3)]
+    [InlineData(2, 0f, 1)]
+    public void MinimapManualScrollFocus(int rows, float position, int focus)
+    {
+        var game = PluginHost.NewGame();
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineRegion, RunType.RunRegion, (_, _) => { });
+        var screen = Minimap(game, rows);
+        screen.sections.AddRange(screen.GetComponentsInChildren<MinimapSection>(true));
+        screen.scrollRect.verticalNormalizedPosition = position;
+        screen.HandleManualScroll();
+        Assert.Equal(focus, screen.focusedSectionIndex);
+    }
 }
