@@ -28,6 +28,7 @@ public class EnemyTests : IDisposable
     public void Dispose()
     {
         LocalizationManager.Sources = sources;
+        SubtypeManager.subtypes.RemoveAll(subtype => subtype != null && subtype.GetID() == "enemy-tests-boss");
         if (File.Exists(ModePath)) { File.Delete(ModePath); Plugin.Settings = ModeSettings.Load(); }
     }
 
@@ -364,5 +365,59 @@ public class EnemyTests : IDisposable
 
         Assert.Equal(30, state.GetStatusEffectStacks("tch.divinewar.shardpower"));
         Assert.Equal(11, state.GetAttackDamage());
+    }
+
+    /// <summary>A Region boss: a unit with the boss subtype (registered for this test).</summary>
+    private static CharacterData RegionBoss(string key, int attack, int health)
+    {
+        if (SubtypeManager.GetSubtypeData("SubtypesData_Boss") == null)
+        {
+            var subtype = PluginHost.Data<SubtypeData>("enemy-tests-boss");
+            subtype.key = "SubtypesData_Boss";
+            SubtypeManager.subtypes.Add(subtype);
+        }
+        var boss = Unit(key, attack, health);
+        boss.subtypeKeys.Add("SubtypesData_Boss");
+        return boss;
+    }
+
+    private static RelicState Relic(string key, Type effect, int amount)
+    {
+        var relic = PluginHost.Data<RelicData>(key);
+        relic.name = key;
+        relic.effects.Add(new RelicEffectData { relicEffectClassName = effect.Name, paramSourceTeam = Team.Type.Heroes, paramInt = amount });
+        return new RelicState(relic);
+    }
+
+    // J-ENM-6: Region enemy balance: the native run-distance and (when switched off) difficulty-tier relic bonuses are
+    // suppressed, enemies get the mod's shard-tier or pact-shard bonus and the boss progression, and the boss its
+    // pact-shard statuses; the preview shows the same stats.
+    [Theory]
+    [InlineData(false, 4, 12, 17, 156, 0)]
+    [InlineData(true, 2, 6, 17, 170, 4)]
+    public void RegionEnemyBalance(bool pact, int gruntAttack, int gruntHealth, int bossAttack, int bossHealth, int armor)
+    {
+        Mode(@"{""enemyBalance"":{""useNativeDifficultyBonuses"":false,""bossProgression"":[{""fromBattle"":1,""attack"":5,""health"":50}],
+            ""pactShards"":{""enabled"":" + (pact ? "true" : "false") + @",""bossUpgrades"":[{""shards"":25,""repeat"":true,""attack"":1,""health"":10,""status"":""armor"",""stacks"":2}]}}}");
+        var game = DivineGame(false, 50);
+        Statuses(game, "armor");
+        game.Relics.relicStates.Add(Relic("SoulSavior_RunDistance1", typeof(RelicEffectModifyCharacterAttackDamage), 2));
+        game.Relics.relicStates.Add(Relic("SoulSavior_RunDistance2", typeof(RelicEffectModifyCharacterMaxHealth), 40));
+        game.Relics.relicStates.Add(Relic("SoulSavior_DifficultyTier2", typeof(RelicEffectModifyCharacterAttackDamage), 3));
+        game.Relics.relicStates.Add(Relic("OtherRelic", typeof(RelicEffectModifyCharacterAttackDamage), 1));
+        var grunt = Unit("HordeT1_Grunt", 2, 6);
+        var boss = RegionBoss("BossT1_Big", 10, 100);
+        var scenario = Battle(game, false, ScenarioDifficulty.Boss, new[] { grunt }, new CharacterData[] { null });
+
+        var previews = new[] { grunt, boss }.Select(unit => game.Relics.GetEnemyStatAdjustmentsFromAllRelics(unit)).ToList();
+        var units = Fight(game, scenario, boss).SelectMany(w => w).ToList();
+        foreach (var unit in units) Drain(game.Relics.CharacterAdded(unit, null, false));
+
+        Assert.Equal(new[] { (gruntAttack + 1, gruntHealth), (bossAttack + 1, bossHealth) },
+            units.Select(unit => (unit.GetAttackDamage(), unit.GetMaxHP())));
+        Assert.Equal(new[] { (gruntAttack + 1, gruntHealth), (bossAttack + 1, bossHealth) },
+            new[] { grunt, boss }.Select((unit, i) => (unit.GetAttackDamage() + previews[i].attackAdjustment, unit.GetHealth() + previews[i].healthAdjustment)));
+        Assert.Equal(armor, units[1].GetStatusEffectStacks("armor"));
+        Assert.Equal(0, units[0].GetStatusEffectStacks("armor"));
     }
 }
