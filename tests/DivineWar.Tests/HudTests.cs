@@ -59,6 +59,41 @@ public class HudTests
     /// <summary>The plugin's private static <paramref name="name"/> of <paramref name="type"/>.</summary>
     static HarmonyLib.Traverse Static(System.Type type, string name) => HarmonyLib.Traverse.Create(type).Field(name);
 
+    static readonly string ModeFile = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "config", "mode.jsonc");
+
+    /// <summary>Runs <paramref name="body"/> with the plugin's settings loaded from a mode.jsonc holding <paramref name="json"/>.</summary>
+    static void WithMode(string json, System.Action body)
+    {
+        var saved = Plugin.Settings;
+        Directory.CreateDirectory(Path.GetDirectoryName(ModeFile));
+        File.WriteAllText(ModeFile, json);
+        try
+        {
+            Plugin.Settings = ModeSettings.Load();
+            body();
+        }
+        finally
+        {
+            File.Delete(ModeFile);
+            Plugin.Settings = saved;
+        }
+    }
+
+    /// <summary>Runs <paramref name="body"/> with one game language source (en, zh-CN) for the game's own text lookups.</summary>
+    static void WithLanguageSource(System.Action body)
+    {
+        var sources = I2.Loc.LocalizationManager.Sources;
+        var source = new I2.Loc.LanguageSourceData();
+        source.mLanguages.Add(new I2.Loc.LanguageData { Code = "en" });
+        source.mLanguages.Add(new I2.Loc.LanguageData { Code = "zh-CN" });
+        I2.Loc.LocalizationManager.Sources = new List<I2.Loc.LanguageSourceData> { source };
+        try { body(); }
+        finally { I2.Loc.LocalizationManager.Sources = sources; }
+    }
+
+    static void Press(GameObject root, string label) =>
+        Tree(root).Single(item => item.name == "Button" && Text(item, "Label") == label).GetComponent<Button>().onClick.Invoke();
+
     static GameObject Named(GameObject root, string name) => Tree(root).FirstOrDefault(item => item.name == name);
 
     // J-UI-1: on a P-R run the Hud.Initialize postfix adds the shard badge with count/threshold, icon and tooltip.
@@ -320,4 +355,67 @@ public class HudTests
                 if (PluginHost.Log[i].Level <= BepInEx.Logging.LogLevel.Error) PluginHost.Log.RemoveAt(i);
         }
     }
+
+    // J-UI-4: an enemy opened in the logbook gets the shard preview panel; Classic at 50 shards recomputes the unit's
+    // attack, health and starting stacks from its profile, Region adds its shard tiers, and the base game shows the
+    // data stats.
+    [Fact]
+    public void LogbookShardPreviewPanel() => WithLanguageSource(() => WithMode(@"{""classicChosenStats"":{""Grunt"":{
+            ""attack"":{""base"":5,""shardsPerStep"":10,""perStep"":1,""max"":99},
+            ""health"":{""base"":20,""shardsPerStep"":10,""perStep"":2,""max"":999},
+            ""startingStatuses"":[{""status"":""armor"",""stacks"":{""base"":1,""shardsPerStep"":25,""perStep"":1,""max"":9}}]}}}", () =>
+    {
+        var game = PluginHost.NewGame();
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        game.Data.balanceData.runData = ScriptableObject.CreateInstance<RunData>();
+        game.Managers.statusEffectManager = new StatusEffectManager();
+        game.Managers.statusEffectManager.allStatusEffectsData.statusEffectDatas.Add(new StatusEffectData { statusId = "armor" });
+        var grunt = PluginHost.Data<CharacterData>("Grunt");
+        (grunt.attackDamage, grunt.health) = (2, 6);
+        var hidden = PluginHost.Data<CharacterData>("Hidden");
+        var sort = ScriptableObject.CreateInstance<EnemyLogbookSortData>();
+        foreach (var unit in new[] { grunt, hidden })
+            sort.enemyCharacterDatas.Add(new EnemyLogbookSortData.LogbookEnemyEntry { CharacterData = unit });
+        var section = Ui(game, "Enemies").AddComponent<CompendiumSectionEnemies>();
+        section.discoveredCharacters.Add(grunt);
+        for (var i = 0; i < 2; i++) section.baseGameCharacterButtons.Add(Ui(game, "Enemy button", section.transform).AddComponent<CharacterButtonUI>());
+        var details = section.characterDataUI = Ui(game, "Details", section.transform).AddComponent<CompendiumEnemyDetailsUI>();
+        details.statsContainer = Ui(game, "Stats", details.transform);
+        details.nameLabel = Ui(game, "Name", details.transform).AddComponent<TextMeshProUGUI>();
+        section.covenantRankFilterUI = Ui(game, "Covenant filter", section.transform).AddComponent<DropdownFilterUI>();
+
+        section.Initialize(sort, game.Managers);
+        var panel = Named(details.gameObject, "DivineWar Shard Preview");
+        Assert.False(panel.activeSelf);
+        section.SelectEntry(0);
+        Assert.True(panel.activeSelf);
+        Assert.Equal("Shard preview", Text(panel, "Title"));
+        Assert.Equal((5, 20, "armor 1"), (details.attack, details.health, details.statusText));
+        var field = Named(panel, "Shard count").GetComponent<TMP_InputField>();
+        field.text = "50";
+        field.onEndEdit.Invoke(field.text);
+        Assert.Equal((10, 30, "armor 3"), (details.attack, details.health, details.statusText));
+        Press(panel, "+5");
+        Press(panel, "−5");
+        // Unreadable input keeps the count.
+        field.text = "x";
+        field.onEndEdit.Invoke(field.text);
+        Assert.Equal("50", field.text);
+        Assert.Equal((10, 30), (details.attack, details.health));
+
+        Press(panel, "Divine War Classic ›");
+        Assert.Equal((4, 12, ""), (details.attack, details.health, details.statusText));
+        Assert.Equal("Battle 1 ›", Tree(panel).Where(item => item.name == "Button").Select(item => Text(item, "Label")).Last());
+        Press(panel, "Divine War Region ›");
+        Assert.Equal((2, 6), (details.attack, details.health));
+        Assert.False(field.interactable);
+
+        // An undiscovered enemy shows no panel, nor does a cleared page.
+        section.SelectEntry(1);
+        Assert.False(panel.activeSelf);
+        section.SelectEntry(0);
+        Assert.True(panel.activeSelf);
+        details.Clear();
+        Assert.False(panel.activeSelf);
+    }));
 }

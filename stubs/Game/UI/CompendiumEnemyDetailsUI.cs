@@ -1,4 +1,4 @@
-// Stand-in for the game's CompendiumEnemyDetailsUI: the logbook's detail panel for one enemy, with covenant-adjusted stats.
+// Stand-in for the game's CompendiumEnemyDetailsUI: the logbook's detail panel for one enemy, with covenant-adjusted stats and its starting statuses.
 using System;
 using TMPro;
 using UnityEngine;
@@ -13,6 +13,7 @@ public class CompendiumEnemyDetailsUI : MonoBehaviour
     public bool isDiscovered;
     public int attack;
     public int health;
+    public string statusText = string.Empty;
 
     public void Set(EnemyLogbookSortData.LogbookEnemyEntry entry, CharacterData data, bool isDiscovered, CovenantData covenantData, int modifyAttack, int modifyHealth, AllGameManagers allGameManagers)
     {
@@ -22,6 +23,7 @@ public class CompendiumEnemyDetailsUI : MonoBehaviour
         this.covenantData = covenantData;
         attack = (data != null ? data.GetAttackDamage() : 0) + modifyAttack;
         health = (data != null ? data.GetHealth() : 0) + modifyHealth;
+        statusText = isDiscovered && data != null ? data.GetStartingStatusEffectText() : string.Empty;
         TextMeshProHelper.SetTextSafe(nameLabel, isDiscovered && data != null ? data.GetName() : "?");
         if (statsContainer != null)
         {
@@ -37,6 +39,7 @@ public class CompendiumEnemyDetailsUI : MonoBehaviour
         isDiscovered = false;
         attack = 0;
         health = 0;
+        statusText = string.Empty;
         TextMeshProHelper.SetTextSafe(nameLabel, string.Empty);
         if (statsContainer != null)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the game's CompendiumSectionEnemies: the logbook's enemy section with its buttons, details and covenant filter.
+// Stand-in for the game's CompendiumSectionEnemies: the logbook's enemy section with its page of buttons, the selected enemy's details and the covenant filter.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -24,6 +24,17 @@ public class CompendiumSectionEnemies : MonoBehaviour
 
     public void InitializeImpl()
     {
+        RefreshPage();
+    }
+
+    public void SelectEntry(int index)
+    {
+        selectedIndex = index;
+        ShowSelected();
+    }
+
+    public void RefreshPage()
+    {
         IReadOnlyList<EnemyLogbookSortData.LogbookEnemyEntry> entries = sortData != null ? sortData.EnemyCharacterDatas : new List<EnemyLogbookSortData.LogbookEnemyEntry>();
         for (int i = 0; i < baseGameCharacterButtons.Count; i++)
         {
@@ -41,16 +52,9 @@ public class CompendiumSectionEnemies : MonoBehaviour
                 button.Set(null, false);
             }
         }
-        RefreshPage();
     }
 
-    public void SelectEntry(int index)
-    {
-        selectedIndex = index;
-        RefreshPage();
-    }
-
-    public void RefreshPage()
+    private void ShowSelected()
     {
         if (characterDataUI == null)
         {
@@ -72,7 +76,7 @@ public class CompendiumSectionEnemies : MonoBehaviour
         {
             covenantRankIndex = covenantRankFilterUI.selectedIndex;
         }
-        RefreshPage();
+        ShowSelected();
     }
 
     public void SetCovenantRank(int index)
