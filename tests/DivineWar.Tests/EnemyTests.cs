@@ -420,4 +420,39 @@ public class EnemyTests : IDisposable
         Assert.Equal(armor, units[1].GetStatusEffectStacks("armor"));
         Assert.Equal(0, units[0].GetStatusEffectStacks("armor"));
     }
+
+    // J-ENM-7: Region pact-shard wave variants: the battle's waves swap in the variant for as many units as the
+    // snapshot shards pay for (none below the cost), the variant is preloaded, and the battle is recorded.
+    [Theory]
+    [InlineData(50, 4)]
+    [InlineData(25, 2)]
+    [InlineData(9, 0)]
+    public void RegionPactShardWaveVariants(int shards, int variants)
+    {
+        Mode(@"{""enemyBalance"":{""pactShards"":{""enabled"":true,""variants"":[
+            {""unit"":""HordeT1_Grunt"",""variant"":""HordeT1_Grunt2"",""cost"":10,""fromBattle"":1},
+            {""unit"":""MageT1_Spark"",""variant"":""MageT1_Spark2"",""cost"":10,""fromBattle"":3}]}}}");
+        var game = DivineGame(false, shards);
+        var grunt = Unit("HordeT1_Grunt", 2, 6);
+        var mage = Unit("MageT1_Spark", 1, 4);
+        var grunt2 = Unit("HordeT1_Grunt2", 4, 12);
+        game.Data.characterDatas.AddRange(new[] { grunt2, Unit("MageT1_Spark2", 2, 8) });
+        var scenario = Battle(game, false, ScenarioDifficulty.Normal, new[] { grunt, grunt, mage }, new[] { grunt, grunt });
+
+        var collected = new List<CharacterData>();
+        scenario.spawnPattern.CollectReferencedCharacters(collected);
+        var waves = Fight(game, scenario);
+        DivineRunState.AddShards(game.Save, 100);
+
+        Assert.Contains(grunt2, collected);
+        Assert.DoesNotContain(collected, unit => unit.name == "MageT1_Spark2");
+        var names = waves.SelectMany(w => w).Select(u => u.characterData.name).ToList();
+        Assert.Equal(5, names.Count);
+        Assert.Equal(variants, names.Count(n => n == "HordeT1_Grunt2"));
+        Assert.Equal(4 - variants, names.Count(n => n == "HordeT1_Grunt"));
+        Assert.Equal(1, names.Count(n => n == "MageT1_Spark"));
+        var battle = DivineHistoryStorage.Read(DivineRunState.ActiveData(game.Save)).battles.Single();
+        Assert.Equal((1, shards, "scenario-1"), (battle.ordinal, battle.entranceShards, battle.scenarioId));
+        Assert.Equal(shards, PactShardWavePlan.GetBattleShards(game.Save));
+    }
 }
