@@ -249,6 +249,41 @@ public class TempleTests
         Assert.False(Child(map, "Central synthesis service").GetComponent<GameUISelectableButton>().interactable);
     }
 
+    // J-SVC-3 rules: one essence per unit. A fused unit is neither offered as a donor nor accepted as a recipient.
+    [Fact]
+    public void FusedUnitTakesNoSecondEssence()
+    {
+        var game = PluginHost.NewGame();
+        var data = RegionRun(game);
+        var deckScreen = DeckScreen(game);
+        var alphaCard = Unit(game, "unit-alpha", 10, 20);
+        var betaCard = Unit(game, "unit-beta", 4, 6);
+        var alpha = AddToDeck(game, alphaCard);
+        var fused = AddToDeck(game, betaCard);
+        var gamma = AddToDeck(game, alphaCard);
+        var delta = AddToDeck(game, betaCard);
+        Fuse(game, deckScreen, alpha, fused);
+
+        var map = Map(game);
+        var node = Node(game, map.transform, "tch.divinewar.temple.v2.Unit.1", new RewardState.Location(2, 0, 0));
+        map.ApplyScreenInput(null, node, InputManager.Controls.Clicked);
+        Press(map, "Central synthesis service");
+        Assert.Equal(new[] { gamma, delta }, deckScreen.cardInfos.Select(info => info.cardState));
+        Pick(deckScreen, gamma);
+        Assert.Equal(CardState.UpgradeDisabledReason.MaxUpgradeCount, fused.CurrentDisabledReason);
+        Assert.Equal(CardState.UpgradeDisabledReason.None, delta.CurrentDisabledReason);
+        Pick(deckScreen, fused);
+
+        Assert.True(PluginHost.Logged("Essence application rejected: " + DivineText.Get("essence.invalidRecipient")));
+        Assert.Contains(gamma, game.Save.GetDeckState());
+        Assert.Single(fused.GetCardStateModifiers().GetCardUpgrades());
+        Assert.DoesNotContain("tch.divinewar.service.v3=2.0.0.unit-main", data.regionRunDefeatedBosses);
+        // The screen stays open for another pick.
+        Pick(deckScreen, delta);
+        Assert.DoesNotContain(gamma, game.Save.GetDeckState());
+        Assert.Contains("tch.divinewar.service.v3=2.0.0.unit-main", data.regionRunDefeatedBosses);
+    }
+
     /// <summary>An outside plugin's essence provider: it answers every unit with the upgrade it was given.</summary>
     private sealed class Provider : IExternalEssenceProvider
     {
