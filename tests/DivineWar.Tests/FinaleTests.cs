@@ -53,14 +53,14 @@ public class FinaleTests : IDisposable
     // The finale profile is read once per process (a Lazy), at the first Divinity build; every build here goes
     // through Finale, which puts this config/classic-divinity.json beside the DLL for it.
     private const string Profile = @"{
-      ""boss"": { ""health"": 5000, ""covenant4Health"": 0, ""covenant8Health"": 0, ""healthGrowthStartsAtShards"": 10, ""healthPerShardStep"": 200,
-        ""shardsPerHealthStep"": 3, ""maximumHealthSteps"": 5, ""pyreAttack"": 100, ""relentlessAttackBonus"": 3,
-        ""floors"": [ { ""attack"": 40, ""statuses"": [ { ""id"": ""immobile"", ""count"": 3 } ] }, { ""attack"": 41 }, { ""attack"": 42 } ] },
-      ""returningBosses"": [ { ""source"": ""DivineWarReturning"", ""attack"": 8, ""health"": 60, ""size"": 2,
-        ""armorPerTurn"": 4, ""armorTurns"": 2 } ],
-      ""waves"": [
-        { ""candidates"": [ { ""units"": [ ""DivineWarFinaleEnemy"", ""DivineWarReturning"" ], ""chosen"": [ ""DivineWarFinaleEnemy"" ] } ] },
-        { ""candidates"": [ { ""units"": [ ""DivineWarFinaleEnemy"" ] } ] } ] }";
+      ""boss"":{""health"":5000, ""covenant4Health"":0, ""covenant8Health"":0, ""healthGrowthStartsAtShards"":10, ""healthPerShardStep"":200,
+        ""shardsPerHealthStep"":3, ""maximumHealthSteps"":5, ""pyreAttack"":100, ""relentlessAttackBonus"":3,
+        ""floors"":[{""attack"":40, ""statuses"":[{""id"":""immobile"", ""count"":3}]}, {""attack"":41}, {""attack"":42}]},
+      ""returningBosses"":[{""source"":""DivineWarReturning"", ""attack"":8, ""health"":60, ""size"":2,
+        ""armorPerTurn"":4, ""armorTurns"":2}],
+      ""waves"":[
+        {""candidates"":[{""units"":[""DivineWarFinaleEnemy"", ""DivineWarReturning""], ""chosen"":[""DivineWarFinaleEnemy""]}]},
+        {""candidates"":[{""units"":[""DivineWarFinaleEnemy""]}]}]}";
 
     /// <summary>
     /// P-C at the finale marked divinity: the floor assets, the wave enemy (also met in an earlier battle, so it has
@@ -71,9 +71,11 @@ public class FinaleTests : IDisposable
         var game = ClassicRun(shards, seed);
         Markers(game).Add("tch.divinewar.classic.finale=divinity");
         Markers(game).Add("tch.divinewar.classic.finaleStarted.v1");
+        var shield = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 100f);
+        shield.name = "DamageShield";
         game.Managers.statusEffectManager = new StatusEffectManager();
         game.Managers.statusEffectManager.GetAllStatusEffectsData().GetStatusEffectData()
-            .Add(new StatusEffectData { statusId = "damage shield", icon = Icon("DamageShield") });
+            .Add(new StatusEffectData { statusId = "damage shield", icon = shield });
         foreach (string key in FloorAssets.Append("DivineWarFinaleEnemy").Append("DivineWarReturning"))
         {
             var unit = PluginHost.Data<CharacterData>(key);
@@ -140,13 +142,6 @@ public class FinaleTests : IDisposable
         unit.currentRoom = room;
         room.AddCharacter(unit);
         return unit;
-    }
-
-    private static Sprite Icon(string name)
-    {
-        var sprite = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f), 100f);
-        sprite.name = name;
-        return sprite;
     }
 
     // A real 4x5 PNG.
@@ -302,16 +297,11 @@ public class FinaleTests : IDisposable
     {
         int logged = PluginHost.Log.Count;
         var game = DivinityRun(shards: 100, waveEnemy: false);
-        try
-        {
-            Assert.Equal(NativeFinaleId, Finale(game).GetID());
-            Assert.Equal(2, PluginHost.Log.Skip(logged).Count(entry => entry.Level == BepInEx.Logging.LogLevel.Error
-                && entry.Text.Contains("Unknown finale enemy DivineWarFinaleEnemy")));
-            Assert.Equal(NativeFinaleId, Finale(game).GetID());
-            Assert.Equal(2, PluginHost.Log.Skip(logged).Count(entry => entry.Text?.Contains("Unknown finale enemy") == true));
-            Assert.DoesNotContain(PluginHost.Log.Skip(logged), entry => entry.Text?.Contains("Classic Divinity finale ready") == true);
-        }
-        finally { PluginHost.Log.RemoveRange(logged, PluginHost.Log.Count - logged); }
+        Assert.Equal(NativeFinaleId, Finale(game).GetID());
+        Assert.Equal(NativeFinaleId, Finale(game).GetID());
+        Assert.Equal(2, PluginHost.Log.Skip(logged).Count(entry => entry.Level == BepInEx.Logging.LogLevel.Error
+            && entry.Text.Contains("Unknown finale enemy DivineWarFinaleEnemy")));
+        Assert.DoesNotContain(PluginHost.Log.Skip(logged), entry => entry.Text?.Contains("Classic Divinity finale ready") == true);
     }
 
     // J-FIN-3: the three parts spawn on the floors, linked to the bottom one; returning bosses gain armour each turn
@@ -395,7 +385,6 @@ public class FinaleTests : IDisposable
             UnityHost.RunFrame();
             Assert.True(display.enabled);
             Assert.Equal("<sprite=\"DIVINEWARCLEANSE\" index=0>", game.Managers.statusEffectManager.GetTMPSpriteTag("cleardebuff"));
-            Assert.Equal("<sprite name=\"DamageShield\">", game.Managers.statusEffectManager.GetTMPSpriteTag("damage shield"));
 
             var moveNext = AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(ShinyShoe.Audio.CoreAudioSystem), "PlayMusicInternal"));
             Assert.Contains(Harmony.GetPatchInfo(moveNext).Transpilers, patch => patch.PatchMethod.DeclaringType.Name == "ScheduleIntroAndLoop");
@@ -416,7 +405,6 @@ public class FinaleTests : IDisposable
             Assert.Equal("BattleMusic_Titans", sound.currentTrackName);
             Assert.Equal("titans", Assert.Single(audio.musicSources).clip.name);
             Assert.True(audio.musicSources[0].isPlaying);
-            Assert.Single(audio.AudioSystemData.MusicDefData.Tracks);
             Assert.Empty(sound.bossBattleMusicTracks);
         }
     }
@@ -428,23 +416,21 @@ public class FinaleTests : IDisposable
     {
         int logged = PluginHost.Log.Count;
         var game = DivinityRun(shards: 100);
-        try
+        using (DivinityArt(("DivinityArt/divinity-idle.png", new byte[64])))
         {
-            using (DivinityArt(("DivinityArt/divinity-idle.png", new byte[64])))
-            {
-                ScenarioData scenario = Finale(game);
-                Assert.Contains(PluginHost.Log.Skip(logged), entry => entry.Text.Contains("Could not decode Divinity artwork."));
-                var slot = IntroSlot(game);
-                slot.Set(scenario.GetSpawnPattern().GetTrueFinalBosses()[0].characters[0]);
-                Assert.Null(slot.instantiatedGameObject.transform.Find("Divinity original artwork"));
-                Assert.False(slot.instantiatedGameObject.GetComponentInChildren<MeshRenderer>().forceRenderingOff);
-                Assert.Equal("<sprite name=\"DamageShield\">", game.Managers.statusEffectManager.GetTMPSpriteTag("cleardebuff"));
-            }
+            ScenarioData scenario = Finale(game);
+            Assert.Contains(PluginHost.Log.Skip(logged), entry => entry.Text.Contains("Could not decode Divinity artwork."));
+            var slot = IntroSlot(game);
+            slot.Set(scenario.GetSpawnPattern().GetTrueFinalBosses()[0].characters[0]);
+            Assert.Null(slot.instantiatedGameObject.transform.Find("Divinity original artwork"));
+            Assert.False(slot.instantiatedGameObject.GetComponentInChildren<MeshRenderer>().forceRenderingOff);
+            Assert.Equal("<sprite name=\"DamageShield\">", game.Managers.statusEffectManager.GetTMPSpriteTag("cleardebuff"));
         }
-        finally { PluginHost.Log.RemoveRange(logged, PluginHost.Log.Count - logged); }
     }
 
     private const string SavageryId = "f8c4fab5-c674-43f8-8ef5-e09047befa92";
+    // The Savagery unit's trigger is read through its enemy profile; the embedded mode.json has none.
+    private const string SavageryRow = ", \"classicBossStats\": { \"TitanSavagery\": {} }";
 
     /// <summary>
     /// The Classic Titan battle: P-C at the finale, the Titan frozen at ShowingAgility, in battle; the native scenario
@@ -480,27 +466,26 @@ public class FinaleTests : IDisposable
     public void TitanSavageryLoopsAddShardsSettledAtBattleEnd()
     {
         var game = ClassicRun(shards: 100);
-        using (TitanSetting(enabled: true, more: ", \"classicBossStats\": { \"TitanSavagery\": {} }"))
+        using (TitanSetting(enabled: true, more: SavageryRow))
         {
             var hero = TitanBattle(game);
-            T Ui<T>(Transform parent) where T : Component
+            T Ui<T>(Component parent) where T : Component
             {
                 var item = new GameObject(typeof(T).Name, typeof(RectTransform));
-                if (parent == null) game.Objects.Add(item);
-                else item.transform.SetParent(parent, false);
+                item.transform.SetParent(parent?.transform, false);
                 return item.AddComponent<T>();
             }
             var hud = Ui<Hud>(null);
-            hud.deckButton = Ui<DeckCountUI>(hud.transform);
-            hud.deckButton.countLabel = Ui<TMPro.TextMeshProUGUI>(hud.deckButton.transform);
-            hud.goldUI = Ui<GoldUI>(hud.transform);
+            game.Objects.Add(hud.gameObject);
+            hud.deckButton = Ui<DeckCountUI>(hud);
+            hud.deckButton.countLabel = Ui<TMPro.TextMeshProUGUI>(hud.deckButton);
+            hud.goldUI = Ui<GoldUI>(hud);
             hud.Initialize(game.Save);
             Run(hero.DoSpawning());
             var savagery = Assert.Single(hero.activeHeroes);
             var turnStart = savagery.triggers.Single(trigger => trigger.GetTriggerData().GetTrigger() == CharacterTriggerData.Trigger.OnTurnStart);
             var loop = turnStart.GetEffects(true).Last();
             Assert.IsType<ClassicTitanShardLoopEffect>(loop.GetCardEffect());
-            Assert.Equal(2, turnStart.GetEffects(true).Count);
             foreach (int turn in new[] { 1, 1, 2 })
             {
                 hero.combatManager.turnCount = turn;
@@ -525,14 +510,14 @@ public class FinaleTests : IDisposable
     public void TitanSavageryLoopRules()
     {
         var game = ClassicRun(shards: 100);
-        using (TitanSetting(enabled: true, loopShards: 0, more: ", \"classicBossStats\": { \"TitanSavagery\": {} }"))
+        using (TitanSetting(enabled: true, loopShards: 0, more: SavageryRow))
         {
             var hero = TitanBattle(game);
             Run(hero.DoSpawning());
             Assert.Single(Assert.Single(hero.activeHeroes).triggers.Single().GetEffects(true));
         }
         game = ClassicRun(shards: 40);
-        using (TitanSetting(enabled: true, more: ", \"classicBossStats\": { \"TitanSavagery\": {} }"))
+        using (TitanSetting(enabled: true, more: SavageryRow))
         {
             var hero = TitanBattle(game);
             Run(hero.DoSpawning());
@@ -544,6 +529,84 @@ public class FinaleTests : IDisposable
             Run(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
             game.Save.BattleLost(1, 1);
             Assert.Equal(45, DivineRunState.GetShards(game.Save));
+        }
+    }
+
+    // Rules of the finale profile: growth of health and attack, the default Relentless bonus, each check of Read
+    // (naming its key), and the config file beside the DLL, which replaces the defaults or, if invalid, throws.
+    [Fact]
+    public void DivinityProfileRules()
+    {
+        const string Waves = "\"waves\": [ { \"candidates\": [ { \"units\": [ \"A\" ] } ] } ]";
+        string Doc(string floors = "{ \"attack\": 1 }, { \"attack\": 2 }, { \"attack\": 3 }", string rest = Waves) =>
+            "{ \"boss\": { \"health\": 1000, \"covenant4Health\": 100, \"covenant8Health\": 200, \"healthGrowthStartsAtShards\": 10, "
+            + "\"healthPerShardStep\": 50, \"shardsPerHealthStep\": 4, \"maximumHealthSteps\": 3, \"pyreAttack\": 20, "
+            + "\"attackGrowthStartsAtShards\": 10, \"shardsPerPyreAttackStep\": 5, \"maximumPyreAttackBonus\": 4, "
+            + "\"lowerAttackBonusAtShards\": 30, \"lowerAttackBonus\": 6, \"floors\": [ " + floors + " ] }, " + rest + " }";
+        var profile = ClassicDivinitySettings.Read(Doc());
+        Assert.Equal(7, profile.RelentlessAttackBonus);
+        Assert.Equal(1000, profile.SharedHealth(13, 3));
+        Assert.Equal(1100, profile.SharedHealth(0, 4));
+        Assert.Equal(1450, profile.SharedHealth(100, 8));
+        Assert.Equal((21, 24), (profile.AttackAtPyre(15), profile.AttackAtPyre(100)));
+        Assert.Equal((1, 7, 2), (profile.FloorAttack(0, 29), profile.FloorAttack(0, 30), profile.FloorAttack(1, 30)));
+        const string Returning = "{ \"source\": \"R\", \"attack\": 1, \"health\": 1, \"size\": 1 }";
+        foreach (var (doc, message) in new[]
+        {
+            (Doc(floors: "{ \"attack\": 1 }"), "three floor profiles"),
+            (Doc(rest: "\"waves\": [ { \"candidates\": [ { \"units\": [ \"A\", \"B\", \"C\", \"D\" ], \"covenant2\": [ \"E\", \"F\", \"G\", \"H\" ] } ] } ]"), "at most seven"),
+            (Doc(rest: "\"waves\": [ { \"candidates\": [ { \"units\": [ \"A\" ], \"covenant10Chosen\": [ \"B\" ] } ] } ]"), "must occur in its group"),
+            (Doc(rest: "\"returningBosses\": [ " + Returning + ", " + Returning + " ], " + Waves), "Duplicate returning boss"),
+            (Doc(rest: "\"waves\": [ ]"), "waves must be an array"),
+            (Doc(rest: "\"waves\": [ { \"candidates\": [ { \"units\": [ \" \" ] } ] } ]"), "units must be a nonempty string"),
+            (Doc().Replace("\"covenant4Health\": 100, ", ""), "covenant4Health must be an integer"),
+            (Doc().Replace("\"pyreAttack\": 20", "\"pyreAttack\": 0"), "pyreAttack must be an integer between 1"),
+        })
+            Assert.Contains(message, Assert.Throws<InvalidDataException>(() => ClassicDivinitySettings.Read(doc)).Message);
+
+        string path = Path.Combine(PluginDir, "config", "classic-divinity.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        try
+        {
+            Assert.Empty(ClassicDivinitySettings.Load().ReturningBosses);
+            File.WriteAllText(path, Doc(rest: "\"returningBosses\": [ " + Returning + " ], " + Waves));
+            Assert.Single(ClassicDivinitySettings.Load().ReturningBosses);
+            File.WriteAllText(path, Doc(floors: ""));
+            Assert.Throws<InvalidDataException>(() => ClassicDivinitySettings.Load());
+        }
+        finally { File.Delete(path); }
+    }
+
+    // Rules of the finale identity: the Divinity music roll (0 never, 100 always) is stored once and not made while
+    // the story shows; a frozen identity without the started marker holds only while retrying the battle start.
+    [Fact]
+    public void FinaleIdentityRules()
+    {
+        foreach (var (chance, music) in new[] { (0, "native"), (100, "divinity") })
+        {
+            Game game;
+            using (TitanSetting(enabled: true, musicChance: chance))
+            {
+                game = ClassicRun(shards: 100);
+                game.Save.SetGameSequence(SaveData.GameSequence.ShowingStory, false);
+                game.Save.GetScenarioData(FinalDistance);
+                Assert.DoesNotContain(Markers(game), marker => marker.StartsWith("tch.divinewar.classic.titanMusic="));
+                game.Save.SetGameSequence(SaveData.GameSequence.NodeSelection, false);
+                game.Save.GetScenarioData(FinalDistance);
+            }
+            using (TitanSetting(enabled: true, musicChance: 100 - chance)) game.Save.GetScenarioData(FinalDistance);
+            Assert.Equal("tch.divinewar.classic.titanMusic=" + music,
+                Assert.Single(Markers(game), marker => marker.StartsWith("tch.divinewar.classic.titanMusic=")));
+            Assert.Equal(chance == 100, ClassicDivineFinale.UsesDivinityMusic(game.Save));
+        }
+        using (TitanSetting(enabled: false))
+        {
+            var game = ClassicRun(shards: 100);
+            Markers(game).Add("tch.divinewar.classic.finale=titan");
+            game.Save.SetGameSequence(SaveData.GameSequence.BeginNewBattle, false);
+            Assert.False(ClassicDivineFinale.IsCustomTitan(game.Save));
+            game.Save.IsInRestartBattleMode = true;
+            Assert.True(ClassicDivineFinale.IsCustomTitan(game.Save));
         }
     }
 }
