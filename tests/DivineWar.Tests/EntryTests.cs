@@ -116,7 +116,8 @@ public class EntryTests
     /// From the main menu, a new Divine run of the banner's mode, one battle won at the given distance, saved; then back
     /// to the main menu.
     /// </summary>
-    private static SaveData PlayDivine(Game game, MainMenuScreen menu, string banner, string clan, int distance)
+    private static SaveData PlayDivine(Game game, MainMenuScreen menu, string banner, string clan, int distance,
+        CardData card = null, bool leaveInBattle = false)
     {
         menu.Initialize(game.Save, game.State, game.Screens);
         Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
@@ -125,8 +126,10 @@ public class EntryTests
         var data = game.Save.ActiveSaveData;
         data.GetRunState().SetDistance(distance);
         game.Save.BattleComplete(3, 3);
+        if (card != null) game.Save.AddCardToDeck(card, null, false, 0, false, false, false, false, false);
+        if (leaveInBattle) game.Save.LoadScenario();
         game.Save.Save(true, false);
-        menu.Initialize(game.Save, game.State, game.Screens);
+        if (!leaveInBattle) menu.Initialize(game.Save, game.State, game.Screens);
         return data;
     }
 
@@ -310,5 +313,83 @@ public class EntryTests
         Assert.Equal(DivineRunMode.DivineClassic, SaveSlot.ModeFor(game.Save));
         Assert.True(game.Screens.GetScreenActive(ScreenName.SetupAdventure));
         Assert.Equal(RunType.Normal, game.State.pendingNewRunType);
+    }
+
+    // J-SLOT-2: a Divine save whose deck holds a card the game no longer has is blocked: Continue shows why, loads
+    // through the game are refused, and nothing is written over the file.
+    [Fact]
+    public void SaveWithMissingCardIsBlockedAndKept()
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "ClassicClan", "RegionClan");
+        var menu = Menu(game);
+        var torch = PluginHost.Data<CardData>("Torch");
+        game.Data.cardDatas.Add(torch);
+        PlayDivine(game, menu, "Classic banner", "ClassicClan", 1, torch);
+        PlayDivine(game, menu, "Region banner", "RegionClan", 1, torch);
+        game.Data.cardDatas.Remove(torch);
+        game.Data.classDatas.RemoveAll(clan => clan.GetID() == "RegionClanSub");
+        var classicFile = File.ReadAllText(SaveFile("save-divineWarClassic"));
+
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Classic banner", "继续");
+
+        Assert.Equal("无法继续这局游戏：缺少卡牌：Torch", game.Screens.dialog.contentLabel.text);
+        game.Save.Save(true, false);
+        game.Save.StartSaveRunTimeOnly();
+        game.State.ContinueRun(RunType.Normal);
+        Assert.Equal(RunType.Normal, game.State.failedLoadRunType);
+        Assert.False(game.State.inGame);
+        Assert.Equal(classicFile, File.ReadAllText(SaveFile("save-divineWarClassic")));
+        game.Screens.dialog.PressButton1();
+        Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
+
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Region banner", "继续");
+
+        Assert.Equal("无法继续这局游戏：缺少氏族：RegionClanSub", game.Screens.dialog.contentLabel.text);
+    }
+
+    // J-SLOT-2: a battle restart in a Divine run keeps the dedicated slot and writes nothing while the replay runs; a
+    // replay that fails verification returns to the main menu and rebinds the native slot, one that comes back to the
+    // same battle completes and saves.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void DivineBattleRestartIsGuarded(bool replayMatches)
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "ClassicClan");
+        var menu = Menu(game);
+        var data = PlayDivine(game, menu, "Classic banner", "ClassicClan", 1, leaveInBattle: true);
+        game.Screens.SetScreenActive(ScreenName.Battle, true);
+        var before = File.ReadAllText(SaveFile("save-divineWarClassic"));
+        var replays = new ReplayManager();
+
+        game.Save.RestartBattle();
+        replays.StartPlayback(new ReplayManager.ReplayStartParams { verificationMode = ReplayManager.VerificationMode.Verify });
+        game.Save.GetRunState().SetDistance(2);
+        game.Save.Save(true, false);
+        Assert.Equal(before, File.ReadAllText(SaveFile("save-divineWarClassic")));
+        replays.FinishPlayback(replayMatches, replayMatches ? "" : "desync");
+        UnityHost.RunFrame();
+
+        Assert.True(PluginHost.Logged("Divine battle restart started; retaining dedicated save slot"));
+        Assert.Equal(1, data.GetReplayData().GetNumRestartsUsedThisRun());
+        if (replayMatches)
+        {
+            Assert.True(PluginHost.Logged("Divine replay transition completed"));
+            Assert.Equal(DivineRunMode.DivineClassic, SaveSlot.ModeFor(game.Save));
+            Assert.Contains("\"currentDistance\": 2", File.ReadAllText(SaveFile("save-divineWarClassic")));
+        }
+        else
+        {
+            Assert.True(PluginHost.Logged("Divine replay transition cancelled by mode selection"));
+            Assert.True(game.Screens.GetScreenActive(ScreenName.MainMenu));
+            Assert.False(game.Screens.GetScreenActive(ScreenName.Battle));
+            Assert.Equal("这局神战无法回放。", game.Screens.dialog.contentLabel.text);
+            Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
+            Assert.Equal(before, File.ReadAllText(SaveFile("save-divineWarClassic")));
+        }
     }
 }
