@@ -392,4 +392,65 @@ public class EntryTests
             Assert.Equal(before, File.ReadAllText(SaveFile("save-divineWarClassic")));
         }
     }
+
+    /// <summary>The Classic setup screen: win-streak widgets, Back and Start buttons, starting Normal runs.</summary>
+    private static RunSetupScreen ClassicSetup(Game game, string clan)
+    {
+        var setup = game.Add<RunSetupScreen>("RunSetup");
+        setup.runType = RunType.Normal;
+        setup.startingConditions = Conditions(clan);
+        setup.winStreakUI = game.Add<WinStreakUI>();
+        setup.winStreakUI.label = game.Add<TextMeshProUGUI>();
+        setup.trueFinalBossWinStreakUI = game.Add<WinStreakUI>();
+        setup.backButton = game.Add<GameUISelectableButton>("Back");
+        setup.startButton = game.Add<GameUISelectableButton>("Start");
+        game.Screens.RegisterScreen(ScreenName.SetupAdventure, setup);
+        return setup;
+    }
+
+    // J-SETUP-1: a Classic Divine run is set up on the standard setup screen even before the tutorial was seen, with
+    // blank win streaks; Back leads to the main menu; Start begins a standard (not tutorial) run whose save carries
+    // the classic marker. A native start without the tutorial seen stays a tutorial run.
+    [Fact]
+    public void ClassicDivineSetupSkipsTutorial()
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "NativeClan", "ClassicClan");
+        game.Save.metagameSaveData.hasSeenFtueScenario = false;
+        game.Save.metagameSaveData.winStreak.Increase();
+        var menu = Menu(game);
+        var setup = ClassicSetup(game, "NativeClan");
+        menu.Initialize(game.Save, game.State, game.Screens);
+        setup.Initialize(game.Save, game.State, game.Screens);
+        setup.ApplyScreenInput(new CoreInputControlMapping(), setup.startButton, InputManager.Controls.Submit);
+        Assert.True(game.Save.IsFtueRun);
+        Assert.True(setup.winStreakUI.gameObject.activeSelf);
+        game.Screens.SetScreenActive(ScreenName.Map, true);
+        menu.Initialize(game.Save, game.State, game.Screens);
+        setup.startingConditions = Conditions("ClassicClan");
+
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Classic banner", "新的一局");
+        setup.Initialize(game.Save, game.State, game.Screens);
+
+        Assert.True(game.Screens.GetScreenActive(ScreenName.SetupAdventure));
+        Assert.False(setup.winStreakUI.gameObject.activeSelf);
+        Assert.Equal("", setup.winStreakUI.label.text);
+        Assert.False(setup.trueFinalBossWinStreakUI.gameObject.activeSelf);
+
+        setup.ApplyScreenInput(new CoreInputControlMapping(), setup.backButton, InputManager.Controls.Submit);
+
+        Assert.True(game.Screens.GetScreenActive(ScreenName.MainMenu));
+        Assert.False(game.Screens.GetScreenActive(ScreenName.SetupAdventure));
+        Assert.False(game.Screens.GetScreenActive(ScreenName.Map));
+
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Classic banner", "新的一局");
+        setup.ApplyScreenInput(new CoreInputControlMapping(), setup.startButton, InputManager.Controls.Submit);
+
+        Assert.False(game.Save.IsFtueRun);
+        Assert.Equal("ClassicClan", game.Save.ActiveSaveData.GetMainClassID());
+        Assert.Contains("tch.divinewar.classic.v1", File.ReadAllText(SaveFile("save-divineWarClassic")));
+        Assert.DoesNotContain("tch.divinewar.classic.v1", File.ReadAllText(SaveFile("save-singlePlayer")));
+    }
 }
