@@ -453,4 +453,55 @@ public class EntryTests
         Assert.Contains("tch.divinewar.classic.v1", File.ReadAllText(SaveFile("save-divineWarClassic")));
         Assert.DoesNotContain("tch.divinewar.classic.v1", File.ReadAllText(SaveFile("save-singlePlayer")));
     }
+
+    // J-SETUP-2: the Region Divine setup hides the soul controls and skips the soul tutorial; Start begins a run with
+    // no souls (a null quick-restart list stays null); a start that fails is logged stage by stage.
+    [Fact]
+    public void RegionDivineSetupStartsWithoutSouls()
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "RegionClan");
+        var menu = Menu(game);
+        var setup = game.Add<SoulSaviorRunSetupScreen>("RegionSetup");
+        setup.editSoulsButton = game.Add<GameUISelectableButton>("EditSouls");
+        setup.soulItem1Root = new GameObject("Soul1");
+        setup.soulItem2Root = new GameObject("Soul2");
+        setup.soulItem3Root = new GameObject("Soul3");
+        setup.startButton = game.Add<GameUISelectableButton>("Start");
+        setup.backButton = game.Add<GameUISelectableButton>("Back");
+        setup.startingConditions = Conditions("LostClan");
+        setup.startingConditions.Souls = new() { "SoulA", "SoulB" };
+        setup.startingConditions.QuickRestartSouls = null;
+        game.Screens.RegisterScreen(ScreenName.ChapterSetup, setup);
+        menu.Initialize(game.Save, game.State, game.Screens);
+
+        Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+        Choose(game.Screens.dialog, "Region banner", "新的一局");
+        setup.Initialize(game.Save, game.State, game.Screens);
+        var intro = setup.TrySoulSaviorIntroCoroutine();
+        while (intro.MoveNext()) { }
+
+        Assert.True(game.Screens.GetScreenActive(ScreenName.ChapterSetup));
+        Assert.False(setup.editSoulsButton.gameObject.activeSelf);
+        Assert.All(new[] { setup.soulItem1Root, setup.soulItem2Root, setup.soulItem3Root }, root => Assert.False(root.activeSelf));
+        Assert.False(setup.introShown);
+
+        Assert.ThrowsAny<Exception>(() =>
+            setup.ApplyScreenInput(new CoreInputControlMapping(), setup.startButton, InputManager.Controls.Submit));
+        Assert.True(PluginHost.Logged("Run setup failed at SetupNodes"));
+        Assert.True(PluginHost.Logged("Run setup failed at StartRun"));
+
+        setup.startingConditions = Conditions("RegionClan");
+        setup.startingConditions.Souls = new() { "SoulA" };
+        setup.ApplyScreenInput(new CoreInputControlMapping(), setup.startButton, InputManager.Controls.Submit);
+        game.Save.AddSelectedSoul("SoulC");
+
+        Assert.True(PluginHost.Logged("Run setup: StartRun entered; souls=0"));
+        Assert.Equal("RegionClan", game.Save.ActiveSaveData.GetMainClassID());
+        Assert.Empty(game.Save.GetStartingConditions().Souls);
+        Assert.Empty(game.Save.GetStartingConditions().QuickRestartSouls);
+        Assert.Empty(game.Save.ActiveSaveData.souls);
+        Assert.Null(setup.savedState);
+        Assert.True(File.Exists(SaveFile("save-divineWar")));
+    }
 }

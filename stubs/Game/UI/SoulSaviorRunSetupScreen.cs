@@ -1,4 +1,4 @@
-// Stand-in for the game's SoulSaviorRunSetupScreen: the region run setup screen with its soul items.
+// Stand-in for the game's SoulSaviorRunSetupScreen: the region run setup screen with its soul items; Start starts a region run.
 using System.Collections;
 using UnityEngine;
 
@@ -66,6 +66,7 @@ public class SoulSaviorRunSetupScreen : MonoBehaviour, IScreen
         if (startButton != null && startButton.TryTrigger(mapping, triggeredUI, triggeredMappingID))
         {
             SaveState();
+            gameStateManager.StartRun(RunType.RunRegion, "", CreateStartingConditions(), false);
             return true;
         }
         return false;
