@@ -4,8 +4,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DivineWar;
+using HarmonyLib;
 using I2.Loc;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace DivineWar.Tests;
@@ -14,6 +17,7 @@ public class EnemyTests : IDisposable
 {
     private static string ConfigDir => Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "config");
     private static string ModePath => Path.Combine(ConfigDir, "mode.json");
+    private static string ProfilesPath => Path.Combine(ConfigDir, "difficulty-profiles.json");
     private readonly List<LanguageSourceData> sources = LocalizationManager.Sources;
 
     /// <summary>Each test gets a main language source (English), as the game always has.</summary>
@@ -30,6 +34,11 @@ public class EnemyTests : IDisposable
         LocalizationManager.Sources = sources;
         SubtypeManager.subtypes.RemoveAll(subtype => subtype != null && subtype.GetID() == "enemy-tests-boss");
         if (File.Exists(ModePath)) { File.Delete(ModePath); Plugin.Settings = ModeSettings.Load(); }
+        // Difficulty codes: the library file, its backup and the loaded library go; the selection is local again.
+        File.Delete(ProfilesPath);
+        File.Delete(ProfilesPath + ".panel.bak");
+        AccessTools.Field(typeof(DifficultyRuntime), "library").SetValue(null, null);
+        Plugin.Settings.Difficulty = DifficultySelection.Local;
     }
 
     /// <summary>config/mode.json holds json, loaded as Awake loads it (Dispose restores the defaults).</summary>
@@ -454,5 +463,51 @@ public class EnemyTests : IDisposable
         var battle = DivineHistoryStorage.Read(DivineRunState.ActiveData(game.Save)).battles.Single();
         Assert.Equal((1, shards, "scenario-1"), (battle.ordinal, battle.entranceShards, battle.scenarioId));
         Assert.Equal(shards, PactShardWavePlan.GetBattleShards(game.Save));
+    }
+
+    private static string[] Texts(GameObject root) =>
+        root.GetComponentsInChildren<TextMeshProUGUI>(true).Select(text => text.text).ToArray();
+
+    /// <summary>Presses the button the plugin built under root whose label reads label.</summary>
+    private static void Press(GameObject root, string label) =>
+        root.GetComponentsInChildren<Button>(true)
+            .Single(button => button.GetComponentInChildren<TextMeshProUGUI>(true)?.text == label).onClick.Invoke();
+
+    private const string RegionCode =
+        "{\"schemaVersion\":1,\"name\":\"t\",\"mode\":\"region\",\"overall\":[{\"fromBattle\":1,\"toBattle\":10,\"baseHealthPercent\":200}]}";
+
+    // J-DIFF-1: difficulty-code overlay: the assistant panel's button opens it; a bad clipboard is rejected, the code
+    // is imported into config/difficulty-profiles.json, previewed, then selected for Region and made active.
+    [Fact]
+    public void DifficultyCodeImportAndSelect()
+    {
+        var game = DivineGame(false, 0);
+        var hud = game.Add<Hud>();
+        hud.Initialize(game.Save);
+        Press(hud.gameObject, DivineText.Get("difficulty.title"));
+        Assert.Contains(DivineText.Get("difficulty.region"), Texts(hud.gameObject));
+
+        GUIUtility.systemCopyBuffer = RegionCode.Replace("region", "classic").Replace("10", "8");
+        Press(hud.gameObject, DivineText.Get("difficulty.import"));
+        Assert.Contains(DivineText.Format("settings.rejected", DivineText.Get("difficulty.wrongMode")), Texts(hud.gameObject));
+        Assert.False(File.Exists(ProfilesPath));
+
+        GUIUtility.systemCopyBuffer = RegionCode;
+        Press(hud.gameObject, DivineText.Get("difficulty.import"));
+        var id = Assert.Single(((I2.Loc.SimpleJSON.JSONClass)ModeConfigDocument.Read(File.ReadAllText(ProfilesPath))["profiles"]).Cast<KeyValuePair<string, I2.Loc.SimpleJSON.JSONNode>>()).Key;
+        Assert.Matches("^profile-[0-9a-f]{32}$", id);
+        var texts = Texts(hud.gameObject);
+        Assert.Contains(DivineText.Get("difficulty.imported"), texts);
+        Assert.Contains(texts, text => text.Contains(DivineText.Get("difficulty.battles") + " 1–10"));
+        Assert.Contains(DivineText.Format("difficulty.active", DivineText.Get("difficulty.local")), texts);
+
+        Press(hud.gameObject, DivineText.Get("difficulty.select"));
+        Assert.Equal(id, ModeConfigDocument.Read(File.ReadAllText(ProfilesPath))["region"].Value);
+        Assert.True(File.Exists(ProfilesPath + ".panel.bak"));
+        Assert.Equal("t", Plugin.Settings.Difficulty.For(false).Name);
+        Assert.Null(Plugin.Settings.Difficulty.For(true));
+        texts = Texts(hud.gameObject);
+        Assert.Contains(DivineText.Format("difficulty.active", "t"), texts);
+        Assert.Contains(DivineText.Get("difficulty.saved"), texts);
     }
 }
