@@ -81,6 +81,10 @@ internal static class PluginHost
         game.Managers.soundManager = game.Add<SoundManager>();
         game.Managers.timeScaleManager = new TimeScaleManager();
         game.Relics.coreGameManagers = game.Managers;
+        // The game has one main language source for the whole process (English and Simplified Chinese here).
+        if (I2.Loc.LocalizationManager.Sources.Count == 0)
+            I2.Loc.LocalizationManager.Sources.Add(new I2.Loc.LanguageSourceData
+                { mLanguages = { new I2.Loc.LanguageData { Code = "en" }, new I2.Loc.LanguageData { Code = "zh-CN" } } });
         return game;
     }
 

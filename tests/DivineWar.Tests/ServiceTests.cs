@@ -17,10 +17,6 @@ public class ServiceTests
     private static Game Divine(bool classic = false)
     {
         var game = PluginHost.NewGame();
-        // The game's main language source, which divine artifacts and stones register their text in.
-        if (I2.Loc.LocalizationManager.Sources.Count == 0)
-            I2.Loc.LocalizationManager.Sources.Add(new I2.Loc.LanguageSourceData
-                { mLanguages = { new I2.Loc.LanguageData { Code = "en" }, new I2.Loc.LanguageData { Code = "zh-CN" } } });
         var mode = classic ? DivineRunMode.DivineClassic : DivineRunMode.DivineRegion;
         var type = classic ? RunType.Normal : RunType.RunRegion;
         SaveSlot.OpenMenu(game.Save, mode, type, (_, _) => { });
