@@ -510,4 +510,52 @@ public class EnemyTests : IDisposable
         Assert.Contains(DivineText.Format("difficulty.active", "t"), texts);
         Assert.Contains(DivineText.Get("difficulty.saved"), texts);
     }
+
+    /// <summary>Imports and selects a difficulty code the way the overlay's Import and Select do.</summary>
+    private static void SelectCode(string code, bool classic)
+    {
+        var library = DifficultyRuntime.Library;
+        library.Select(classic, library.Import(code, classic));
+        ModeSettingsRuntime.ApplyDifficulty(library.Selection);
+    }
+
+    // J-DIFF-2: the selected Region code doubles ordinary enemy HP in battle 2; bosses and Chosen keep theirs.
+    [Fact]
+    public void RegionDifficultyCodeChangesOrdinaryEnemies()
+    {
+        SelectCode(RegionCode, false);
+        var game = DivineGame(false, 0);
+        game.Save.GetRunState().IncrementBattlesCompleted();
+        var chosen = Unit("HordeT1_Grunt_Chosen", 3, 9);
+        chosen.chosenVariant = true;
+        var scenario = Battle(game, false, ScenarioDifficulty.Boss,
+            new[] { Unit("HordeT1_Grunt", 2, 6), chosen }, new CharacterData[] { null });
+
+        var units = Fight(game, scenario, RegionBoss("BossT1_Big", 10, 100)).SelectMany(w => w).ToList();
+        foreach (var unit in units) Drain(game.Relics.CharacterAdded(unit, null, false));
+
+        Assert.Equal(new[] { (2, 12), (3, 9), (10, 100) }, units.Select(unit => (unit.GetAttackDamage(), unit.GetMaxHP())));
+    }
+
+    // J-DIFF-2: a Classic code halves the Chosen budget and doubles ordinary HP up to battle 8; from battle 9 on, and
+    // in the finale scenario, nothing is scaled.
+    [Theory]
+    [InlineData(0, false, 1, 12)]
+    [InlineData(8, false, 2, 6)]
+    [InlineData(0, true, 2, 6)]
+    public void ClassicDifficultyCodeScalesUntilBattle8(int completed, bool finale, int chosenCount, int gruntHealth)
+    {
+        Mode("{\"classicChosenCosts\":{\"small\":10}}");
+        SelectCode("{\"schemaVersion\":1,\"name\":\"c\",\"mode\":\"classic\",\"overall\":[{\"baseHealthPercent\":200,\"chosenBudgetPercent\":50}]}", true);
+        var game = DivineGame(true, 20);
+        for (int i = 0; i < completed; i++) game.Save.GetRunState().IncrementBattlesCompleted();
+        var grunt = Unit("HordeT1_Grunt", 2, 6);
+        var scenario = Battle(game, true, ScenarioDifficulty.Normal, finale, new[] { grunt, grunt, grunt });
+
+        var units = Fight(game, scenario)[0];
+        foreach (var unit in units) Drain(game.Relics.CharacterAdded(unit, null, true));
+
+        Assert.Equal(chosenCount, units.Count(unit => unit.characterData.IsChosenVariant()));
+        Assert.All(units.Where(unit => unit.characterData == grunt), unit => Assert.Equal(gruntHealth, unit.GetMaxHP()));
+    }
 }
