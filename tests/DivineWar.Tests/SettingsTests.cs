@@ -115,4 +115,49 @@ public class SettingsTests
 
     private static TempleNodeData Node(Game game, TempleKind kind) =>
         (TempleNodeData)game.Data.FindMapNodeData(TempleNodeData.KindPrefix + kind + ".0");
+
+    /// <summary>A Hud with its deck and gold counters; Initialize runs the badge patch.</summary>
+    private static GameObject ShardBadge(Game game)
+    {
+        var hud = game.Add<Hud>("Hud");
+        hud.gameObject.AddComponent<RectTransform>();
+        T Counter<T>() where T : HudCountUI
+        {
+            var counter = new GameObject(typeof(T).Name, typeof(RectTransform)).AddComponent<T>();
+            counter.transform.SetParent(hud.transform, false);
+            counter.countLabel = counter.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            return counter;
+        }
+        hud.deckButton = Counter<DeckCountUI>();
+        hud.goldUI = Counter<GoldUI>();
+        hud.Initialize(game.Save);
+        UnityHost.RunFrame();
+        return hud.transform.Find("Divine shards badge").gameObject;
+    }
+
+    // J-SET-3: config/ui-layout.jsonc moves the shard badge; an out-of-range value falls back for its key only; a
+    // malformed file is refused.
+    [Fact]
+    public void UiLayoutFileMovesTheShardBadge()
+    {
+        var game = PluginHost.NewGame();
+        RegionRun(game);
+        var original = Plugin.UiLayout;
+        try
+        {
+            var plain = ShardBadge(game);
+            WithConfig("ui-layout.jsonc", "// badge only\n{\"shardBadge\":{\"x\":40,\"width\":1000,\"fontSize\":30}}", () =>
+                Plugin.UiLayout = DivineUiLayoutSettings.Load());
+            var moved = ShardBadge(game);
+
+            Assert.Equal(40f, moved.transform.position.x - plain.transform.position.x, 3);
+            Assert.Equal(plain.transform.position.y, moved.transform.position.y, 3);
+            Assert.Equal(120f, ((RectTransform)moved.transform).sizeDelta.x);
+            Assert.Equal(30f, moved.GetComponentInChildren<TMPro.TextMeshProUGUI>().fontSize);
+
+            WithConfig("ui-layout.jsonc", "{\"shardBadge\":{\"x\":", () =>
+                Assert.Throws<InvalidDataException>(DivineUiLayoutSettings.Load));
+        }
+        finally { Plugin.UiLayout = original; }
+    }
 }
