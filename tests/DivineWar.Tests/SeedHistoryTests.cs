@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using ShinyShoe;
 using DivineWar;
 using HarmonyLib;
 using TMPro;
@@ -118,5 +120,132 @@ public class SeedHistoryTests
         var broken = entry.GetRun();
         Assert.True(PluginHost.Logged("Ignoring optional Divine history metrics"));
         Assert.Null(DivineHistoryStorage.Get(broken));
+    }
+
+    /// <summary>The build whose clan slots dw2-official-ids.txt records, so DW2 short codes can be made.</summary>
+    private static readonly BuildVersion RecordedBuild = new() { number = "17948", commitHash = "51a921d3af0927dc11cf6b8716c301b27f86ce2c" };
+
+    /// <summary>The example's game data: clans clan-alpha/clan-beta with their champions, and the pyre pyre-basic.</summary>
+    private static void AddClansAndPyre(Game game)
+    {
+        foreach (var (clan, champion) in new[] { ("clan-alpha", "champion-alpha"), ("clan-beta", "champion-beta") })
+        {
+            var card = PluginHost.Data<CardData>(champion);
+            var clanData = PluginHost.Data<ClassData>(clan);
+            clanData.championCards.Add(card);
+            game.Data.classDatas.Add(clanData);
+            game.Data.cardDatas.Add(card);
+            game.Data.characterDatas.Add(PluginHost.Data<CharacterData>(champion));
+        }
+        var pyre = PluginHost.Data<CharacterData>("pyre-basic");
+        game.Data.characterDatas.Add(pyre);
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        game.Data.balanceData.pyreHeartCharacterDatas.Add(pyre);
+    }
+
+    private static StartingConditions Conditions(int seed, string pyre = "pyre-basic")
+    {
+        var conditions = new StartingConditions { Seed = seed, regionRunDifficultyTier = 1 };
+        conditions.SetMainClass("clan-alpha", 0, "");
+        conditions.SetSubClass("clan-beta", 0, "");
+        conditions.SetPyreCharacterId(pyre, "");
+        conditions.SetClassLevelsAndUnlocks(new(new[] { new StartingConditions.ClassLevelInfo("clan-alpha", 5),
+            new StartingConditions.ClassLevelInfo("clan-beta", 3) }, false));
+        return conditions;
+    }
+
+    /// <summary>The run summary screen, registered, with its challenge button and its label.</summary>
+    private static RunSummaryScreen SummaryScreen(Game game)
+    {
+        var summary = game.Add<RunSummaryScreen>("RunSummaryScreen");
+        summary.summaryDetailsUI = Label<RunSummaryDetailsUI>(game, "details");
+        summary.summaryDetailsUI.generateChallengeButton = new GameObject("challenge group");
+        summary.summaryDetailsUI.generateChallengeButton.transform.SetParent(summary.transform, false);
+        summary.summaryDetailsUI.generateChallengeButton.SetActive(false);
+        summary.createChallengeButton = new GameObject("challenge", typeof(RectTransform)).AddComponent<GameUISelectableButton>();
+        summary.createChallengeButton.transform.SetParent(summary.transform, false);
+        var label = new GameObject("label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        label.transform.SetParent(summary.createChallengeButton.transform, false);
+        label.text = "Challenge";
+        game.Screens.RegisterScreen(ScreenName.RunSummaryScreen, summary);
+        return summary;
+    }
+
+    /// <summary>Starts a Classic Divine run from the main menu, ends it, and opens its summary from the result screen.</summary>
+    private static (RunSummaryScreen Summary, DivineHistoryReport Report) RunToSummary(Game game, StartingConditions conditions)
+    {
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineClassic, RunType.Normal, (_, _) => { });
+        game.State.StartRun(RunType.Normal, "", conditions, false);
+        var run = game.Save.CreateRunAggregateData();
+        var summary = SummaryScreen(game);
+        var result = game.Add<GameOverScreen>();
+        result.Initialize(game.Save, game.Screens, run);
+        result.ShowRunSummary();
+        return (summary, DivineHistoryStorage.Get(run));
+    }
+
+    // J-SEED-1: the seed is captured at departure; the run summary's challenge button reads seed.copy and copies the
+    // DW2 short code, then the DW1 full code.
+    [Fact]
+    public void SeedCapturedAtDepartureIsCopiedFromTheRunSummary()
+    {
+        var game = PluginHost.NewGame();
+        AddClansAndPyre(game);
+        var build = AppManager.BuildVersion;
+        AppManager.BuildVersion = RecordedBuild;
+        try
+        {
+            var (summary, report) = RunToSummary(game, Conditions(424242));
+            Assert.StartsWith("DW1.", report.seedCode);
+            Assert.StartsWith(RecordedBuild.number + "#" + RecordedBuild.commitHash + "|0.2.31|rules2:", report.seedBaseline);
+            Assert.Equal(424242, DivineRunState.ActiveData(game.Save).GetSeed());
+
+            var label = summary.createChallengeButton.GetComponentInChildren<TextMeshProUGUI>();
+            Assert.Equal(DivineText.Get("seed.copy"), label.text);
+            Assert.True(summary.summaryDetailsUI.generateChallengeButton.activeSelf);
+            summary.HandleCreateChallengeButton();
+            Assert.Null(summary.challengeRequestedFor);
+            Assert.Matches("^DW2\\.[0-9A-Z]{18}$", GUIUtility.systemCopyBuffer);
+            var decoded = DivineShortSeedCode.Decode(GUIUtility.systemCopyBuffer);
+            Assert.Equal((424242, "clan-alpha", "clan-beta", "pyre-basic"), (decoded.Seed, decoded.Main.Clan, decoded.Ally.Clan, decoded.Pyre));
+            Assert.Equal(DivineText.Get("seed.shortCopied"), game.Screens.dialog.contentLabel.text);
+            game.Screens.dialog.PressButton1();
+            Assert.Equal(report.seedCode, GUIUtility.systemCopyBuffer);
+            Assert.Equal(DivineText.Get("seed.copied"), game.Screens.dialog.contentLabel.text);
+
+            // Leaving the summary gives the button back to the game.
+            summary.SetScreenActive(false);
+            Assert.Equal("Challenge", label.text);
+        }
+        finally { AppManager.BuildVersion = build; }
+    }
+
+    // J-SEED-1 branches: a build without recorded clan slots copies the DW1 full code at once; a run without a pyre
+    // has no code to capture, and the button says what is missing.
+    [Fact]
+    public void SeedCopyFallsBackToFullCodeOrReportsMissingConditions()
+    {
+        var build = AppManager.BuildVersion;
+        AppManager.BuildVersion = new BuildVersion { number = "20001", commitHash = "feedface" };
+        try
+        {
+            var game = PluginHost.NewGame();
+            AddClansAndPyre(game);
+            var (summary, report) = RunToSummary(game, Conditions(7));
+            summary.HandleCreateChallengeButton();
+            Assert.Equal(report.seedCode, GUIUtility.systemCopyBuffer);
+            Assert.Equal(7, DivineSeedCode.Decode(GUIUtility.systemCopyBuffer).Seed);
+            Assert.Equal(DivineText.Get("seed.copied"), game.Screens.dialog.contentLabel.text);
+
+            game = PluginHost.NewGame();
+            AddClansAndPyre(game);
+            GUIUtility.systemCopyBuffer = "";
+            (summary, report) = RunToSummary(game, Conditions(8, pyre: null));
+            Assert.Null(report.seedCode);
+            summary.HandleCreateChallengeButton();
+            Assert.Equal("", GUIUtility.systemCopyBuffer);
+            Assert.Equal(DivineText.Get("seed.missingConditions"), game.Screens.dialog.contentLabel.text);
+        }
+        finally { AppManager.BuildVersion = build; }
     }
 }
