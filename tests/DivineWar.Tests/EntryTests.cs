@@ -504,4 +504,41 @@ public class EntryTests
         Assert.Null(setup.savedState);
         Assert.True(File.Exists(SaveFile("save-divineWar")));
     }
+
+    // J-SETUP-3: winning or losing a Classic or Region Divine run leaves every native win streak as it was, and the
+    // game sees no streak for the run; a native run still counts.
+    [Fact]
+    public void DivineRunsLeaveNativeWinStreaksAlone()
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "NativeClan", "ClassicClan", "RegionClan");
+        var metagame = game.Save.metagameSaveData;
+        metagame.winStreak.count = 2;
+        metagame.soulSaviorWinStreak.count = 3;
+        metagame.trueFinalBossMaxAscensionRandomWinStreak.count = 4;
+        var menu = Menu(game);
+        menu.Initialize(game.Save, game.State, game.Screens);
+        string Streaks() => $"{metagame.winStreak.count} {metagame.soulSaviorWinStreak.count} {metagame.trueFinalBossMaxAscensionRandomWinStreak.count}";
+
+        foreach (var (banner, clan) in new[] { ("Classic banner", "ClassicClan"), ("Region banner", "RegionClan") })
+        {
+            Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+            Choose(game.Screens.dialog, banner, "新的一局");
+            game.State.StartRun(game.State.pendingNewRunType!.Value, "", Conditions(clan), false);
+
+            Assert.Null(game.Save.GetWinStreakDataForActiveRunType());
+            // Only Classic runs have a covenant, hence a max-covenant random streak.
+            var random = banner == "Classic banner";
+            game.Save.TrackClassVictory(false, random, true);
+            game.Save.TrackClassDefeat(false, random, false);
+            Assert.Equal("2 3 4", Streaks());
+            menu.Initialize(game.Save, game.State, game.Screens);
+        }
+
+        game.State.StartRun(RunType.Normal, "", Conditions("NativeClan"), false);
+        game.Save.TrackClassVictory(false, true, true);
+
+        Assert.Equal("3 3 5", Streaks());
+        Assert.Same(metagame.winStreak, game.Save.GetWinStreakDataForActiveRunType());
+    }
 }
