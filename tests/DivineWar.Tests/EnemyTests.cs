@@ -558,4 +558,44 @@ public class EnemyTests : IDisposable
         Assert.Equal(chosenCount, units.Count(unit => unit.characterData.IsChosenVariant()));
         Assert.All(units.Where(unit => unit.characterData == grunt), unit => Assert.Equal(gruntHealth, unit.GetMaxHP()));
     }
+
+    // Rule: shard values: flat, stepped (clamped to max), interpolated, tiers and the linear extension.
+    [Theory]
+    [InlineData("7", 50, 7)]
+    [InlineData("{\"base\":10,\"shardsPerStep\":4,\"perStep\":3,\"max\":99}", 10, 16)]
+    [InlineData("{\"base\":10,\"shardsPerStep\":4,\"perStep\":3,\"max\":12}", 10, 12)]
+    [InlineData("{\"base\":10,\"shardsPerStep\":4,\"perStep\":3,\"max\":99,\"interpolate\":true}", 10, 17)]
+    [InlineData("{\"base\":2,\"tiers\":[{\"fromShards\":3,\"value\":5},{\"fromShards\":6,\"value\":9}]}", 4, 5)]
+    [InlineData("{\"base\":2,\"tiers\":[{\"fromShards\":3,\"value\":5},{\"fromShards\":6,\"value\":9}]}", 0, 2)]
+    [InlineData("{\"base\":0,\"shardsPerStep\":1,\"perStep\":2,\"max\":20,\"extension\":{\"fromShards\":10,\"toShards\":15,\"max\":30}}", 12, 24)]
+    [InlineData("{\"base\":0,\"shardsPerStep\":1,\"perStep\":2,\"max\":20,\"extension\":{\"fromShards\":10,\"toShards\":15,\"max\":30}}", 40, 30)]
+    public void ShardValueForms(string json, int shards, double value) =>
+        Assert.Equal(value, ShardValue.Read(ModeConfigDocument.Read("{\"v\":" + json + "}")["v"], "v", 0).Value.At(shards));
+
+    // Rule: difficulty codes: the most specific matching row wins (unit, then scenario or its asset name, then
+    // overall), within its battle range; invalid codes are rejected.
+    [Fact]
+    public void DifficultyCodeRows()
+    {
+        var rules = DifficultyRules.Parse("{\"schemaVersion\":1,\"name\":\"n\",\"mode\":\"region\",\"encounters\":[" +
+            "{\"scenario\":\"s\",\"unit\":\"u\",\"baseHealthPercent\":250},{\"scenario\":\"s\",\"toBattle\":3,\"baseHealthPercent\":200}]," +
+            "\"overall\":[{\"fromBattle\":2,\"baseHealthPercent\":150,\"baseAttackPercent\":0}]}");
+        Assert.Equal(new int?[] { 250, 200, 200, 150, 150, null, 0 }, new[]
+        {
+            rules.Find(DifficultyField.BaseHealth, 5, "s", "a", "u"), rules.Find(DifficultyField.BaseHealth, 2, "s", "a", "x"),
+            rules.Find(DifficultyField.BaseHealth, 2, "id", "s", null), rules.Find(DifficultyField.BaseHealth, 4, "s", "a", "x"),
+            rules.Find(DifficultyField.BaseHealth, 2, "t", "a", "u"), rules.Find(DifficultyField.BaseHealth, 1, "t", "a", null),
+            rules.Find(DifficultyField.BaseAttack, 2, "t", "a", null),
+        });
+        foreach (var bad in new[]
+        {
+            "\"overall\":[{\"baseHealthPercent\":0}]", "\"overall\":[{\"baseHealthPercent\":301}]",
+            "\"overall\":[{\"baseHealthPercent\":1.5}]", "\"overall\":[{\"fromBattle\":3,\"toBattle\":2,\"baseHealthPercent\":90}]",
+            "\"overall\":[{\"nosuchPercent\":90}]", "\"encounters\":[{\"scenario\":\"s\",\"unit\":\"u\",\"chosenBudgetPercent\":90}]",
+            "\"extra\":1",
+        })
+            Assert.Throws<InvalidDataException>(() => DifficultyRules.Parse("{\"schemaVersion\":1,\"name\":\"n\",\"mode\":\"region\"," + bad + "}"));
+        Assert.Throws<InvalidDataException>(() => DifficultyRules.Parse(
+            "{\"schemaVersion\":1,\"name\":\"n\",\"mode\":\"classic\",\"overall\":[{\"heavyHealthShardGrowthPercent\":90}]}"));
+    }
 }
