@@ -418,4 +418,48 @@ public class HudTests
         details.Clear();
         Assert.False(panel.activeSelf);
     }));
+
+    static CompendiumRelicCollection.Data Relics(params string[] ids) =>
+        new() { relics = ids.Select(id => (RelicData)PluginHost.Data<CollectableRelicData>(id)).ToList() };
+
+    static IEnumerable<string> Shown(CompendiumRelicCollection collection) =>
+        collection.data?.relics.Select(relic => relic.GetID()) ?? Enumerable.Empty<string>();
+
+    // J-UI-5: the relic logbook gets the artifact filter; it lists the other relics, and a click lists only the divine
+    // artifacts (a collection left empty is cleared); a section without its count label gets no filter.
+    [Fact]
+    public void ArtifactFilterInRelicLogbook()
+    {
+        var game = PluginHost.NewGame();
+        var section = Ui(game, "Blessings").AddComponent<CompendiumSectionBlessings>();
+        section.countLabel = Ui(game, "Count", Ui(game, "Meter", section.transform).transform).AddComponent<TextMeshProUGUI>();
+        const string vault = "tch.divinewar.artifact.gold-vault", banner = "tch.divinewar.artifact.hell-banner";
+        section.collectionDatas.Add(Relics("relic-a", vault, "relic-b"));
+        section.collectionDatas.Add(Relics(banner));
+        section.collectionDatas[0].relics.Add(null);
+        for (var i = 0; i < 2; i++) section.collectionUIs.Add(Ui(game, "Collection", section.transform).AddComponent<CompendiumRelicCollection>());
+
+        section.Initialize();
+        var filter = Assert.Single(Tree(section.gameObject), item => item.name == "DivineArtifactLogbookFilter");
+        Assert.Same(section.countLabel.transform.parent, filter.transform.parent);
+        Assert.Equal(DivineText.Format("artifactLogbook.showing", DivineText.Get("artifactLogbook.other")), Text(filter, "Label"));
+        Assert.Equal(new[] { "relic-a", "relic-b" }, Shown(section.collectionUIs[0]));
+        Assert.False(section.collectionUIs[1].gameObject.activeSelf);
+        Assert.Equal("2", section.countLabel.text);
+
+        filter.GetComponent<GameUISelectableButton>().onClick.Invoke();
+        Assert.Single(Tree(section.gameObject), item => item.name == "DivineArtifactLogbookFilter");
+        Assert.Equal(DivineText.Format("artifactLogbook.showing", DivineText.Get("artifactLogbook.divine")), Text(filter, "Label"));
+        Assert.Equal(new[] { vault }, Shown(section.collectionUIs[0]));
+        Assert.Equal(new[] { banner }, Shown(section.collectionUIs[1]));
+        Assert.True(section.collectionUIs[1].gameObject.activeSelf);
+        Assert.Equal("2", section.countLabel.text);
+
+        var bare = Ui(game, "Other blessings").AddComponent<CompendiumSectionBlessings>();
+        bare.collectionDatas.Add(Relics("relic-a", vault));
+        bare.collectionUIs.Add(Ui(game, "Collection", bare.transform).AddComponent<CompendiumRelicCollection>());
+        bare.Initialize();
+        Assert.Null(Named(bare.gameObject, "DivineArtifactLogbookFilter"));
+        Assert.Equal(new[] { "relic-a", vault }, Shown(bare.collectionUIs[0]));
+    }
 }
