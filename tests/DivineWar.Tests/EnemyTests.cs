@@ -18,20 +18,8 @@ public class EnemyTests : IDisposable
     private static string ConfigDir => Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "config");
     private static string ModePath => Path.Combine(ConfigDir, "mode.json");
     private static string ProfilesPath => Path.Combine(ConfigDir, "difficulty-profiles.json");
-    private readonly List<LanguageSourceData> sources = LocalizationManager.Sources;
-
-    /// <summary>Each test gets a main language source (English), as the game always has.</summary>
-    public EnemyTests()
-    {
-        var source = new LanguageSourceData();
-        source.mLanguages.Add(new LanguageData { Code = "en" });
-        source.mLanguages.Add(new LanguageData { Code = "zh-CN" });
-        LocalizationManager.Sources = new List<LanguageSourceData> { source };
-    }
-
     public void Dispose()
     {
-        LocalizationManager.Sources = sources;
         SubtypeManager.subtypes.RemoveAll(subtype => subtype != null && subtype.GetID() == "enemy-tests-boss");
         if (File.Exists(ModePath)) { File.Delete(ModePath); Plugin.Settings = ModeSettings.Load(); }
         // Difficulty codes: the library file, its backup and the loaded library go; the selection is local again.

@@ -9,16 +9,8 @@ using Xunit;
 
 namespace DivineWar.Tests;
 
-public class FinaleTests : IDisposable
+public class FinaleTests
 {
-    private readonly List<I2.Loc.LanguageSourceData> sources = I2.Loc.LocalizationManager.Sources;
-
-    /// <summary>Each test gets a main language source (English), as the game always has.</summary>
-    public FinaleTests() => I2.Loc.LocalizationManager.Sources = new List<I2.Loc.LanguageSourceData>
-        { new() { mLanguages = { new I2.Loc.LanguageData { Code = "en" } } } };
-
-    public void Dispose() => I2.Loc.LocalizationManager.Sources = sources;
-
     private const string NativeFinaleId = "9928d002-921d-402e-ae3c-ceea3dd606bb";
     private const int FinalDistance = 3;
 
