@@ -462,4 +462,70 @@ public class HudTests
         Assert.Null(Named(bare.gameObject, "DivineArtifactLogbookFilter"));
         Assert.Equal(new[] { "relic-a", vault }, Shown(bare.collectionUIs[0]));
     }
+
+    static GameObject AssistantPanel(Component host) => Named(host.gameObject, "Divine service test panel");
+
+    static IEnumerable<string> ActionLabels(GameObject panel) =>
+        Tree(Named(panel, "Assistant actions")).Where(item => item.GetComponent<Button>() != null).Select(item => Text(item, "Label"));
+
+    // J-UI-6: the assistant panel shows seed and difficulty on the Classic setup screen, settings and difficulty in
+    // gameplay; dragging it and collapsing it are kept in the player prefs.
+    [Fact]
+    public void AssistantPanelOnSetupAndInGameplay()
+    {
+        var game = PluginHost.NewGame();
+        Bind(game, 0, classic: true);
+        var setup = Ui(game, "Run setup").AddComponent<RunSetupScreen>();
+        setup.Initialize(game.Save, game.State, game.Screens);
+        setup.Initialize(game.Save, game.State, game.Screens);
+        var panel = Assert.Single(Tree(setup.gameObject), item => item.name == "Divine service test panel");
+        UnityHost.RunFrame();
+        Assert.False(panel.activeSelf);
+        game.Screens.SetScreenActive(ScreenName.SetupAdventure, true);
+        UnityHost.RunFrame();
+        Assert.True(panel.activeSelf);
+        Assert.Equal(DivineText.Get("assistant.title"), Text(Named(panel, "Drag header"), "Label"));
+        Assert.Equal(new[] { DivineText.Get("assistant.seed"), DivineText.Get("difficulty.title") }, ActionLabels(panel));
+
+        game.Screens.SetScreenActive(ScreenName.SetupAdventure, false);
+        game.Screens.SetScreenActive(ScreenName.Map, true);
+        var hud = NewHud(game);
+        ((RectTransform)hud.transform).sizeDelta = new Vector2(1920, 1080);
+        hud.Initialize(game.Save);
+        panel = AssistantPanel(hud);
+        try
+        {
+            UnityHost.RunFrame();
+            Assert.False(AssistantPanel(setup).activeSelf);
+            Assert.True(panel.activeSelf);
+            Assert.Equal(new[] { DivineText.Get("assistant.settings"), DivineText.Get("difficulty.title") }, ActionLabels(panel));
+            Assert.False(Named(panel, "Testing").activeSelf);
+
+            var drag = Named(panel, "Drag header").GetComponent<DivineTestPanelDrag>();
+            drag.OnBeginDrag(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(10, 10) });
+            drag.OnDrag(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(110, -40) });
+            Assert.Equal(new Vector2(620, 205), ((RectTransform)panel.transform).anchoredPosition);
+            // Past the edge of the screen the panel stays inside it.
+            drag.OnDrag(new UnityEngine.EventSystems.PointerEventData(null) { position = new Vector2(5000, -40) });
+            drag.OnEndDrag(null);
+            Assert.Equal(960 - 332 / 2f, PlayerPrefs.GetFloat("DivineWar.TestPanel.X", 0));
+            Assert.Equal(205, PlayerPrefs.GetFloat("DivineWar.TestPanel.Y", 0));
+            Tree(Named(panel, "Drag header")).Single(item => item.GetComponent<Button>() != null).GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(0, PlayerPrefs.GetInt("DivineWar.TestPanel.Expanded", 1));
+            Assert.False(Named(panel, "Assistant actions").activeSelf);
+
+            // Off the gameplay screens, and in a native run, the panel hides.
+            game.Screens.SetScreenActive(ScreenName.Map, false);
+            UnityHost.RunFrame();
+            Assert.False(panel.activeSelf);
+            game.Screens.SetScreenActive(ScreenName.Map, true);
+            SaveSlot.SelectNative(game.Save, true);
+            UnityHost.RunFrame();
+            Assert.False(panel.activeSelf);
+        }
+        finally
+        {
+            PlayerPrefs.DeleteAll();
+        }
+    }
 }
