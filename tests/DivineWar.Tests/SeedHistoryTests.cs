@@ -5,6 +5,7 @@ using DivineWar;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace DivineWar.Tests;
@@ -247,5 +248,85 @@ public class SeedHistoryTests
             Assert.Equal(DivineText.Get("seed.missingConditions"), game.Screens.dialog.contentLabel.text);
         }
         finally { AppManager.BuildVersion = build; }
+    }
+
+    /// <summary>P-C with the Classic setup screen open (its assistant panel built), showing these conditions.</summary>
+    private static RunSetupScreen ClassicSetup(Game game)
+    {
+        AddClansAndPyre(game);
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineClassic, RunType.Normal, (_, _) => { });
+        var setup = game.Add<RunSetupScreen>("RunSetupScreen");
+        setup.startingConditions = Conditions(0);
+        game.Screens.RegisterScreen(ScreenName.SetupAdventure, setup);
+        game.State.StartNewRun(RunType.Normal);
+        setup.Initialize(game.Save, game.State, game.Screens);
+        UnityHost.RunFrame();
+        return setup;
+    }
+
+    /// <summary>Presses the panel's assistant.seed button, types the code into the paste dialog and presses Start.</summary>
+    private static void Paste(Game game, RunSetupScreen setup, string code)
+    {
+        var panel = setup.transform.Find("Divine service test panel");
+        Assert.True(panel.gameObject.activeInHierarchy);
+        panel.GetComponentsInChildren<Button>(true).Single(button => button.name == DivineText.Get("assistant.seed") + " button").onClick.Invoke();
+        var dialog = game.Screens.dialog;
+        Assert.Equal(DivineText.Get("seed.paste"), dialog.contentLabel.text);
+        dialog.GetComponentInChildren<TMP_InputField>().text = code;
+        dialog.PressButton1();
+    }
+
+    // J-SEED-2: a pasted DW1 or DW2 code from a J-SEED-1 run launches a run with the code's seed and clans; with
+    // other rules in force the mismatch prompt asks first; bad codes are refused with a message.
+    [Fact]
+    public void PastedSeedLaunchesTheSameRun()
+    {
+        var build = AppManager.BuildVersion;
+        AppManager.BuildVersion = RecordedBuild;
+        var settings = Plugin.Settings;
+        try
+        {
+            var game = PluginHost.NewGame();
+            AddClansAndPyre(game);
+            var (summary, report) = RunToSummary(game, Conditions(31337));
+            summary.HandleCreateChallengeButton();
+            var codes = new[] { report.seedCode, GUIUtility.systemCopyBuffer };
+            Assert.StartsWith("DW2.", codes[1]);
+
+            foreach (var code in codes)
+            {
+                game = PluginHost.NewGame();
+                var setup = ClassicSetup(game);
+                Paste(game, setup, code);
+                var data = DivineRunState.ActiveData(game.Save);
+                Assert.True(data.IsSetUp());
+                Assert.Equal((31337, "clan-alpha", "clan-beta", RunType.Normal), (data.GetSeed(), data.GetMainClassID(), data.GetSubClassID(), data.GetRunTypeEnum()));
+            }
+
+            game = PluginHost.NewGame();
+            var changed = ClassicSetup(game);
+            ModeSettingsRuntime.Apply(ModeSettings.Parse("{\"shardsPerFusion\":41}"));
+            Paste(game, changed, codes[0]);
+            Assert.Equal(DivineText.Format("seed.mismatchPrompt", DivineText.Get("seed.rulesMismatch")), game.Screens.dialog.contentLabel.text);
+            Assert.Equal(DivineText.Get("seed.acceptMismatch"), game.Screens.dialog.data.button1Text);
+            Assert.False(DivineRunState.ActiveData(game.Save)?.IsSetUp() ?? false);
+            game.Screens.dialog.PressButton1();
+            Assert.Equal(31337, DivineRunState.ActiveData(game.Save).GetSeed());
+
+            game = PluginHost.NewGame();
+            var refused = ClassicSetup(game);
+            foreach (var (code, message) in new[] { ("DW1.@@@@", "seed.unreadable"), ("hello", "seed.invalid"),
+                         (codes[1].Substring(0, 21) + (codes[1][21] == '0' ? "1" : "0"), "seed.checksum") })
+            {
+                Paste(game, refused, code);
+                Assert.Equal(DivineText.Get(message), game.Screens.dialog.contentLabel.text);
+            }
+            Assert.Null(DivineRunState.ActiveData(game.Save));
+        }
+        finally
+        {
+            AppManager.BuildVersion = build;
+            ModeSettingsRuntime.Apply(settings);
+        }
     }
 }
