@@ -384,4 +384,60 @@ public class MapTests
         screen.HandleManualScroll();
         Assert.Equal(focus, screen.focusedSectionIndex);
     }
+
+    // J-REG-5: with every region visited and 9 battles but shards below the threshold, the final boss is locked with the
+    // finale tooltip, Continue offers only to end the expedition, and only a gated first-place final win is recorded.
+    [Fact]
+    public void RegionFinaleShardGate()
+    {
+        const string Won = "tch.divinewar.finalBossWon.v1";
+        var game = PluginHost.NewGame();
+        RegionData(game);
+        var data = StartRegion(game, 5);
+        for (int region = 0; region < 4; region++) game.State.MoveRegionRunToRegion(region);
+        data.regionRunDefeatedBosses.Add("tch.divinewar.shards=40");
+        data.runState.numBattlesCompleted = 8;
+        var screen = game.Add<RegionSelectionScreen>();
+        screen.continueButton = Ui<GameUISelectableButton>("Continue", screen.transform);
+        screen.finalBossButton = Ui<RegionSelectionScreen.RegionButton>("Final boss", screen.transform);
+        Ui<GameUISelectableButton>("Button", screen.finalBossButton.transform);
+        screen.finalBossButton.lockedIndicator = Ui("Locked", screen.finalBossButton.transform);
+        screen.finalBossButton.selectedIndicator = Ui("Selected", screen.finalBossButton.transform);
+        screen.finalBossTooltipSelectable = Ui<GameUISelectableWithNavigation>("Final tooltip", screen.transform);
+        screen.finalBossTooltipSelectable.targetGraphic = Ui<Image>("Tooltip graphic", screen.finalBossTooltipSelectable.transform);
+        screen.finalBossTooltipSelectable.gameObject.SetActive(false);
+        screen.finalBossTooltipProvider = screen.finalBossTooltipSelectable.gameObject.AddComponent<TooltipProviderComponent>();
+
+        // One battle short: Continue is left to the game, and the finale stays out of reach.
+        screen.Initialize(game.Save, game.State, game.Screens);
+        Assert.False(screen.finalBossButton.Button.interactable);
+        screen.ApplyScreenInput(null, screen.continueButton, InputManager.Controls.Submit);
+        Assert.Null(game.Screens.dialog);
+        Assert.Equal(7, game.Save.GetCurrentDistance());
+
+        data.runState.numBattlesCompleted = 9;
+        screen.Initialize(game.Save, game.State, game.Screens);
+        Assert.True(screen.finalBossButton.lockedIndicator.activeSelf);
+        Assert.True(screen.finalBossTooltipSelectable.gameObject.activeSelf);
+        Assert.Equal(DivineText.Get("finale.title"), screen.finalBossTooltipProvider.title);
+        Assert.Equal(GameDescriptionText.Format(DivineText.Format("finale.tooltip", 100, 40)), screen.finalBossTooltipProvider.body);
+        Assert.True(screen.ApplyScreenInput(null, screen.continueButton, InputManager.Controls.Submit));
+        var dialog = game.Screens.dialog;
+        game.Objects.Add(dialog.gameObject);
+        Assert.Equal(DivineText.Format("finale.insufficientShards", 100, 40), dialog.data.content);
+        Assert.Equal(DivineText.Get("finale.endExpedition"), dialog.data.button1Text);
+        game.State.MoveRegionRunToRegion(-1);
+        Assert.Equal(7, game.Save.GetCurrentDistance());
+        game.Save.victorySectionState = SaveManager.VictorySectionState.VictoryFirstPlace;
+        game.Save.BattleComplete(3, 3);
+        Assert.DoesNotContain(Won, data.regionRunDefeatedBosses);
+        dialog.button1.onClick.Invoke();
+        Assert.Equal(GameStateManager.EndGameReason.BackToMainMenu, game.State.endGameReason);
+
+        data.regionRunDefeatedBosses[data.regionRunDefeatedBosses.IndexOf("tch.divinewar.shards=40")] = "tch.divinewar.shards=100";
+        game.State.MoveRegionRunToRegion(-1);
+        Assert.Equal(9, game.Save.GetCurrentDistance());
+        game.Save.BattleComplete(3, 3);
+        Assert.Contains(Won, data.regionRunDefeatedBosses);
+    }
 }
