@@ -440,4 +440,45 @@ public class MapTests
         game.Save.BattleComplete(3, 3);
         Assert.Contains(Won, data.regionRunDefeatedBosses);
     }
+
+    // J-REG-6: a region boss's soul draft becomes the pyre-artifact draft (the whole BlessingDraftBoss pool), region
+    // upgrade rewards go, and the draft's own id resolves through FindRewardData.
+    [Fact]
+    public void RegionBossGivesPyreArtifactDraft()
+    {
+        var cache = AccessTools.Field(typeof(BossRewardSwap), "reward");
+        cache.SetValue(null, null);
+        var game = PluginHost.NewGame();
+        RegionData(game);
+        var other = PluginHost.Data<ClassData>("ClanOther");
+        var pool = ScriptableObject.CreateInstance<RelicPool>();
+        pool.relicDataChoices.Add(PluginHost.Data<CollectableRelicData>("NeutralArtifact"));
+        var linked = PluginHost.Data<CollectableRelicData>("OtherClanArtifact");
+        linked.linkedClass = other;
+        pool.relicDataChoices.Add(linked);
+        var source = PluginHost.Data<RelicDraftRewardData>("BlessingDraftBoss");
+        source.draftPool = pool;
+        game.Data.rewardDatas.Add(source);
+        var run = game.Data.balanceData.regionRunData;
+        run.distances[1].battleRewards.Add(PluginHost.Data<SoulDraftRewardData>("SoulDraft"));
+        run.distances[2].battleRewards.AddRange(new GrantableRewardData[] { PluginHost.Data<SoulDraftRewardData>("SoulDraft"),
+            PluginHost.Data<MapObjects.MapNodeData.RegionRewardUpgradeRewardData>("RegionUpgrade"), PluginHost.Data<GrantableRewardData>("Gold") });
+        StartRegion(game, 3);
+        try
+        {
+            var boss = run.distances[2].GetBattleRewards(game.Save);
+            var draft = Assert.IsType<RelicDraftRewardData>(boss[0]);
+            Assert.Equal("DivineWarBossPyreDraft", draft.name);
+            Assert.Equal(new[] { BossRewardSwap.RewardId, "Gold" }, boss.Select(reward => reward.GetID()));
+            Assert.Same(draft, game.Data.FindRewardData(BossRewardSwap.RewardId));
+            var offered = new List<CollectableRelicData>();
+            draft.GetRelicsFromClasses(offered, game.Save.GetMainClass(), game.Save.GetSubClass());
+            Assert.Equal(pool.relicDataChoices, offered);
+            // A non-boss battle and the source draft itself keep their native rewards.
+            Assert.IsType<SoulDraftRewardData>(Assert.Single(run.distances[1].GetBattleRewards(game.Save)));
+            source.GetRelicsFromClasses(offered, game.Save.GetMainClass(), game.Save.GetSubClass());
+            Assert.Equal("NeutralArtifact", Assert.Single(offered).GetID());
+        }
+        finally { cache.SetValue(null, null); }
+    }
 }
