@@ -329,4 +329,92 @@ public class SeedHistoryTests
             ModeSettingsRuntime.Apply(settings);
         }
     }
+
+    /// <summary>The game-over screen with its title, headers, both win-streak widgets (showing a streak) and gold panel.</summary>
+    private static GameOverScreen ResultScreen(Game game)
+    {
+        var screen = game.Add<GameOverScreen>("GameOverScreen");
+        T Part<T>(string name) where T : Component
+        {
+            var part = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
+            part.transform.SetParent(screen.transform, false);
+            return part;
+        }
+        screen.titleLabel = Part<TextMeshProUGUI>("title");
+        screen.titleLabel.text = "Defeat";
+        screen.victoryHeader = Part<RectTransform>("victory").gameObject;
+        screen.defeatHeader = Part<RectTransform>("defeat").gameObject;
+        screen.winStreakUI = Part<WinStreakIncreaseUI>("streak");
+        screen.trueFinalBossWinStreakUI = Part<WinStreakIncreaseUI>("titan streak");
+        screen.winStreakUI.Set(2, 3);
+        screen.trueFinalBossWinStreakUI.Set(0, 1);
+        screen.goldAnimatedUI = Part<GameOverAnimatedUI>("gold panel");
+        screen.goldUI = Part<GoldScoreModifierDisplay>("gold");
+        screen.goldUI.goldLabel = Part<TextMeshProUGUI>("gold label");
+        return screen;
+    }
+
+    private static RunInfo RunInfoPanel(Game game)
+    {
+        var info = game.Add<RunInfo>();
+        info.runTypeLabel = new GameObject("run type", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        info.runTypeLabel.transform.SetParent(info.transform, false);
+        return info;
+    }
+
+    // J-HIST-2: after a Classic defeat the result screen shows result.classicDefeat, clears both win-streak widgets and
+    // adds the shard reward row under the gold panel; the run-info label reads mode.classic.
+    [Fact]
+    public void ClassicDefeatResultScreen()
+    {
+        var game = PluginHost.NewGame();
+        var data = ClassicRun(game);
+        DivineRunState.AddShards(game.Save, 20);
+        for (int battle = 0; battle < 3; battle++) game.Save.BattleComplete(4, 4);
+        game.Save.BattleLost(2, 4);
+        var run = game.Save.CreateRunAggregateData();
+        var screen = ResultScreen(game);
+
+        screen.Initialize(game.Save, game.Screens, run);
+        Assert.Equal(DivineText.Get("result.classicDefeat"), screen.titleLabel.text);
+        Assert.True(screen.defeatHeader.activeSelf && !screen.victoryHeader.activeSelf);
+        Assert.False(screen.winStreakUI.gameObject.activeSelf || screen.trueFinalBossWinStreakUI.gameObject.activeSelf);
+        var row = screen.goldAnimatedUI.transform.Find("DivineShardRewardRow").GetComponent<TextMeshProUGUI>();
+        Assert.StartsWith("20", row.text);
+        Assert.EndsWith(DivineText.Format("result.shardScoreSuffix", 6 * 20), row.text);
+        var info = RunInfoPanel(game);
+        info.Initialize(game.Save);
+        Assert.Equal(DivineText.Get("mode.classic"), info.runTypeLabel.text);
+    }
+
+    // J-HIST-2 branches: a Region defeat reads result.regionDefeat and mode.title; a native run keeps the game's title,
+    // streaks and label and gets no reward row.
+    [Fact]
+    public void RegionAndNativeResultScreens()
+    {
+        var game = PluginHost.NewGame();
+        SettingsTests.RegionRun(game);
+        game.Save.BattleLost(1, 1);
+        var screen = ResultScreen(game);
+        screen.Initialize(game.Save, game.Screens, game.Save.CreateRunAggregateData());
+        Assert.Equal(DivineText.Get("result.regionDefeat"), screen.titleLabel.text);
+        Assert.False(screen.winStreakUI.gameObject.activeSelf);
+        Assert.True(screen.goldAnimatedUI.transform.Find("DivineShardRewardRow").gameObject.activeSelf);
+        var info = RunInfoPanel(game);
+        info.Initialize(game.Save);
+        Assert.Equal(DivineText.Get("mode.title"), info.runTypeLabel.text);
+
+        game = PluginHost.NewGame();
+        game.Save.SetActiveRunType(RunType.Normal);
+        game.Save.CreateNewRunSaveData(RunType.Normal, null, false);
+        game.Save.BattleLost(1, 1);
+        screen = ResultScreen(game);
+        screen.Initialize(game.Save, game.Screens, game.Save.CreateRunAggregateData());
+        Assert.Equal("Defeat", screen.titleLabel.text);
+        Assert.True(screen.winStreakUI.gameObject.activeSelf && screen.trueFinalBossWinStreakUI.gameObject.activeSelf);
+        Assert.Null(screen.goldAnimatedUI.transform.Find("DivineShardRewardRow"));
+        info = RunInfoPanel(game);
+        info.Initialize(game.Save);
+        Assert.Equal("Normal", info.runTypeLabel.text);
+    }
 }
