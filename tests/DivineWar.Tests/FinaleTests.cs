@@ -354,13 +354,18 @@ public class FinaleTests
     }
 
     // J-FIN-4: with the PNGs beside the DLL, the battle intro of a Divinity part shows the original artwork over
-    // the hidden mesh, the cleanse tooltip uses the DIVINEWARCLEANSE sprite asset, and the local music mix (its
-    // bundle can't be read here) falls back to the native track, played through the rewritten AudioSource.Play.
+    // the hidden mesh, the cleanse tooltip uses the DIVINEWARCLEANSE sprite asset, and the music bundle's clips of
+    // unequal rates fall back to the native track; with equal rates the local mix registers, the intro scheduled.
     [Fact]
     public void DivinityPresentationUsesLocalArtAndFallsBackToTheNativeTrack()
     {
         var game = DivinityRun(shards: 100);
-        using (DivinityArt(("DivinityArt/divinity-idle.png", Png), ("DivinityArt/divinity-cleanse.png", Png)))
+        string bundle = Path.Combine(PluginDir, "assets", "DivinityMusic", "divinity-music.bundle");
+        AudioClip Clip(string name, int rate) => AudioClip.Create(name, 441000, 2, rate, false);
+        AssetBundle.registered[bundle] = new() { ["assets/intro.wav"] = Clip("intro", 44100), ["assets/loop.wav"] = Clip("loop", 48000) };
+        var clips = new[] { "intro", "loop" }.Select(name => AccessTools.Field(typeof(ClassicDivinityMusic), name)).ToArray();
+        using (DivinityArt(("DivinityArt/divinity-idle.png", Png), ("DivinityArt/divinity-cleanse.png", Png), ("DivinityMusic/divinity-music.bundle", new byte[0])))
+        using (new Cleanup(() => { AssetBundle.registered.Clear(); foreach (var field in clips) field.SetValue(null, null); }))
         {
             ScenarioData scenario = Finale(game);
             Assert.True(PluginHost.Logged("Loaded original Divinity artwork from the local art port."));
@@ -398,6 +403,16 @@ public class FinaleTests
             Assert.Equal("titans", Assert.Single(audio.musicSources).clip.name);
             Assert.True(audio.musicSources[0].isPlaying);
             Assert.Empty(sound.bossBattleMusicTracks);
+
+            AssetBundle.registered[bundle] = new() { ["assets/intro.wav"] = Clip("intro", 44100), ["assets/loop.wav"] = Clip("loop", 44100) };
+            sound.PlayBattleMusic(true, scenario.GetBattleTrackNameData());
+            UnityHost.RunFrame();
+            Assert.True(PluginHost.Logged("Registered local battle music: TheLastDivinityRearranged"));
+            Assert.Equal(ClassicDivinityMusic.TrackTitleKey, Assert.Single(sound.bossBattleMusicTracks).publicTrackNameKey);
+            Assert.Equal(new[] { "titans", "intro", "loop" }, audio.musicSources.Select(source => source.clip.name));
+            Assert.All(audio.musicSources, source => Assert.True(source.isPlaying));
+            // The intro was scheduled 0.15 s ahead, the loop after its 10 s.
+            Assert.InRange((double)AccessTools.Field(typeof(ClassicDivinityMusic), "loopStart").GetValue(null) - AudioSettings.dspTime, 10.1, 10.15);
         }
     }
 
