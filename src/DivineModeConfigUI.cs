@@ -451,10 +451,10 @@ internal sealed class DivineModeConfigUI : MonoBehaviour
             {
                 // Declared before assignment so the click handler can relabel its own button.
                 Button button = null;
-                button = Button(row, on ? DivineText.Get("settings.on") : DivineText.Get("settings.close"), new Vector2(173f, 0f), new Vector2(153f, 37f), () =>
+                button = Button(row, on ? DivineText.Get("settings.on") : DivineText.Get("settings.off"), new Vector2(173f, 0f), new Vector2(153f, 37f), () =>
                 {
                     value.AsBool = !value.AsBool;
-                    button.GetComponentInChildren<TextMeshProUGUI>().text = value.AsBool ? DivineText.Get("settings.on") : DivineText.Get("settings.close");
+                    button.GetComponentInChildren<TextMeshProUGUI>().text = value.AsBool ? DivineText.Get("settings.on") : DivineText.Get("settings.off");
                 });
             }
             else

@@ -233,6 +233,10 @@ public class HudTests
 
     static string Text(GameObject root, string name) => Named(root, name)?.GetComponent<TMP_Text>()?.text;
 
+    /// <summary>The text of the last object of that name (the status line comes last in the editor).</summary>
+    static string Text(GameObject root, string name, int last) =>
+        Tree(root).Last(item => item.name == name && item.transform.parent == Named(root, "Divine mode configuration").transform).GetComponent<TMP_Text>().text;
+
     // J-UI-3: the Compendium cards get the essence toggle; pressing it lays the essence overlay on unit cards (not
     // the champion), the fused card carries its source plaque, and a run-history row of it the source tag.
     [Fact]
@@ -526,6 +530,88 @@ public class HudTests
         finally
         {
             PlayerPrefs.DeleteAll();
+        }
+    }
+
+    static void Click(GameObject root, string name) =>
+        Tree(root).Last(item => item.name == name && item.activeInHierarchy).GetComponent<Button>().onClick.Invoke();
+
+    /// <summary>The gameplay assistant panel on a HUD of a P-R run on the map, its settings button pressed.</summary>
+    static GameObject OpenSettings(Game game, out SaveData data)
+    {
+        data = Bind(game, 0);
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        game.Data.balanceData.regionRunData = ScriptableObject.CreateInstance<RunData>();
+        game.Screens.SetScreenActive(ScreenName.Map, true);
+        var hud = NewHud(game);
+        hud.Initialize(game.Save);
+        UnityHost.RunFrame();
+        Click(hud.gameObject, DivineText.Get("assistant.settings") + " button");
+        return Named(hud.gameObject, "Divine settings overlay");
+    }
+
+    static TMP_InputField Field(GameObject editor, string setting) =>
+        Named(editor, "Setting " + setting).GetComponentInChildren<TMP_InputField>();
+
+    // J-UI-7: the assistant's settings button opens the editor; shardsPerFusion edited to 30 and Save & Apply rewrite
+    // config/mode.jsonc (the old one kept as .panel.bak) and the live settings; an enemy value applied in battle
+    // waits for the battle's end; an invalid value is rejected; a false switch reads "off", not "Close" (C10).
+    [Fact]
+    public void SettingsEditorSavesAndApplies()
+    {
+        var game = PluginHost.NewGame();
+        var original = Plugin.Settings;
+        var catalogs = (Dictionary<string, Dictionary<string, string>>)Static(typeof(DivineText), "Catalogs").GetValue();
+        catalogs.TryGetValue("en", out var english);
+        catalogs["en"] = new() { ["settings.on"] = "On", ["settings.off"] = "Off", ["settings.close"] = "Close" };
+        Directory.CreateDirectory(Path.GetDirectoryName(ModeFile));
+        File.WriteAllText(ModeFile, "// mine\n{\"shardsPerFusion\":25}");
+        try
+        {
+            var editor = OpenSettings(game, out var data);
+            Assert.Equal(DivineText.Get("settings.regionTitle"), Text(editor, "Label"));
+            var testing = Named(editor, "Setting enableServiceTesting");
+            Assert.Equal("Off", Text(Tree(testing).First(item => item.GetComponent<Button>() != null), "Label"));
+            Assert.Equal("Close", Text(Named(editor, "Close"), "Label"));
+            Click(testing, "Off");
+            Assert.Equal("On", Text(Named(testing, "Off"), "Label"));
+
+            Field(editor, "shardsPerFusion").text = "30";
+            Click(editor, DivineText.Get("settings.saveAndApply"));
+            Assert.Equal(30, Plugin.Settings.shardsPerFusion);
+            Assert.True(Plugin.Settings.enableServiceTesting);
+            Assert.Equal(DivineText.Get("settings.saved") + DivineText.Get("settings.mapUnchanged"), Text(editor, "Label", -1));
+            Assert.Equal(30, ModeConfigDocument.Read(File.ReadAllText(ModeFile))["shardsPerFusion"].AsInt);
+            Assert.Equal("// mine\n{\"shardsPerFusion\":25}", File.ReadAllText(ModeFile + ".panel.bak"));
+
+            // In battle the enemy value waits for the battle's end; the rest applies at once.
+            data.SetGameSequence(SaveData.GameSequence.InBattle);
+            Field(editor, "enemyAttackPerTier").text = "7";
+            Field(editor, "shardsPerFusion").text = "31";
+            Click(editor, DivineText.Get("settings.apply"));
+            Assert.Equal(DivineText.Get("settings.applied") + DivineText.Get("settings.pending") + DivineText.Get("settings.mapUnchanged"), Text(editor, "Label", -1));
+            Assert.Equal(31, Plugin.Settings.shardsPerFusion);
+            Assert.NotEqual(7, Plugin.Settings.enemyAttackPerTier);
+            data.SetGameSequence(SaveData.GameSequence.REWARD);
+            UnityHost.RunFrame();
+            Assert.Equal(7, Plugin.Settings.enemyAttackPerTier);
+
+            Field(editor, "shardsPerFusion").text = "0";
+            Click(editor, DivineText.Get("settings.apply"));
+            Assert.StartsWith(DivineText.Format("settings.rejected", ""), Text(editor, "Label", -1));
+            Assert.Equal(31, Plugin.Settings.shardsPerFusion);
+            Click(editor, DivineText.Get("settings.defaults"));
+            Assert.Equal(DivineText.Get("settings.defaultsDraft"), Text(editor, "Label", -1));
+            Assert.Equal("25", Field(editor, "shardsPerFusion").text);
+            Click(editor, "Close");
+            Assert.False(editor.activeSelf);
+        }
+        finally
+        {
+            if (english == null) catalogs.Remove("en"); else catalogs["en"] = english;
+            File.Delete(ModeFile);
+            File.Delete(ModeFile + ".panel.bak");
+            Plugin.Settings = original;
         }
     }
 }
