@@ -541,4 +541,70 @@ public class EntryTests
         Assert.Equal("3 3 5", Streaks());
         Assert.Same(metagame.winStreak, game.Save.GetWinStreakDataForActiveRunType());
     }
+
+    // New Run over a started Divine run asks first (the prompt without a win streak, as Divine runs have none):
+    // cancelling keeps the run and opens nothing, confirming opens the setup.
+    [Fact]
+    public void NewRunOverStartedRunAsksToAbandonIt()
+    {
+        var game = PluginHost.NewGame();
+        Layouts(game, "ClassicClan");
+        game.Save.metagameSaveData.winStreak.count = 5;
+        var menu = Menu(game);
+        game.Screens.RegisterScreen(ScreenName.SetupAdventure, game.Add<RunSetupScreen>());
+        var run = PlayDivine(game, menu, "Classic banner", "ClassicClan", 1);
+        game.Screens.SetScreenActive(ScreenName.SetupAdventure, false);
+        game.State.pendingNewRunType = null;
+
+        foreach (var confirm in new[] { false, true })
+        {
+            Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+            Choose(game.Screens.dialog, "Classic banner", "新的一局");
+
+            Assert.Equal("ConfirmAbandonRun", game.Screens.dialog.contentLabel.text);
+            if (confirm) game.Screens.dialog.PressButton1();
+            else game.Screens.dialog.PressButton2();
+            Assert.Equal(confirm, game.Screens.GetScreenActive(ScreenName.SetupAdventure));
+            Assert.Equal(confirm ? RunType.Normal : null, game.State.pendingNewRunType);
+            Assert.Equal(run.GetID(), game.Save.ActiveSaveData.GetID());
+            menu.Initialize(game.Save, game.State, game.Screens);
+        }
+    }
+
+    // The native modes' entry points rebind the native slot: the rift station button, and the rift station screen when
+    // shown (hiding it keeps the selection). Leaving a Region Divine run for the rift station goes to the main menu.
+    [Fact]
+    public void NativeEntryPointsRebindNativeSlot()
+    {
+        var game = PluginHost.NewGame();
+        var menu = Menu(game);
+        var rift = game.Add<SoulSaviorScreen>("Rift");
+        rift.saveManager = game.Save;
+        game.Screens.RegisterScreen(ScreenName.RiftStation, rift);
+        menu.Initialize(game.Save, game.State, game.Screens);
+        void Bind(string banner)
+        {
+            Press(menu, menu.menuButtons.Single(b => b.name == "DivineWarMenuButton").Button);
+            Choose(game.Screens.dialog, banner, "新的一局");
+        }
+
+        Bind("Classic banner");
+        Press(menu, menu.soulSaviorButton.Button);
+        Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
+        Assert.True(game.Screens.GetScreenActive(ScreenName.RiftStation));
+
+        game.Screens.ReturnToMainMenu();
+        Bind("Region banner");
+        rift.SetScreenActive(false);
+        Assert.Equal(DivineRunMode.DivineRegion, SaveSlot.ModeFor(game.Save));
+        Assert.Equal("save-divineWar", game.Save.regionRunSave.GetFileName());
+        game.Screens.ReturnToRiftStation();
+        Assert.True(game.Screens.GetScreenActive(ScreenName.MainMenu));
+        Assert.False(game.Screens.GetScreenActive(ScreenName.RiftStation));
+        rift.SetScreenActive(true);
+        Assert.Equal(DivineRunMode.Native, SaveSlot.ModeFor(game.Save));
+        Assert.Equal("save-regionRun", game.Save.regionRunSave.GetFileName());
+        game.Screens.ReturnToRiftStation();
+        Assert.True(game.Screens.GetScreenActive(ScreenName.RiftStation));
+    }
 }
