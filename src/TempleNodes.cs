@@ -9,8 +9,8 @@ namespace DivineWar
     /// <summary>
     /// Two id forms are accepted: "tch.divinewar.temple.v1.&lt;variant&gt;" with no kind, and
     /// "tch.divinewar.temple.v2.&lt;Kind&gt;.&lt;variant&gt;". For example,
-    /// "tch.divinewar.temple.v2.Unit.1" gives Unit, variant 1. Variants must be 0 or 1, and any
-    /// other id falls through to the native lookup.
+    /// "tch.divinewar.temple.v2.Unit.1" gives Unit, variant 1. v1 variants must be 0 or 1, v2 variants
+    /// (Classic slots are map distances) not negative, and any other id falls through to the native lookup.
     /// </summary>
     [HarmonyPatch(typeof(AllGameData), nameof(AllGameData.FindMapNodeData))]
     internal static class LoadTempleNodes
@@ -29,7 +29,7 @@ namespace DivineWar
             var parts = id.Substring(prefix.Length).Split('.');
             // Enum.TryParse also accepts numeric text, so a number in place of the kind name
             // parses too.
-            if (parts.Length != 2 || !Enum.TryParse(parts[0], out TempleKind kind) || !int.TryParse(parts[1], out int variant) || variant < 0 || variant > 1) return true;
+            if (parts.Length != 2 || !Enum.TryParse(parts[0], out TempleKind kind) || !int.TryParse(parts[1], out int variant) || variant < 0) return true;
             __result = TempleNodeData.GetOrCreate(kind, variant, __instance); return false;
         }
     }

@@ -481,4 +481,122 @@ public class MapTests
         }
         finally { cache.SetValue(null, null); }
     }
+
+    const string ClassicPlan = "tch.divinewar.classic.nodes.v1=";
+
+    /// <summary>P-C: the Divine Classic slot is bound and a Normal run of this many distances (one the final boss) is started.</summary>
+    static SaveData StartClassic(Game game, int seed, int distances)
+    {
+        var run = ScriptableObject.CreateInstance<RunData>();
+        var native = Node<MapNodeData>(game, "NativeNode");
+        for (int distance = 0; distance < distances; distance++)
+        {
+            var row = new NodeDistanceData { scenario = PluginHost.Data<ScenarioData>("Battle" + distance) };
+            row.leftBranchNodes.Add(native);
+            row.rightBranchNodes.Add(native);
+            run.distances.Add(row);
+        }
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        game.Data.balanceData.runData = run;
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineClassic, RunType.Normal, (_, _) => { });
+        game.State.StartRun(RunType.Normal, "", new StartingConditions
+            { Seed = seed, ClassId = "ClanMain", SubclassId = "ClanSub", PyreOriginalCharacterId = "Pyre" }, false);
+        return game.Save.ActiveSaveData;
+    }
+
+    /// <summary>A Classic map section whose pact node sits among the scenery its obstacle sorter orders.</summary>
+    static MapSection ClassicSection(Transform map, int distance)
+    {
+        var section = Ui<MapSection>("Section " + distance, map);
+        section.obstacleSorter = Ui<MapObstacleSorter>("Scenery", section.transform);
+        ((RectTransform)Ui("Tree", section.obstacleSorter.transform).transform).anchoredPosition = new Vector2(0, -100);
+        var pact = Ui<MapNodeUI>("Pact", section.obstacleSorter.transform);
+        ((RectTransform)pact.transform).anchoredPosition = new Vector2(50, 20);
+        section.pactMapNodes.Add(pact);
+        Ui("Foreground", section.transform);
+        return section;
+    }
+
+    // J-CLS-1 (and C6): a Classic-Divine run plans one divine node per distance (a boon or hoard first, at least two
+    // temples and a sanctuary); each map section shows it in the shared branch, its id resolves, and the minimap shows it.
+    [Theory]
+    [InlineData(6, 5)]
+    [InlineData(4, 0)]
+    public void ClassicDivineNodePerDistance(int distances, int planned)
+    {
+        var game = PluginHost.NewGame();
+        var data = StartClassic(game, 2024, distances);
+        var marker = data.regionRunDefeatedBosses.SingleOrDefault(value => value.StartsWith(ClassicPlan));
+        if (planned == 0) Assert.Null(marker); // a run of three distances is too short for a plan
+        else
+        {
+            var digits = marker.Substring(ClassicPlan.Length);
+            Assert.Matches("^[0-3]{" + planned + "}$", digits);
+            Assert.Contains(digits[0], "23");
+            Assert.True(digits.Count(digit => digit == '0') >= 2 && digits.Contains('1'));
+        }
+        var map = new GameObject("Map", typeof(RectTransform));
+        game.Objects.Add(map);
+        var minimap = Ui<MinimapSection>("Minimap section", map.transform);
+        minimap.pactNode = Ui<MinimapNodeMarker>("Pact marker", minimap.transform);
+        for (int distance = 0; distance < distances; distance++)
+        {
+            var section = ClassicSection(map.transform, distance);
+            section.Initialize(distance, game.Managers, null);
+            minimap.Set(new MapDisplayData.SectionDisplayData(), game.Save, distance);
+            var pact = section.pactMapNodes[0];
+            if (distance >= planned)
+            {
+                Assert.False(pact.gameObject.activeSelf);
+                Assert.False(minimap.pactNode.gameObject.activeSelf);
+                continue;
+            }
+            var node = Assert.IsType<TempleNodeData>(pact.GetData());
+            Assert.Equal(marker[ClassicPlan.Length + distance] - '0', (int)node.Kind);
+            Assert.Contains(pact, section.mapNodesByBranch[MapScreen.BranchSelection.Shared]);
+            Assert.True(pact.gameObject.activeSelf && pact.CanActivate);
+            Assert.Same(node, game.Data.FindMapNodeData(node.GetID()));
+            Assert.Same(node, minimap.pactNode.data);
+            Assert.True(minimap.pactNode.gameObject.activeSelf);
+        }
+    }
+
+    // J-CLS-2: config/classic-node-layout.jsonc moves the Classic node of distance 2 and draws it in front of the
+    // scenery; a repeated setup does not stack the offset, other distances stay put, and an invalid file is refused.
+    [Fact]
+    public void ClassicNodePlacementOffsets()
+    {
+        var game = PluginHost.NewGame();
+        StartClassic(game, 7, 6);
+        var path = Path.Combine(ConfigDirectory, "classic-node-layout.jsonc");
+        Directory.CreateDirectory(ConfigDirectory);
+        try
+        {
+            File.WriteAllText(path, "{\"sections\":{\"9\":{\"x\":1}}}");
+            Assert.Throws<InvalidDataException>(() => ClassicNodeLayoutSettings.Load());
+            File.WriteAllText(path, "{\"sections\":{\"2\":{\"x\":30,\"y\":-10,\"inFrontOfScenery\":true}}}");
+            Plugin.ClassicNodeLayout = ClassicNodeLayoutSettings.Load();
+            var map = new GameObject("Map", typeof(RectTransform));
+            game.Objects.Add(map);
+            var moved = ClassicSection(map.transform, 2);
+            var still = ClassicSection(map.transform, 1);
+            moved.Initialize(2, game.Managers, null);
+            moved.SetUpNodes();
+            still.Initialize(1, game.Managers, null);
+
+            Assert.True(PluginHost.Logged("Classic divine node: distance=2, section=Section 2, anchor=(50.00, 20.00), offset=(30, -10), layer=section foreground"));
+            var node = (RectTransform)moved.pactMapNodes[0].transform;
+            Assert.Equal(new Vector2(80, 10), node.anchoredPosition);
+            Assert.Same(moved.transform, node.parent);
+            Assert.Equal(moved.transform.childCount - 1, node.GetSiblingIndex());
+            var native = (RectTransform)still.pactMapNodes[0].transform;
+            Assert.Equal(new Vector2(50, 20), native.anchoredPosition);
+            Assert.Same(still.obstacleSorter.transform, native.parent);
+        }
+        finally
+        {
+            File.Delete(path);
+            Plugin.ClassicNodeLayout = ClassicNodeLayoutSettings.Load();
+        }
+    }
 }
