@@ -135,7 +135,7 @@ public class TempleTests
         Assert.Equal(TempleKind.Unit, Assert.IsType<TempleNodeData>(game.Data.FindMapNodeData("tch.divinewar.temple.v1.0")).Kind);
         Assert.Equal(TempleKind.Boon, Assert.IsType<TempleNodeData>(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Boon.0")).Kind);
         // Ids the nodes don't own fall through to the native lookup, which has none.
-        Assert.Null(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Spell.2"));
+        Assert.Null(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Spell.-1"));
         Assert.Null(game.Data.FindMapNodeData("tch.divinewar.temple.v2.Shrine.0"));
         Assert.Equal(DivineText.Get("node.sanctuary"), spell.GetTooltipTitle());
         Assert.NotNull(spell.GetMapIcon());
