@@ -141,6 +141,33 @@ public class EnemyTests : IDisposable
         else Assert.InRange(cost, 50, shards);
     }
 
+    // J-ENM-1 (Covenant 10): at 0 shards a slot that the covenant turns into its native Chosen keeps it in a normal
+    // battle; in a boss battle it is re-rolled: its cost (frontline 20) is credited and buys two Horde Chosen.
+    [Theory]
+    [InlineData(ScenarioDifficulty.Normal)]
+    [InlineData(ScenarioDifficulty.Boss)]
+    public void ClassicChosenCovenantRerollInBossBattles(ScenarioDifficulty difficulty)
+    {
+        Mode("{\"classicChosenCosts\":{\"small\":10,\"support\":15,\"frontline\":20}}");
+        var game = DivineGame(true, 0);
+        var axeChosen = Unit("CleaverT2_Axe_Chosen", 9, 30);
+        axeChosen.chosenVariant = true;
+        game.Data.characterDatas.Add(axeChosen);
+        var covenant = new CovenantState();
+        covenant.Setup(PluginHost.Data<CovenantData>("871bec39-7863-4fdd-9919-929d05c92697"));
+        game.Relics.relicStates.Add(covenant);
+        var horde = Unit("HordeT1_Grunt", 2, 6);
+        var scenario = Battle(game, true, difficulty, new[] { Unit("CleaverT2_Axe", 8, 20) }, new[] { horde, horde });
+        scenario.spawnPattern.spawnGroupWaves[0].possibleGroups[0].characterDataContainerList[0]
+            .covenantReplacements[covenant.GetRelicDataID()] = axeChosen;
+
+        var waves = Fight(game, scenario).Select(w => string.Join(",", w.Select(s => s.characterData.name))).ToList();
+
+        Assert.Equal(difficulty == ScenarioDifficulty.Boss
+            ? new[] { "CleaverT2_Axe", "HordeT1_Grunt_Chosen,HordeT1_Grunt_Chosen" }
+            : new[] { "CleaverT2_Axe_Chosen", "HordeT1_Grunt,HordeT1_Grunt" }, waves);
+    }
+
     // J-ENM-2: generated Chosen units: found by id, +1 attack and more HP, named by enemy.chosenName, and listed
     // (discovered) in the logbook right after their base unit.
     [Fact]

@@ -44,7 +44,7 @@ public class HeroManager
         spawnPatternPhase++;
         if (group != null)
         {
-            foreach (CharacterData character in group.GetCharacters(null, saveManager, bossCharacter))
+            foreach (CharacterData character in group.GetCharacters(saveManager?.GetCovenants(), saveManager, bossCharacter))
             {
                 if (character != null)
                 {

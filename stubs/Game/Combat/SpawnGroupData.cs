@@ -1,4 +1,4 @@
-// Stand-in for the game's SpawnGroupData: one wave's slots, each holding a unit or the boss.
+// Stand-in for the game's SpawnGroupData: one wave's slots, each holding a unit or the boss, and the unit a held covenant (by relic id) puts in its place.
 using System.Collections.Generic;
 
 public class SpawnGroupData
@@ -7,6 +7,7 @@ public class SpawnGroupData
     {
         public CharacterData characterData;
         public bool useBossCharacter;
+        public Dictionary<string, CharacterData> covenantReplacements = new Dictionary<string, CharacterData>();
 
         public CharacterData Character => characterData;
 
@@ -70,6 +71,13 @@ public class SpawnGroupData
     private CharacterData GetCharacterToSpawnConsideringReplacements(CharacterDataContainer container,
         IReadOnlyList<CovenantState> covenantStates, SaveManager saveManager)
     {
+        foreach (CovenantState covenant in covenantStates ?? new CovenantState[0])
+        {
+            if (covenant?.GetRelicDataID() != null && container.covenantReplacements.TryGetValue(covenant.GetRelicDataID(), out CharacterData replacement))
+            {
+                return replacement;
+            }
+        }
         return container.Character;
     }
 }
