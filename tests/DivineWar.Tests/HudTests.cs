@@ -614,4 +614,67 @@ public class HudTests
             Plugin.Settings = original;
         }
     }
+
+    /// <summary>A P-R run on the Divine map with the HUD's assistant panel, with enableServiceTesting as given.</summary>
+    static Hud GameplayWithAssistant(Game game, out SaveData data, out MapScreen map)
+    {
+        data = Bind(game, 0);
+        map = Ui(game, "Divine map").AddComponent<MapScreen>();
+        map.Initialize(game.Save, game.Screens);
+        game.Screens.RegisterScreen(ScreenName.DivineMap, map);
+        game.Screens.SetScreenActive(ScreenName.DivineMap, true);
+        var hud = NewHud(game);
+        hud.Initialize(game.Save);
+        UnityHost.RunFrame();
+        return hud;
+    }
+
+    static void WithServiceTesting(System.Action body)
+    {
+        var saved = Plugin.Settings.enableServiceTesting;
+        Plugin.Settings.enableServiceTesting = true;
+        try { body(); }
+        finally { Plugin.Settings.enableServiceTesting = saved; }
+    }
+
+    // J-DBG-1: with enableServiceTesting on, the assistant's Testing buttons open a test temple or sanctuary at the
+    // current distance, and Refresh clears the room's claims; with it off, the Testing buttons stay hidden.
+    [Fact]
+    public void TestServiceRoomsFromTheAssistant()
+    {
+        var game = PluginHost.NewGame();
+        var hud = GameplayWithAssistant(game, out var data, out var map);
+        Assert.False(Named(AssistantPanel(hud), "Testing").activeSelf);
+
+        WithServiceTesting(() =>
+        {
+            UnityHost.RunFrame();
+            var panel = AssistantPanel(hud);
+            Assert.True(Named(panel, "Testing").activeSelf);
+            data.GetRunState().SetDistance(2);
+            var location = new RewardState.Location(2, -99, -99);
+            Click(panel, DivineText.Get("node.sanctuary") + " button");
+            Assert.True(PluginHost.Logged("Divine service room opened: Spell at 2.-99.-99 (test)"));
+            DivineRunState.ClaimService(game.Save, location, "unit-main");
+            DivineRunState.ClaimService(game.Save, location, "temple-stone-1");
+            Click(panel, DivineText.Get("node.temple") + " button");
+            Assert.True(PluginHost.Logged("Divine service room opened: Unit at 2.-99.-99 (test)"));
+            Assert.True(map.GetComponent<DivineTempleServiceUI>().IsVisible);
+            Assert.Equal(DivineText.Get("common.used"), Text(Named(map.gameObject, "Central synthesis service"), "Service name"));
+
+            var offer = data.regionRunDefeatedBosses.Single(marker => marker.Contains("2.-99.-99.temple-stone-1="));
+            Click(panel, DivineText.Get("assistant.refresh") + " button");
+            Assert.False(DivineRunState.ServiceClaimed(game.Save, location, "unit-main"));
+            Assert.False(DivineRunState.ServiceClaimed(game.Save, location, "temple-stone-1"));
+            Assert.Contains(offer, data.regionRunDefeatedBosses);
+            Assert.NotEqual(DivineText.Get("common.used"), Text(Named(map.gameObject, "Central synthesis service"), "Service name"));
+            Assert.True(File.Exists(SaveManager.GetGameSavePath(SaveSlot.RegionSaveName)));
+        });
+        // Without the setting the Testing area goes, and Refresh changes nothing.
+        UnityHost.RunFrame();
+        Assert.False(Named(AssistantPanel(hud), "Testing").activeSelf);
+        DivineRunState.ClaimService(game.Save, new RewardState.Location(2, -99, -99), "unit-main");
+        map.GetComponent<DivineTempleServiceUI>().RefreshForTesting();
+        Assert.True(DivineRunState.ServiceClaimed(game.Save, new RewardState.Location(2, -99, -99), "unit-main"));
+    }
 }
