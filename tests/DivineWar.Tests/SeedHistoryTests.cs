@@ -417,4 +417,41 @@ public class SeedHistoryTests
         info.Initialize(game.Save);
         Assert.Equal("Normal", info.runTypeLabel.text);
     }
+
+    // Seed-code rules: a full code survives the round trip; altered or foreign text is refused with its own message;
+    // the differences list names each mismatch; the short code refuses what it cannot carry.
+    [Fact]
+    public void SeedCodeRules()
+    {
+        var code = DivineSeedLaunch.FromConditions(Conditions(-5), true, "17948#x");
+        code.ModVersion = "0.2.31";
+        code.Rules = "rules2:AB";
+        code.Mutators = new[] { "mutator-a" };
+        var text = code.Encode();
+        var back = DivineSeedCode.Decode(" " + text + " ");
+        Assert.Equal((-5, "clan-alpha", "clan-beta", "pyre-basic", "mutator-a", 2), (back.Seed, back.Main, back.Ally, back.Pyre, back.Mutators.Single(), back.ClassLevels.Length));
+
+        string Refusal(string value) => Assert.Throws<System.IO.InvalidDataException>(() => DivineSeedCode.Decode(value)).Message;
+        Assert.Equal(DivineText.Get("seed.invalid"), Refusal("XY1.abc"));
+        Assert.Equal(DivineText.Get("seed.unsupportedFormat"), Refusal("DW9.abc"));
+        Assert.Equal(DivineText.Get("seed.checksum"), Refusal(text.Substring(0, text.Length - 2) + (text[^2] == 'A' ? "B" : "A") + text[^1]));
+        code.Main = code.Ally;
+        Assert.Equal(DivineText.Get("seed.missingConditions"), Assert.Throws<System.IO.InvalidDataException>(code.Encode).Message);
+
+        back.RulesChanged = true;
+        Assert.Equal(new[] { DivineText.Get("seed.gameMismatch"), DivineText.Get("seed.changedRules") }, back.Differences("1#y", "0.2.31", "rules2:AB"));
+        back.Rules = "";
+        Assert.Equal(new[] { DivineText.Get("seed.modMismatch"), DivineText.Get("seed.missingRules"), DivineText.Get("seed.changedRules") },
+            back.Differences("17948#x", "0.3.0", "rules2:AB"));
+        back.GameVersion = RecordedBuild.number + "#" + RecordedBuild.commitHash;
+        back.Rules = "rules2:AB";
+        back.RulesChanged = false;
+        Assert.True(DivineShortSeedCode.TryEncode(back, out var compact));
+        Assert.Equal(-5, DivineShortSeedCode.Decode(compact.ToLowerInvariant()).Seed);
+        back.RulesChanged = true;
+        Assert.False(DivineShortSeedCode.TryEncode(back, out _));
+        back.RulesChanged = false;
+        back.Pyre = "pyre-unknown";
+        Assert.False(DivineShortSeedCode.TryEncode(back, out _));
+    }
 }
