@@ -538,8 +538,8 @@ public class EnemyTests : IDisposable
     [Fact]
     public void RegionDifficultyCodeChangesOrdinaryEnemies()
     {
-        SelectCode(RegionCode, false);
         var game = DivineGame(false, 0);
+        SelectCode(RegionCode, false);
         game.Save.GetRunState().IncrementBattlesCompleted();
         var chosen = Unit("HordeT1_Grunt_Chosen", 3, 9);
         chosen.chosenVariant = true;
@@ -561,8 +561,8 @@ public class EnemyTests : IDisposable
     public void ClassicDifficultyCodeScalesUntilBattle8(int completed, bool finale, int chosenCount, int gruntHealth)
     {
         Mode("{\"classicChosenCosts\":{\"small\":10}}");
-        SelectCode("{\"schemaVersion\":1,\"name\":\"c\",\"mode\":\"classic\",\"overall\":[{\"baseHealthPercent\":200,\"chosenBudgetPercent\":50}]}", true);
         var game = DivineGame(true, 20);
+        SelectCode("{\"schemaVersion\":1,\"name\":\"c\",\"mode\":\"classic\",\"overall\":[{\"baseHealthPercent\":200,\"chosenBudgetPercent\":50}]}", true);
         for (int i = 0; i < completed; i++) game.Save.GetRunState().IncrementBattlesCompleted();
         var grunt = Unit("HordeT1_Grunt", 2, 6);
         var scenario = Battle(game, true, ScenarioDifficulty.Normal, finale, new[] { grunt, grunt, grunt });
