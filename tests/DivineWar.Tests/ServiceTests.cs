@@ -510,7 +510,7 @@ public class ServiceTests
     // J-SVC-8: a spell fused from two damage spells (one adding Fragile, one scaling its damage and duplicating a hand
     // card) with spellStitchCanAffectBosses=false: the title combines the sources, the text lists the statuses blocked
     // on bosses, the boss can't be targeted, the scaling trait raises only its own fragment's damage, and leaving the
-    // battle ends the open hand selection.
+    // battle ends the open hand selection. A failed gold cost skips only its own fragment's effects.
     [Fact]
     public void FusedSpellPlaysWithBossRestrictionsAndPerFragmentScaling()
     {
@@ -521,7 +521,9 @@ public class ServiceTests
         {
             var (map, deck) = Screens(game);
             FusionTemplate(game);
-            var fire = AddToDeck(game, Spell(game, "spell-fire", "Fire Bolt", Effect("CardEffectDamage", 5),
+            var cost = Effect("CardEffectRewardGold", -10);
+            (cost.paramBool, cost.shouldCancelSubsequentEffectsIfTestFails) = (true, true);
+            var fire = AddToDeck(game, Spell(game, "spell-fire", "Fire Bolt", cost, Effect("CardEffectDamage", 5),
                 Effect("CardEffectAddStatusEffect", 0, new StatusEffectStackData { statusId = "fragile", count = 2 })));
             var iceData = Spell(game, "spell-ice", "Ice Lance", Effect("CardEffectDamage", 3), Effect("CardEffectDuplicateCardInHand", 0));
             iceData.traits.Add(new CardTraitData { traitStateName = nameof(CardTraitScalingAddDamage), paramInt = 4 });
@@ -549,26 +551,35 @@ public class ServiceTests
             new CoroutineController(hand.ChooseCard(spare)).RunToCompletion();
             run.RunToCompletion(20);
             Assert.True(run.IsDone);
-            Assert.Equal(new[] { 0, 0, 0, 0, 0 }, hits);
+            Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, hits);
             Assert.Equal(50, boss.GetHP());
             Assert.False(boss.HasStatusEffect("fragile"));
             Assert.Equal(2, cards.GetHand().Count);
 
-            // At the grunt: Fire deals its own 5, Ice 3 + its trait's 4; Fragile lands (traced when testing is on); the
+            // Failure isolation: without gold Fire's 10-gold cost fails and skips only Fire's own effects; Ice still hits.
+            game.Save.AdjustGold(-game.Save.GetGold(), false, false);
+            (run, hits) = Play(combat, fused, grunt, boss, grunt);
+            new CoroutineController(hand.ChooseCard(spare)).RunToCompletion();
+            run.RunToCompletion(20);
+            Assert.Equal(new[] { 0, 0, 0, 0, 7, 0 }, hits);
+            Assert.False(grunt.HasStatusEffect("fragile"));
+
+            // At the grunt with 10 gold: Fire deals its own 5, Ice 3 + its trait's 4; Fragile lands (traced when testing is on); the
             // duplicate's hand pick stays open.
+            game.Save.AdjustGold(10 - game.Save.GetGold(), true, false);
             Plugin.Settings.enableServiceTesting = true;
             (run, hits) = Play(combat, fused, grunt, boss, grunt);
             Plugin.Settings.enableServiceTesting = false;
-            Assert.Equal(new[] { 0, 5, 0, 7 }, hits);
+            Assert.Equal(new[] { 0, 0, 5, 0, 7 }, hits);
             Assert.False(run.IsDone);
-            Assert.Equal(2, grunt.GetStatusEffectStacks("fragile"));
+            Assert.Equal((0, 2), (game.Save.GetGold(), grunt.GetStatusEffectStacks("fragile")));
             Assert.True(PluginHost.Logged("Fusion status applied: fragile base=2 before=0 after=2"));
 
             // Leaving the battle while its hand pick is open ends it: hand input is given back, a late pick does nothing.
             game.State.LeaveGame();
             Assert.False(combat.AllowHandUiInputOutsidePlayerActionPhase);
             new CoroutineController(hand.ChooseCard(spare)).RunToCompletion();
-            Assert.Equal(2, cards.GetHand().Count);
+            Assert.Equal(3, cards.GetHand().Count);
         }
         finally
         {
