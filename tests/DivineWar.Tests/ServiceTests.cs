@@ -510,7 +510,8 @@ public class ServiceTests
     // J-SVC-8: a spell fused from two damage spells (one adding Fragile, one scaling its damage and duplicating a hand
     // card) with spellStitchCanAffectBosses=false: the title combines the sources, the text lists the statuses blocked
     // on bosses, the boss can't be targeted, the scaling trait raises only its own fragment's damage, and leaving the
-    // battle ends the open hand selection. A failed gold cost skips only its own fragment's effects.
+    // battle ends the open hand selection. A failed gold cost skips only its own fragment's effects; a mixed spell's
+    // anchor keeps only a valid pick.
     [Fact]
     public void FusedSpellPlaysWithBossRestrictionsAndPerFragmentScaling()
     {
@@ -574,6 +575,21 @@ public class ServiceTests
             Assert.False(run.IsDone);
             Assert.Equal((0, 2), (game.Save.GetGold(), grunt.GetStatusEffectStacks("fragile")));
             Assert.True(PluginHost.Logged("Fusion status applied: fragile base=2 before=0 after=2"));
+
+            // A mixed spell (a point and a global source): its anchor keeps only a pick among the non-boss candidates; with
+            // no pick it keeps none (the native fallback would keep the whole group).
+            Press(map, "Leave service room");
+            UnityHost.RunFrame();
+            var rain = Spell(game, "spell-rain", "Stone Rain", Effect("CardEffectDamage", 2));
+            rain.targetless = true;
+            var mixed = Stitch(game, map, deck, AddToDeck(game, Spell(game, "spell-bolt", "Bolt", Effect("CardEffectDamage", 4))),
+                AddToDeck(game, rain), new RewardState.Location(2, 0, 0));
+            foreach (var (pick, kept) in new[] { (grunt, "grunt"), (boss, ""), (null, "") })
+            {
+                var parameters = new CardEffectParams { playedCard = mixed, overrideTargetCharacter = pick, targets = { boss, grunt } };
+                new CoroutineController(combat.FireCardEffectInternal(mixed.GetEffectStates()[0], parameters, () => { })).RunToCompletion();
+                Assert.Equal(kept, string.Join(",", parameters.targets.Select(target => target.name)));
+            }
 
             // Leaving the battle while its hand pick is open ends it: hand input is given back, a late pick does nothing.
             game.State.LeaveGame();
