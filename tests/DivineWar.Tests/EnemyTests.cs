@@ -44,7 +44,7 @@ public class EnemyTests : IDisposable
         var run = classic ? RunType.Normal : RunType.RunRegion;
         SaveSlot.OpenMenu(game.Save, classic ? DivineRunMode.DivineClassic : DivineRunMode.DivineRegion, run, (_, _) => { });
         game.Save.SetActiveRunType(run);
-        var data = game.Save.CreateNewRunSaveData(run, new StartingConditions(), false);
+        var data = game.Save.CreateNewRunSaveData(run, new StartingConditions { Seed = 1 }, false);
         if (classic) data.regionRunDefeatedBosses.Add("tch.divinewar.classic.v1");
         data.regionRunDefeatedBosses.Add("tch.divinewar.shards=" + shards);
         game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
