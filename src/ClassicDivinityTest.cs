@@ -37,7 +37,7 @@ namespace DivineWar
             Plugin.Settings.enableServiceTesting && SaveSlot.IsClassicDivine(save) && save != null &&
             !save.IsEndlessRun && !save.IsFtueRun && !save.InTestScenario && !save.PreviewMode &&
             !IsActive(save) && save.GetGameSequence() == SaveData.GameSequence.REWARD &&
-            screens != null && screens.GetScreenActive(ScreenName.LAUNCH_FTUE) &&
+            screens != null && screens.IsGameplayScreenActive() &&
             !ShinyShoe.Loading.LoadingScreen.IsDisplaying() &&
             save.GetCurrentDistance() < save.GetRunLengthWithoutTrueFinalBoss();
 

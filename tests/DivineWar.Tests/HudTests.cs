@@ -677,4 +677,110 @@ public class HudTests
         map.GetComponent<DivineTempleServiceUI>().RefreshForTesting();
         Assert.True(DivineRunState.ServiceClaimed(game.Save, new RewardState.Location(2, -99, -99), "unit-main"));
     }
+
+    /// <summary>
+    /// P-C at a reward step of battle 1 of a run whose finale (the native Titan scenario) is at distance 3, with the
+    /// Pyre, the Divinity floor units and the finale wave enemy in the game data; the run is saved to its file.
+    /// </summary>
+    static SaveData ClassicAtReward(Game game, int shards)
+    {
+        var finale = PluginHost.Data<ScenarioData>("9928d002-921d-402e-ae3c-ceea3dd606bb");
+        finale.name = "Level9TrueFinalBoss_V2";
+        finale.spawnPattern = new SpawnPatternData();
+        game.Data.scenarioDatas.Add(finale);
+        game.Data.balanceData = ScriptableObject.CreateInstance<BalanceData>();
+        game.Data.balanceData.runData = ScriptableObject.CreateInstance<RunData>();
+        for (var distance = 0; distance <= 3; distance++)
+            game.Data.balanceData.runData.distances.Add(new NodeDistanceData { scenario = distance == 3 ? finale : PluginHost.Data<ScenarioData>("battle" + distance) });
+        foreach (var key in new[] { "Pyre", "Boss_Level9_Entropy_Bot_V2", "Boss_Level9_Entropy_Mid_V2", "Boss_Level9_Entropy_Top_V2", "DivineWarFinaleEnemy" })
+        {
+            var unit = PluginHost.Data<CharacterData>(key);
+            (unit.attackDamage, unit.health) = (10, 50);
+            game.Data.characterDatas.Add(unit);
+        }
+        game.Managers.statusEffectManager = new StatusEffectManager();
+        SaveSlot.OpenMenu(game.Save, DivineRunMode.DivineClassic, RunType.Normal, (_, _) => { });
+        game.Save.SetActiveRunType(RunType.Normal);
+        var data = game.Save.CreateNewRunSaveData(RunType.Normal, new StartingConditions { PyreOriginalCharacterId = "Pyre" }, false);
+        data.SetIsSetUp(true);
+        data.regionRunDefeatedBosses.Add("tch.divinewar.shards=" + shards);
+        data.GetRunState().SetDistance(1);
+        data.SetGameSequence(SaveData.GameSequence.REWARD);
+        game.Save.Save(true, false);
+        return data;
+    }
+
+    // J-DBG-2: with enableServiceTesting on, the assistant at a Classic reward step offers the Divinity test (C11); it
+    // starts the finale battle on an in-memory copy with the shards topped up; the clear button queues the clear
+    // effect on the plain enemies; the end leads through testing.divinityFinished to the main menu, and the real run
+    // and its file stay as they were.
+    [Fact]
+    public void DivinityFinaleTestRunsOnACopy()
+    {
+        var game = PluginHost.NewGame();
+        WithServiceTesting(() => DivinityFinaleTest(game));
+    }
+
+    static void DivinityFinaleTest(Game game)
+    {
+        // The main menu the game opened at start; it is initialized again each time it is shown.
+        var menu = Ui(game, "Main menu").AddComponent<MainMenuScreen>();
+        menu.Initialize(game.Save, game.State, game.Screens);
+        game.Screens.RegisterScreen(ScreenName.MainMenu, menu);
+        var data = ClassicAtReward(game, 20);
+        var file = SaveManager.GetGameSavePath(SaveSlot.ClassicSaveName);
+        var saved = File.ReadAllText(file);
+        var markers = data.regionRunDefeatedBosses.ToList();
+        game.Screens.SetScreenActive(ScreenName.Map, true);
+        var hud = NewHud(game);
+        hud.Initialize(game.Save);
+        var combat = game.Managers.combatManager = new CombatManager();
+        UnityHost.RunFrame();
+        var finaleButton = Named(AssistantPanel(hud), DivineText.Get("assistant.testDivinity") + " button");
+        Assert.True(finaleButton.activeInHierarchy);
+
+        // Without the damage-shield status (the cleanse icon's fallback) the build fails: the test says so and the
+        // real run stays active.
+        finaleButton.GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(DivineText.Get("testing.divinityFailed"), game.Screens.dialog.contentLabel.text);
+        Assert.Same(data, game.Save.ActiveSaveData);
+        Assert.False(game.Save.InTestScenario);
+        game.Screens.dialog.Close();
+        game.Managers.statusEffectManager.GetAllStatusEffectsData().GetStatusEffectData()
+            .Add(new StatusEffectData { statusId = "damage shield" });
+
+        finaleButton.GetComponent<Button>().onClick.Invoke();
+        var copy = game.Save.ActiveSaveData;
+        Assert.NotSame(data, copy);
+        Assert.NotEqual(data.GetID(), copy.GetID());
+        Assert.True(game.Save.InTestScenario);
+        Assert.True(game.Save.IsInBattle());
+        Assert.Equal(3, game.Save.GetCurrentDistance());
+        Assert.Equal(100, DivineRunState.GetShards(game.Save));
+        Assert.True(ClassicDivinityBattle.TryGet(game.Save.loadedScenario.GetSpawnPattern(), out var battle));
+        Assert.All(battle.Parts, part => Assert.True(ClassicDivinityBattle.IsPart(part)));
+        game.Save.Save(true, false);
+        Assert.Equal(saved, File.ReadAllText(file));
+
+        // In the battle the clear button takes the plain enemy, not a Divinity part.
+        var enemy = game.Add<CharacterState>("enemy");
+        enemy.InitialSetup(new CharacterState.CharacterStateSetup { characterData = game.Data.FindCharacterData("DivineWarFinaleEnemy"), characterTeam = Team.Type.Heroes, allGameManagers = game.Managers });
+        game.Managers.heroManager = new HeroManager { saveManager = game.Save };
+        game.Managers.heroManager.activeHeroes.Add(enemy);
+        combat.showEndTurnButton = true;
+        UnityHost.RunFrame();
+        Assert.False(finaleButton.activeSelf);
+        Click(AssistantPanel(hud), DivineText.Get("assistant.clearEnemies") + " button");
+        Assert.Same(enemy, Assert.Single(combat.queuedEffects).target);
+
+        game.State.EndGame(GameStateManager.EndGameReason.Defeat);
+        Assert.Equal(DivineText.Get("testing.divinityFinished"), game.Screens.dialog.contentLabel.text);
+        game.Screens.dialog.Close();
+        Assert.True(game.Screens.GetScreenActive(ScreenName.MainMenu));
+        menu.Initialize(game.Save, game.State, game.Screens);
+        Assert.False(game.Save.InTestScenario);
+        Assert.Equal(saved, File.ReadAllText(file));
+        Assert.Equal(markers, data.regionRunDefeatedBosses);
+        Assert.Equal(1, data.GetRunState().GetCurrentDistance());
+    }
 }

@@ -13,7 +13,6 @@ public enum ScreenName
     Defeat,
     ChapterSetup,
     SetupAdventure,
-    LAUNCH_FTUE,
     LibraryRunSummaryScreen,
     RunSummaryScreen,
     RiftStation
