@@ -50,31 +50,7 @@ public class CardEffectData
         {
             return null;
         }
-        return ResolveType(effectStateName);
-    }
-
-    private static Type ResolveType(string name)
-    {
-        Type type = Type.GetType(name) ?? typeof(CardEffectData).Assembly.GetType(name);
-        if (type != null)
-        {
-            return type;
-        }
-        int comma = name.IndexOf(',');
-        if (comma < 0)
-        {
-            return null;
-        }
-        string typeName = name.Substring(0, comma).Trim();
-        string assemblyName = name.Substring(comma + 1).Split(',')[0].Trim();
-        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-        {
-            if (assembly.GetName().Name == assemblyName)
-            {
-                return assembly.GetType(typeName);
-            }
-        }
-        return null;
+        return GameClassNames.Find(effectStateName);
     }
 
     public TargetMode GetTargetMode() => targetMode;

@@ -23,7 +23,7 @@ public class CardTraitState
         {
             return null;
         }
-        Type type = ResolveType(name);
+        Type type = GameClassNames.Find(name);
         if (type == null || !typeof(CardTraitState).IsAssignableFrom(type))
         {
             return null;
@@ -31,30 +31,6 @@ public class CardTraitState
         var trait = (CardTraitState)Activator.CreateInstance(type);
         trait.Setup(cardTraitData, card);
         return trait;
-    }
-
-    private static Type ResolveType(string name)
-    {
-        Type type = Type.GetType(name) ?? typeof(CardTraitState).Assembly.GetType(name);
-        if (type != null)
-        {
-            return type;
-        }
-        int comma = name.IndexOf(',');
-        if (comma < 0)
-        {
-            return null;
-        }
-        string typeName = name.Substring(0, comma).Trim();
-        string assemblyName = name.Substring(comma + 1).Split(',')[0].Trim();
-        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-        {
-            if (assembly.GetName().Name == assemblyName)
-            {
-                return assembly.GetType(typeName);
-            }
-        }
-        return null;
     }
 
     public virtual void Setup(CardTraitData cardTraitData, CardState card)

@@ -334,7 +334,7 @@ public class CharacterState : MonoBehaviour
     {
         StatusEffectData data = allGameManagers?.GetStatusEffectManager()?.GetStatusEffectDataById(statusId);
         StatusEffectState state = null;
-        Type stateType = string.IsNullOrEmpty(data?.statusEffectStateName) ? null : Type.GetType(data.statusEffectStateName);
+        Type stateType = GameClassNames.Find(data?.statusEffectStateName);
         if (stateType != null && typeof(StatusEffectState).IsAssignableFrom(stateType))
         {
             state = (StatusEffectState)Activator.CreateInstance(stateType);
