@@ -334,6 +334,25 @@ public class EnemyTests : IDisposable
         var state = Fight(game, scenario, boss)[0].Single();
         Drain(game.Relics.CharacterAdded(state, null, true));
         Assert.Equal(covenantArmor, state.GetStatusEffectStacks("armor"));
+
+        // The logbook's Classic shard preview shows the sin with the tuned numbers; elsewhere it keeps the native ones.
+        rage.descriptionKey = "Attack +[effect0.power], armor [effect0.status0.power]";
+        boss.enemyRelicData = rage;
+        var sort = ScriptableObject.CreateInstance<EnemyLogbookSortData>();
+        sort.enemyCharacterDatas.Add(new EnemyLogbookSortData.LogbookEnemyEntry { CharacterData = boss });
+        var section = game.Add<CompendiumSectionEnemies>();
+        section.discoveredCharacters.Add(boss);
+        section.baseGameCharacterButtons.Add(game.Add<CharacterButtonUI>());
+        section.covenantRankFilterUI = game.Add<DropdownFilterUI>();
+        var details = section.characterDataUI = game.Add<RectTransform>("Details").gameObject.AddComponent<CompendiumEnemyDetailsUI>();
+        details.statsContainer = new GameObject("Stats", typeof(RectTransform));
+        details.statsContainer.transform.SetParent(details.transform, false);
+        section.Initialize(sort, game.Managers);
+        section.SelectEntry(0);
+        var shards = details.GetComponentInChildren<TMP_InputField>();
+        shards.onEndEdit.Invoke(shards.text = "50");
+        Assert.Equal(rage.nameKey + Environment.NewLine + "Attack +7, armor 5" + Environment.NewLine, details.sinText);
+        Assert.EndsWith("Attack +4, armor 3" + Environment.NewLine, details.GetCharacterSinDetails(state));
     }
 
     // J-ENM-5: Classic boss stats and the Shard Power status: the spawned boss carries the profile base, the shard

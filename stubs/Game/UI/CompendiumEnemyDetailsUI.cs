@@ -1,4 +1,4 @@
-// Stand-in for the game's CompendiumEnemyDetailsUI: the logbook's detail panel for one enemy, with covenant-adjusted stats and its starting statuses.
+// Stand-in for the game's CompendiumEnemyDetailsUI: the logbook's detail panel for one enemy, with covenant-adjusted stats, its starting statuses and its sin.
 using System;
 using TMPro;
 using UnityEngine;
@@ -14,6 +14,7 @@ public class CompendiumEnemyDetailsUI : MonoBehaviour
     public int attack;
     public int health;
     public string statusText = string.Empty;
+    public string sinText = string.Empty;
 
     public void Set(EnemyLogbookSortData.LogbookEnemyEntry entry, CharacterData data, bool isDiscovered, CovenantData covenantData, int modifyAttack, int modifyHealth, AllGameManagers allGameManagers)
     {
@@ -24,6 +25,7 @@ public class CompendiumEnemyDetailsUI : MonoBehaviour
         attack = (data != null ? data.GetAttackDamage() : 0) + modifyAttack;
         health = (data != null ? data.GetHealth() : 0) + modifyHealth;
         statusText = isDiscovered && data != null ? data.GetStartingStatusEffectText() : string.Empty;
+        sinText = isDiscovered && data != null ? GetCharacterSinDetails(new CharacterState { sourceCharacterData = data }) : string.Empty;
         TextMeshProHelper.SetTextSafe(nameLabel, isDiscovered && data != null ? data.GetName() : "?");
         if (statsContainer != null)
         {
@@ -40,6 +42,7 @@ public class CompendiumEnemyDetailsUI : MonoBehaviour
         attack = 0;
         health = 0;
         statusText = string.Empty;
+        sinText = string.Empty;
         TextMeshProHelper.SetTextSafe(nameLabel, string.Empty);
         if (statsContainer != null)
         {
