@@ -287,7 +287,7 @@ public class EnemyTests : IDisposable
     };
 
     // J-ENM-4: Classic boss relic and covenant tuning by shards: the boss relic handed to the enemy side and its
-    // preview are rescaled, and Stronger Bosses adds the tuned stacks from ascension 4 on.
+    // preview are rescaled, Stronger Bosses adds the tuned stacks from ascension 4 on, and the logbook sin shows the tuned values.
     [Theory]
     [InlineData(4, 5)]
     [InlineData(3, 2)]
