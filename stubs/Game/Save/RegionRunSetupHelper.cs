@@ -13,18 +13,7 @@ public static class RegionRunSetupHelper
 
     public static void DistributeNodes(SaveManager saveManager, RelicManager relicManager)
     {
-        RunData runData = saveManager.GetRunData();
-        RunState runState = saveManager.GetRunState();
-        if (runData == null || runState == null)
-        {
-            return;
-        }
-        var states = new List<NodeState>();
-        for (int distance = 0; distance < runData.GetNumDistances(); distance++)
-        {
-            states.Add(runData.GetDistanceData(distance).CreateNodeState());
-        }
-        runState.SetNodeStates(states);
+        saveManager.CreateNodeStates();
     }
 
     public static void GetCentralRewardsForRegion(int regionIndex, SaveManager saveManager, List<MapNodeData> results)

@@ -398,6 +398,12 @@ public class SaveManager
             RegionRunSetupHelper.DistributeNodes(this, relicManager);
             return;
         }
+        CreateNodeStates();
+    }
+
+    // One node state a distance of the run data.
+    internal void CreateNodeStates()
+    {
         RunData runData = GetRunData();
         RunState runState = GetRunState();
         if (runData == null || runState == null)

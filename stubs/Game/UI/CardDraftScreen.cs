@@ -25,17 +25,7 @@ public class CardDraftScreen : MonoBehaviour, IScreen
         Close();
     }
 
-    public void Close()
-    {
-        if (screenManager != null)
-        {
-            screenManager.HideScreen(this);
-        }
-        else
-        {
-            SetScreenActive(false);
-        }
-    }
+    public void Close() => ScreenManager.Hide(screenManager, this);
 
     public void SetScreenActive(bool active)
     {

@@ -49,17 +49,7 @@ public class RelicDraftScreen : MonoBehaviour, IScreen
         Close();
     }
 
-    public void Close()
-    {
-        if (screenManager != null)
-        {
-            screenManager.HideScreen(this);
-        }
-        else
-        {
-            SetScreenActive(false);
-        }
-    }
+    public void Close() => ScreenManager.Hide(screenManager, this);
 
     public void SetScreenActive(bool active)
     {

@@ -9,14 +9,7 @@ public class RewardScreen : MonoBehaviour, IScreen
     public void DoSkip()
     {
         skipped = true;
-        if (screenManager != null)
-        {
-            screenManager.HideScreen(this);
-        }
-        else
-        {
-            SetScreenActive(false);
-        }
+        ScreenManager.Hide(screenManager, this);
     }
 
     public void SetScreenActive(bool active)

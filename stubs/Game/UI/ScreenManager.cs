@@ -62,6 +62,19 @@ public class ScreenManager : MonoBehaviour
         }
     }
 
+    // A screen's own close: through its screen manager, or on its own when it has none.
+    internal static void Hide(ScreenManager screenManager, IScreen screen)
+    {
+        if (screenManager != null)
+        {
+            screenManager.HideScreen((MonoBehaviour)screen);
+        }
+        else
+        {
+            screen.SetScreenActive(false);
+        }
+    }
+
     public void HideScreen(MonoBehaviour screen)
     {
         foreach (KeyValuePair<ScreenName, MonoBehaviour> entry in screens)
