@@ -270,16 +270,6 @@ public class EnemyTests : IDisposable
         Assert.Equal(new[] { 1, 1 }, boss.bossActionGroups.Select(g => g.GetNumRepeats()));
     }
 
-    /// <summary>Runs a coroutine and the coroutines it yields to the end.</summary>
-    private static void Drain(System.Collections.IEnumerator routine)
-    {
-        var stack = new Stack<System.Collections.IEnumerator>();
-        stack.Push(routine);
-        while (stack.Count > 0)
-            if (!stack.Peek().MoveNext()) stack.Pop();
-            else if (stack.Peek().Current is System.Collections.IEnumerator inner) stack.Push(inner);
-    }
-
     private static RelicEffectData StatusOnSpawn(string status, int stacks) => new RelicEffectData
     {
         relicEffectClassName = nameof(RelicEffectAddStatusEffectOnSpawn), paramSourceTeam = Team.Type.Heroes,
@@ -332,7 +322,7 @@ public class EnemyTests : IDisposable
         Assert.Same(rage, other.GetEnemyRelicData()[0]);
 
         var state = Fight(game, scenario, boss)[0].Single();
-        Drain(game.Relics.CharacterAdded(state, null, true));
+        PluginHost.Drain(game.Relics.CharacterAdded(state, null, true));
         Assert.Equal(covenantArmor, state.GetStatusEffectStacks("armor"));
 
         // The logbook's Classic shard preview shows the sin with the tuned numbers; elsewhere it keeps the native ones.
@@ -378,8 +368,8 @@ public class EnemyTests : IDisposable
 
         var preview = game.Relics.GetEnemyStatAdjustmentsFromAllRelics(boss);
         var state = Fight(game, scenario, boss)[0].Single();
-        Drain(game.Relics.CharacterAdded(state, null, false));
-        Drain(game.Relics.CharacterAdded(state, null, true));
+        PluginHost.Drain(game.Relics.CharacterAdded(state, null, false));
+        PluginHost.Drain(game.Relics.CharacterAdded(state, null, true));
 
         Assert.Equal((attack, health), (state.GetAttackDamage(), state.GetMaxHP()));
         Assert.Equal((attack, health), (boss.GetAttackDamage() + preview.attackAdjustment, boss.GetHealth() + preview.healthAdjustment));
@@ -454,7 +444,7 @@ public class EnemyTests : IDisposable
 
         var previews = new[] { grunt, boss }.Select(unit => game.Relics.GetEnemyStatAdjustmentsFromAllRelics(unit)).ToList();
         var units = Fight(game, scenario, boss).SelectMany(w => w).ToList();
-        foreach (var unit in units) Drain(game.Relics.CharacterAdded(unit, null, false));
+        foreach (var unit in units) PluginHost.Drain(game.Relics.CharacterAdded(unit, null, false));
 
         Assert.Equal(new[] { (gruntAttack + 1, gruntHealth), (bossAttack + 1, bossHealth) },
             units.Select(unit => (unit.GetAttackDamage(), unit.GetMaxHP())));
@@ -566,7 +556,7 @@ public class EnemyTests : IDisposable
             new[] { Unit("HordeT1_Grunt", 2, 6), chosen }, new CharacterData[] { null });
 
         var units = Fight(game, scenario, RegionBoss("BossT1_Big", 10, 100)).SelectMany(w => w).ToList();
-        foreach (var unit in units) Drain(game.Relics.CharacterAdded(unit, null, false));
+        foreach (var unit in units) PluginHost.Drain(game.Relics.CharacterAdded(unit, null, false));
 
         Assert.Equal(new[] { (2, 12), (3, 9), (10, 100) }, units.Select(unit => (unit.GetAttackDamage(), unit.GetMaxHP())));
     }
@@ -587,7 +577,7 @@ public class EnemyTests : IDisposable
         var scenario = Battle(game, true, ScenarioDifficulty.Normal, finale, new[] { grunt, grunt, grunt });
 
         var units = Fight(game, scenario)[0];
-        foreach (var unit in units) Drain(game.Relics.CharacterAdded(unit, null, true));
+        foreach (var unit in units) PluginHost.Drain(game.Relics.CharacterAdded(unit, null, true));
 
         Assert.Equal(chosenCount, units.Count(unit => unit.characterData.IsChosenVariant()));
         Assert.All(units.Where(unit => unit.characterData == grunt), unit => Assert.Equal(gruntHealth, unit.GetMaxHP()));

@@ -96,18 +96,6 @@ public class FinaleTests
         finally { File.Delete(path); }
     }
 
-    /// <summary>Runs a coroutine and the coroutines it yields to the end (other yields, such as waits, pass).</summary>
-    private static void Run(System.Collections.IEnumerator routine)
-    {
-        var stack = new Stack<System.Collections.IEnumerator>();
-        stack.Push(routine);
-        while (stack.Count > 0)
-        {
-            if (!stack.Peek().MoveNext()) stack.Pop();
-            else if (stack.Peek().Current is System.Collections.IEnumerator inner) stack.Push(inner);
-        }
-    }
-
     /// <summary>The enemy side of a Divinity Trial battle: three floors and the pyre room, the pattern set.</summary>
     private static HeroManager DivinityBattle(Game game, ScenarioData scenario)
     {
@@ -305,32 +293,32 @@ public class FinaleTests
         var game = DivinityRun(shards: 100);
         var hero = DivinityBattle(game, Finale(game));
         var timing = new BalanceData.TimingData();
-        Run(hero.DoSpawning());
-        Run(hero.DoSpawning());
+        PluginHost.Drain(hero.DoSpawning());
+        PluginHost.Drain(hero.DoSpawning());
         hero.queuedTrueFinalBosses.Add(0);
-        Run(hero.DoTrueFinalBossSpawning(timing));
+        PluginHost.Drain(hero.DoTrueFinalBossSpawning(timing));
         var parts = Enumerable.Range(0, 3).Select(floor => hero.roomManager.GetRoom(floor).trueFinalBoss).ToArray();
         Assert.Equal(Enumerable.Range(0, 3).Select(n => "tch.divinewar.classic.divinity.floor." + n), parts.Select(p => p.characterData.GetID()));
         Assert.Same(parts[2], hero.GetOuterTrainBossCharacter());
         Assert.Same(parts[0], parts[1].GetLinkedCharacterState());
         Assert.Empty(hero.queuedTrueFinalBosses);
-        Run(hero.DoTrueFinalBossSpawning(timing));
+        PluginHost.Drain(hero.DoTrueFinalBossSpawning(timing));
         Assert.Equal(3, hero.activeHeroes.Count(unit => unit.isTrueFinalBoss));
 
         var returning = hero.activeHeroes.Single(unit => unit.GetSourceCharacterData().GetID().EndsWith("returning.DivineWarReturning"));
         foreach (int turn in new[] { 1, 1, 2, 3 })
         {
             hero.combatManager.turnCount = turn;
-            Run(hero.PreCombat());
+            PluginHost.Drain(hero.PreCombat());
         }
         Assert.Equal(8, returning.GetStatusEffectStacks("armor"));
         Assert.Equal(4, hero.preCombatCount);
 
         // The last (empty) wave is not spawned yet: no Relentless.
-        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.Planning_End));
+        PluginHost.Drain(hero.PerformBossAction(timing, null, CombatManager.Phase.Planning_End));
         Assert.False(PluginHost.Logged("Classic Divinity: Relentless player turn started."));
-        Run(hero.DoSpawning());
-        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.Planning_End));
+        PluginHost.Drain(hero.DoSpawning());
+        PluginHost.Drain(hero.PerformBossAction(timing, null, CombatManager.Phase.Planning_End));
         Assert.True(PluginHost.Logged("Classic Divinity: Relentless player turn started."));
         Assert.Single(hero.messageUI.shownMessages);
         Assert.All(parts, part => Assert.Equal((0, 0, 3), (part.GetStatusEffectStacks("immobile"), part.GetStatusEffectStacks("cleardebuff"), part.attackBuff)));
@@ -340,16 +328,16 @@ public class FinaleTests
         var defender = Unit(game, game.Data.FindCharacterData("DivineWarFinaleEnemy"), Team.Type.Monsters, hero.roomManager.GetRoom(1));
         var shielded = Unit(game, game.Data.FindCharacterData("DivineWarFinaleEnemy"), Team.Type.Monsters, hero.roomManager.GetRoom(0));
         shielded.AddStatusEffect("untouchable", 1, null);
-        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
+        PluginHost.Drain(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
         Assert.True(PluginHost.Logged("Classic Divinity: floor 2 still has a defender in combat."));
         Assert.False(PluginHost.Logged("Classic Divinity: floor 1 still has a defender in combat."));
         Assert.Equal(0, hero.relentlessActions);
-        Run(defender.Sacrifice(null, false, false, null));
-        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
+        PluginHost.Drain(defender.Sacrifice(null, false, false, null));
+        PluginHost.Drain(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
         Assert.True(PluginHost.Logged("Classic Divinity: all three floors cleared, starting the Pyre ascent."));
         Assert.Equal(1, hero.relentlessActions);
         Assert.Equal(100, parts[2].GetUnbuffedAttackDamage());
-        Run(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
+        PluginHost.Drain(hero.PerformBossAction(timing, null, CombatManager.Phase.BossCombatStart));
         Assert.Equal(1, hero.relentlessActions);
     }
 
@@ -488,7 +476,7 @@ public class FinaleTests
             hud.deckButton.countLabel = Ui<TMPro.TextMeshProUGUI>(hud.deckButton);
             hud.goldUI = Ui<GoldUI>(hud);
             hud.Initialize(game.Save);
-            Run(hero.DoSpawning());
+            PluginHost.Drain(hero.DoSpawning());
             var savagery = Assert.Single(hero.activeHeroes);
             var turnStart = savagery.triggers.Single(trigger => trigger.GetTriggerData().GetTrigger() == CharacterTriggerData.Trigger.OnTurnStart);
             var loop = turnStart.GetEffects(true).Last();
@@ -496,9 +484,9 @@ public class FinaleTests
             foreach (int turn in new[] { 1, 1, 2 })
             {
                 hero.combatManager.turnCount = turn;
-                Run(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
+                PluginHost.Drain(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
             }
-            Run(hero.PostAscensionCharacterTriggers());
+            PluginHost.Drain(hero.PostAscensionCharacterTriggers());
             UnityHost.RunFrame();
             var badge = hud.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Single(label => label.name == "Shard value");
             Assert.Equal("110/100", badge.text);
@@ -520,20 +508,20 @@ public class FinaleTests
         using (TitanSetting(enabled: true, loopShards: 0, more: SavageryRow))
         {
             var hero = TitanBattle(game);
-            Run(hero.DoSpawning());
+            PluginHost.Drain(hero.DoSpawning());
             Assert.Single(Assert.Single(hero.activeHeroes).triggers.Single().GetEffects(true));
         }
         game = ClassicRun(shards: 40);
         using (TitanSetting(enabled: true, more: SavageryRow))
         {
             var hero = TitanBattle(game);
-            Run(hero.DoSpawning());
+            PluginHost.Drain(hero.DoSpawning());
             var savagery = hero.activeHeroes.Single();
             var loop = savagery.triggers.Single().GetEffects(true).Last();
-            Run(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
-            Run(savagery.Sacrifice(null, false, false, null));
+            PluginHost.Drain(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
+            PluginHost.Drain(savagery.Sacrifice(null, false, false, null));
             hero.combatManager.turnCount = 1;
-            Run(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
+            PluginHost.Drain(hero.combatManager.FireCardEffectInternal(loop, new CardEffectParams { selfTarget = savagery }, null));
             game.Save.BattleLost(1, 1);
             Assert.Equal(45, DivineRunState.GetShards(game.Save));
         }

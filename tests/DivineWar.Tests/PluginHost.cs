@@ -51,6 +51,16 @@ internal static class PluginHost
 
     internal static IEnumerable<string> Errors => Log.Where(entry => entry.Level <= LogLevel.Error).Select(entry => entry.Text);
 
+    /// <summary>Runs a coroutine and the coroutines it yields to their end (other yields, such as waits, pass).</summary>
+    internal static void Drain(System.Collections.IEnumerator routine)
+    {
+        var stack = new Stack<System.Collections.IEnumerator>();
+        stack.Push(routine);
+        while (stack.Count > 0)
+            if (!stack.Peek().MoveNext()) stack.Pop();
+            else if (stack.Peek().Current is System.Collections.IEnumerator inner) stack.Push(inner);
+    }
+
     internal static bool Logged(string text) => Log.Any(entry => entry.Text != null && entry.Text.Contains(text));
 
     /// <summary>

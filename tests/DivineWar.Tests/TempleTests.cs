@@ -430,18 +430,6 @@ public class TempleTests
         Assert.Equal(DivineText.Format("menu.missingUpgrade", broken.GetCardUpgradeDataId()), SaveSlot.BlockedReason(game.Save));
     }
 
-    /// <summary>Runs a coroutine and the coroutines it yields to their end.</summary>
-    private static void Drain(IEnumerator routine)
-    {
-        var stack = new Stack<IEnumerator>();
-        stack.Push(routine);
-        while (stack.Count > 0)
-        {
-            if (!stack.Peek().MoveNext()) stack.Pop();
-            else if (stack.Peek().Current is IEnumerator inner) stack.Push(inner);
-        }
-    }
-
     private static readonly string[] EffectClasses =
     {
         "EssenceChompEffect", "EssenceFeedBuffsEffect", "EssenceFeedStatsEffect", "EssenceSummonCardlessEffect",
@@ -503,7 +491,7 @@ public class TempleTests
             managers.cardManager = new CardManager { saveManager = game.Save, relicManager = game.Relics };
             CharacterState Spawn(CardData card, CardState spawner)
             {
-                Drain(monsters.CreateMonsterState(card.spawnCharacterData, spawner, 0, null, SpawnMode.Summoned, null, null,
+                PluginHost.Drain(monsters.CreateMonsterState(card.spawnCharacterData, spawner, 0, null, SpawnMode.Summoned, null, null,
                     false, null, null, null, false, null, false, null));
                 return monsters.activeMonsters.Last();
             }
@@ -523,7 +511,7 @@ public class TempleTests
                 fired.Add(name);
                 var parameters = new CardEffectParams { selfTarget = unit, playedCard = abilityCard };
                 parameters.targets.Add(name == "EssenceChompEffect" ? victim : feeder);
-                Drain(combat.FireCardEffectInternal(effect, parameters, () => throw new InvalidOperationException(name + " failed its test")));
+                PluginHost.Drain(combat.FireCardEffectInternal(effect, parameters, () => throw new InvalidOperationException(name + " failed its test")));
             }
             Assert.Equal(EffectClasses, fired);
 
