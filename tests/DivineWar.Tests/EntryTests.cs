@@ -12,9 +12,6 @@ namespace DivineWar.Tests;
 
 public class EntryTests
 {
-    private static readonly string Assets =
-        Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location)!, "assets");
-
     /// <summary>A main menu as the game builds it: start-run and rift buttons, each with a label, and the background art.</summary>
     private static MainMenuScreen Menu(Game game)
     {
@@ -138,17 +135,7 @@ public class EntryTests
     private static void Press(MainMenuScreen menu, GameUISelectableButton button) =>
         menu.ApplyScreenInput(new CoreInputControlMapping(), button, InputManager.Controls.Submit);
 
-    /// <summary>A PNG header of the given size: the art loader reads only the size.</summary>
-    private static void WritePng(string file, int width, int height)
-    {
-        var bytes = new byte[33];
-        new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R' }.CopyTo(bytes, 0);
-        BitConverter.GetBytes(width).Reverse().ToArray().CopyTo(bytes, 16);
-        BitConverter.GetBytes(height).Reverse().ToArray().CopyTo(bytes, 20);
-        File.WriteAllBytes(Path.Combine(Assets, file), bytes);
-    }
-
-    /// <summary>The entry caches its art for the process: forget it so each test loads what it wrote.</summary>
+    /// <summary>The entry caches its art for the process: forget it so each test loads the files there now.</summary>
     private static void ForgetArt()
     {
         foreach (var name in new[] { "groundSprite", "highlightSprite", "stationSprite" })
@@ -161,41 +148,28 @@ public class EntryTests
     public void MainMenuGetsDivineEntryAndStationArt()
     {
         var game = PluginHost.NewGame();
-        Directory.CreateDirectory(Assets);
         ForgetArt();
-        try
-        {
-            WritePng("MainMenuGroundPatch.png", 2000, 1200);
-            WritePng("MainMenuStation.png", 740, 555);
-            WritePng("MainMenuStationHighlight.png", 740, 555);
-            var menu = Menu(game);
+        var menu = Menu(game);
 
-            menu.Initialize(game.Save, game.State, game.Screens);
-            menu.Initialize(game.Save, game.State, game.Screens);
+        menu.Initialize(game.Save, game.State, game.Screens);
+        menu.Initialize(game.Save, game.State, game.Screens);
 
-            var entries = menu.GetComponentsInChildren<MainMenuButton>(true).Where(b => b.name == "DivineWarMenuButton").ToList();
-            var entry = Assert.Single(entries);
-            Assert.Same(menu.startRunButton.transform.parent, entry.transform.parent);
-            Assert.Equal("神战", entry.label.text);
-            Assert.True(entry.label.gameObject.activeInHierarchy);
-            Assert.Contains(entry, menu.menuButtons);
-            Assert.Equal("StartRun", menu.startRunButton.label.text);
-            Assert.True(PluginHost.Logged("Divine War menu entry installed"));
-            var background = menu.transform.Find("Background");
-            Assert.Equal(new[] { "DivineWarGroundPatch", "DivineWarStationHighlight", "DivineWarStation" },
-                Enumerable.Range(0, background.childCount).Select(i => background.GetChild(i).name));
-            var highlight = background.Find("DivineWarStationHighlight").gameObject;
-            Assert.False(highlight.activeSelf);
-            entry.Button.SetSelectionState(true, false, false);
-            Assert.True(highlight.activeSelf);
-            Assert.Equal(740, background.Find("DivineWarStation").GetComponent<Image>().sprite.rect.width);
-        }
-        finally
-        {
-            foreach (var file in new[] { "MainMenuGroundPatch.png", "MainMenuStation.png", "MainMenuStationHighlight.png" })
-                File.Delete(Path.Combine(Assets, file));
-            ForgetArt();
-        }
+        var entries = menu.GetComponentsInChildren<MainMenuButton>(true).Where(b => b.name == "DivineWarMenuButton").ToList();
+        var entry = Assert.Single(entries);
+        Assert.Same(menu.startRunButton.transform.parent, entry.transform.parent);
+        Assert.Equal("神战", entry.label.text);
+        Assert.True(entry.label.gameObject.activeInHierarchy);
+        Assert.Contains(entry, menu.menuButtons);
+        Assert.Equal("StartRun", menu.startRunButton.label.text);
+        Assert.True(PluginHost.Logged("Divine War menu entry installed"));
+        var background = menu.transform.Find("Background");
+        Assert.Equal(new[] { "DivineWarGroundPatch", "DivineWarStationHighlight", "DivineWarStation" },
+            Enumerable.Range(0, background.childCount).Select(i => background.GetChild(i).name));
+        var highlight = background.Find("DivineWarStationHighlight").gameObject;
+        Assert.False(highlight.activeSelf);
+        entry.Button.SetSelectionState(true, false, false);
+        Assert.True(highlight.activeSelf);
+        Assert.Equal(740, background.Find("DivineWarStation").GetComponent<Image>().sprite.rect.width);
     }
 
     // J-ENTRY-1 with no art beside the plugin: the entry still installs, and the missing file is logged.
@@ -206,10 +180,11 @@ public class EntryTests
         ForgetArt();
         var menu = Menu(game);
 
-        menu.Initialize(game.Save, game.State, game.Screens);
+        using (PluginHost.Asset("MainMenuGroundPatch.png", null))
+            menu.Initialize(game.Save, game.State, game.Screens);
 
         Assert.Single(menu.menuButtons, b => b.name == "DivineWarMenuButton");
-        Assert.True(PluginHost.Logged("Divine War main-menu art missing: " + Path.Combine(Assets, "MainMenuGroundPatch.png")));
+        Assert.True(PluginHost.Logged("Divine War main-menu art missing: " + Path.Combine(PluginHost.Assets, "MainMenuGroundPatch.png")));
         Assert.Empty(menu.transform.Find("Background").Cast<Transform>());
     }
 

@@ -124,33 +124,6 @@ public class FinaleTests
         return unit;
     }
 
-    // A real 4x5 PNG.
-    private static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAQAAAAFCAYAAABirU3bAAAAEklEQVR4nGP4z8DwHxkzUEEAAJ4LJ9lD6btFAAAAAElFTkSuQmCC");
-
-    /// <summary>
-    /// The Divinity art loads once per process: forget what was loaded, put the given files into assets/, and on
-    /// dispose delete them and put the loaded state back.
-    /// </summary>
-    private static IDisposable DivinityArt(params (string Path, byte[] Bytes)[] files)
-    {
-        var fields = new[] { "loadAttempted", "body", "portrait", "bodyMaterial" }.Select(name => AccessTools.Field(typeof(ClassicDivinityArt), name))
-            .Concat(new[] { "attempted", "original" }.Select(name => AccessTools.Field(typeof(ClassicDivinityCleanseArt), name))).ToArray();
-        object[] saved = fields.Select(field => field.GetValue(null)).ToArray();
-        foreach (var field in fields) field.SetValue(null, field.FieldType == typeof(bool) ? false : null);
-        var paths = files.Select(file => Path.Combine(PluginDir, "assets", file.Path)).ToArray();
-        for (int i = 0; i < files.Length; i++)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(paths[i]));
-            File.WriteAllBytes(paths[i], files[i].Bytes);
-        }
-        return new Cleanup(() =>
-        {
-            foreach (string path in paths) File.Delete(path);
-            for (int i = 0; i < fields.Length; i++) fields[i].SetValue(null, saved[i]);
-        });
-    }
-
     /// <summary>A battle-intro slot whose prefab is a character display with a skeletal mesh.</summary>
     private static BattleIntroEnemy IntroSlot(Game game)
     {
@@ -180,11 +153,6 @@ public class FinaleTests
             + ", \"shardsPerSavageryLoop\": " + loopShards + ", \"spellShield\": 1, \"corruption\": 1 }" + more + " }");
         Plugin.Settings = ModeSettings.Load();
         return new Cleanup(() => { File.Delete(path); Plugin.Settings = ModeSettings.Load(); });
-    }
-
-    private sealed class Cleanup(Action action) : IDisposable
-    {
-        public void Dispose() => action();
     }
 
     // J-FIN-1: at the Classic finale with enough shards the Titan trial is met, the choice is frozen at
@@ -341,9 +309,9 @@ public class FinaleTests
         Assert.Equal(1, hero.relentlessActions);
     }
 
-    // J-FIN-4: with the PNGs beside the DLL, the battle intro of a Divinity part shows the original artwork over
-    // the hidden mesh, the cleanse tooltip uses the DIVINEWARCLEANSE sprite asset, and the music bundle's clips of
-    // unequal rates fall back to the native track; with equal rates the local mix registers, the intro scheduled.
+    // J-FIN-4: with the art shipped beside the DLL, the battle intro of a Divinity part shows the original artwork over
+    // the hidden mesh, the cleanse tooltip uses the DIVINEWARCLEANSE sprite asset, and a music bundle's clips of
+    // unequal rates fall back to the native track; with the shipped bundle's the local mix registers, the intro scheduled.
     [Fact]
     public void DivinityPresentationUsesLocalArtAndFallsBackToTheNativeTrack()
     {
@@ -352,7 +320,7 @@ public class FinaleTests
         AudioClip Clip(string name, int rate) => AudioClip.Create(name, 441000, 2, rate, false);
         AssetBundle.registered[bundle] = new() { ["assets/intro.wav"] = Clip("intro", 44100), ["assets/loop.wav"] = Clip("loop", 48000) };
         var clips = new[] { "intro", "loop" }.Select(name => AccessTools.Field(typeof(ClassicDivinityMusic), name)).ToArray();
-        using (DivinityArt(("DivinityArt/divinity-idle.png", Png), ("DivinityArt/divinity-cleanse.png", Png), ("DivinityMusic/divinity-music.bundle", new byte[0])))
+        using (PluginHost.DivinityArt())
         using (new Cleanup(() => { AssetBundle.registered.Clear(); foreach (var field in clips) field.SetValue(null, null); }))
         {
             ScenarioData scenario = Finale(game);
@@ -364,7 +332,7 @@ public class FinaleTests
             var art = slot.instantiatedGameObject.transform.Find("Divinity original artwork");
             Assert.NotNull(art);
             var display = art.GetComponent<SpriteRenderer>();
-            Assert.Equal((4f, 5f), (display.sprite.rect.width, display.sprite.rect.height));
+            Assert.Equal((4f, 4f), (display.sprite.rect.width, display.sprite.rect.height));
             Assert.True(slot.instantiatedGameObject.GetComponentInChildren<MeshRenderer>().forceRenderingOff);
             Assert.False(display.enabled);
             UnityHost.RunFrame();
@@ -392,15 +360,16 @@ public class FinaleTests
             Assert.True(audio.musicSources[0].isPlaying);
             Assert.Empty(sound.bossBattleMusicTracks);
 
-            AssetBundle.registered[bundle] = new() { ["assets/intro.wav"] = Clip("intro", 44100), ["assets/loop.wav"] = Clip("loop", 44100) };
+            // The shipped bundle: clips of one rate, a second each.
+            AssetBundle.registered.Clear();
             sound.PlayBattleMusic(true, scenario.GetBattleTrackNameData());
             UnityHost.RunFrame();
             Assert.True(PluginHost.Logged("Registered local battle music: TheLastDivinityRearranged"));
             Assert.Equal(ClassicDivinityMusic.TrackTitleKey, Assert.Single(sound.bossBattleMusicTracks).publicTrackNameKey);
             Assert.Equal(new[] { "titans", "intro", "loop" }, audio.musicSources.Select(source => source.clip.name));
             Assert.All(audio.musicSources, source => Assert.True(source.isPlaying));
-            // The intro was scheduled 0.15 s ahead, the loop after its 10 s.
-            Assert.InRange((double)AccessTools.Field(typeof(ClassicDivinityMusic), "loopStart").GetValue(null) - AudioSettings.dspTime, 10.1, 10.15);
+            // The intro was scheduled 0.15 s ahead, the loop after its 1 s.
+            Assert.InRange((double)AccessTools.Field(typeof(ClassicDivinityMusic), "loopStart").GetValue(null) - AudioSettings.dspTime, 1.1, 1.15);
         }
     }
 
@@ -411,7 +380,7 @@ public class FinaleTests
     {
         int logged = PluginHost.Log.Count;
         var game = DivinityRun(shards: 100);
-        using (DivinityArt(("DivinityArt/divinity-idle.png", new byte[64])))
+        using (PluginHost.DivinityArt(("DivinityArt/divinity-idle.png", new byte[64]), ("DivinityArt/divinity-cleanse.png", null)))
         {
             ScenarioData scenario = Finale(game);
             Assert.Contains(PluginHost.Log.Skip(logged), entry => entry.Text.Contains("Could not decode Divinity artwork."));

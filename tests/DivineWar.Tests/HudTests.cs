@@ -15,7 +15,7 @@ namespace DivineWar.Tests;
 public class HudTests
 {
     static readonly string Dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
-    static readonly string Assets = Path.Combine(Dir, "assets"), ModeFile = Path.Combine(Dir, "config", "mode.jsonc");
+    static readonly string ModeFile = Path.Combine(Dir, "config", "mode.jsonc");
 
     /// <summary>P-R (or P-C) with a fresh run whose shard marker holds <paramref name="shards"/>.</summary>
     static SaveData Bind(Game game, int shards, bool classic = false)
@@ -128,11 +128,9 @@ public class HudTests
         tooltip.titleText = Add<TextMeshProUGUI>(game, "Title", tooltip);
         tooltip.bodyText = Add<TextMeshProUGUI>(game, "Body", tooltip);
         var dialog = Add<Dialog>(game, "Dialog");
-        var png = Path.Combine(Assets, "PactShards.png");
-        File.Move(png, png + ".test");
         // The icon asset is built once per session: forget one built by an earlier test.
         Static(typeof(DivineTextIcons), "shardOnly").SetValue(null);
-        try
+        using (PluginHost.Asset("PactShards.png", null))
         {
             tooltip.Set(T("shards.title"), "5 " + DivineTextIcons.ShardTag, false);
             dialog.Show(new Dialog.Data { content = DivineTextIcons.ShardTag + " 7" });
@@ -140,7 +138,6 @@ public class HudTests
             Assert.Equal("5 " + T("icon.shards"), tooltip.bodyText.text);
             Assert.Equal(T("icon.shards") + " 7", dialog.contentLabel.text);
         }
-        finally { File.Move(png + ".test", png); }
 
         tooltip.Set("", "5 " + DivineTextIcons.ShardTag, false);
         Assert.Equal("5 " + DivineTextIcons.ShardTag, tooltip.bodyText.text);
@@ -255,35 +252,32 @@ public class HudTests
         var donor = Unit(game, "unit-alpha", 6, 6);
         var fused = Unit(game, "unit-beta", 3, 3);
         Assert.Null(EssenceFusion.TryFuse(game.Save, game.Relics, fused, donor));
-        var bundle = Path.Combine(Assets, "FusedCrystals", "divinecrystals.bundle");
-        var crystal = new Material(Shader.Find("DivineWar/FusedCrystals"));
         var loader = AccessTools.TypeByName("DivineWar.FusedCrystalMaterial");
         var logged = PluginHost.Log.Count;
         try
         {
             Static(loader, "failed").SetValue(false);
-            var unlit = Character(game, fused);
-            Assert.Contains(PluginHost.Log.Skip(logged), entry => entry.Text.Contains("Fused crystal bundle could not be loaded."));
-            Assert.Null(Named(unlit.gameObject, "Divine fused character mesh"));
+            using (PluginHost.Asset("FusedCrystals/divinecrystals.bundle", null))
+            {
+                var unlit = Character(game, fused);
+                Assert.Contains(PluginHost.Log.Skip(logged), entry => entry.Text.Contains("Fused crystal bundle could not be loaded."));
+                Assert.Null(Named(unlit.gameObject, "Divine fused character mesh"));
+            }
 
             Static(loader, "failed").SetValue(false);
-            Directory.CreateDirectory(Path.GetDirectoryName(bundle));
-            File.WriteAllBytes(bundle, new byte[0]);
-            AssetBundle.registered[Path.GetFullPath(bundle)] = new() { ["Assets/FusedCrystals.mat"] = crystal };
             var plain = Character(game, donor);
             var glowing = Character(game, fused);
             UnityHost.RunFrame();
             Assert.True(PluginHost.Logged("Fused character crystal shader loaded"));
             Assert.Null(Named(plain.gameObject, "Divine fused character mesh"));
             var overlay = Named(glowing.gameObject, "Divine fused character mesh").GetComponent<MeshRenderer>();
+            var crystal = Static(loader, "material").GetValue<Material>();
             Assert.True(overlay.enabled);
             Assert.Equal(new[] { crystal, crystal }, overlay.sharedMaterials);
             Assert.Equal(5, overlay.sortingOrder);
         }
         finally
         {
-            AssetBundle.registered.Clear();
-            File.Delete(bundle);
             Static(loader, "material").SetValue(null);
             Static(loader, "failed").SetValue(false);
         }
@@ -609,7 +603,8 @@ public class HudTests
     public void DivinityFinaleTestRunsOnACopy()
     {
         var game = PluginHost.NewGame();
-        WithServiceTesting(() => DivinityFinaleTest(game));
+        using (PluginHost.DivinityArt(("DivinityArt/divinity-cleanse.png", null)))
+            WithServiceTesting(() => DivinityFinaleTest(game));
     }
 
     static void DivinityFinaleTest(Game game)

@@ -33,6 +33,11 @@ internal sealed class Game
     }
 }
 
+internal sealed class Cleanup(Action action) : IDisposable
+{
+    public void Dispose() => action();
+}
+
 internal static class PluginHost
 {
     internal static readonly List<(LogLevel Level, string Text)> Log = new();
@@ -59,6 +64,40 @@ internal static class PluginHost
         while (stack.Count > 0)
             if (!stack.Peek().MoveNext()) stack.Pop();
             else if (stack.Peek().Current is System.Collections.IEnumerator inner) stack.Push(inner);
+    }
+
+    internal static string Assets => Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "assets");
+
+    /// <summary>Puts the bytes (null: no file) at a path under the plugin's assets/; on dispose the shipped file is back.</summary>
+    internal static IDisposable Asset(string path, byte[] bytes)
+    {
+        path = Path.Combine(Assets, path);
+        bool shipped = File.Exists(path);
+        if (shipped) File.Move(path, path + ".shipped");
+        if (bytes != null) File.WriteAllBytes(path, bytes);
+        return new Cleanup(() =>
+        {
+            File.Delete(path);
+            if (shipped) File.Move(path + ".shipped", path);
+        });
+    }
+
+    /// <summary>
+    /// The Divinity art loads once per process: forget what was loaded, put the given files (null: none) into assets/,
+    /// and on dispose put the shipped files and the loaded state back.
+    /// </summary>
+    internal static IDisposable DivinityArt(params (string Path, byte[] Bytes)[] files)
+    {
+        var fields = new[] { "loadAttempted", "body", "portrait", "bodyMaterial" }.Select(name => AccessTools.Field(typeof(ClassicDivinityArt), name))
+            .Concat(new[] { "attempted", "original" }.Select(name => AccessTools.Field(typeof(ClassicDivinityCleanseArt), name))).ToArray();
+        object[] saved = fields.Select(field => field.GetValue(null)).ToArray();
+        foreach (var field in fields) field.SetValue(null, field.FieldType == typeof(bool) ? false : null);
+        var swapped = files.Select(file => Asset(file.Path, file.Bytes)).ToArray();
+        return new Cleanup(() =>
+        {
+            foreach (var file in swapped) file.Dispose();
+            for (int i = 0; i < fields.Length; i++) fields[i].SetValue(null, saved[i]);
+        });
     }
 
     internal static bool Logged(string text) => Log.Any(entry => entry.Text != null && entry.Text.Contains(text));
