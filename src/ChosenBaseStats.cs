@@ -33,7 +33,7 @@ internal static class ChosenBaseStats
         }
 
         DivineRunMode mode = SaveSlot.ModeFor(save);
-        // In Normal mode, a profile is returned only when showGenerated is set and the unit is
+        // In Native mode, a profile is returned only when showGenerated is set and the unit is
         // generated.
         if (mode == DivineRunMode.Native &&
             (!showGenerated || !ClassicChosenCatalog.IsGenerated(unit.GetID())))

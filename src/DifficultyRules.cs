@@ -8,15 +8,15 @@ using Newtonsoft.Json.Linq;
 
 namespace DivineWar
 {
-    /// <summary>
-    /// A parsed difficulty code: percentage overrides keyed by battle range, scenario and unit.
-    /// </summary>
     internal enum DifficultyField
     {
         BaseHealth, ChosenHealth, BossHealth, BaseAttack, ChosenAttack, BossAttack, ChosenBudget,
         BaseHealthShardGrowth, BossHealthShardGrowth, HeavyHealthShardGrowth
     }
 
+    /// <summary>
+    /// A parsed difficulty code: percentage overrides keyed by battle range, scenario and unit.
+    /// </summary>
     internal sealed class DifficultyRules
     {
         private static readonly DifficultyField[] Fields =

@@ -59,7 +59,7 @@ namespace DivineWar
 
         internal static bool IsDivineData(SaveData save)
         {
-            // Only daily-challenge saves that carry a shards or history-metrics marker count as
+            // Only Region-run saves that carry a shards or history-metrics marker count as
             // divine.
             if (save == null || save.GetRunTypeEnum() != RunType.RunRegion) return false;
             var markers = GetMarkers(save);

@@ -97,8 +97,8 @@ static class DivineSeedLaunch {
 
         var originType = origin == DivineRunMode.DivineRegion ? RunType.RunRegion : RunType.Normal;
         var mode = code.Classic ? DivineRunMode.DivineClassic : DivineRunMode.DivineRegion;
-        // Non-classic maps to DivineRegion. Classic maps to Divine with no mutators and
-        // DivineMutator with any.
+        // Non-classic maps to RunRegion. Classic maps to Normal with no mutators and
+        // Ascension with any.
         var type = !code.Classic ? RunType.RunRegion :
             code.Mutators.Length == 0 ? RunType.Normal : RunType.Ascension;
         bool Available() => screens.GetScreenActive(setup);

@@ -57,7 +57,7 @@ namespace DivineWar {
 
         internal static UpgradeStoneSpec GetOffer(SaveManager save, RewardState.Location location,
             TempleKind kind, int tier) {
-            // Only Temple and Spell kinds with tier 1 or 2 are accepted. Spell maps to the
+            // Only Unit and Spell kinds with tier 1 or 2 are accepted. Spell maps to the
             // sanctuary pool.
             if ((kind != TempleKind.Unit && kind != TempleKind.Spell) || tier is < 1 or > 2)
                 throw new ArgumentOutOfRangeException(nameof(tier));

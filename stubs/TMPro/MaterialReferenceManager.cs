@@ -13,8 +13,5 @@ namespace TMPro
             if (!spriteAssets.TryGetValue(spriteAsset.hashCode, out TMP_SpriteAsset existing) || existing == null)
                 spriteAssets[spriteAsset.hashCode] = spriteAsset;
         }
-
-        public static bool TryGetSpriteAsset(int hashCode, out TMP_SpriteAsset spriteAsset) =>
-            spriteAssets.TryGetValue(hashCode, out spriteAsset) && spriteAsset != null;
     }
 }

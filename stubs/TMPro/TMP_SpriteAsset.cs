@@ -21,12 +21,6 @@ namespace TMPro
 
         public string version => m_Version;
 
-        public FaceInfo faceInfo => m_FaceInfo;
-
-        public List<TMP_SpriteGlyph> spriteGlyphTable => m_SpriteGlyphTable;
-
-        public List<TMP_SpriteCharacter> spriteCharacterTable => m_SpriteCharacterTable;
-
         public void UpdateLookupTables()
         {
             m_NameLookup = new Dictionary<int, int>();

@@ -11,7 +11,6 @@ namespace UnityEngine
         private static readonly List<Coroutine> running = new List<Coroutine>();
 
         private readonly MonoBehaviour owner;
-        private readonly IEnumerator routine;
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         private int resumeFrame;
         private float resumeTime;
@@ -21,7 +20,6 @@ namespace UnityEngine
         private Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             stack.Push(routine);
         }
 
@@ -31,11 +29,6 @@ namespace UnityEngine
             running.Add(coroutine);
             coroutine.Advance();
             return coroutine;
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine coroutine in running.Where(c => c.owner == owner && c.routine == routine).ToList()) coroutine.Finish();
         }
 
         internal static void StopAll(MonoBehaviour owner)
@@ -53,10 +46,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Clear()
-        {
-            foreach (Coroutine coroutine in running.ToList()) coroutine.Finish();
-        }
 
         internal void Finish()
         {

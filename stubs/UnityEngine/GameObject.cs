@@ -58,22 +58,6 @@ namespace UnityEngine
             RefreshTree();
         }
 
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            string path = name.TrimStart('/');
-            int slash = path.IndexOf('/');
-            string rootName = slash < 0 ? path : path.Substring(0, slash);
-            foreach (GameObject root in LiveObjects().OfType<GameObject>())
-            {
-                if (root.m_Transform.m_Parent != null || root.m_Name != rootName || !root.activeInHierarchy) continue;
-                if (slash < 0) return root;
-                Transform found = root.m_Transform.Find(path.Substring(slash + 1));
-                if (found != null && found.m_GameObject.activeInHierarchy) return found.m_GameObject;
-            }
-            if (name.StartsWith("/") || slash >= 0) return null;
-            return LiveObjects().OfType<GameObject>().FirstOrDefault(node => node.m_Name == name && node.activeInHierarchy);
-        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -108,8 +92,6 @@ namespace UnityEngine
         }
 
         public Component GetComponent(Type type) => m_Components.FirstOrDefault(type.IsInstanceOfType);
-
-        public T[] GetComponents<T>() => m_Components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 

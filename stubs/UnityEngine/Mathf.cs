@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         public static float Abs(float f) => Math.Abs(f);
 
-        public static int Abs(int value) => Math.Abs(value);
-
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
 
         public static float Min(float a, float b) => a < b ? a : b;

@@ -29,12 +29,6 @@ namespace UnityEngine
             return Coroutine.Start(this, routine);
         }
 
-        public void StopCoroutine(IEnumerator routine) => Coroutine.Stop(this, routine);
-
-        public void StopCoroutine(Coroutine routine) => routine?.Finish();
-
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
-
         internal void Refresh()
         {
             if (m_Destroyed || m_TornDown || m_GameObject == null) return;

@@ -67,31 +67,17 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => DestroyObject(obj);
 
-        public static void Destroy(Object obj, float t) => DestroyObject(obj);
-
         public static void DestroyImmediate(Object obj) => DestroyObject(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
         }
 
-        public static T FindObjectOfType<T>() where T : Object => LiveObjects().OfType<T>().FirstOrDefault(IsFindable);
-
-        public static T[] FindObjectsOfType<T>() where T : Object => LiveObjects().OfType<T>().Where(IsFindable).ToArray();
-
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false);
-
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            Cloner.Clone(original, parent, instantiateInWorldSpace);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false);
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Cloner.Clone(original, parent, worldPositionStays);
 
         internal static List<Object> LiveObjects()
         {
@@ -103,8 +89,6 @@ namespace UnityEngine
             lock (registryLock) return liveBehaviours.Values.ToList();
         }
 
-        private static bool IsFindable(Object obj) =>
-            !(obj is Component component) || component.m_GameObject == null || component.m_GameObject.activeInHierarchy;
 
         internal void Register()
         {
@@ -156,15 +140,5 @@ namespace UnityEngine
             }
         }
 
-        internal static void DestroyAll()
-        {
-            foreach (Object obj in LiveObjects())
-            {
-                if (obj is GameObject gameObject && gameObject.m_Transform?.m_Parent != null) continue;
-                if (obj is Component) continue;
-                DestroyObject(obj);
-            }
-            foreach (Object obj in LiveObjects()) obj.MarkDestroyed();
-        }
     }
 }

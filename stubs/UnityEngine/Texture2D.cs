@@ -25,8 +25,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        public bool isReadable => m_Readable;
-
         public Color[] GetPixels() => GetPixels(0, 0, m_Width, m_Height);
 
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
@@ -73,8 +71,6 @@ namespace UnityEngine
         }
 
         public void Apply() => Apply(true, false);
-
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {

@@ -15,12 +15,5 @@ namespace UnityEngine
             deltaTime = 1f / 60f;
             time += deltaTime;
         }
-
-        internal static void Reset()
-        {
-            frameCount = 0;
-            time = 0f;
-            deltaTime = 0f;
-        }
     }
 }

@@ -39,13 +39,6 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) RunFrame();
         }
 
-        public static void Reset()
-        {
-            Object.DestroyAll();
-            Coroutine.Clear();
-            Time.Reset();
-            PlayerPrefs.DeleteAll();
-        }
 
         private static List<MonoBehaviour> Behaviours() =>
             Object.LiveBehaviours().OrderBy(Order).ThenBy(behaviour => behaviour.GetInstanceID()).ToList();

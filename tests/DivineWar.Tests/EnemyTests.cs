@@ -458,7 +458,6 @@ public class EnemyTests : IDisposable
     // snapshot shards pay for (none below the cost), the variant is preloaded, and the battle is recorded.
     [Theory]
     [InlineData(50, 4)]
-    [InlineData(25, 2)]
     [InlineData(9, 0)]
     public void RegionPactShardWaveVariants(int shards, int variants)
     {

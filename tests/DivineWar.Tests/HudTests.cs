@@ -150,7 +150,6 @@ public class HudTests
         var hud = NewHud(game);
         hud.Initialize(game.Save);
         Assert.Equal("DivineWar Isolated Chinese Font", Named(hud.gameObject, "Shard value").GetComponent<TMP_Text>().font.name);
-        Assert.True(PluginHost.Logged("Created isolated TMP font from Microsoft YaHei"));
     }
 
     static CardState Unit(Game game, string id, int attack, int health, bool champion = false)

@@ -146,6 +146,9 @@ public class MapTests
                 Assert.IsType<TempleNodeData>(Branch(game.Save, 1, branch)[0]);
                 var post = Branch(game.Save, 2, branch);
                 Assert.IsType<TempleNodeData>(post[0]);
+                // The map section lists the temple once.
+                Assert.Same(post[0], Assert.Single(global::MapSection.GetMapNodeDataForBranch(2, (MapScreen.BranchSelection)branch, game.Save),
+                    entry => entry.data is TempleNodeData).data);
                 Assert.Contains(post[1].GetID(), new[] { Shrine, Forge });
                 Assert.Equal(RegionResourcePolicy.ExtraArtifactMerchantId, post[2].name);
                 Assert.Same(post[2], game.Data.FindMapNodeData(RegionResourcePolicy.ExtraArtifactMerchantId));

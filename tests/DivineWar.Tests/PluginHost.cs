@@ -43,6 +43,7 @@ internal static class PluginHost
     internal static readonly List<(LogLevel Level, string Text)> Log = new();
     private static Plugin plugin;
     private static Game current;
+    private static int newGameAt;
 
     internal static Plugin Plugin => plugin ??= Load();
 
@@ -100,7 +101,8 @@ internal static class PluginHost
         });
     }
 
-    internal static bool Logged(string text) => Log.Any(entry => entry.Text != null && entry.Text.Contains(text));
+    /// <summary>Whether a line logged since the current <see cref="NewGame"/> holds the text.</summary>
+    internal static bool Logged(string text) => Log.Skip(newGameAt).Any(entry => entry.Text != null && entry.Text.Contains(text));
 
     /// <summary>
     /// The plugin loaded, and a new game: managers, empty data, a save manager whose files go to a new folder, no
@@ -115,6 +117,7 @@ internal static class PluginHost
             Directory.Delete(SaveManager.saveFolder, true);
         }
         var game = current = new Game();
+        newGameAt = Log.Count;
         SaveManager.saveFolder = Directory.CreateTempSubdirectory("divinewar-").FullName;
         game.Save = new SaveManager { allGameData = game.Data, relicManager = game.Relics };
         game.Save.metagameSaveData.hasSeenFtueScenario = true;

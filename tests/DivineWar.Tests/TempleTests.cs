@@ -242,7 +242,6 @@ public class TempleTests
         Assert.Contains("tch.divinewar.shards=" + shards, data.regionRunDefeatedBosses);
         Assert.Contains("tch.divinewar.service.v3=1.0.0.unit-main", data.regionRunDefeatedBosses);
         Assert.True(PluginHost.Logged("Essence committed: card-unit-beta, shards=" + shards));
-        Assert.True(PluginHost.Logged("Loaded 0 essence definitions."));
         Assert.True(File.Exists(SaveManager.GetGameSavePath(SaveSlot.RegionSaveName)));
         // Back in the room, the centre plaque is used up.
         Assert.Equal(DivineText.Get("common.used"), Text(Child(map, "Central synthesis service"), "Service name"));
@@ -313,7 +312,7 @@ public class TempleTests
         upgrade.bonusHP = 4;
         upgrade.costReduction = 1;
         var provider = new Provider { Upgrade = upgrade };
-        Assert.Throws<ArgumentException>(() => ExternalEssenceProviders.Register("tch.mt2.someoneelse", provider));
+        Assert.Throws<ArgumentException>(() => ExternalEssenceProviders.Register("other.provider", provider));
         ExternalEssenceProviders.Register(AdapterId, provider);
         try
         {

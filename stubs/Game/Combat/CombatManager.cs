@@ -16,7 +16,6 @@ public class CombatManager
         public CardState playedCard;
         public CharacterState selfTarget;
         public Damage.Type damageType;
-        public RelicState damageSourceRelic;
     }
 
     public class QueuedTrigger

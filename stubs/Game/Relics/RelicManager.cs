@@ -11,9 +11,6 @@ public class RelicManager
     public ICoreGameManagers coreGameManagers;
     public List<RelicState> relicStates = new List<RelicState>();
 
-    public event Action<RelicState, CharacterState> RelicTriggered;
-    public event Action<CardState> CardPermanentUpgradeApplied;
-
     public IEnumerator CharacterAdded(CharacterState character, CardState fromCard, bool onlyCovenants)
     {
         foreach (RelicState relicState in relicStates.ToArray())
@@ -73,14 +70,12 @@ public class RelicManager
 
     public void OnCardPermanentUpgradeApplied(CardState cardState, CardManager cardManager)
     {
-        CardPermanentUpgradeApplied?.Invoke(cardState);
     }
 
     public int GetUnitSpawnCountModifiedByRelics(CharacterData characterData, int count, Team.Type team) => count;
 
     public void NotifyRelicTriggered(RelicState relicState, CharacterState character)
     {
-        RelicTriggered?.Invoke(relicState, character);
     }
 
     private List<RelicEffectBase> AllEffects()

@@ -15,7 +15,6 @@ public class BalanceData : ScriptableObject
     public RunData devRunData;
     public List<CharacterData> pyreHeartCharacterDatas = new List<CharacterData>();
     public int upgradeSlots;
-    public TimingData timingData = new TimingData();
 
     public RunData GetRunData(bool includeDevOnly, bool isQuickRestart, bool isRegionRun)
     {
@@ -38,6 +37,4 @@ public class BalanceData : ScriptableObject
 
     public int GetUpgradeSlots(CardState card, List<IModifyCardUpgradeSlotCountRelicEffect> effects, RelicManager relicManager) =>
         upgradeSlots;
-
-    public TimingData GetTimingData() => timingData;
 }

@@ -13,8 +13,6 @@ public class BaseSaveData
 
     public string GetMainClassID() => mainClassId;
     public string GetSubClassID() => subClassId;
-    public int GetMainChampionIndex() => mainChampionIndex;
-    public int GetSubChampionIndex() => subChampionIndex;
 
     public void SetMainClass(string classId, int championIndex, string randomClassId)
     {

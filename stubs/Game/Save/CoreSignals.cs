@@ -12,8 +12,6 @@ public static class CoreSignals
 
         public void RemoveListener(Action listener) => listeners.Remove(listener);
 
-        public void RemoveAllListeners() => listeners.Clear();
-
         public void Dispatch()
         {
             foreach (Action listener in listeners.ToArray())
@@ -30,8 +28,6 @@ public static class CoreSignals
         public void AddListener(Action<T> listener) => listeners.Add(listener);
 
         public void RemoveListener(Action<T> listener) => listeners.Remove(listener);
-
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Dispatch(T value)
         {

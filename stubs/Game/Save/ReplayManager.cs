@@ -18,8 +18,6 @@ public class ReplayManager
 
     public ReplayStartParams activePlayback;
 
-    public bool IsPlayingBack() => activePlayback != null;
-
     public void StartPlayback(ReplayStartParams startParams)
     {
         activePlayback = startParams;

@@ -12,7 +12,6 @@ public class RunData : ScriptableObject
 
     public class ScenarioReplacement
     {
-        public ScenarioData OriginalScenario;
         public ScenarioData ReplacementScenario;
     }
 

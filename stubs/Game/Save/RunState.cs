@@ -24,19 +24,6 @@ public class RunState
 
     public void IncrementBattlesCompleted() => numBattlesCompleted++;
 
-    public void ChooseBranch(int distance, int branch)
-    {
-        while (chosenBranches.Count <= distance)
-        {
-            chosenBranches.Add(-1);
-        }
-        chosenBranches[distance] = branch;
-        if (distance == currentDistance)
-        {
-            currentBranch = branch;
-        }
-    }
-
     public int GetChosenBranchAtDistance(int distance) =>
         distance >= 0 && distance < chosenBranches.Count ? chosenBranches[distance] : -1;
 

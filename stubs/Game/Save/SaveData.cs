@@ -163,8 +163,6 @@ public class SaveData : BaseSaveData
 
     public CardState GetBoxedCardState(int index) => At(boxedCardStates, index);
 
-    public int AddBoxedCardState(CardState card) => Append(boxedCardStates, card);
-
     public List<BattleRecord> GetBattleRecords() => battleRecords;
 
     public int GetNumBattlesWon() => battleRecords.Count(record => record.won);

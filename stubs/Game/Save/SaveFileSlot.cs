@@ -33,14 +33,6 @@ public class SaveFileSlot
         File.WriteAllText(path, ToJson(saveData));
     }
 
-    public void DeleteFile()
-    {
-        if (HasFile())
-        {
-            File.Delete(GetFilePath());
-        }
-    }
-
     public static string ToJson(object value) => JsonUtility.ToJson(value, true);
 
     public static T FromJson<T>(string json) => JsonUtility.FromJson<T>(json);

@@ -22,5 +22,4 @@ public class StoryEventState
 
     public bool IsActive(int atDistance) => !completed && distance == atDistance;
 
-    public void Complete() => completed = true;
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's CardDraftScreen: offers cards to draft and reports the chosen one.
+// Stand-in for the game's CardDraftScreen: the cards offered to draft, and the callback for the chosen one.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -15,15 +15,6 @@ public class CardDraftScreen : MonoBehaviour, IScreen
         this.cardChosenCallback = cardChosenCallback;
     }
 
-    public void ChooseCard(int index)
-    {
-        if (index < 0 || index >= draftCards.Count)
-        {
-            return;
-        }
-        cardChosenCallback?.Invoke(draftCards[index]);
-        Close();
-    }
 
     public void Close() => ScreenManager.Hide(screenManager, this);
 

@@ -13,8 +13,6 @@ public class CompendiumSectionEnemies : MonoBehaviour
     private int covenantRankIndex;
     public int selectedIndex;
 
-    public int CovenantRankIndex => covenantRankIndex;
-
     public void Initialize(EnemyLogbookSortData sortData, AllGameManagers allGameManagers)
     {
         this.sortData = sortData;
@@ -77,14 +75,5 @@ public class CompendiumSectionEnemies : MonoBehaviour
             covenantRankIndex = covenantRankFilterUI.selectedIndex;
         }
         ShowSelected();
-    }
-
-    public void SetCovenantRank(int index)
-    {
-        if (covenantRankFilterUI != null)
-        {
-            covenantRankFilterUI.selectedIndex = index;
-        }
-        HandleCovenantFilterChanged();
     }
 }

@@ -38,16 +38,6 @@ public class HandUI : MonoBehaviour
         }
     }
 
-    public IEnumerator CancelSelection()
-    {
-        HandSelectionUI.Params parameters = currentSelection;
-        CompleteHandSelection();
-        if (parameters?.cancelledCallback != null)
-        {
-            yield return parameters.cancelledCallback(cardManager);
-        }
-    }
-
     private void CompleteHandSelection()
     {
         selectionOpen = false;

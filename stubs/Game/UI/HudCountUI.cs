@@ -5,11 +5,4 @@ using UnityEngine;
 public class HudCountUI : MonoBehaviour
 {
     public TextMeshProUGUI countLabel;
-    public int count;
-
-    public void SetCount(int count)
-    {
-        this.count = count;
-        TextMeshProHelper.SetTextSafe(countLabel, count.ToString());
-    }
 }

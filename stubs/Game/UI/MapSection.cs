@@ -85,8 +85,13 @@ public class MapSection : MonoBehaviour
         {
             return result;
         }
+        // The game lists its own kinds of node; node types that a plugin adds are not among them.
         foreach (MapNodeData data in state.mapNodes[branch].Nodes)
         {
+            if (data != null && data.GetType().Assembly != typeof(MapNodeData).Assembly)
+            {
+                continue;
+            }
             result.Add(new NodeDataAtLocation { data = data, location = new RewardState.Location(mapDistance, branch, result.Count) });
         }
         return result;

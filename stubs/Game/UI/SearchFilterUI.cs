@@ -3,5 +3,4 @@ using UnityEngine;
 
 public class SearchFilterUI : MonoBehaviour
 {
-    public string searchText = string.Empty;
 }

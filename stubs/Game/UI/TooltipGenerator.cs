@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 public static class TooltipGenerator
 {
-    public static Dictionary<string, int> statusStacksAddedByCovenant = new Dictionary<string, int>();
-
     public static List<string> GetCharacterPreviewTooltips(CharacterData characterData, SaveManager saveManager)
     {
         List<string> tooltips = new List<string>();
@@ -51,12 +49,5 @@ public static class TooltipGenerator
         return tooltips;
     }
 
-    public static int GetStatusEffectStacksAddedByCovenant(string queryStatusId, CharacterData characterData, SaveManager saveManager)
-    {
-        if (queryStatusId == null || characterData == null)
-        {
-            return 0;
-        }
-        return statusStacksAddedByCovenant.TryGetValue(queryStatusId, out int stacks) ? stacks : 0;
-    }
+    public static int GetStatusEffectStacksAddedByCovenant(string queryStatusId, CharacterData characterData, SaveManager saveManager) => 0;
 }

@@ -8,8 +8,6 @@ namespace UnityEngine.Events
     {
         internal List<Delegate> m_Calls = new List<Delegate>();
 
-        public void RemoveAllListeners() => m_Calls.Clear();
-
         internal UnityEventBase Copy()
         {
             var copy = (UnityEventBase)MemberwiseClone();
