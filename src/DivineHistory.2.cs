@@ -75,7 +75,7 @@ namespace DivineWar {
 		}
 
 		static object Read(I2.Loc.SimpleJSON.JSONNode node, Type type) {
-			if (type == typeof(string)) return node.Value;
+			if (type == typeof(string)) return node is I2.Loc.SimpleJSON.JSONData && node.Value == "null" ? null : node.Value;
 			// A bool, int or long that fails to parse falls through to the object check below and
 			// throws there.
 			if (type == typeof(bool) && bool.TryParse(node.Value, out bool parsedBool)) return parsedBool;
