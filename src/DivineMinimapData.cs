@@ -285,19 +285,17 @@ internal static class DivineMinimapData
     private static void FixSideLayout(RectTransform rect, int branch)
     {
         if (rect == null) return;
-        // With no entry yet, the stored state is this fixed side layout, keeping only the rect's
-        // current scale. An entry made earlier by Remember keeps the rect's real state instead.
-        var saved = OriginalPositions.GetValue(rect, r => new RectSnapshot
+        // The rect's real state is remembered for RestorePositions, and the fixed side layout
+        // below is applied on top of it, keeping only the rect's current scale.
+        Remember(rect);
+        var saved = new RectState(rect)
         {
-            State = new RectState(r)
-            {
-                AnchorMin = new Vector2(branch == 0 ? 0f : 0.5f, 0.5f),
-                AnchorMax = new Vector2(branch == 0 ? 0.5f : 1f, 0.5f),
-                Pivot = new Vector2(branch == 0 ? 1f : 0f, 0.5f),
-                Position = new Vector2(branch == 0 ? -135f : 135f, branch == 0 ? -25f : 30f),
-                Size = new Vector2(-135f, 160f)
-            }
-        }).State;
+            AnchorMin = new Vector2(branch == 0 ? 0f : 0.5f, 0.5f),
+            AnchorMax = new Vector2(branch == 0 ? 0.5f : 1f, 0.5f),
+            Pivot = new Vector2(branch == 0 ? 1f : 0f, 0.5f),
+            Position = new Vector2(branch == 0 ? -135f : 135f, branch == 0 ? -25f : 30f),
+            Size = new Vector2(-135f, 160f)
+        };
         // The applied position is the stored one pushed 55 outward, e.g. left (-135,-25) becomes
         // (-190,-25) and right (135,30) becomes (190,30). Each write is guarded, so a repeat call
         // changes nothing once it matches.

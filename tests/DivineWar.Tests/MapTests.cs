@@ -350,6 +350,8 @@ public class MapTests
         Assert.True(hud.minimapButtonRoot.activeSelf);
 
         var screen = Minimap(game, 10);
+        var side = (RectTransform)screen.GetComponentsInChildren<MinimapSection>(true)[1].leftNodeLayout.transform;
+        side.anchoredPosition = new Vector2(7, 8);
         screen.PreloadingInitialize(game.Save);
         screen.SetScreenActive(true);
         UnityHost.RunFrame();
@@ -371,6 +373,11 @@ public class MapTests
         Assert.Equal(2, screen.sections[1].leftNodeMarkers.Count); // entry 1, pre-boss: a shop and a banner per side
         Assert.True(screen.playerMarker.IsChildOf(screen.sections[0].transform));
         Assert.Equal(1f, screen.scrollRect.verticalNormalizedPosition);
+        // Back in a native run, a side layout returns to where the game put it.
+        Assert.NotEqual(new Vector2(7, 8), side.anchoredPosition);
+        SaveSlot.SelectNative(game.Save, true);
+        screen.PreloadingInitialize(game.Save);
+        Assert.Equal(new Vector2(7, 8), side.anchoredPosition);
     }
 
     // C13: the manual-scroll focus is the inverse of ScrollToSection's formula, guarded for fewer than four rows.
