@@ -103,11 +103,11 @@ namespace DivineWar
                     SpawnMode.Summoned, anchor, null, false, null, null, null, true, null, false,
                     parameters.playedCard);
             }
-            // Preview mode shifts spawn points a second time instead of recentring the characters
-            // on screen.
+            // Preview mode shifts the spawn points back instead of recentring the characters on
+            // screen.
             if (!managers.GetSaveManager().PreviewMode)
                 yield return rooms.GetRoomUI().CenterCharacters(room, false, false, true);
-            else room.ShiftSpawnPoints(Team.Type.Monsters, -1);
+            else room.ShiftSpawnPoints(Team.Type.Monsters, 1);
             // Unit order is rechecked once, after all summons are done.
             yield return rooms.HandleRoomUnitOrderPossiblyChanged();
         }

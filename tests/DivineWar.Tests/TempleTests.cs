@@ -528,6 +528,13 @@ public class TempleTests
             Assert.Equal(new[] { "unit-beta", "unit-beta", "spike-minion" }, summoned.Select(c => c.GetSourceCharacterData().GetID()));
             Assert.Null(summoned[0].GetSpawnerCard());
             Assert.NotSame(recipient, summoned[1].GetSpawnerCard());
+            // A previewed summon puts the room's spawn points back where it found them.
+            int shift = room.monsterSpawnPointShift;
+            game.Save.PreviewMode = true;
+            var summon = abilityCard.GetEffectStates().First(effect => effect.GetCardEffect() is EssenceSummonCardlessEffect);
+            PluginHost.Drain(combat.FireCardEffectInternal(summon, new CardEffectParams { selfTarget = unit, playedCard = abilityCard }, () => { }));
+            game.Save.PreviewMode = false;
+            Assert.Equal(shift, room.monsterSpawnPointShift);
             // Post-combat stats (+2/+3) and pyregel growth (+4) on the unit; the stats stay on its card.
             Assert.Equal(6, unit.attackBuff);
             Assert.Equal(new[] { 2, 4 }, recipient.GetTemporaryCardStateModifiers().GetAdditionalDamage());
