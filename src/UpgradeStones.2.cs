@@ -118,7 +118,7 @@ namespace DivineWar {
                 ?? throw new InvalidDataException("Missing current upgrade-stone catalog.");
             var bundled = JSON.Parse(new StreamReader(stream).ReadToEnd());
             var document = File.Exists(config) ? JSON.Parse(File.ReadAllText(config)) : bundled;
-            if (document != null && document["schemaVersion"].AsInt < 2) {
+            if (document == null || document["schemaVersion"].AsInt < 2) {
                 document = bundled;
                 Plugin.Log("Using bundled defaults for a legacy upgrade-stone catalog.");
             }
