@@ -7,7 +7,7 @@ namespace DivineWar.Tests;
 
 public class BootTests
 {
-    // J-BOOT-1: the loader creates the plugin, Awake installs every patch and logs the loaded line.
+    // The loader creates the plugin, Awake installs every patch and logs the loaded line.
     [Fact]
     public void PluginLoadsWithEveryPatchInstalled()
     {

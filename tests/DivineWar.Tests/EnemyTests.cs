@@ -1,4 +1,4 @@
-// Issue 11: enemies and difficulty (J-ENM-1..7, J-DIFF-1..2).
+// Enemies and difficulty.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -116,7 +116,7 @@ public class EnemyTests : IDisposable
         return waves;
     }
 
-    // J-ENM-1: Classic Chosen wave budget: Horde waves get Chosen units within shards x chosenBudgetPercent / 100;
+    // Classic Chosen wave budget: Horde waves get Chosen units within shards x chosenBudgetPercent / 100;
     // below the cheapest cost the native waves stay.
     [Theory]
     [InlineData(60)]
@@ -141,7 +141,7 @@ public class EnemyTests : IDisposable
         else Assert.InRange(cost, 50, shards);
     }
 
-    // J-ENM-1 (Covenant 10): at 0 shards a slot that the covenant turns into its native Chosen keeps it in a normal
+    // At covenant 10 and 0 shards a slot that the covenant turns into its native Chosen keeps it in a normal
     // battle; in a boss battle it is re-rolled: its cost (frontline 20) is credited and buys two Horde Chosen.
     [Theory]
     [InlineData(ScenarioDifficulty.Normal)]
@@ -168,7 +168,7 @@ public class EnemyTests : IDisposable
             : new[] { "CleaverT2_Axe_Chosen", "HordeT1_Grunt,HordeT1_Grunt" }, waves);
     }
 
-    // J-ENM-2: generated Chosen units: found by id, +1 attack and more HP, named by enemy.chosenName, and listed
+    // Generated Chosen units: found by id, +1 attack and more HP, named by enemy.chosenName, and listed
     // (discovered) in the logbook right after their base unit.
     [Fact]
     public void GeneratedChosenUnitsAndLogbook()
@@ -219,7 +219,7 @@ public class EnemyTests : IDisposable
             game.Managers.statusEffectManager.allStatusEffectsData.statusEffectDatas.Add(new StatusEffectData { statusId = id });
     }
 
-    // J-ENM-3: Chosen unit profiles: starting statuses (spawn and tooltip), a trigger upgrade override, an added
+    // Chosen unit profiles: starting statuses (spawn and tooltip), a trigger upgrade override, an added
     // trigger with its text, the silence aura switched off, and boss action repeats.
     [Fact]
     public void ChosenUnitProfiles()
@@ -276,7 +276,7 @@ public class EnemyTests : IDisposable
         paramStatusEffects = new[] { new StatusEffectStackData { statusId = status, count = stacks } },
     };
 
-    // J-ENM-4: Classic boss relic and covenant tuning by shards: the boss relic handed to the enemy side and its
+    // Classic boss relic and covenant tuning by shards: the boss relic handed to the enemy side and its
     // preview are rescaled, Stronger Bosses adds the tuned stacks from ascension 4 on, and the logbook sin shows the tuned values.
     [Theory]
     [InlineData(4, 5)]
@@ -345,7 +345,7 @@ public class EnemyTests : IDisposable
         Assert.EndsWith("Attack +4, armor 3" + Environment.NewLine, details.GetCharacterSinDetails(state));
     }
 
-    // J-ENM-5: Classic boss stats and the Shard Power status: the spawned boss carries the profile base, the shard
+    // Classic boss stats and the Shard Power status: the spawned boss carries the profile base, the shard
     // growth and an attack relic exactly as the logbook preview shows, plus Shard Power stacks (none at 0 shards).
     [Theory]
     [InlineData(40, 19, 142)]
@@ -384,7 +384,7 @@ public class EnemyTests : IDisposable
         Assert.Equal(DivineText.Get("shardStatus.name"), LocalizationManager.Sources[0].GetTermData("DivineWar/Status/ShardPower_CardText").Languages[1]);
     }
 
-    // J-ENM-5: in a Classic Titan cycle, an enemy that spawns outside the covenant pass still gets its Shard Power.
+    // In a Classic Titan cycle, an enemy that spawns outside the covenant pass still gets its Shard Power.
     [Fact]
     public void TitanCycleSpawnGetsShardPower()
     {
@@ -422,7 +422,7 @@ public class EnemyTests : IDisposable
         return new RelicState(relic);
     }
 
-    // J-ENM-6: Region enemy balance: the native run-distance and (when switched off) difficulty-tier relic bonuses are
+    // Region enemy balance: the native run-distance and (when switched off) difficulty-tier relic bonuses are
     // suppressed, enemies get the mod's shard-tier or pact-shard bonus and the boss progression, and the boss its
     // pact-shard statuses; the preview shows the same stats.
     [Theory]
@@ -454,7 +454,7 @@ public class EnemyTests : IDisposable
         Assert.Equal(0, units[0].GetStatusEffectStacks("armor"));
     }
 
-    // J-ENM-7: Region pact-shard wave variants: the battle's waves swap in the variant for as many units as the
+    // Region pact-shard wave variants: the battle's waves swap in the variant for as many units as the
     // snapshot shards pay for (none below the cost), the variant is preloaded, and the battle is recorded.
     [Theory]
     [InlineData(50, 4)]
@@ -499,7 +499,7 @@ public class EnemyTests : IDisposable
     private const string RegionCode =
         "{\"schemaVersion\":1,\"name\":\"t\",\"mode\":\"region\",\"overall\":[{\"fromBattle\":1,\"toBattle\":10,\"baseHealthPercent\":200}]}";
 
-    // J-DIFF-1: difficulty-code overlay: the assistant panel's button opens it; a bad clipboard is rejected, the code
+    // Difficulty-code overlay: the assistant panel's button opens it; a bad clipboard is rejected, the code
     // is imported into config/difficulty-profiles.json, previewed, then selected for Region and made active.
     [Fact]
     public void DifficultyCodeImportAndSelect()
@@ -542,7 +542,7 @@ public class EnemyTests : IDisposable
         ModeSettingsRuntime.ApplyDifficulty(library.Selection);
     }
 
-    // J-DIFF-2: the selected Region code doubles ordinary enemy HP in battle 2; bosses and Chosen keep theirs.
+    // The selected Region code doubles ordinary enemy HP in battle 2; bosses and Chosen keep theirs.
     [Fact]
     public void RegionDifficultyCodeChangesOrdinaryEnemies()
     {
@@ -560,7 +560,7 @@ public class EnemyTests : IDisposable
         Assert.Equal(new[] { (2, 12), (3, 9), (10, 100) }, units.Select(unit => (unit.GetAttackDamage(), unit.GetMaxHP())));
     }
 
-    // J-DIFF-2: a Classic code halves the Chosen budget and doubles ordinary HP up to battle 8; from battle 9 on, and
+    // A Classic code halves the Chosen budget and doubles ordinary HP up to battle 8; from battle 9 on, and
     // in the finale scenario, nothing is scaled.
     [Theory]
     [InlineData(0, false, 1, 12)]

@@ -142,7 +142,7 @@ public class EntryTests
             AccessTools.Field(typeof(DivineEntry), name).SetValue(null, null);
     }
 
-    // J-ENTRY-1: Initialize on the main menu clones the start-run button into the Divine entry and lays the station art
+    // Initialize on the main menu clones the start-run button into the Divine entry and lays the station art
     // over the background.
     [Fact]
     public void MainMenuGetsDivineEntryAndStationArt()
@@ -172,7 +172,7 @@ public class EntryTests
         Assert.Equal(740, background.Find("DivineWarStation").GetComponent<Image>().sprite.rect.width);
     }
 
-    // J-ENTRY-1 with no art beside the plugin: the entry still installs, and the missing file is logged.
+    // The entry with no art beside the plugin: the entry still installs, and the missing file is logged.
     [Fact]
     public void MainMenuEntryWithoutArtLogsMissingFile()
     {
@@ -188,7 +188,7 @@ public class EntryTests
         Assert.Empty(menu.transform.Find("Background").Cast<Transform>());
     }
 
-    // J-SLOT-1: a Divine run (Classic, then Region) chosen in the picker saves to its own file; the native saves stay
+    // A Divine run (Classic, then Region) chosen in the picker saves to its own file; the native saves stay
     // as they were, and the native start-run dialog rebinds the native slot.
     [Fact]
     public void DivineRunsSaveToDedicatedFilesAndLeaveNativeSlotAlone()
@@ -228,7 +228,7 @@ public class EntryTests
         Assert.Equal("save-regionRun", game.Save.regionRunSave.GetFileName());
     }
 
-    // J-ENTRY-2: the picker shows both modes; a mode with a started run shows its progress and a Continue row that
+    // The picker shows both modes; a mode with a started run shows its progress and a Continue row that
     // resumes it; Back closes the picker; New Run over an unreadable save says so and keeps the file, and otherwise
     // opens that mode's setup.
     [Fact]
@@ -290,7 +290,7 @@ public class EntryTests
         Assert.Equal(RunType.Normal, game.State.pendingNewRunType);
     }
 
-    // J-SLOT-2: a Divine save whose deck holds a card the game no longer has is blocked: Continue shows why, loads
+    // A Divine save whose deck holds a card the game no longer has is blocked: Continue shows why, loads
     // through the game are refused, and nothing is written over the file.
     [Fact]
     public void SaveWithMissingCardIsBlockedAndKept()
@@ -325,7 +325,7 @@ public class EntryTests
         Assert.Equal("无法继续这局游戏：缺少氏族：RegionClanSub", game.Screens.dialog.contentLabel.text);
     }
 
-    // J-SLOT-2: a battle restart in a Divine run keeps the dedicated slot and writes nothing while the replay runs; a
+    // A battle restart in a Divine run keeps the dedicated slot and writes nothing while the replay runs; a
     // replay that fails verification returns to the main menu and rebinds the native slot, one that comes back to the
     // same battle completes and saves.
     [Theory]
@@ -383,7 +383,7 @@ public class EntryTests
         return setup;
     }
 
-    // J-SETUP-1: a Classic Divine run is set up on the standard setup screen even before the tutorial was seen, with
+    // A Classic Divine run is set up on the standard setup screen even before the tutorial was seen, with
     // blank win streaks; Back leads to the main menu; Start begins a standard (not tutorial) run whose save carries
     // the classic marker. A native start without the tutorial seen stays a tutorial run.
     [Fact]
@@ -429,7 +429,7 @@ public class EntryTests
         Assert.DoesNotContain("tch.divinewar.classic.v1", File.ReadAllText(SaveFile("save-singlePlayer")));
     }
 
-    // J-SETUP-2: the Region Divine setup hides the soul controls and skips the soul tutorial; Start begins a run with
+    // The Region Divine setup hides the soul controls and skips the soul tutorial; Start begins a run with
     // no souls (a null quick-restart list stays null); a start that fails is logged stage by stage.
     [Fact]
     public void RegionDivineSetupStartsWithoutSouls()
@@ -480,7 +480,7 @@ public class EntryTests
         Assert.True(File.Exists(SaveFile("save-divineWar")));
     }
 
-    // J-SETUP-3: winning or losing a Classic or Region Divine run leaves every native win streak as it was, and the
+    // Winning or losing a Classic or Region Divine run leaves every native win streak as it was, and the
     // game sees no streak for the run; a native run still counts.
     [Fact]
     public void DivineRunsLeaveNativeWinStreaksAlone()

@@ -155,7 +155,7 @@ public class FinaleTests
         return new Cleanup(() => { File.Delete(path); Plugin.Settings = ModeSettings.Load(); });
     }
 
-    // J-FIN-1: at the Classic finale with enough shards the Titan trial is met, the choice is frozen at
+    // At the Classic finale with enough shards the Titan trial is met, the choice is frozen at
     // ShowingAgility (Titan by default, Divinity when the Titan finale is off), and the native story stays hidden.
     [Fact]
     public void ClassicFinaleChoiceIsFrozenAtShowingAgility()
@@ -185,7 +185,7 @@ public class FinaleTests
         }
     }
 
-    // J-FIN-1 (mistakes): too few shards, or not at the finale distance: no trial, no marker.
+    // Mistakes: too few shards, or not at the finale distance: no trial, no marker.
     [Fact]
     public void ClassicFinaleNeedsShardsAndTheFinalDistance()
     {
@@ -203,7 +203,7 @@ public class FinaleTests
         Assert.True(game.Save.ActiveSaveData.trueFinalBossStoryEventQueued);
     }
 
-    // J-FIN-2: the Divinity Trial: three floor parts sharing one health value (grown by shards), the configured
+    // The Divinity Trial: three floor parts sharing one health value (grown by shards), the configured
     // waves with a Chosen swap paid by shards, a returning boss as an ordinary enemy, an empty trailing pool; the
     // same scenario comes back for the same run.
     [Fact]
@@ -238,7 +238,7 @@ public class FinaleTests
             slot => slot.characterData.IsChosenVariant());
     }
 
-    // J-FIN-2 (mistake): a wave enemy missing from the game data: the profile and the defaults both fail, the
+    // Mistake: a wave enemy missing from the game data: the profile and the defaults both fail, the
     // native scenario stays, and the run is not rebuilt on the next call.
     [Fact]
     public void DivinityTrialWithAnUnknownWaveEnemyKeepsTheNativeScenario()
@@ -252,7 +252,7 @@ public class FinaleTests
         Assert.DoesNotContain(PluginHost.Log.Skip(logged), entry => entry.Text?.Contains("Classic Divinity finale ready") == true);
     }
 
-    // J-FIN-3: the three parts spawn on the floors, linked to the bottom one; returning bosses gain armour each turn
+    // The three parts spawn on the floors, linked to the bottom one; returning bosses gain armour each turn
     // (up to armorTurns); once the last wave is spawned the Relentless turn starts; a living defender holds the
     // ascent, and with the floors cleared the Divinity starts up to the Pyre with its pyre attack.
     [Fact]
@@ -309,7 +309,7 @@ public class FinaleTests
         Assert.Equal(1, hero.relentlessActions);
     }
 
-    // J-FIN-4: with the art shipped beside the DLL, the battle intro of a Divinity part shows the original artwork over
+    // With the art shipped beside the DLL, the battle intro of a Divinity part shows the original artwork over
     // the hidden mesh, the cleanse tooltip uses the DIVINEWARCLEANSE sprite asset, and a music bundle's clips of
     // unequal rates fall back to the native track; with the shipped bundle's the local mix registers, the intro scheduled.
     [Fact]
@@ -373,7 +373,7 @@ public class FinaleTests
         }
     }
 
-    // J-FIN-4 (mistakes): an idle picture that is no PNG and a missing cleanse picture: no artwork, and the
+    // Mistakes: an idle picture that is no PNG and a missing cleanse picture: no artwork, and the
     // cleanse status keeps the damage shield icon.
     [Fact]
     public void DivinityPresentationWithBrokenArtKeepsTheNativeLook()
@@ -424,7 +424,7 @@ public class FinaleTests
         return hero;
     }
 
-    // J-FIN-5: the Savagery unit's turn-start trigger gains the shard loop; each turn it fires adds 5 cycle shards
+    // The Savagery unit's turn-start trigger gains the shard loop; each turn it fires adds 5 cycle shards
     // (once per turn), the HUD shows the cycle's count, and the gain joins the run balance once, at battle end.
     [Fact]
     public void TitanSavageryLoopsAddShardsSettledAtBattleEnd()
@@ -468,7 +468,7 @@ public class FinaleTests
         }
     }
 
-    // J-FIN-5 (branches): no loop with shardsPerSavageryLoop 0; a defeat also settles the gain; the loop of a dead
+    // Branches: no loop with shardsPerSavageryLoop 0; a defeat also settles the gain; the loop of a dead
     // Savagery adds nothing.
     [Fact]
     public void TitanSavageryLoopRules()

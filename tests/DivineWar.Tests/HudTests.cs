@@ -1,4 +1,4 @@
-// Issue 14: HUD badge, mod text, essence views, logbook panels, assistant panel, settings editor, service testing.
+// HUD badge, mod text, essence views, logbook panels, assistant panel, settings editor, service testing.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -74,7 +74,7 @@ public class HudTests
 
     static GameObject Panel(Component host) => Named(host.gameObject, "Divine service test panel");
 
-    // J-UI-1: on a P-R run the Hud.Initialize postfix adds the shard badge with count/threshold, icon and tooltip.
+    // On a P-R run the Hud.Initialize postfix adds the shard badge with count/threshold, icon and tooltip.
     [Fact]
     public void ShardBadgeShowsProgressOnRegionRun()
     {
@@ -98,7 +98,7 @@ public class HudTests
         Assert.False(badge.activeSelf);
     }
 
-    // J-UI-1: in the Classic Titan finale's looping battle the badge tooltip tells the cycle's shards.
+    // In the Classic Titan finale's looping battle the badge tooltip tells the cycle's shards.
     [Fact]
     public void ShardBadgeShowsTitanLoopHintInTitanBattle()
     {
@@ -118,7 +118,7 @@ public class HudTests
         Assert.Equal(F("shards.titanLoopHint", 20), badge.GetComponent<TooltipProviderComponent>().body);
     }
 
-    // J-UI-2: English falls back to the zh-CN text; the shard tag is icon.shards text without PactShards.png, the
+    // English falls back to the zh-CN text; the shard tag is icon.shards text without PactShards.png, the
     // sprite with it; the badge uses the isolated CJK font.
     [Fact]
     public void ModTextShardTagAndFont()
@@ -176,7 +176,7 @@ public class HudTests
 
     static GameObject Overlay(CardUI ui) => ui.transform.Find("DivineEssenceEffectOverlay")?.gameObject;
 
-    // J-UI-3: essence toggle on the Compendium cards and a Divine deck screen (not a native one, nor a draft screen
+    // Essence toggle on the Compendium cards and a Divine deck screen (not a native one, nor a draft screen
     // without subheader); it lays the overlay on unit cards; the fused card has its source plaque and history tag.
     [Fact]
     public void EssenceViewsOnCompendiumCardsAndHistory()
@@ -242,7 +242,7 @@ public class HudTests
         return ui;
     }
 
-    // J-UI-3: a fused unit glows with the bundle's crystal material; without the bundle it does not.
+    // A fused unit glows with the bundle's crystal material; without the bundle it does not.
     [Fact]
     public void FusedUnitsGlow()
     {
@@ -285,7 +285,7 @@ public class HudTests
     static void Press(GameObject root, string label) => Tree(root)
         .Single(item => item.name == "Button" && Text(item, "Label") == label).GetComponent<Button>().onClick.Invoke();
 
-    // J-UI-4: the logbook shard preview: Classic at 50 shards recomputes attack, health and stacks from the profile,
+    // The logbook shard preview: Classic at 50 shards recomputes attack, health and stacks from the profile,
     // Region adds its shard tiers, the base game shows the data.
     [Fact]
     public void LogbookShardPreviewPanel()
@@ -357,7 +357,7 @@ public class HudTests
     static IEnumerable<string> Shown(CompendiumRelicCollection collection) =>
         collection.data?.relics.Select(relic => relic.GetID()) ?? Enumerable.Empty<string>();
 
-    // J-UI-5: the relic logbook filter shows other relics, then only divine artifacts; no count label, no filter.
+    // The relic logbook filter shows other relics, then only divine artifacts; no count label, no filter.
     [Fact]
     public void ArtifactFilterInRelicLogbook()
     {
@@ -396,7 +396,7 @@ public class HudTests
 
     static PointerEventData At(float x, float y) => new(null) { position = new Vector2(x, y) };
 
-    // J-UI-6: the assistant panel: seed and difficulty on Classic setup, settings and difficulty in gameplay; drag
+    // The assistant panel: seed and difficulty on Classic setup, settings and difficulty in gameplay; drag
     // and collapse are kept in the player prefs.
     [Fact]
     public void AssistantPanelOnSetupAndInGameplay()
@@ -457,8 +457,8 @@ public class HudTests
     static string Status(GameObject editor) => Named(editor, "Divine mode configuration").GetComponentsInChildren<TMP_Text>()
         .Last(label => label.transform.parent.name == "Divine mode configuration").text;
 
-    // J-UI-7: the settings editor: shardsPerFusion 30, Save & Apply rewrites mode.jsonc (with .panel.bak) and the
-    // live settings; an invalid value is rejected; a false switch reads "off", not "Close" (C10).
+    // The settings editor: shardsPerFusion 30, Save & Apply rewrites mode.jsonc (with .panel.bak) and the
+    // live settings; an invalid value is rejected; a false switch reads "off", not "Close".
     [Fact]
     public void SettingsEditorSavesAndApplies()
     {
@@ -520,7 +520,7 @@ public class HudTests
         finally { Plugin.Settings.enableServiceTesting = saved; }
     }
 
-    // J-DBG-1: with enableServiceTesting the Testing buttons open test rooms at the current distance and Refresh
+    // With enableServiceTesting the Testing buttons open test rooms at the current distance and Refresh
     // clears their claims; without it they are hidden.
     [Fact]
     public void TestServiceRoomsFromTheAssistant()
@@ -596,7 +596,7 @@ public class HudTests
         return data;
     }
 
-    // J-DBG-2: at a Classic reward step the Divinity test shows (C11) and runs the finale on an in-memory copy; clear
+    // At a Classic reward step the Divinity test shows and runs the finale on an in-memory copy; clear
     // enemies; the end leads to the main menu, the real run and its file unchanged.
     [Fact]
     public void DivinityFinaleTestRunsOnACopy()

@@ -108,7 +108,7 @@ public class MapTests
     static List<MapNodeData> Branch(SaveManager save, int distance, int branch) =>
         save.GetRunState().GetNodeStateAtDistance(distance).mapNodes[branch].Nodes;
 
-    // J-REG-1: entering region 0 applies the seeded entry plan (temple/shrine/forge plus the extra artifact merchant),
+    // Entering region 0 applies the seeded entry plan (temple/shrine/forge plus the extra artifact merchant),
     // saves all plans, and the region-choice preview shows the planned temple, sanctuary, boon and hoard nodes.
     [Fact]
     public void RegionEntryNodePlan()
@@ -166,7 +166,7 @@ public class MapTests
         });
     }
 
-    // J-REG-2: after SetupNodes a Divine region run gets a boon/hoard on a plain start row, and the region-start rows
+    // After SetupNodes a Divine region run gets a boon/hoard on a plain start row, and the region-start rows
     // lose their story events and pregenerated resource rewards (mutator reservations stay); LoadRegionMutatorRewards
     // rebuilds a missing mutator reservation when exactly one scenario candidate exists.
     [Theory]
@@ -242,7 +242,7 @@ public class MapTests
         return section;
     }
 
-    // J-REG-3: map sections of a Divine region run lay the extra artifact merchant's row out as a column on native
+    // Map sections of a Divine region run lay the extra artifact merchant's row out as a column on native
     // plates (with the overlay's own plates stripped), and other three-shared-node rows as a shared-node template.
     [Fact]
     public void RegionMapNodeLayoutAndPlates()
@@ -334,7 +334,7 @@ public class MapTests
 
     static string Title(MinimapScreen screen, int row) => screen.sections[row].sectionNameLabel.text;
 
-    // J-REG-4: the minimap of a Divine region run shows ten rows (start, eight region halves, final boss); a visited
+    // The minimap of a Divine region run shows ten rows (start, eight region halves, final boss); a visited
     // region shows its own nodes, an unvisited one "？" and hidden shared stops; the HUD shows the minimap button.
     [Fact]
     public void RegionMinimapRelayout()
@@ -380,7 +380,7 @@ public class MapTests
         Assert.Equal(new Vector2(7, 8), side.anchoredPosition);
     }
 
-    // C13: the manual-scroll focus is the inverse of ScrollToSection's formula, guarded for fewer than four rows.
+    // The manual-scroll focus is the inverse of ScrollToSection's formula, guarded for fewer than four rows.
     [Theory]
     [InlineData(10, 0.571f, 3)]
     [InlineData(2, 0f, 1)]
@@ -395,7 +395,7 @@ public class MapTests
         Assert.Equal(focus, screen.focusedSectionIndex);
     }
 
-    // J-REG-5: with every region visited and 9 battles but shards below the threshold, the final boss is locked with the
+    // With every region visited and 9 battles but shards below the threshold, the final boss is locked with the
     // finale tooltip, Continue offers only to end the expedition, and only a gated first-place final win is recorded.
     [Fact]
     public void RegionFinaleShardGate()
@@ -451,7 +451,7 @@ public class MapTests
         Assert.Contains(Won, data.regionRunDefeatedBosses);
     }
 
-    // J-REG-6: a region boss's soul draft becomes the pyre-artifact draft (the whole BlessingDraftBoss pool), region
+    // A region boss's soul draft becomes the pyre-artifact draft (the whole BlessingDraftBoss pool), region
     // upgrade rewards go, and the draft's own id resolves through FindRewardData.
     [Fact]
     public void RegionBossGivesPyreArtifactDraft()
@@ -527,7 +527,7 @@ public class MapTests
         return section;
     }
 
-    // J-CLS-1 (and C6): a Classic-Divine run plans one divine node per distance (a boon or hoard first, at least two
+    // A Classic-Divine run plans one divine node per distance (a boon or hoard first, at least two
     // temples and a sanctuary); each map section shows it in the shared branch, its id resolves, and the minimap shows it.
     [Theory]
     [InlineData(6, 5)]
@@ -571,7 +571,7 @@ public class MapTests
         }
     }
 
-    // J-CLS-2: config/classic-node-layout.jsonc moves the Classic node of distance 2 and draws it in front of the
+    // The file config/classic-node-layout.jsonc moves the Classic node of distance 2 and draws it in front of the
     // scenery; a repeated setup does not stack the offset, other distances stay put, and an invalid file is refused.
     [Fact]
     public void ClassicNodePlacementOffsets()

@@ -36,7 +36,7 @@ public class SeedHistoryTests
         return owner;
     }
 
-    // J-HIST-1: a finished Region run is marked, scored with its shards, kept in history and labelled.
+    // A finished Region run is marked, scored with its shards, kept in history and labelled.
     [Fact]
     public void FinishedDivineRunIsMarkedScoredAndLabelledInHistory()
     {
@@ -84,7 +84,7 @@ public class SeedHistoryTests
         return data;
     }
 
-    // J-HIST-1 branches: a Classic run is labelled and scored as Classic; a native run with souls and an entry whose
+    // Branches: a Classic run is labelled and scored as Classic; a native run with souls and an entry whose
     // stored metrics are broken are left as the game made them.
     [Fact]
     public void HistoryRulesForClassicNativeAndBrokenMetrics()
@@ -185,7 +185,7 @@ public class SeedHistoryTests
         return (summary, DivineHistoryStorage.Get(run));
     }
 
-    // J-SEED-1: the seed is captured at departure; the run summary's challenge button reads seed.copy and copies the
+    // The seed is captured at departure; the run summary's challenge button reads seed.copy and copies the
     // DW2 short code, then the DW1 full code.
     [Fact]
     public void SeedCapturedAtDepartureIsCopiedFromTheRunSummary()
@@ -221,7 +221,7 @@ public class SeedHistoryTests
         finally { AppManager.BuildVersion = build; }
     }
 
-    // J-SEED-1 branches: a build without recorded clan slots copies the DW1 full code at once; a run without a pyre
+    // Branches: a build without recorded clan slots copies the DW1 full code at once; a run without a pyre
     // has no code to capture, and the button says what is missing.
     [Fact]
     public void SeedCopyFallsBackToFullCodeOrReportsMissingConditions()
@@ -276,7 +276,7 @@ public class SeedHistoryTests
         dialog.PressButton1();
     }
 
-    // J-SEED-2: a pasted DW1 or DW2 code from a J-SEED-1 run launches a run with the code's seed and clans; with
+    // A pasted DW1 or DW2 code from a copied run launches a run with the code's seed and clans; with
     // other rules in force the mismatch prompt asks first; bad codes are refused with a message.
     [Fact]
     public void PastedSeedLaunchesTheSameRun()
@@ -362,7 +362,7 @@ public class SeedHistoryTests
         return info;
     }
 
-    // J-HIST-2: after a Classic defeat the result screen shows result.classicDefeat, clears both win-streak widgets and
+    // After a Classic defeat the result screen shows result.classicDefeat, clears both win-streak widgets and
     // adds the shard reward row under the gold panel; the run-info label reads mode.classic.
     [Fact]
     public void ClassicDefeatResultScreen()
@@ -387,7 +387,7 @@ public class SeedHistoryTests
         Assert.Equal(DivineText.Get("mode.classic"), info.runTypeLabel.text);
     }
 
-    // J-HIST-2 branches: a Region defeat reads result.regionDefeat and mode.title; a native run keeps the game's title,
+    // Branches: a Region defeat reads result.regionDefeat and mode.title; a native run keeps the game's title,
     // streaks and label and gets no reward row.
     [Fact]
     public void RegionAndNativeResultScreens()

@@ -37,7 +37,7 @@ public class ServiceTests
     private static TempleNodeData Node(Game game, TempleKind kind, int slot) =>
         (TempleNodeData)game.Data.FindMapNodeData(TempleNodeData.KindPrefix + kind + "." + slot);
 
-    // J-SVC-10: a Boon node grants gold (100 in Classic, boonGold in Region) and boonShards once, claims
+    // A Boon node grants gold (100 in Classic, boonGold in Region) and boonShards once, claims
     // the service and saves; a second visit grants nothing.
     [Theory]
     [InlineData(false)]
@@ -79,7 +79,7 @@ public class ServiceTests
         return draft;
     }
 
-    // J-SVC-11: a Region hoard opens a RelicDraft titled node.hoard with hoardOfferCount divine artifacts; a pick
+    // A Region hoard opens a RelicDraft titled node.hoard with hoardOfferCount divine artifacts; a pick
     // adds the relic and hoardShards, claims the node and stores the offers.
     [Fact]
     public void HoardNodeOffersDivineArtifactsAndPaysShardsOnPick()
@@ -111,8 +111,8 @@ public class ServiceTests
         finally { Plugin.NodeSettings.HoardOfferCount = count; }
     }
 
-    // J-SVC-11: a Classic hoard without its draft reward has no offers and shows hoard.empty; closing that dialog
-    // (not by its button) still continues the map (GAPS C14).
+    // A Classic hoard without its draft reward has no offers and shows hoard.empty; closing that dialog
+    // (not by its button) still continues the map.
     [Fact]
     public void EmptyHoardDialogContinuesTheMapWhenClosed()
     {
@@ -170,7 +170,7 @@ public class ServiceTests
         return relic;
     }
 
-    // J-SVC-12: a catalog entry patching paramInt 2 -> 3 resolves to a clone with paramInt 3 and a composite icon on
+    // A catalog entry patching paramInt 2 -> 3 resolves to a clone with paramInt 3 and a composite icon on
     // the 256x256 background; it is published to the accessible relic pool, offered by the hoard and restored from
     // a saved id.
     [Fact]
@@ -210,7 +210,7 @@ public class ServiceTests
         });
     }
 
-    // J-SVC-12/13: an invalid user catalog (a port that does not exist, text that is not JSON) is reported and
+    // An invalid user catalog (a port that does not exist, text that is not JSON) is reported and
     // disables the hoard; the built-in ids stay loadable.
     [Theory]
     [InlineData(true)]
@@ -229,7 +229,7 @@ public class ServiceTests
         Assert.True(LoggedSince(from, "Divine artifact config invalid; hoard disabled"));
     }
 
-    // J-SVC-13: ported entries (CheatersHand, ImprovedFirebox) are created from their port, published to the relic
+    // Ported entries (CheatersHand, ImprovedFirebox) are created from their port, published to the relic
     // catalogs, described by artifact.port.<port>, and CheatersHand draws its extra cards into the deployment hand.
     [Fact]
     public void PortedArtifactsArePublishedDescribedAndCheatersHandDrawsMore()
@@ -321,7 +321,7 @@ public class ServiceTests
         deck.ConfirmSelectedCard();
     }
 
-    // J-SVC-9: at a Region unit temple the tier-1 plaque offers the Region pool's stone; a spell at its upgrade limit
+    // At a Region unit temple the tier-1 plaque offers the Region pool's stone; a spell at its upgrade limit
     // is refused, an eligible spell gets the stone upgrade (titled through I2 terms), shards rise and the plaque is used.
     [Fact]
     public void RegionStonePlaqueUpgradesAnEligibleSpell()
@@ -364,7 +364,7 @@ public class ServiceTests
         Assert.False(Child(map, "Left stone service").GetComponent<GameUISelectableButton>().interactable);
     }
 
-    // J-SVC-9: Classic temples draw from the Classic pools; the tier-2 pool holds the game's own Emberstone+, and that
+    // Classic temples draw from the Classic pools; the tier-2 pool holds the game's own Emberstone+, and that
     // native stone puts the game's own upgrade on the chosen spell.
     [Fact]
     public void ClassicStonePoolOffersTheNativeEmberstone()
@@ -416,7 +416,7 @@ public class ServiceTests
     private static void FusionTemplate(Game game) => Card(game, "a6a701f6-cb73-4880-b9b3-ed1abb3b23d4", CardType.Spell, 1);
 
     /// <summary>
-    /// J-SVC-7 through the sanctuary's centre plaque: the first spell, the second, the preview, then confirm. Returns
+    /// Spell fusion through the sanctuary's centre plaque: the first spell, the second, the preview, then confirm. Returns
     /// the card added to the deck (or null).
     /// </summary>
     private static CardState Stitch(Game game, MapScreen map, DeckScreen deck, CardState first, CardState second,
@@ -436,7 +436,7 @@ public class ServiceTests
         return game.Save.GetDeckState().Except(before).SingleOrDefault();
     }
 
-    // J-SVC-7: at a Region sanctuary two eligible spells are fused into a new 2-cost Exhaust card holding both as
+    // At a Region sanctuary two eligible spells are fused into a new 2-cost Exhaust card holding both as
     // merged sources; shards rise by shardsPerSpellStitch and spell-main is claimed. A unit is never offered.
     [Fact]
     public void SpellStitchFusesTwoSpellsAtTheSanctuary()
@@ -507,7 +507,7 @@ public class ServiceTests
         return (run, hits);
     }
 
-    // J-SVC-8: a spell fused from two damage spells (one adding Fragile, one scaling its damage and duplicating a hand
+    // A spell fused from two damage spells (one adding Fragile, one scaling its damage and duplicating a hand
     // card) with spellStitchCanAffectBosses=false: the title combines the sources, the text lists the statuses blocked
     // on bosses, the boss can't be targeted, the scaling trait raises only its own fragment's damage, and leaving the
     // battle ends the open hand selection. A failed gold cost skips only its own fragment's effects; a mixed spell's

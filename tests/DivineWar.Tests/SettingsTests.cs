@@ -29,7 +29,7 @@ public class SettingsTests
         return game.Save.CreateNewRunSaveData(RunType.RunRegion, conditions, false);
     }
 
-    // J-SET-1: config/mode.jsonc is loaded; a live apply during a battle keeps the enemy model until the battle ends.
+    // The file config/mode.jsonc is loaded; a live apply during a battle keeps the enemy model until the battle ends.
     [Fact]
     public void ModeSettingsFileLoadsAndEnemyChangesWaitForBattleEnd()
     {
@@ -69,7 +69,7 @@ public class SettingsTests
         finally { Plugin.Settings = original; }
     }
 
-    // J-SET-2: config/divine-nodes.jsonc sets the Region boon's gold and shards and the hoard's offer count;
+    // The file config/divine-nodes.jsonc sets the Region boon's gold and shards and the hoard's offer count;
     // invalid rules reject the file.
     [Fact]
     public void NodeSettingsFileSetsBoonAndHoard()
@@ -135,7 +135,7 @@ public class SettingsTests
         return hud.transform.Find("Divine shards badge").gameObject;
     }
 
-    // J-SET-3: config/ui-layout.jsonc moves the shard badge; an out-of-range value falls back for its key only; a
+    // The file config/ui-layout.jsonc moves the shard badge; an out-of-range value falls back for its key only; a
     // malformed file is refused.
     [Fact]
     public void UiLayoutFileMovesTheShardBadge()

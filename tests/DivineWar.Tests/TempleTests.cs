@@ -1,4 +1,4 @@
-// Issue 9: temple nodes, the service room and essence fusion (J-SVC-1..6).
+// Temple nodes, the service room and essence fusion.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -103,7 +103,7 @@ public class TempleTests
         deck.ConfirmSelectedCard();
     }
 
-    /// <summary>J-SVC-3 from the map: a unit temple's room opened at 1.0.0 and its centre plaque pressed.</summary>
+    /// <summary>From the map: a unit temple's room opened at 1.0.0 and its centre plaque pressed.</summary>
     private static MapScreen OpenUnitTemple(Game game)
     {
         var map = Map(game);
@@ -113,7 +113,7 @@ public class TempleTests
         return map;
     }
 
-    /// <summary>J-SVC-3's fusion: the donor's essence into the recipient, from the unit temple at 1.0.0.</summary>
+    /// <summary>The fusion: the donor's essence into the recipient, from the unit temple at 1.0.0.</summary>
     private static CardState Fuse(Game game, DeckScreen deck, CardState donor, CardState recipient)
     {
         OpenUnitTemple(game);
@@ -123,7 +123,7 @@ public class TempleTests
         return recipient;
     }
 
-    // J-SVC-1: temple map nodes: the node type from its id, its art, its tooltip and its Used marker.
+    // Temple map nodes: the node type from its id, its art, its tooltip and its Used marker.
     [Fact]
     public void TempleNodesResolveFromTheirIdsAndShowTheirArt()
     {
@@ -164,7 +164,7 @@ public class TempleTests
         Assert.False(Child(ui, "DivineTempleUsedMarker").gameObject.activeSelf);
     }
 
-    // J-SVC-2: the temple/sanctuary service room opens from the map node, blocks map input and closes on the close input.
+    // The temple/sanctuary service room opens from the map node, blocks map input and closes on the close input.
     [Theory]
     [InlineData("tch.divinewar.temple.v2.Unit.0", "Unit")]
     [InlineData("tch.divinewar.temple.v2.Spell.0", "Spell")]
@@ -188,7 +188,7 @@ public class TempleTests
         Assert.Equal("7/" + Plugin.Settings.finalBossShardThreshold, Text(map, "Shard total"));
         Assert.Contains("tch.divinewar.templeSeen.v2=1.0.0", data.regionRunDefeatedBosses);
         Assert.True(PluginHost.Logged("Divine service room opened: " + kind + " at 1.0.0"));
-        // Viewed at its own distance, a Unit or Spell temple is not yet shown as used (GAPS C7).
+        // Viewed at its own distance, a Unit or Spell temple is not yet shown as used.
         node.RefreshState(new MapNodeUI.RefreshStateData { saveManager = game.Save });
         Assert.False(Child(node, "DivineTempleUsedMarker").gameObject.activeSelf);
 
@@ -205,7 +205,7 @@ public class TempleTests
         Assert.Contains("tch.divinewar.service.v3=1.0.1.boon", data.regionRunDefeatedBosses);
     }
 
-    // J-SVC-3: essence fusion from the unit temple's centre plaque: a donor unit into a recipient, shards, the claim.
+    // Essence fusion from the unit temple's centre plaque: a donor unit into a recipient, shards, the claim.
     [Fact]
     public void EssenceFusionMovesTheDonorIntoTheRecipient()
     {
@@ -248,7 +248,7 @@ public class TempleTests
         Assert.False(Child(map, "Central synthesis service").GetComponent<GameUISelectableButton>().interactable);
     }
 
-    // J-SVC-3 rules: one essence per unit. A fused unit is neither offered as a donor nor accepted as a recipient.
+    // Rules: one essence per unit. A fused unit is neither offered as a donor nor accepted as a recipient.
     [Fact]
     public void FusedUnitTakesNoSecondEssence()
     {
@@ -298,7 +298,7 @@ public class TempleTests
 
     private const string AdapterId = "tch.mt2.divinewar.conductoradapter";
 
-    // J-SVC-5: an outside provider registered under the one allowed id supplies the essence of a non-official unit.
+    // An outside provider registered under the one allowed id supplies the essence of a non-official unit.
     [Fact]
     public void ExternalProviderSuppliesTheEssenceOfANonOfficialUnit()
     {
@@ -345,7 +345,7 @@ public class TempleTests
         }
     }
 
-    // J-SVC-5 rule: which provider answers can be used (GAPS C1: size 0 and any cost change are usable).
+    // Rule: which provider answers can be used (size 0 and any cost change are usable).
     [Theory]
     [InlineData(ExternalEssenceStatus.Available, 0, 0, null)]
     [InlineData(ExternalEssenceStatus.Available, 2, -1, null)]
@@ -365,7 +365,7 @@ public class TempleTests
         else Assert.Equal(DivineText.Format("essence.externalUnsupported", reason), result);
     }
 
-    // J-SVC-4: a fused unit survives a reload of its save and shows what it gained: stats, subtypes and banner.
+    // A fused unit survives a reload of its save and shows what it gained: stats, subtypes and banner.
     [Fact]
     public void FusedUnitSurvivesAReloadAndShowsItsGains()
     {
@@ -409,7 +409,7 @@ public class TempleTests
         Assert.Equal(new[] { "SubtypesData_Mech", "SubtypesData_BannerUnit", "SubtypesData_Imp" }, unit.GetSubtypes().Select(s => s.Key));
     }
 
-    // J-SVC-4 with a save whose essence id cannot be rebuilt: the picker refuses to continue it.
+    // A fused unit with a save whose essence id cannot be rebuilt: the picker refuses to continue it.
     [Fact]
     public void SaveWithAnUnreadableEssenceIsNotContinued()
     {
@@ -436,7 +436,7 @@ public class TempleTests
         "EssencePyregelGrowthEffect", "EssenceRandomGraftEffect",
     };
 
-    // J-SVC-6: an essence entry names each effect class in its ability's effects; the fused unit's ability fires each.
+    // An essence entry names each effect class in its ability's effects; the fused unit's ability fires each.
     [Fact]
     public void EssenceEffectClassesNamedByDataFireInBattle()
     {
