@@ -253,7 +253,7 @@ namespace DivineWar
             // The seed mixes the run seed, distance and cycle, so one battle allocates the same
             // way on every rebuild but differently on each cycle.
             int seed = DivineRunState.ActiveData(save).GetSeed() * 397
-                ^ save.GetCurrentDistance() ^ unchecked((int)0x015211A6)
+                ^ save.GetCurrentDistance() ^ 0x015211A6
                 ^ cycle * 7919;
             var allocation = ClassicWaveBudget.Allocate(
                 candidates.Select(row => row.Select(candidate => candidate.Score).ToArray()).ToArray(),
@@ -305,7 +305,7 @@ namespace DivineWar
                 // to 99, so a chance of 30 means rolls 0 to 29 pick Divinity, 0 never does and 100
                 // always does.
                 int roll = new System.Random(data.GetSeed()
-                    ^ unchecked((int)0x6294104B)).Next(100);
+                    ^ 0x6294104B).Next(100);
                 markers.Add(roll < Plugin.Settings.ClassicTitan
                     .DivinityMusicChancePercent ? DivinityMusicMarker
                     : NativeMusicMarker);

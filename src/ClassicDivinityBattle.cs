@@ -70,7 +70,7 @@ namespace DivineWar
         internal static ClassicDivinityBattle CreateTest(SaveManager save)
         {
             ScenarioData finale = save.GetAllGameData().FindScenarioDataByName("Level9TrueFinalBoss_V2");
-            if (finale == null || finale.GetID() != "9928d002-921d-402e-ae3c-ceea3dd606bb")
+            if (finale == null || finale.GetID() != ClassicDivineFinale.NativeScenarioId)
                 throw new InvalidDataException("The base scenario for the Divinity test is missing.");
             return Build(save, finale, Load());
         }
@@ -384,7 +384,7 @@ namespace DivineWar
             private static void Postfix(SaveManager __instance, int distance,
                 ref ScenarioData __result)
             {
-                if (__result == null || __result.GetID() != "9928d002-921d-402e-ae3c-ceea3dd606bb" ||
+                if (__result == null || __result.GetID() != ClassicDivineFinale.NativeScenarioId ||
                     __instance.InTestScenario || !ClassicDivineFinale.AtClassicFinale(__instance) ||
                     distance != __instance.GetCurrentDistance()) return;
                 // When the Titan is selected, the native scenario is left in place.

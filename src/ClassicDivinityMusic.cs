@@ -76,14 +76,14 @@ internal static class ClassicDivinityMusic
                 // The local track is added to the music data once and reused on later calls.
                 if (!data.Tracks.Any(track => track.Name == localKey))
                 {
-                    CoreMusicData.MusicDefinition imported =
+                    CoreMusicData.MusicDefinition nativeTrack =
                         data.Tracks.FirstOrDefault(track => track.Name == fallback);
                     // The mixer and snapshots are borrowed from the native track of the same name.
-                    if (imported?.Mixer == null || !LoadLocalClips())
+                    if (nativeTrack?.Mixer == null || !LoadLocalClips())
                     {
                         return;
                     }
-                    AudioMixerGroup group = imported.Mixer
+                    AudioMixerGroup group = nativeTrack.Mixer
                         .FindMatchingGroups("Master")
                         .FirstOrDefault(group => group.name == "Master");
                     if (group == null)
@@ -93,8 +93,8 @@ internal static class ClassicDivinityMusic
                     CoreMusicData.MusicDefinition definition = new()
                     {
                         Name = localKey,
-                        Mixer = imported.Mixer,
-                        Snapshots = imported.Snapshots,
+                        Mixer = nativeTrack.Mixer,
+                        Snapshots = nativeTrack.Snapshots,
                         Clips =
                         [
                             new() { Clip = intro, MixerGroup = group },
@@ -193,7 +193,7 @@ internal static class ClassicDivinityMusic
         {
             var code = instructions.ToList();
             var play = AccessTools.Method(typeof(AudioSource), nameof(AudioSource.Play), Type.EmptyTypes);
-            var calls = code.Where(code => code.Calls(play)).ToArray();
+            var calls = code.Where(instruction => instruction.Calls(play)).ToArray();
             // Anything other than exactly one parameterless Play call leaves the code unchanged
             // and scheduleHookReady false, so the native track is used.
             if (calls.Length != 1)

@@ -130,10 +130,9 @@ namespace DivineWar
                 RandomManager.Init(disposable.GetRandomState(), save);
                 HydrateBattleState(save, disposable);
 
-                Session active = session;
-                active.Battle = ClassicDivinityBattle.CreateTest(save);
+                session.Battle = ClassicDivinityBattle.CreateTest(save);
                 save.EnableEditorSaveGameLaunchTestScenario(
-                    runType, shareCode, active.Battle.Scenario, false);
+                    runType, shareCode, session.Battle.Scenario, false);
                 save.SetGameSequence(SaveData.GameSequence.BeginNewBattle, false);
                 save.LoadScenario();
             }

@@ -117,7 +117,7 @@ namespace DivineWar
                 Attempts.Remove(___saveManager);
                 // 只对"经典泰坦/自定义泰坦"里的无限循环战斗建立状态（避免普通关也被标记）
                 if (setSpawnPattern?.GetIsLoopingScenario() == true && ClassicDivineFinale.IsCustomTitan(___saveManager)
-                && ___saveManager.GetCurrentScenarioData()?.GetID() == "9928d002-921d-402e-ae3c-ceea3dd606bb")
+                && ___saveManager.GetCurrentScenarioData()?.GetID() == ClassicDivineFinale.NativeScenarioId)
                     Attempts.Add(___saveManager, new Attempt
                         {
                             Pattern = setSpawnPattern,

@@ -39,7 +39,7 @@ namespace DivineWar
         /// </summary>
         internal static void SyncAfterDeckActivation(CardUI ui, bool active)
         {
-            var existing = ui.transform.Find("DivineEssenceEffectOverlay");
+            var existing = ui.transform.Find(EssenceViewController.OverlayName);
             if (existing == null) return;
             if (!active || !EssenceViewController.Shows(ui, ui.GetCardState()))
             {
@@ -108,7 +108,7 @@ namespace DivineWar
         /// </summary>
         static void Postfix(CardUI __instance, CardState cardState)
         {
-            var overlay = __instance.transform.Find("DivineEssenceEffectOverlay");
+            var overlay = __instance.transform.Find(EssenceViewController.OverlayName);
             var frame = Plugin.Field<CardFrameUI>(__instance, "_cardFrame");
             if (frame != null) UpdateSourceNameplate(frame, cardState);
             if (frame == null || !EssenceViewController.Shows(__instance, cardState))
@@ -135,7 +135,7 @@ namespace DivineWar
             var text = definition.unavailableReason ?? BuildPreviewText(cardState, definition, upgrade);
             if (overlay == null)
             {
-                var overlayObject = new GameObject("DivineEssenceEffectOverlay", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+                var overlayObject = new GameObject(EssenceViewController.OverlayName, typeof(RectTransform), typeof(UnityEngine.UI.Image));
                 overlay = overlayObject.transform;
                 var overlayRect = (RectTransform)overlay;
                 overlayRect.SetParent(__instance.transform, false);

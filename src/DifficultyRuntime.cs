@@ -30,7 +30,7 @@ internal static class DifficultyRuntime
     var battle = save.GetRunState()!.GetNumBattlesCompleted() + 1;
     var scenario = save.GetCurrentScenarioData();
     if (classic && (battle > 8
-      || scenario?.GetID() == "9928d002-921d-402e-ae3c-ceea3dd606bb"
+      || scenario?.GetID() == ClassicDivineFinale.NativeScenarioId
       || (scenario?.GetSpawnPattern()?.GetIsLoopingScenario() ?? false)
       || ClassicDivinityBattle.TryGet(scenario?.GetSpawnPattern(), out _)))
       return default;

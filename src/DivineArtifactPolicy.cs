@@ -110,7 +110,7 @@ static class DivineArtifactPolicy {
             state ^= state << 13; state ^= state >> 17; state ^= state << 5;
             // The roll falls in [0, total). With weights 3 and 1, rolls 0 to 2 pick the first
             // entry and roll 3 picks the second.
-            long roll = (uint)state % total; int index = 0;
+            long roll = state % total; int index = 0;
             while (roll >= work[index].weight) roll -= work[index++].weight;
             result.Add(work[index]); work.RemoveAt(index);
         }

@@ -403,12 +403,11 @@ internal sealed class DivineModeConfigUI : MonoBehaviour
                     JSONNode template;
                     if (key == "startingStatuses" || key == "statuses")
                     {
-                        JSONClass statusPair = new()
+                        template = new JSONClass
                         {
                             ["status"] = new JSONData("状态ID"),
                             ["stacks"] = EnemyUnitProfileEditor.Curve(1)
                         };
-                        template = statusPair;
                     }
                     else
                     {

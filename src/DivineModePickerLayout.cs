@@ -31,7 +31,7 @@ internal sealed class DivineModePickerLayout
         // Scales the whole picker, so every size and offset below is in unscaled units.
         Root.localScale = Vector3.one * MenuScale;
         Fill(Root, new Color(0.27f, 0.32f, 0.37f));
-        Fill(Inset(Root, "Panel face", 2f), new Color(0.065f, 0.075f, 0.100f, 0.98f));
+        Fill(Inset(Root, "Panel face", 2f), new Color(Ink.r, Ink.g, Ink.b, 0.98f));
 
         RectTransform header = At(Root, "Header", new Vector2(0.5f, 1f),
             new Vector2(716f, 52f), new Vector2(0f, -45f));

@@ -80,14 +80,14 @@ namespace DivineWar {
         }
         private static FileStamp FileHash(string name) {
             FileInfo info = new FileInfo(Path.Combine(DirectoryPath, name));
-            bool active = info.Exists;
-            long size = active ? info.Length : -1L;
+            bool exists = info.Exists;
+            long size = exists ? info.Length : -1L;
             DateTime changed = info.LastWriteTimeUtc;
             // The cached stamp is reused only while size and write time both match. A missing file
             // keeps size -1.
             if (Files.TryGetValue(name, out FileStamp cached) && cached.Size == size && cached.Modified == changed) return cached;
             string text;
-            if (active) text = File.ReadAllText(info.FullName);
+            if (exists) text = File.ReadAllText(info.FullName);
             else using (Stream stream = typeof(Plugin).Assembly.GetManifestResourceStream("DivineWar." + name)) using (StreamReader reader = stream == null ? null : new StreamReader(stream)) text = reader?.ReadToEnd();
             var stamp = new FileStamp { Size = size, Modified = changed };
             stamp.LegacyHash = stamp.RulesHash = text == null ? "missing" : Hash(text);
@@ -204,7 +204,7 @@ namespace DivineWar {
             // Rich text is off so pasted tags stay literal characters.
             var text = textRoot.gameObject.AddComponent<TextMeshProUGUI>(); text.font = DivineFont.Get(label.font); text.fontSize = 19f; text.alignment = TextAlignmentOptions.MidlineLeft; text.richText = false; text.raycastTarget = false;
             var field = root.gameObject.AddComponent<TMP_InputField>(); field.targetGraphic = background; field.textViewport = viewport; field.textComponent = text;
-            field.characterLimit = 8192; field.lineType = TMP_InputField.LineType.SingleLine; field.ActivateInputField(); return field;
+            field.characterLimit = DivineSeedCode.MaxLength; field.lineType = TMP_InputField.LineType.SingleLine; field.ActivateInputField(); return field;
         }
         private static RectTransform Element(Transform parent, string name) {
             var rect = new GameObject(name, typeof(RectTransform)) { layer = parent.gameObject.layer }.transform as RectTransform;

@@ -47,8 +47,7 @@ internal static class DivineRewardScoreText {
     if (host == null) return;
     // The row is found by name so that repeated calls reuse the one created earlier instead of
     // stacking copies.
-    var found = host.transform.Find("DivineShardRewardRow");
-    var row = found as RectTransform;
+    var row = host.transform.Find("DivineShardRewardRow") as RectTransform;
     // An existing row is hidden so that a value from an earlier report does not stay on screen.
     if (report == null || !report.finalShardsKnown) {
       if (row != null) row.gameObject.SetActive(false);
@@ -170,15 +169,15 @@ internal sealed class DivineServiceTestPanel : MonoBehaviour {
         : !setupActive && (screens?.IsGameplayScreenActive() ?? false));
     if (root.gameObject.activeSelf != visible) root.gameObject.SetActive(visible);
     if (!visible) { GetComponent<DivineDifficultyUI>()?.Close(); return; }
-    var setupTesting = setupMode == DivineRunMode.Native && Plugin.Settings.enableServiceTesting;
-    var finaleReady = setupTesting && ClassicDivinityTest.CanStart(save, screens);
-    // `manager` is non-null here, because setupTesting needs Native mode and a visible Native
+    var testingEnabled = setupMode == DivineRunMode.Native && Plugin.Settings.enableServiceTesting;
+    var finaleReady = testingEnabled && ClassicDivinityTest.CanStart(save, screens);
+    // `manager` is non-null here, because testingEnabled needs Native mode and a visible Native
     // panel needs a screen manager.
-    var clearReady = setupTesting && ClassicDivinityTest.CanClearEnemies(save, manager.GetCombatManager());
+    var clearReady = testingEnabled && ClassicDivinityTest.CanClearEnemies(save, manager.GetCombatManager());
     // The panel is re-laid out only when the testing section or a button's visibility changes.
-    if (showTesting != setupTesting || finaleTest.gameObject.activeSelf != finaleReady ||
+    if (showTesting != testingEnabled || finaleTest.gameObject.activeSelf != finaleReady ||
         clearEnemies.gameObject.activeSelf != clearReady) {
-      showTesting = setupTesting;
+      showTesting = testingEnabled;
       finaleTest.gameObject.SetActive(finaleReady);
       clearEnemies.gameObject.SetActive(clearReady);
       ApplyExpanded();

@@ -44,10 +44,10 @@ namespace DivineWar
         {
             if(!File.Exists(path)){Plugin.Log("No essence catalog at "+path+"; dynamic fallback remains available.");return;}
             JSONNode root=JSON.Parse(StripJsonComments(File.ReadAllText(path)));
-            JSONArray entries=root?["entries"]?.AsArray;
-            if(root?.AsObject==null||root["schema"].Value!="divine-essence-1"||entries==null)throw new InvalidDataException("Unsupported Divine War essence catalog schema.");
-            Plugin.Log("Essence catalog "+path+": "+entries.Count+" entries.");
-            foreach(JSONNode node in entries.Childs)
+            JSONArray entryNodes=root?["entries"]?.AsArray;
+            if(root?.AsObject==null||root["schema"].Value!="divine-essence-1"||entryNodes==null)throw new InvalidDataException("Unsupported Divine War essence catalog schema.");
+            Plugin.Log("Essence catalog "+path+": "+entryNodes.Count+" entries.");
+            foreach(JSONNode node in entryNodes.Childs)
             {
                 if(node?.AsObject==null)throw new InvalidDataException("Invalid essence entry in "+path);
                 // nativeMechanics is true unless the value is exactly "false"; the other flags
@@ -134,9 +134,9 @@ namespace DivineWar
             // With a ratio of 0.5, a penalty of 0.05 and 3 mechanics, the result is 0.35. Attack
             // 10 becomes 3.5, which rounds to even as 4, and health 7 becomes 2.
             double defaultRatio=size<=1?Plugin.Settings.essenceOneSizeStatRatio:Plugin.Settings.essenceDefaultStatRatio;
-            double penalty=Math.Max(Plugin.Settings.essenceMinimumStatRatio,defaultRatio-mechanics*Plugin.Settings.essenceMechanicStatPenalty);
-            int generatedAttack=Math.Max(0,(int)Math.Round(attack*penalty,MidpointRounding.ToEven));
-            int generatedHealth=Math.Max(0,(int)Math.Round(health*penalty,MidpointRounding.ToEven));
+            double statRatio=Math.Max(Plugin.Settings.essenceMinimumStatRatio,defaultRatio-mechanics*Plugin.Settings.essenceMechanicStatPenalty);
+            int generatedAttack=Math.Max(0,(int)Math.Round(attack*statRatio,MidpointRounding.ToEven));
+            int generatedHealth=Math.Max(0,(int)Math.Round(health*statRatio,MidpointRounding.ToEven));
             // A 0/0 bonus would do nothing, so health is forced to 5.
             if(generatedAttack==0&&generatedHealth==0)generatedHealth=5;
             var subtypes=character.GetSubtypes();

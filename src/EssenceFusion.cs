@@ -711,7 +711,7 @@ namespace DivineWar
         {
             if (set)
             {
-                __instance.transform.Find("DivineEssenceEffectOverlay")?.gameObject
+                __instance.transform.Find(EssenceViewController.OverlayName)?.gameObject
                     .SetActive(false);
             }
         }

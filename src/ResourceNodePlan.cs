@@ -39,7 +39,7 @@ namespace DivineWar {
         }
 
         private static uint Hash(int seed, int salt) {
-            // Lower-bias finalizer.
+            // lowbias32 finalizer.
             unchecked {
                 // The salt is multiplied before the xor. unchecked lets the products wrap.
                 uint value = (uint)(seed ^ salt * (int)(-0x61c88647));
@@ -301,8 +301,8 @@ namespace DivineWar {
                         string key = Key(ordinal, region, section);
                         if (!markers.Exists(x => x.StartsWith(key, StringComparison.Ordinal))) {
                             Section generated = Generate(save, ordinal, region, section);
-                            markers.Add(key + nk(generated.Shared) + "|" +
-                                nk(generated.Sides[0]) + "|" + nk(generated.Sides[1]));
+                            markers.Add(key + JoinIds(generated.Shared) + "|" +
+                                JoinIds(generated.Sides[0]) + "|" + JoinIds(generated.Sides[1]));
                         }
                     }
                 }
@@ -370,22 +370,22 @@ namespace DivineWar {
                         shops[side] == EquipmentShop ? Gold : (Flip(seed, 212) ? BannerSub : BannerMain)));
                 }
             } else {
-                string[] bg;
+                string[] services;
                 if (ordinal == 1) {
-                    bg = section == 0
+                    services = section == 0
                         ? new[] { Shrine, Purge }
                         : new[] { Duplicate, Equipment };
                 } else if (ordinal == 2) {
-                    bg = section == 0
+                    services = section == 0
                         ? new[] { Equipment, Duplicate }
                         : new[] { Equipment, Purge };
                 } else {
-                    bg = section == 0
+                    services = section == 0
                         ? new[] { Shrine, Purge }
                         : new[] { Duplicate, Equipment };
                 }
                 if (Flip(seed, 220 + ordinal * 2 + section)) {
-                    Array.Reverse(bg);
+                    Array.Reverse(services);
                 }
                 string[] support = { Gold, Heal };
                 if (Flip(seed, 230 + ordinal * 2 + section)) {
@@ -399,12 +399,12 @@ namespace DivineWar {
                         : (Flip(seed, 240) ? BannerMain : BannerSub);
                     // For ordinal 1, the artifact-shop side gets a shrine pre-boss and the
                     // equipment-shop side a duplicate post-boss. The other side gets the banner.
-                    string bg2 = ordinal == 1
+                    string service = ordinal == 1
                         ? (section == 0
                             ? (shops[side] == ArtifactShop ? Shrine : banner)
                             : (shops[side] == EquipmentShop ? Duplicate : banner))
-                        : bg[side];
-                    result.Sides[side].Add(Find(data, bg2));
+                        : services[side];
+                    result.Sides[side].Add(Find(data, service));
                     // Gold and Heal are split, so each side ends with one of them.
                     result.Sides[side].Add(Find(data, support[side]));
                 }
@@ -461,11 +461,11 @@ namespace DivineWar {
                             .Invoke(save, new object[] { distance, storySide });
                     }
                     // Both branch groups get relic and reroll rewards regenerated.
-                    for (int swap = 0; swap < 2; swap++) {
+                    for (int branch = 0; branch < 2; branch++) {
                         AccessTools.Method(typeof(SaveManager), "GenerateRelicRewardsAtDistance")
-                            .Invoke(save, new object[] { distance, swap, 2 });
+                            .Invoke(save, new object[] { distance, branch, 2 });
                         AccessTools.Method(typeof(SaveManager), "GenerateRerollRelicRewardsAtDistance")
-                            .Invoke(save, new object[] { distance, swap });
+                            .Invoke(save, new object[] { distance, branch });
                     }
                     Plugin.Log("Divine node plan: entry=" + (ordinal + 1) + " region=" + region +
                         " distance=" + distance + " shared=" + section.Shared.Count +
@@ -498,7 +498,7 @@ namespace DivineWar {
         /// <summary>
         /// Comma-joined ids, the format Build splits.
         /// </summary>
-        internal static string nk(List<MapNodeData> nodes) =>
+        internal static string JoinIds(List<MapNodeData> nodes) =>
             string.Join(",", nodes.ConvertAll(x => x.GetID()));
     }
 }

@@ -34,8 +34,8 @@ public sealed class TempleNodeData : MapNodeData
 		return Create(kind, slot, allData, visualSource, false);
 	}
 
-	// The first Divine slice proved portrait and service persistence earlier
-	// than hall identity. Its ID already contains the fixed Unit hall.
+	// Temple ids written before halls had kinds already contain the fixed
+	// Unit hall.
 	internal static TempleNodeData GetOrCreate(int slot, AllGameData allData, MapNodeData visualSource = null)
 	{
 		// Legacy slots are always the Unit hall, and their ID leaves the kind out.
