@@ -212,9 +212,9 @@ internal static class ClassicBossRelics
             if (preview?.Mode != DivineRunMode.DivineClassic) return;
             var relic = character.GetEnemyRelicData();
             if (relic == null || !Plugin.Settings.Chosen.Relics.TryGetValue(relic.GetAssetKey(), out var rules)) return;
-            var preserved = TuneEffects(relic, rules, preview.Shards);
-            if (preserved == null) return;
-            var tuned = CopyWithEffects(relic, preserved);
+            var effects = TuneEffects(relic, rules, preview.Shards);
+            if (effects == null) return;
+            var tuned = CopyWithEffects(relic, effects);
             try { __result = tuned.GetName() + Environment.NewLine + tuned.GetDescription() + Environment.NewLine; }
             finally { UnityEngine.Object.Destroy(tuned); }
         }

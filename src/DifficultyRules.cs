@@ -131,8 +131,8 @@ namespace DivineWar
                         throw Invalid(property.Name);
                     // Fields from BaseAttack onward may be 0, earlier fields must be at least
                     // 1, and all are capped at 300.
-                    bool percent = field >= DifficultyField.BaseAttack;
-                    values.Add(field, Integer(property.Value, property.Name, percent ? 0 : 1, 300));
+                    bool zeroAllowed = field >= DifficultyField.BaseAttack;
+                    values.Add(field, Integer(property.Value, property.Name, zeroAllowed ? 0 : 1, 300));
                 }
                 // A rule with only a range and targets adds no row.
                 if (values.Count > 0)

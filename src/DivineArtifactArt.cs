@@ -21,7 +21,7 @@ static class DivineArtifactArt {
         int width = Math.Max(1, (int)Math.Round(source.width * scale));
         int height = Math.Max(1, (int)Math.Round(source.height * scale));
         RenderTexture previous = RenderTexture.active;
-        bool previousLinear = GL.sRGBWrite;
+        bool previousSrgbWrite = GL.sRGBWrite;
         RenderTexture target = null;
         Texture2D read = null;
         Texture2D output = null;
@@ -72,7 +72,7 @@ static class DivineArtifactArt {
             throw;
         } finally {
             if (read != null) UnityEngine.Object.Destroy(read);
-            GL.sRGBWrite = previousLinear;
+            GL.sRGBWrite = previousSrgbWrite;
             RenderTexture.active = previous;
             if (target != null) RenderTexture.ReleaseTemporary(target);
         }

@@ -31,7 +31,7 @@ namespace DivineWar {
 				.Where(DivineArtifactPolicy.IsDivine)
 				.Distinct()
 				.Select(x => DivineArtifacts.Resolve(save.GetAllGameData(), x))
-				.Where(x => x != null && !save.GetHasRelic(x) && !save.IsRelicReserved(((GameData)x).GetID()))
+				.Where(x => x != null && !save.GetHasRelic(x) && !save.IsRelicReserved(x.GetID()))
 				.ToList();
 		}
 		static bool active;
@@ -59,12 +59,12 @@ namespace DivineWar {
 			}
 			bool ShouldCommit(RelicData relic) {
 				return !completed && Current() && relic != null &&
-					!DivineRunState.ServiceClaimed(save, location, "hoard") && offered.Any(x => ((GameData)x).GetID() == ((GameData)relic).GetID()) &&
-					!save.GetHasRelic(relic) && (!classic || !save.IsRelicReserved(((GameData)relic).GetID()));
+					!DivineRunState.ServiceClaimed(save, location, "hoard") && offered.Any(x => x.GetID() == relic.GetID()) &&
+					!save.GetHasRelic(relic) && (!classic || !save.IsRelicReserved(relic.GetID()));
 			}
 			void Commit() {
 				if (!Current() || selected == null || DivineRunState.ServiceClaimed(save, location, "hoard")) return;
-				var relic = offered.FirstOrDefault(item => ((GameData)item).GetID() == selected);
+				var relic = offered.FirstOrDefault(item => item.GetID() == selected);
 				// Rewards only once the relic is actually owned, i.e. after GrantRelicAndClose has
 				// granted it.
 				if (relic == null || !save.GetHasRelic(relic)) return;
@@ -86,7 +86,7 @@ namespace DivineWar {
 				activeDraft = draft;
 				draft.Setup(new List<CollectableRelicData>(offered), DivineText.Get("node.hoard"), true, relic => {
 					if (ShouldCommit(relic)) {
-						selected = ((GameData)relic).GetID();
+						selected = relic.GetID();
 						draft.GrantRelicAndClose();
 						Commit();
 					}

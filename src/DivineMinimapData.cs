@@ -127,8 +127,8 @@ internal static class DivineMinimapData
                         if (sharedNode != null) sharedNode.gameObject.SetActive(false);
                         var sharedMarkers = section.transform.Find("Divine shared markers");
                         if (sharedMarkers != null) sharedMarkers.gameObject.SetActive(false);
-                        var ordinaryBoundary = section.transform.Find("Divine boundary lines");
-                        if (ordinaryBoundary != null) ordinaryBoundary.gameObject.SetActive(false);
+                        var boundary = section.transform.Find("Divine boundary lines");
+                        if (boundary != null) boundary.gameObject.SetActive(false);
                         RestorePositions(section);
                         var battle = Plugin.Field<MinimapBattleNode>(section, "battleNode");
                         // Only a battle node that ReflowBattle moved has a saved parent. SetParent
@@ -142,12 +142,12 @@ internal static class DivineMinimapData
                             if (bg != null) bg.gameObject.SetActive(true);
                             var titleLoc = title.GetComponent<Localize>();
                             if (titleLoc != null) titleLoc.enabled = true;
-                            if (OriginalTitles.TryGetValue(title, out var original))
+                            if (OriginalTitles.TryGetValue(title, out var savedTitle))
                             {
-                                title.enableAutoSizing = original.State.AutoSize;
-                                title.enableWordWrapping = original.State.Wrap;
-                                title.fontSize = original.State.FontSize;
-                                title.overflowMode = original.State.Overflow;
+                                title.enableAutoSizing = savedTitle.State.AutoSize;
+                                title.enableWordWrapping = savedTitle.State.Wrap;
+                                title.fontSize = savedTitle.State.FontSize;
+                                title.overflowMode = savedTitle.State.Overflow;
                             }
                         }
                         var sectionNumber = Plugin.Field<TextMeshProUGUI>(section, "sectionNumberLabel")?.GetComponent<Localize>();
@@ -265,8 +265,8 @@ internal static class DivineMinimapData
         if (title.enableWordWrapping) title.enableWordWrapping = false;
         if (title.overflowMode != TextOverflowModes.Overflow) title.overflowMode = TextOverflowModes.Overflow;
         if (title.enableAutoSizing) title.enableAutoSizing = false;
-        const float original = 30f;
-        if (title.fontSize != original) title.fontSize = original;
+        const float titleFontSize = 30f;
+        if (title.fontSize != titleFontSize) title.fontSize = titleFontSize;
         var label = title.transform.parent as RectTransform;
         if (label == null || group == null) return;
         Remember(label);
@@ -395,8 +395,7 @@ internal static class DivineMinimapData
         var found = section.transform.Find("Divine boundary lines");
         if (found == null)
         {
-            var root = new GameObject("Divine boundary lines", typeof(RectTransform));
-            found = root.transform;
+            found = new GameObject("Divine boundary lines", typeof(RectTransform)).transform;
             found.SetParent(section.transform, false);
             ((RectTransform)found).anchorMin = Vector2.zero;
             ((RectTransform)found).anchorMax = Vector2.one;
@@ -457,8 +456,7 @@ internal static class DivineMinimapData
         var holder = section.transform.Find("Divine shared markers");
         if (holder == null)
         {
-            var root = new GameObject("Divine shared markers", typeof(RectTransform));
-            holder = root.transform;
+            holder = new GameObject("Divine shared markers", typeof(RectTransform)).transform;
             var rect = (RectTransform)holder;
             rect.SetParent(section.transform, false);
             rect.anchorMax = rect.anchorMin = new Vector2(0.5f, 0.5f);
@@ -589,9 +587,9 @@ internal static class DivineMinimapData
             TextMeshProHelper.SetTextSafe(title, half == 0 ? RegionTitle(save, bound, actualRegion) : string.Empty);
         for (var branch = 0; branch < 2; branch++)
         {
-            var leftName = branch == 0 ? "leftNodeLayout" : "rightNodeLayout";
+            var layoutName = branch == 0 ? "leftNodeLayout" : "rightNodeLayout";
             var markerName = branch == 0 ? "leftNodeMarkers" : "rightNodeMarkers";
-            var layout = Plugin.Field<LayoutGroup>(section, leftName);
+            var layout = Plugin.Field<LayoutGroup>(section, layoutName);
             var rect = layout?.GetComponent<RectTransform>();
             if (rect != null) FixSideLayout(rect, branch);
             var markers = GameObjectUtil.PopulateViewList<MapNodeData, MinimapNodeMarker>(layout, split.Sides[branch], true);
@@ -612,18 +610,18 @@ internal static class DivineMinimapData
                 shared.Add(region == 3 && half == 1 && i == 2 ? split.Shared[i] : Unknown);
         SetShared(section, shared);
         var scenarioIndex = RegionRunSetupHelper.GetRegionStartDistance(actualRegion) + half;
-        var battle2 = Plugin.Field<MinimapBattleNode>(section, "battleNode");
-        battle2?.Set(save.GetScenarioData(scenarioIndex));
+        var battleNode = Plugin.Field<MinimapBattleNode>(section, "battleNode");
+        battleNode?.Set(save.GetScenarioData(scenarioIndex));
         ReflowBattle(section, index);
         // Unbound rows show a plain battle icon with the hidden-battle tooltip. The second half is
         // titled as the boss battle.
-        if (!bound && battle2 != null)
+        if (!bound && battleNode != null)
         {
-            var large = Plugin.Field<Image>(battle2, "bossIcon");
-            var small = Plugin.Field<Image>(battle2, "battleIcon");
+            var large = Plugin.Field<Image>(battleNode, "bossIcon");
+            var small = Plugin.Field<Image>(battleNode, "battleIcon");
             if (large != null) large.gameObject.SetActive(false);
             if (small != null) small.gameObject.SetActive(true);
-            Plugin.Field<TooltipProviderComponent>(battle2, "tooltipProvider")?.SetTooltipLocalized(half == 1 ? DivineText.Get("map.bossBattle") : DivineText.Get("map.battle"), DivineText.Get("map.hiddenBattle"), TooltipDesigner.TooltipDesignType.Design01);
+            Plugin.Field<TooltipProviderComponent>(battleNode, "tooltipProvider")?.SetTooltipLocalized(half == 1 ? DivineText.Get("map.bossBattle") : DivineText.Get("map.battle"), DivineText.Get("map.hiddenBattle"), TooltipDesigner.TooltipDesignType.Design01);
         }
     }
 

@@ -65,11 +65,11 @@ internal static class DivineReplayRecovery
             {
                 return;
             }
-            FieldInfo old = AccessTools.Field(typeof(LoadWaitPredicateTask), "_predicateFn");
-            Func<bool> original = (Func<bool>)old.GetValue(predicate);
+            FieldInfo predicateField = AccessTools.Field(typeof(LoadWaitPredicateTask), "_predicateFn");
+            Func<bool> original = (Func<bool>)predicateField.GetValue(predicate);
             // Lets the loading screen's wait also end on abort. The local copy keeps the predicate
             // after the static is reset.
-            old.SetValue(predicate, new Func<bool>(() => aborted() || original()));
+            predicateField.SetValue(predicate, new Func<bool>(() => aborted() || original()));
         }
     }
 

@@ -334,10 +334,10 @@ internal sealed class DivineTempleServiceUI : MonoBehaviour
       stoneTitles[1].color = roomText;
       mainTitle.color = roomText;
     }
-    RectTransform count = Rect("Shard counter backing", room, new Vector2(280, 55), new Vector2(.16f, .92f), Vector2.zero);
-    Fill(count, new Color(.09f, .07f, .13f, .85f));
-    shardLabel = Text("Shard total", count, string.Empty, new Vector2(244, 50), new Vector2(.5f, .5f), new Vector2(14, 0), 26, Color.white);
-    Fill(Rect("Shard icon", count, new Vector2(32, 32), new Vector2(0, .5f), new Vector2(22, 0)), Color.white).sprite = LoadSprite("PactShards.png");
+    RectTransform counter = Rect("Shard counter backing", room, new Vector2(280, 55), new Vector2(.16f, .92f), Vector2.zero);
+    Fill(counter, new Color(.09f, .07f, .13f, .85f));
+    shardLabel = Text("Shard total", counter, string.Empty, new Vector2(244, 50), new Vector2(.5f, .5f), new Vector2(14, 0), 26, Color.white);
+    Fill(Rect("Shard icon", counter, new Vector2(32, 32), new Vector2(0, .5f), new Vector2(22, 0)), Color.white).sprite = LoadSprite("PactShards.png");
     RectTransform exit = Rect("Leave service room", panelRect, new Vector2(238, 60), new Vector2(.16f, .065f), Vector2.zero);
     Image exitImage = Fill(exit, Color.white, true);
     GameUISelectableButton nativeBack = NativeMerchantBackButton();

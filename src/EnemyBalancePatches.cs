@@ -112,7 +112,7 @@ namespace DivineWar
             int attack = character.GetUnbuffedAttackDamage(), health = character.GetMaxHP();
             // Baseline for boss telemetry: the zero-shard bonus for the current battle. The battle
             // is the completed count plus one, so after 2 wins it is battle 3.
-            var extra = boss && EnemyBalance.IsActive(save)
+            var baselineBonus = boss && EnemyBalance.IsActive(save)
                 ? Plugin.Settings.EnemyBalance.GetBonus(Plugin.Settings, save.GetRunState().GetNumBattlesCompleted() + 1, 0, unit.GetAssetKey(), true)
                 : default(EnemyStatBonus);
             // The sums go through long so a large bonus cannot overflow int before Stat bounds it.
@@ -121,11 +121,11 @@ namespace DivineWar
             UpdateStats(character, attack, health, adjusted.Item1, adjusted.Item2);
             if (boss)
             {
-                var native = EnemyBalance.ApplyOverall(DifficultyRuntime.At(save, false, unit), unit, false, true,
-                    EnemyBalance.Stat(attack + (long)extra.Attack, 0), EnemyBalance.Stat(health + (long)extra.Health, 1));
+                var baseline = EnemyBalance.ApplyOverall(DifficultyRuntime.At(save, false, unit), unit, false, true,
+                    EnemyBalance.Stat(attack + (long)baselineBonus.Attack, 0), EnemyBalance.Stat(health + (long)baselineBonus.Health, 1));
                 // Stats are read after UpdateStats, so the reported numbers are how far the
                 // applied stats sit above that zero-shard baseline.
-                DivineBattleTelemetry.BossStats(save, character, character.GetUnbuffedAttackDamage() - native.Item1, character.GetMaxHP() - native.Item2);
+                DivineBattleTelemetry.BossStats(save, character, character.GetUnbuffedAttackDamage() - baseline.Item1, character.GetMaxHP() - baseline.Item2);
             }
             if (boss && EnemyBalance.IsActive(save) && Plugin.Settings.EnemyBalance.PactShards.Enabled)
             {

@@ -89,9 +89,9 @@ namespace DivineWar
             // only their first-battle deltas.
             if (PactShards.Enabled)
             {
-                EnemyStatBonus shards2 = isBoss ? PactShards.GetBossBonus(battle, shards, unit) : default;
-                return new EnemyStatBonus(boss.Attack + firstAttack + shards2.Attack,
-                    boss.Health + firstHealth + shards2.Health);
+                EnemyStatBonus pactBonus = isBoss ? PactShards.GetBossBonus(battle, shards, unit) : default;
+                return new EnemyStatBonus(boss.Attack + firstAttack + pactBonus.Attack,
+                    boss.Health + firstHealth + pactBonus.Health);
             }
             // Per-unit tier steps override both the mode's steps and the boss steps.
             return new EnemyStatBonus(

@@ -34,7 +34,7 @@ static class EnemyUnitProfileEditor
       // int range.
       if(baseline!=0 || field=="paramInt" || (effect.GetUseIntRange() && (field=="paramMinInt" || field=="paramMaxInt")))values[field]=Curve(baseline);}
     var row=new JSONClass{["index"]=new JSONData(index),["kind"]=new JSONData(effect.GetEffectStateName()),["enabled"]=new JSONData(true),["values"]=values,["statuses"]=StatusRows(effect.GetParamStatusEffects())};
-    var upgrade=effect.GetParamCardUpgradeData();if(upgrade!=null){var values2=new JSONClass();foreach(var field in EnemyUnitProfile.UpgradeIntFields){int curveValue=(int)AccessTools.Field(typeof(CardUpgradeData),field).GetValue(upgrade);if(curveValue!=0)values2[field]=Curve(curveValue);}row["cardUpgrade"]=new JSONClass{["kind"]=new JSONData(upgrade.GetAssetKey()),["values"]=values2,["statuses"]=StatusRows(upgrade.GetStatusEffectUpgrades())};}
+    var upgrade=effect.GetParamCardUpgradeData();if(upgrade!=null){var upgradeValues=new JSONClass();foreach(var field in EnemyUnitProfile.UpgradeIntFields){int curveValue=(int)AccessTools.Field(typeof(CardUpgradeData),field).GetValue(upgrade);if(curveValue!=0)upgradeValues[field]=Curve(curveValue);}row["cardUpgrade"]=new JSONClass{["kind"]=new JSONData(upgrade.GetAssetKey()),["values"]=upgradeValues,["statuses"]=StatusRows(upgrade.GetStatusEffectUpgrades())};}
     return row;
   }
   static JSONArray StatusRows(System.Collections.Generic.IEnumerable<StatusEffectStackData> statuses){var rows=new JSONArray();if(statuses==null)return rows;

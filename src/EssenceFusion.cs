@@ -35,7 +35,7 @@ namespace DivineWar
 
         internal static EssenceEffectSpec Parse(JSONNode node)
         {
-            EssenceEffectSpec result = new EssenceEffectSpec
+            return new EssenceEffectSpec
             {
                 index = node["index"].AsInt,
                 effect = node["effect"].Value,
@@ -66,7 +66,6 @@ namespace DivineWar
                     ? (bool?)null
                     : node["paramBool"].AsBool
             };
-            return result;
         }
 
         /// <summary>
@@ -89,20 +88,20 @@ namespace DivineWar
 
         internal static EssenceTriggerSpec Parse(JSONNode node)
         {
-            EssenceTriggerSpec tr = new EssenceTriggerSpec();
+            EssenceTriggerSpec spec = new EssenceTriggerSpec();
             // Absent trigger fields stay null rather than 0, and missing arrays become empty
             // lists.
-            tr.sourceIndex = string.IsNullOrEmpty(node["sourceIndex"].Value)
+            spec.sourceIndex = string.IsNullOrEmpty(node["sourceIndex"].Value)
                 ? (int?)null : node["sourceIndex"].AsInt;
-            tr.sourceAbilityEffect = string.IsNullOrEmpty(node["sourceAbilityEffect"].Value)
+            spec.sourceAbilityEffect = string.IsNullOrEmpty(node["sourceAbilityEffect"].Value)
                 ? (int?)null : node["sourceAbilityEffect"].AsInt;
-            tr.trigger = string.IsNullOrEmpty(node["trigger"].Value)
+            spec.trigger = string.IsNullOrEmpty(node["trigger"].Value)
                 ? (int?)null : node["trigger"].AsInt;
-            tr.keepEffects = node["keepEffects"].AsArray?.Childs.Select(item => item.AsInt).ToList()
+            spec.keepEffects = node["keepEffects"].AsArray?.Childs.Select(item => item.AsInt).ToList()
                 ?? new List<int>();
-            tr.effects = node["effects"].AsArray?.Childs.Select(EssenceEffectSpec.Parse).ToList()
+            spec.effects = node["effects"].AsArray?.Childs.Select(EssenceEffectSpec.Parse).ToList()
                 ?? new List<EssenceEffectSpec>();
-            return tr;
+            return spec;
         }
     }
 

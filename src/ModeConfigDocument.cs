@@ -71,10 +71,10 @@ internal static class ModeConfigDocument
     {
         switch (node)
         {
-            case JSONClass clone:
+            case JSONClass source:
             {
                 JSONClass result = new();
-                foreach (KeyValuePair<string, JSONNode> item in clone)
+                foreach (KeyValuePair<string, JSONNode> item in source)
                 {
                     result[item.Key] = Clone(item.Value);
                 }

@@ -163,8 +163,8 @@ namespace DivineWar
             };
             ReadTriggers(row[TriggerKey], path + "." + TriggerKey, result.Triggers);
             // Each boss action group must give repeats and is keyed by its index.
-            foreach (var groupIndex in IndexedRows(row["bossActionGroups"], path + ".bossActionGroups"))
-                result.BossRepeats.Add(groupIndex.index, ShardValue.Read(groupIndex.node["repeats"], groupIndex.path + ".repeats", 0) ?? throw new InvalidDataException(groupIndex.path + " requires repeats."));
+            foreach (var group in IndexedRows(row["bossActionGroups"], path + ".bossActionGroups"))
+                result.BossRepeats.Add(group.index, ShardValue.Read(group.node["repeats"], group.path + ".repeats", 0) ?? throw new InvalidDataException(group.path + " requires repeats."));
             result.BossStats = BossStatProfile.Read(row["bossStatGrowth"], path + ".bossStatGrowth");
             return result;
         }
@@ -178,23 +178,23 @@ namespace DivineWar
                     Enabled = Bool(entry.node["enabled"], entry.path + ".enabled"),
                     Threshold = ShardValue.Read(entry.node["threshold"], entry.path + ".threshold", 0)
                 };
-                foreach (var effectIndex in IndexedRows(entry.node["effects"], entry.path + ".effects"))
+                foreach (var effectRow in IndexedRows(entry.node["effects"], entry.path + ".effects"))
                 {
                     var effect = new EffectRule
                     {
-                        Kind = effectIndex.node["kind"] == null ? null : String(effectIndex.node["kind"], effectIndex.path + ".kind"),
-                        Enabled = Bool(effectIndex.node["enabled"], effectIndex.path + ".enabled"),
-                        Statuses = StatusesFrom(effectIndex.node["statuses"], effectIndex.path + ".statuses"),
-                        Values = ValuesFrom(effectIndex.node["values"], effectIndex.path + ".values", EffectIntFields, EffectFloatFields)
+                        Kind = effectRow.node["kind"] == null ? null : String(effectRow.node["kind"], effectRow.path + ".kind"),
+                        Enabled = Bool(effectRow.node["enabled"], effectRow.path + ".enabled"),
+                        Statuses = StatusesFrom(effectRow.node["statuses"], effectRow.path + ".statuses"),
+                        Values = ValuesFrom(effectRow.node["values"], effectRow.path + ".values", EffectIntFields, EffectFloatFields)
                     };
-                    var upgrade = Object(effectIndex.node["cardUpgrade"], effectIndex.path + ".cardUpgrade");
+                    var upgrade = Object(effectRow.node["cardUpgrade"], effectRow.path + ".cardUpgrade");
                     if (upgrade != null) effect.Upgrade = new UpgradeRule
                     {
-                        Kind = upgrade["kind"] == null ? null : String(upgrade["kind"], effectIndex.path + ".cardUpgrade.kind"),
-                        Values = ValuesFrom(upgrade["values"], effectIndex.path + ".cardUpgrade.values", UpgradeIntFields, Array.Empty<string>()),
-                        Statuses = StatusesFrom(upgrade["statuses"], effectIndex.path + ".cardUpgrade.statuses")
+                        Kind = upgrade["kind"] == null ? null : String(upgrade["kind"], effectRow.path + ".cardUpgrade.kind"),
+                        Values = ValuesFrom(upgrade["values"], effectRow.path + ".cardUpgrade.values", UpgradeIntFields, Array.Empty<string>()),
+                        Statuses = StatusesFrom(upgrade["statuses"], effectRow.path + ".cardUpgrade.statuses")
                     };
-                    trigger.Effects.Add(effectIndex.index, effect);
+                    trigger.Effects.Add(effectRow.index, effect);
                 }
                 destination.Add(entry.index, trigger);
             }

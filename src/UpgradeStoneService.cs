@@ -230,14 +230,14 @@ namespace DivineWar {
                 return all.FindCardUpgradeData(spec.nativeUpgradeId)?.GetUpgradeIcon();
             var custom = DivineTempleServiceUI.LoadSprite("Stone_" + spec.effect + ".png");
             if (custom != null) return custom;
-            var all_stones = all.GetAllCardUpgradeData();
-            var stone = all_stones.FirstOrDefault(u => u != null && u.GetUpgradeIcon() != null
+            var upgrades = all.GetAllCardUpgradeData();
+            var stone = upgrades.FirstOrDefault(u => u != null && u.GetUpgradeIcon() != null
                 && (spec.Status != null
                     ? u.GetStatusEffectUpgrades().Any(s => s.statusId == spec.Status)
                     : spec.Trait != null
                         ? u.GetTraitDataUpgrades().Any(t => t.traitStateName == spec.Trait)
                         : (spec.IsSpell ? u.GetBonusHeal() : spec.attack > 0 ? u.GetBonusDamage() : u.GetBonusHP()) > 0))
-                ?? all_stones.FirstOrDefault(u => u != null && u.GetUpgradeIcon() != null);
+                ?? upgrades.FirstOrDefault(u => u != null && u.GetUpgradeIcon() != null);
             return stone?.GetUpgradeIcon();
         }
 
@@ -292,7 +292,7 @@ namespace DivineWar {
         /// </summary>
         internal static bool Eligible(CardState card, UpgradeStoneSpec spec, SaveManager save, RelicManager? relics) {
             if (card == null || card.IsPurified || card.IsAnyAbility()
-                || ((int)card.GetCardType() != (spec.IsSpell ? (int)CardType.Spell : (int)CardType.Monster))
+                || (card.GetCardType() != (spec.IsSpell ? CardType.Spell : CardType.Monster))
                 || (card.IsChampionCard() && !spec.allowChampion)) {
                 return false;
             }
@@ -382,8 +382,7 @@ namespace DivineWar {
             try {
                 screens.ShowScreen(ScreenName.Deck, screen => {
                     session.Screen = (DeckScreen)screen;
-                    var deck = session.Screen;
-                    deck.Setup(new DeckScreen.Params {
+                    session.Screen.Setup(new DeckScreen.Params {
                         mode = DeckScreen.Mode.ApplyCardUpgrade,
                         cardUpgradeData = Resolve(spec.Encode(), save.GetAllGameData()),
                         cardTypeFilter = spec.IsSpell ? CardType.Spell : CardType.Monster,
