@@ -138,20 +138,20 @@ namespace DivineWar
                 if (effect != "CardEffectAddStatusEffect" && effect != "CardEffectAddStatusEffectIfNoPlayerUnits" &&
                     effect != "CardEffectBuffDamage" && effect != "CardEffectBuffMaxHealth")
                     throw new InvalidDataException(path + " has an unsupported effect.");
-                bool status = effect == "CardEffectAddStatusEffect" || effect == "CardEffectAddStatusEffectIfNoPlayerUnits";
-                string statusField = row["status"]?.Value;
+                bool addsStatus = effect == "CardEffectAddStatusEffect" || effect == "CardEffectAddStatusEffectIfNoPlayerUnits";
+                string statusId = row["status"]?.Value;
                 string chinese = row["zh"]?.Value, english = row["en"]?.Value;
                 if (string.IsNullOrWhiteSpace(chinese) || string.IsNullOrWhiteSpace(english) ||
-                    (status && string.IsNullOrWhiteSpace(statusField)))
+                    (addsStatus && string.IsNullOrWhiteSpace(statusId)))
                     throw new InvalidDataException(
                         path + " requires a description and the effect's status ID.");
                 result.Add(new AddedTrigger
                 {
                     Kind = ReadInt("trigger", 0), TargetMode = ReadInt("target", 0),
                     TargetTeam = ReadInt("team", 0), Effect = effect,
-                    Status = statusField, Chinese = chinese, English = english,
-                    Stacks = status ? ReadInt("stacks", 1) : 0,
-                    Amount = status ? 0 : ReadInt("amount", 1),
+                    Status = statusId, Chinese = chinese, English = english,
+                    Stacks = addsStatus ? ReadInt("stacks", 1) : 0,
+                    Amount = addsStatus ? 0 : ReadInt("amount", 1),
                 });
             }
             return result;

@@ -50,7 +50,7 @@ static class ClassicChosenAddedTriggers
         // Zero stacks means no status, and {0} then shows Amount instead of Stacks.
         var status = rule.Stacks == 0 ? null : new StatusEffectStackData { statusId = rule.Status, count = rule.Stacks };
         // Values are narrowed to a byte first, so only the low 8 bits reach the enum.
-        var effect = new CardEffectData(rule.Effect, null, (Team.Type)(int)(byte)rule.TargetTeam, status);
+        var effect = new CardEffectData(rule.Effect, null, (Team.Type)(byte)rule.TargetTeam, status);
         Target.SetValue(effect, (TargetMode)(byte)rule.TargetMode);
         Amount.SetValue(effect, rule.Amount);
         var trigger = new CharacterTriggerData((CharacterTriggerData.Trigger)rule.Kind, effect);

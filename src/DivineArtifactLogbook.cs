@@ -61,14 +61,14 @@ sealed class DivineArtifactLogbook : MonoBehaviour {
     void Build(CompendiumSectionBlessings section, RectTransform meter, TextMeshProUGUI sample) {
         var button = new GameObject("DivineArtifactLogbookFilter", typeof(RectTransform), typeof(LayoutElement), typeof(Image), typeof(GameUISelectableButton));
         button.layer = meter.gameObject.layer;
-        var transform = (RectTransform)button.transform;
-        transform.SetParent(meter, false);
-        transform.anchorMin = transform.anchorMax = new(.5f, 0);
-        transform.pivot = new(.5f, 1);
+        var buttonTransform = (RectTransform)button.transform;
+        buttonTransform.SetParent(meter, false);
+        buttonTransform.anchorMin = buttonTransform.anchorMax = new(.5f, 0);
+        buttonTransform.pivot = new(.5f, 1);
         // Position, size and font sizes all come from the "compendiumArtifactFilter" layout entry.
         var placement = Plugin.UiLayout.Get("compendiumArtifactFilter", false);
-        transform.anchoredPosition = new(placement.X, placement.Y);
-        transform.sizeDelta = new(placement.Width, placement.Height);
+        buttonTransform.anchoredPosition = new(placement.X, placement.Y);
+        buttonTransform.sizeDelta = new(placement.Width, placement.Height);
         // ignoreLayout keeps the meter's layout group from repositioning the button.
         button.GetComponent<LayoutElement>().ignoreLayout = true;
         var image = button.GetComponent<Image>();
@@ -84,7 +84,7 @@ sealed class DivineArtifactLogbook : MonoBehaviour {
         var labelObject = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI));
         labelObject.layer = button.layer;
         var labelTransform = (RectTransform)labelObject.transform;
-        labelTransform.SetParent(transform, false);
+        labelTransform.SetParent(buttonTransform, false);
         labelTransform.anchorMin = Vector2.zero;
         labelTransform.anchorMax = Vector2.one;
         labelTransform.offsetMin = new(6, 0);

@@ -46,7 +46,7 @@ public sealed class DivineEntry : MonoBehaviour
     var artwork = InstallArtwork(owner);
     if (button != null)
     {
-      ((Component)button).gameObject.SetActive(true);
+      button.gameObject.SetActive(true);
       UpdateStationHighlight();
       return;
     }
@@ -56,32 +56,32 @@ public sealed class DivineEntry : MonoBehaviour
       return;
     // The clone is parented next to the start-run button so it shares that button's layout and
     // styling.
-    var item = UnityEngine.Object.Instantiate<GameObject>(((Component)source).gameObject, ((Component)source).transform.parent);
+    var item = UnityEngine.Object.Instantiate<GameObject>(source.gameObject, source.transform.parent);
     item.name = "DivineWarMenuButton";
     button = item.GetComponent<MainMenuButton>();
     var label = Plugin.Field<TMPro.TextMeshProUGUI>(button, "label") ?? item.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
     if (label != null)
     {
-      ((TMPro.TMP_Text)label).font = DivineFont.Get(((TMPro.TMP_Text)label).font);
-      ((TMPro.TMP_Text)label).text = DivineText.Get("mode.title");
+      label.font = DivineFont.Get(label.font);
+      label.text = DivineText.Get("mode.title");
     }
-    KeepButtonOnly(item.transform, ((Component)button.Button).transform, label == null ? null : ((TMPro.TMP_Text)label).transform.parent);
+    KeepButtonOnly(item.transform, button.Button.transform, label == null ? null : label.transform.parent);
     var root = item.GetComponent<RectTransform>();
     if (root != null && label != null && artwork != null)
     {
       // Forces a layout pass so world corners and the label position are current before measuring.
       Canvas.ForceUpdateCanvases();
       var corners = new Vector3[4];
-      ((Graphic)artwork).rectTransform.GetWorldCorners(corners);
+      artwork.rectTransform.GetWorldCorners(corners);
       // World corners run bottom-left, top-left, top-right, bottom-right. For art 1000 by 500
       // units wide and tall, the anchor sits 750 right and 80 up from bottom-left. The root is
       // moved so that the label lands on it.
       var anchor = corners[0] + (corners[3] - corners[0]) * 0.75f + (corners[1] - corners[0]) * 0.16f;
-      ((Transform)root).position += anchor - ((TMPro.TMP_Text)label).transform.position;
+      root.position += anchor - label.transform.position;
     }
     else if (root != null && label != null)
     {
-      var buttonRect = ((Component)button.Button).GetComponent<RectTransform>();
+      var buttonRect = button.Button.GetComponent<RectTransform>();
       var soul = Plugin.Field<MainMenuButton>(owner, "soulSaviorButton");
       var target = soul == null ? null : Plugin.Field<TMPro.TextMeshProUGUI>(soul, "label");
       if (buttonRect != null)
@@ -89,11 +89,11 @@ public sealed class DivineEntry : MonoBehaviour
         Canvas.ForceUpdateCanvases();
         // This is the width in world units. For example, 200 px at scale 0.01 is 2 units, so the
         // button shifts 5.6 units right.
-        var width = buttonRect.rect.width * Mathf.Abs(((Transform)buttonRect).lossyScale.x);
-        var position = ((Transform)root).position + ((Transform)root).right * (width * 2.8f);
+        var width = buttonRect.rect.width * Mathf.Abs(buttonRect.lossyScale.x);
+        var position = root.position + root.right * (width * 2.8f);
         if (target != null)
-          position.y += ((TMPro.TMP_Text)target).transform.position.y - ((TMPro.TMP_Text)label).transform.position.y;
-        ((Transform)root).position = position;
+          position.y += target.transform.position.y - label.transform.position.y;
+        root.position = position;
       }
     }
     button.ResetButton();
@@ -115,7 +115,7 @@ public sealed class DivineEntry : MonoBehaviour
   private Image? InstallArtwork(MainMenuScreen owner)
   {
     Image? native = null;
-    foreach (var image in ((Component)owner).GetComponentsInChildren<Image>(true))
+    foreach (var image in owner.GetComponentsInChildren<Image>(true))
       if (image.sprite != null && image.sprite.name == BackgroundArtName)
       {
         native = image;
@@ -133,7 +133,7 @@ public sealed class DivineEntry : MonoBehaviour
     CreateLayer(native, "DivineWarGroundPatch", groundSprite, false);
     stationHighlight = CreateLayer(native, "DivineWarStationHighlight", highlightSprite, true);
     CreateLayer(native, "DivineWarStation", stationSprite, true);
-    ((Component)stationHighlight).gameObject.SetActive(false);
+    stationHighlight.gameObject.SetActive(false);
     return native;
   }
 
@@ -224,7 +224,7 @@ public sealed class DivineEntry : MonoBehaviour
     if (stationHighlight == null || button == null)
       return;
     var source = button.Button;
-    ((Component)stationHighlight).gameObject.SetActive(
+    stationHighlight.gameObject.SetActive(
       source.IsCurrentlyHighlighted()
       || source.IsCurrentlySelected()
       || source.IsSelectionStatePressed());
@@ -245,11 +245,11 @@ public sealed class DivineEntry : MonoBehaviour
     Transform buttonRoot,
     Transform? signRoot)
   {
-    foreach (var renderer in ((Component)root).GetComponentsInChildren<Renderer>(true))
+    foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
       renderer.enabled = false;
-    foreach (var label in ((Component)root).GetComponentsInChildren<TMPro.TextMeshProUGUI>(true))
-      if (signRoot == null || !((TMPro.TMP_Text)label).transform.IsChildOf(signRoot))
-        ((Component)label).gameObject.SetActive(false);
+    foreach (var label in root.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true))
+      if (signRoot == null || !label.transform.IsChildOf(signRoot))
+        label.gameObject.SetActive(false);
     for (var i = 0; i < root.childCount; i++)
       KeepButtonBranch(root.GetChild(i), buttonRoot, signRoot);
   }
@@ -260,7 +260,7 @@ public sealed class DivineEntry : MonoBehaviour
       || (signRoot != null && (node == signRoot || signRoot.IsChildOf(node)));
     if (!retained)
     {
-      ((Component)node).gameObject.SetActive(false);
+      node.gameObject.SetActive(false);
       return;
     }
     // Descent stops at the kept roots, so their children stay untouched.
@@ -365,7 +365,7 @@ internal sealed class DivineModePicker
     dialog = instance;
     nativeContent = Plugin.Field<RectTransform>(instance, "contentRoot");
     var source = Plugin.Field<TMPro.TextMeshProUGUI>(instance, "contentLabel");
-    layout = new(nativeContent, DivineFont.Get(((TMPro.TMP_Text)source).font));
+    layout = new(nativeContent, DivineFont.Get(source.font));
     AddMode(DivineRunMode.DivineRegion, RunType.RunRegion, region);
     AddMode(DivineRunMode.DivineClassic, RunType.Normal, classic);
     rows.Add((layout.AddBack(), null));
@@ -379,7 +379,7 @@ internal sealed class DivineModePicker
         selectOnDown = rows[(i + 1) % rows.Count].Row
       });
     OpenPickers.Add(dialog, this);
-    ((Component)nativeContent).gameObject.SetActive(false);
+    nativeContent.gameObject.SetActive(false);
   }
 
   private void AddMode(DivineRunMode mode, RunType type, SaveData? snapshot)
@@ -468,13 +468,13 @@ internal sealed class DivineModePicker
   {
     if (layout != null)
     {
-      ((Component)layout.Root).gameObject.SetActive(false);
-      UnityEngine.Object.Destroy(((Component)layout.Root).gameObject);
+      layout.Root.gameObject.SetActive(false);
+      UnityEngine.Object.Destroy(layout.Root.gameObject);
       layout = null;
     }
     if (nativeContent != null)
     {
-      ((Component)nativeContent).gameObject.SetActive(true);
+      nativeContent.gameObject.SetActive(true);
       nativeContent = null;
     }
     if (dialog != null)

@@ -23,7 +23,7 @@ static class EnemyUnitTriggers
   {var copy=Clone(trigger);NativeTriggers.Add(copy,NativeTriggers.TryGetValue(trigger,out var native)?native:trigger);return copy;}
 
   internal static CharacterTriggerData AppendEffect(CharacterTriggerData trigger,CardEffectData effect,string description)
-  {var value=CopyTrigger(trigger);TriggerEffects.SetValue(value,trigger.GetEffects().Append(effect).ToList());TriggerDescription.SetValue(value,description);return value;}
+  {var copy=CopyTrigger(trigger);TriggerEffects.SetValue(copy,trigger.GetEffects().Append(effect).ToList());TriggerDescription.SetValue(copy,description);return copy;}
 
   /// <summary>
   /// Returns the same list instance when nothing changes. A rule whose kind differs from the
@@ -80,10 +80,10 @@ static class EnemyUnitTriggers
       var effects=active.GetEffects(true);var originalEffects=original.GetEffects().ToList();bool effectChanged=false;
       for(int effectIndex=0;effectIndex<effects.Count;effectIndex++)
       {var source=effects[effectIndex].GetSourceCardEffectData();if(source==null)continue;var nativeEffect=NativeEffects.TryGetValue(source,out var baseEffect)?baseEffect:source;var originalIndex=originalEffects.IndexOf(nativeEffect);
-        if(!rule.Effects.TryGetValue(originalIndex,out var rule2)||!rule2.Enabled||rule2.Kind!=null&&rule2.Kind!=nativeEffect.GetEffectStateName())continue;
+        if(!rule.Effects.TryGetValue(originalIndex,out var effectRule)||!effectRule.Enabled||effectRule.Kind!=null&&effectRule.Kind!=nativeEffect.GetEffectStateName())continue;
         // Only effects whose curves give different values at the two counts are rebuilt. Scaling
         // starts from the native effect, so values are never scaled twice.
-        if(!EffectChanges(rule2,previous,shards))continue;var effectState=new CardEffectState();effectState.Setup(ApplyEffect(nativeEffect,rule2,shards),state.GetTeamType(),save);effects[effectIndex]=effectState;effectChanged=true;
+        if(!EffectChanges(effectRule,previous,shards))continue;var effectState=new CardEffectState();effectState.Setup(ApplyEffect(nativeEffect,effectRule,shards),state.GetTeamType(),save);effects[effectIndex]=effectState;effectChanged=true;
       }
       // With no threshold curve, the active data's current threshold is kept.
       int threshold=(int)(rule.Threshold?.At(shards)??data.GetTriggerAtThreshold());

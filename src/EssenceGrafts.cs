@@ -97,9 +97,7 @@ internal static class EssenceGrafts
         }
         // The graft is assigned by reflection through the property. Damage and body text are then
         // refreshed so the preview shows it.
-        const string propertyName =
-            nameof(CardStateModifiers.GraftedEquipmentCardState);
-        AccessTools.Property(typeof(CardStateModifiers), propertyName)
+        AccessTools.Property(typeof(CardStateModifiers), nameof(CardStateModifiers.GraftedEquipmentCardState))
             .SetValue(preview.GetCardStateModifiers(), state);
         preview.UpdateDamageText();
         preview.UpdateCardBodyText(null!);

@@ -69,7 +69,7 @@ namespace DivineWar
 		internal static void RestoreTraits(CardState parent, SaveManager save)
 		{
 			HashSet<CardTraitData> applied = new HashSet<CardTraitData>(parent.GetTraitStates()
-				.OfType<CardTraitScalingAddDamage>().Select(trait => ((CardTraitState)trait).GetCardTraitData()));
+				.OfType<CardTraitScalingAddDamage>().Select(trait => trait.GetCardTraitData()));
 			bool hasScaling = applied.Any(trait => trait.GetParamBool());
 			foreach (CardState fragment in SpellStitchSources.Fragments(parent, save))
 			{

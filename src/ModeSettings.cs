@@ -144,18 +144,18 @@ namespace DivineWar
             result.EnemyBalance = EnemyBalanceSettings.Load(source["enemyBalance"]);
             // Only keys missing from the user's finale object are copied. Values the user set are
             // kept even when the defaults differ.
-            I2.Loc.SimpleJSON.JSONClass divine = EnemyUnitProfile.Object(
+            I2.Loc.SimpleJSON.JSONClass finale = EnemyUnitProfile.Object(
                 source["classicTitanFinale"], "classicTitanFinale") ?? new I2.Loc.SimpleJSON.JSONClass();
             foreach (System.Collections.Generic.KeyValuePair<string, I2.Loc.SimpleJSON.JSONNode> pair in
                      (I2.Loc.SimpleJSON.JSONClass)UnitDefaults.Value["classicTitanFinale"])
-                if (divine[pair.Key] == null)
-                    divine[pair.Key] = ModeConfigDocument.Clone(pair.Value);
+                if (finale[pair.Key] == null)
+                    finale[pair.Key] = ModeConfigDocument.Clone(pair.Value);
             // Written back so Document holds the merged finale.
-            source["classicTitanFinale"] = divine;
+            source["classicTitanFinale"] = finale;
             // Validation of the finale happens here, after the merge, so a partial user object
             // only needs valid values for the keys it sets.
-            result.ClassicTitan = new ClassicTitanSettings(divine);
-            result.EffectiveClassicTitanDocument = (I2.Loc.SimpleJSON.JSONClass)ModeConfigDocument.Clone(divine);
+            result.ClassicTitan = new ClassicTitanSettings(finale);
+            result.EffectiveClassicTitanDocument = (I2.Loc.SimpleJSON.JSONClass)ModeConfigDocument.Clone(finale);
             // Whole sections are copied only when absent. Sections that are present are completed
             // per unit below.
             foreach (string subject in new[] { "classicBossStats", "classicBossRelics", "classicChosenRules" })
@@ -201,7 +201,7 @@ namespace DivineWar
             result.Document = source;
             // Null when the document has no enemyBalance entry.
             result.EffectiveEnemyDocument = source["enemyBalance"] == null
-                ? null : (I2.Loc.SimpleJSON.JSONNode)ModeConfigDocument.Clone(source["enemyBalance"]);
+                ? null : ModeConfigDocument.Clone(source["enemyBalance"]);
             return result;
         }
         /// <summary>

@@ -15,9 +15,9 @@ static class NativeUpgradeStones {
             yield return template;
             yield break;
         }
-        var reward = save.GetAllGameData().FindMapNodeData(
+        var merchant = save.GetAllGameData().FindMapNodeData(
             template.nativeMerchantId) as MerchantData;
-        if (!(reward?.GetReward(template.nativeRewardIndex)?.RewardData
+        if (!(merchant?.GetReward(template.nativeRewardIndex)?.RewardData
             is EnhancerPoolRewardData pool))
             throw new InvalidDataException(
                 "Native steel merchant reward missing: "

@@ -49,10 +49,10 @@ internal static class ResourceNodeTemplates
                 MapNodeUI extra = extras[0];
                 MapNodeUI firstNode = shared[0];
                 MapNodeUI secondNode = shared[1];
-                RectTransform fa = firstNode.GetComponent<RectTransform>();
-                RectTransform sa = secondNode.GetComponent<RectTransform>();
-                RectTransform ea = extra.GetComponent<RectTransform>();
-                if (fa == null || sa == null || ea == null)
+                RectTransform firstTransform = firstNode.GetComponent<RectTransform>();
+                RectTransform secondTransform = secondNode.GetComponent<RectTransform>();
+                RectTransform extraTransform = extra.GetComponent<RectTransform>();
+                if (firstTransform == null || secondTransform == null || extraTransform == null)
                 {
                     return;
                 }
@@ -62,9 +62,9 @@ internal static class ResourceNodeTemplates
                     First = firstNode,
                     Second = secondNode,
                     Extra = extra,
-                    OriginalFirst = fa.anchoredPosition,
-                    OriginalSecond = sa.anchoredPosition,
-                    OriginalExtra = ea.anchoredPosition,
+                    OriginalFirst = firstTransform.anchoredPosition,
+                    OriginalSecond = secondTransform.anchoredPosition,
+                    OriginalExtra = extraTransform.anchoredPosition,
                     Left = CaptureSide(section, "leftMapNodes"),
                     Right = CaptureSide(section, "rightMapNodes"),
                 };
@@ -164,35 +164,35 @@ internal static class ResourceNodeTemplates
             // Obstacles are re-sorted after any node has moved.
             Sort(section);
         }
-        else if (States.TryGetValue(section, out SlotState extra))
+        else if (States.TryGetValue(section, out SlotState slotState))
         {
-            shared.Remove(extra.Extra);
+            shared.Remove(slotState.Extra);
             // The Contains check stops the node being inserted twice when it is already back in
             // the pact list.
-            if (!extras.Contains(extra.Extra))
+            if (!extras.Contains(slotState.Extra))
             {
-                extras.Insert(0, extra.Extra);
+                extras.Insert(0, slotState.Extra);
             }
 
-            RestorePositions(extra);
-            extra.NativePlatforms?.Sync(false);
-            if (extra.FirstBase != null)
+            RestorePositions(slotState);
+            slotState.NativePlatforms?.Sync(false);
+            if (slotState.FirstBase != null)
             {
-                extra.FirstBase.SetActive(false);
+                slotState.FirstBase.SetActive(false);
             }
 
-            if (extra.ExtraBase != null)
+            if (slotState.ExtraBase != null)
             {
-                extra.ExtraBase.SetActive(false);
+                slotState.ExtraBase.SetActive(false);
             }
 
-            if (extra.SecondBase != null)
+            if (slotState.SecondBase != null)
             {
-                extra.SecondBase.SetActive(false);
+                slotState.SecondBase.SetActive(false);
             }
 
-            PrepareSide(extra.Left, false);
-            PrepareSide(extra.Right, false);
+            PrepareSide(slotState.Left, false);
+            PrepareSide(slotState.Right, false);
             Sort(section);
             // Removing the state last means the next Divine call captures original positions
             // again.

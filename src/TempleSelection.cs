@@ -212,10 +212,10 @@ namespace DivineWar
             catch (Exception e) { Plugin.Error(e); AllGameManagers.Instance.GetScreenManager().ShowDialog(new Dialog.Data { content = DivineText.Get("service.essenceFailure"), button1Text = DivineText.Get("common.confirm") }); return false; }
         }
 
-        private static bool Commit(DeckScreen __instance)
+        private static bool Commit(DeckScreen deck)
         {
-            var selected = Plugin.Field<System.Collections.Generic.List<int>>(__instance, "_selectedIndices");
-            var cards = Plugin.Field<System.Collections.Generic.List<DeckScreen.CardInfo>>(__instance, "cardInfos");
+            var selected = Plugin.Field<System.Collections.Generic.List<int>>(deck, "_selectedIndices");
+            var cards = Plugin.Field<System.Collections.Generic.List<DeckScreen.CardInfo>>(deck, "cardInfos");
             // Anything but exactly one valid selection is ignored and the screen stays open.
             if (selected == null || selected.Count != 1 || cards == null || selected[0] < 0 || selected[0] >= cards.Count) return false;
             var recipient = cards[selected[0]].cardState;
@@ -231,7 +231,7 @@ namespace DivineWar
             TempleSelection.ActiveSave.Save(true, false);
             // Set before Close so the recipient is known when the screen completes.
             TempleSelection.ActiveRecipientSelected?.Invoke(recipient);
-            __instance.Close();
+            deck.Close();
             return false;
         }
     }

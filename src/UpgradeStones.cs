@@ -55,10 +55,10 @@ namespace DivineWar
             var native = all.FindEnhancerDataByName("SoulSavior_SpellMagicPower")
                 ?? all.FindEnhancerDataByName("SpellMagicPower");
             // The filters come from the first effect that carries a card upgrade.
-            var score = native == null ? null : native.GetEffects().Select(e => e.GetParamCardUpgradeData()).FirstOrDefault(u => u != null);
-            if (score == null || score.GetFilters().Count == 0)
+            var upgrade = native == null ? null : native.GetEffects().Select(e => e.GetParamCardUpgradeData()).FirstOrDefault(u => u != null);
+            if (upgrade == null || upgrade.GetFilters().Count == 0)
                 throw new InvalidDataException("Native magic-power stone and its target filters are unavailable.");
-            return score.GetFilters();
+            return upgrade.GetFilters();
         }
 
         internal static void Ensure(AllGameData all)
