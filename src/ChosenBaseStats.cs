@@ -212,12 +212,12 @@ internal static class ChosenBaseStats
         {
             // The covenant copy is read before Current is restored, then destroyed once Set has
             // finished with it.
-            CovenantData preview = EnemyShardPreview.Current?.CovenantCopy;
+            CovenantData covenantCopy = EnemyShardPreview.Current?.CovenantCopy;
             logbookUnit = __state.Unit;
             EnemyShardPreview.Current = __state.Preview;
-            if (preview != null)
+            if (covenantCopy != null)
             {
-                Object.Destroy(preview);
+                Object.Destroy(covenantCopy);
             }
         }
     }

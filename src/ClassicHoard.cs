@@ -24,13 +24,13 @@ namespace DivineWar
             SaveData data = DivineRunState.ActiveData(save);
             var markers = DivineRunState.GetMarkers(data);
             AllGameData all = save.GetAllGameData();
-            string suffix = Prefix + location.Distance + "=";
+            string keyPrefix = Prefix + location.Distance + "=";
             string stored = DivineHoardOfferStore.GetOrCreate(
                 markers,
-                suffix,
+                keyPrefix,
                 () => BuildIdentities(save, all, markers, location),
                 () => save.Save(true, false));
-            return stored.Substring(suffix.Length)
+            return stored.Substring(keyPrefix.Length)
                 .Split(';')
                 .Where(id => id.Length != 0)
                 .Select(all.FindCollectableRelicData)
@@ -60,9 +60,9 @@ namespace DivineWar
                 ? new HashSet<string>()
                 : new HashSet<string>(previous.Substring(
                     previous.IndexOf('=', Prefix.Length) + 1).Split(';'));
-            int identity = DivineRunState.ActiveData(save).GetSeed() * 397 ^
+            int seed = DivineRunState.ActiveData(save).GetSeed() * 397 ^
                 location.Distance ^ 0x177213A;
-            var random = new Random(identity);
+            var random = new Random(seed);
             // Sorting ids before drawing makes the random numbers independent of pool order.
             // Recent relics (false sorts first) go last, so for the same seed and distance the
             // order is always the same.

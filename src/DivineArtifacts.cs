@@ -174,8 +174,8 @@ internal static class DivineArtifacts {
                     + entry.id);
             }
 
-            // The ported relic owns its created data; platform factory
-            // policy mustn't copy its fresh table.
+            // The ported relic owns its created data, so it is used as it
+            // is and not copied with Instantiate.
             clone = ported ? source
                 : UnityEngine.Object.Instantiate(source);
             clone.name = "DivineWar_" + entry.id;
@@ -350,16 +350,16 @@ internal static class DivineArtifacts {
     private static void RegisterText(CollectableRelicData source,
         CollectableRelicData clone,
         DivineArtifactDefinition entry, string id) {
-        var text = LocalizationUtil.GetMainLanguageSource();
-        var nameSource = text.GetTermData(source.GetNameKey(), false);
+        var languageSource = LocalizationUtil.GetMainLanguageSource();
+        var nameSource = languageSource.GetTermData(source.GetNameKey(), false);
         // An existing term is reused, so resolving again does not add duplicate terms.
-        var name = text.GetTermData(id + ".name", false)
-            ?? text.AddTerm(id + ".name",
+        var name = languageSource.GetTermData(id + ".name", false)
+            ?? languageSource.AddTerm(id + ".name",
                 I2.Loc.eTermType.Text, true);
         // The term is sized to the language count so index i lines up with mLanguages[i].
-        name.SetNumLanguages(text.mLanguages.Count);
-        for (int i = 0; i < text.mLanguages.Count; i++) {
-            string code = text.mLanguages[i].Code ?? "";
+        name.SetNumLanguages(languageSource.mLanguages.Count);
+        for (int i = 0; i < languageSource.mLanguages.Count; i++) {
+            string code = languageSource.mLanguages[i].Code ?? "";
             string sourceName = nameSource?.Languages.ElementAtOrDefault(
                 i) ?? source.name;
             // Chinese languages fall back to the catalog name, and others to "Divine " plus the
@@ -379,13 +379,13 @@ internal static class DivineArtifacts {
             : entry.descriptionOverride;
         // Without an authored text, the clone keeps whatever description key it already carries.
         if (string.IsNullOrEmpty(authored)) return;
-        var sourceDescription = text.GetTermData(
+        var sourceDescription = languageSource.GetTermData(
             source.GetDescriptionKey(), false);
-        var description = text.GetTermData(id + ".description",
-            false) ?? text.AddTerm(id + ".description",
+        var description = languageSource.GetTermData(id + ".description",
+            false) ?? languageSource.AddTerm(id + ".description",
                 I2.Loc.eTermType.Text, true);
-        description.SetNumLanguages(text.mLanguages.Count);
-        for (int i = 0; i < text.mLanguages.Count; i++) {
+        description.SetNumLanguages(languageSource.mLanguages.Count);
+        for (int i = 0; i < languageSource.mLanguages.Count; i++) {
             var fallback = sourceDescription?.Languages.ElementAtOrDefault(
                 i) ?? entry.description;
             // The middle token is a temporary placeholder so the swap of power and secondarypower
@@ -398,7 +398,7 @@ internal static class DivineArtifacts {
                     .Replace("[effect0.secondarypower]", "[effect0.power]")
                     .Replace("[effect0.editorDraw]", "[effect0.secondarypower]");
             }
-            string code = text.mLanguages[i].Code ?? "";
+            string code = languageSource.mLanguages[i].Code ?? "";
             // Ported text is generated for each language. Otherwise Chinese uses the authored
             // override, and other languages use the source translation, or entry.description when
             // it is missing.

@@ -568,13 +568,13 @@ namespace DivineWar
             var result = DivineSeedLaunch.FromConditions(conditions, classic, BuildId(run.GetBuildVersion()));
             // Non-classic runs drop mutators so the rebuilt code matches what the run used.
             if (!classic) result.Mutators = Array.Empty<string>();
-            var configs = report?.configurations.Select(config => config.modVersion).Where(value => !string.IsNullOrEmpty(value)).Distinct().ToArray();
+            var modVersions = report?.configurations.Select(config => config.modVersion).Where(value => !string.IsNullOrEmpty(value)).Distinct().ToArray();
             // The mod version is filled in only when history holds exactly one distinct non-empty
             // version.
-            if (configs?.Length == 1) result.ModVersion = configs[0];
+            if (modVersions?.Length == 1) result.ModVersion = modVersions[0];
             // More than one mod version or more than one configuration hash marks the rules as
             // changed.
-            result.RulesChanged = configs != null && configs.Length > 1
+            result.RulesChanged = modVersions != null && modVersions.Length > 1
                 || (report != null && report.configurations.Select(config => config.hash).Distinct().Count() > 1);
             return result;
         }

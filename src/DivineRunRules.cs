@@ -26,8 +26,7 @@ internal static class DivineResultTitle
             return;
         }
         // Win-streak displays are cleared for divine runs.
-        var streak = Plugin.Field<WinStreakIncreaseUI>(__instance, "winStreakUI");
-        streak?.Clear();
+        Plugin.Field<WinStreakIncreaseUI>(__instance, "winStreakUI")?.Clear();
         Plugin.Field<WinStreakIncreaseUI>(__instance, "trueFinalBossWinStreakUI")?.Clear();
 
         TextMeshProUGUI label = Plugin.Field<TextMeshProUGUI>(__instance, "titleLabel");

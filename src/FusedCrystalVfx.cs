@@ -81,13 +81,13 @@ internal sealed class FusedCrystalVfx : MonoBehaviour
             overlay.transform.localScale = Vector3.one;
             if (!bindings.TryGetValue(source, out var binding))
             {
-                Material[] native_materials = source.sharedMaterials;
-                binding = new Binding { Native = native_materials, Crystals = new Material[native_materials.Length], Filter = source.GetComponent<MeshFilter>() };
-                for (int material = 0; material < native_materials.Length; material++)
+                Material[] nativeMaterials = source.sharedMaterials;
+                binding = new Binding { Native = nativeMaterials, Crystals = new Material[nativeMaterials.Length], Filter = source.GetComponent<MeshFilter>() };
+                for (int slot = 0; slot < nativeMaterials.Length; slot++)
                 {
                     // Each native material slot gets one crystal slot, so the overlay draws every
                     // submesh of the shared mesh.
-                    binding.Crystals[material] = FusedCrystalMaterial.Get();
+                    binding.Crystals[slot] = FusedCrystalMaterial.Get();
                 }
                 bindings.Add(source, binding);
             }
@@ -109,16 +109,16 @@ internal sealed class FusedCrystalVfx : MonoBehaviour
         Vector3 headWorld = source.transform.TransformPoint(new Vector3(setupBounds.center.x, setupBounds.max.y, 0f));
         Vector4 geometry = new(feetWorld.x, feetWorld.y,
             Mathf.Max(Mathf.Abs(headWorld.y - feetWorld.y), 0.01f), 0f);
-        for (int material = 0; material < sourceMaterials.Length; material++)
+        for (int slot = 0; slot < sourceMaterials.Length; slot++)
         {
             // The block is re-read from the source for each slot, so the texture set for one slot
             // never carries into the next. If the renderer sets no _MainTex, the slot's own
             // material texture is used.
             source.GetPropertyBlock(block);
             block.SetVector(Body, geometry);
-            Texture texture = block.GetTexture(MainTex) ?? sourceMaterials[material]?.GetTexture(MainTex);
+            Texture texture = block.GetTexture(MainTex) ?? sourceMaterials[slot]?.GetTexture(MainTex);
             block.SetTexture(MainTex, texture);
-            overlay.SetPropertyBlock(block, material);
+            overlay.SetPropertyBlock(block, slot);
         }
     }
 

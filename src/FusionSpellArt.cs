@@ -43,7 +43,7 @@ internal static class FusionSpellArt
                         value.Value[2].AsFloat, value.Value[3].AsFloat));
                 }
             }
-            Texture2D fallback = null;
+            Texture2D background = null;
             foreach (KeyValuePair<string, JSONNode> item in definition["textures"].AsObject)
             {
                 // LoadImage resizes this 2x2 placeholder to the image's real size.
@@ -53,9 +53,9 @@ internal static class FusionSpellArt
                 texture.wrapMode = TextureWrapMode.Clamp;
                 if (material.HasProperty(item.Key)) { material.SetTexture(item.Key, texture); }
                 // _Layer1Tex is required, because it also becomes the Image sprite.
-                if (item.Key == "_Layer1Tex") { fallback = texture; }
+                if (item.Key == "_Layer1Tex") { background = texture; }
             }
-            if (fallback == null) { throw new InvalidDataException("Fusion spell background missing."); }
+            if (background == null) { throw new InvalidDataException("Fusion spell background missing."); }
 
             GameObject root = new("DivineWar Fusion Spell MT1 Art", typeof(RectTransform), typeof(Image));
             // The root stays inactive while being built, so added components do not wake before
@@ -66,7 +66,7 @@ internal static class FusionSpellArt
             root.hideFlags = HideFlags.HideAndDontSave;
             UnityEngine.Object.DontDestroyOnLoad(root);
             Image image = root.GetComponent<Image>();
-            image.sprite = Sprite.Create(fallback, new Rect(0, 0, fallback.width, fallback.height), new Vector2(0.5f, 0.5f), 100f);
+            image.sprite = Sprite.Create(background, new Rect(0, 0, background.width, background.height), new Vector2(0.5f, 0.5f), 100f);
             image.material = material;
             image.raycastTarget = false;
             FusionSpellLayers.Configure(root);

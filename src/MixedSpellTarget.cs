@@ -40,7 +40,7 @@ internal static class MixedSpellTarget
 	// alias one effect state's mutable lists into its partner.
 	internal static void CopyFiltersToAnchor(CardEffectState anchor, CardEffectState point)
 	{
-		// CardEffectState's public targeting is copym, not a reusable
+		// CardEffectState's public targeting is not a reusable
 		// component. Copy only its filter contract. ChangeTargetMode gave a
 		// spike a boss destroyer's opaque delegate and event state.
 		anchor.SetTargetTeamType(point.GetTargetTeamType());

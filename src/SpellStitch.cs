@@ -331,10 +331,10 @@ namespace DivineWar
 					{
 					var deck=(DeckScreen)screen;Screen=deck;
 					deck.Setup(new DeckScreen.Params{mode=DeckScreen.Mode.OneShot,targetMode=TargetMode.Single,showCancel=true,ignoreDefaultFilters=true,cardTypeFilter=CardType.Spell,forceExcludeCard=selectingSecond?first:null,suppressWritingToReplay=true,rewardSource=GrantableRewardData.Source.RandomStartingChoice,
-					  filterFunc=_=>selectingSecond? !SpellStitch.CanPair(first,_,Save) : !Save.GetDeckState().Any(other=>SpellStitch.CanPair(_,other,Save)),
+					  filterFunc=card=>selectingSecond? !SpellStitch.CanPair(first,card,Save) : !Save.GetDeckState().Any(other=>SpellStitch.CanPair(card,other,Save)),
 					  overrideInstructionContent=selectingSecond?DivineText.Format("spell.chooseSecond",first.GetTitle()):DivineText.Get("spell.chooseFirst")});
 					SetTitle(deck,DivineText.Format("spell.steps",selectingSecond?2:1));
-					deck.AddDeckScreenCardStateChosenDelegate(_=>chosen=_);
+					deck.AddDeckScreenCardStateChosenDelegate(card=>chosen=card);
 				});
 				}); }
 
@@ -347,9 +347,9 @@ namespace DivineWar
 				PreviewSources[-2]=SpellStitchSources.Snapshot(first,Save);
 				PreviewSources[-3]=SpellStitchSources.Snapshot(second,Save);
 				Preview=new CardState();
-				var preview=SpellStitchSources.ResultModifiers(first,second,Save);
-				AccessTools.Field(typeof(CardState),"cardModifiers").SetValue(Preview,preview);
-				((List<int>)AccessTools.Field(typeof(CardStateModifiers),"mergedCardStateIDs").GetValue(preview)).AddRange(new[]{-2,-3});
+				var modifiers=SpellStitchSources.ResultModifiers(first,second,Save);
+				AccessTools.Field(typeof(CardState),"cardModifiers").SetValue(Preview,modifiers);
+				((List<int>)AccessTools.Field(typeof(CardStateModifiers),"mergedCardStateIDs").GetValue(modifiers)).AddRange(new[]{-2,-3});
 				Preview.Setup(SpellStitch.GetSpike(Save.GetAllGameData(),VariantId(first,second)),Save,true,false);
 				AllGameManagers.Instance.GetGameRunManagers().GetRelicManager().ApplyCardStateModifiers(Preview,true);
 				var accepted=false;
