@@ -65,7 +65,7 @@ internal static class ChosenStartingStatuses
     {
       if (manager.GetStatusEffectDataById(status.Key) == null)
         continue;
-      var enemy = (int)status.Value.At(shards);
+      var stacks = (int)status.Value.At(shards);
       if (effects == null)
       {
         var current = Array.Find(original ?? Array.Empty<StatusEffectStackData>(),
@@ -73,7 +73,7 @@ internal static class ChosenStartingStatuses
         // No copy is needed when the status is absent and the target is 0, or present with the
         // same count. A present entry at 0 without keepZero still gets copied so it can be
         // removed.
-        if (current == null ? enemy == 0 : current.count == enemy && (keepZero || enemy > 0))
+        if (current == null ? stacks == 0 : current.count == stacks && (keepZero || stacks > 0))
           continue;
         effects = new List<StatusEffectStackData>(original ?? Array.Empty<StatusEffectStackData>());
       }
@@ -83,10 +83,10 @@ internal static class ChosenStartingStatuses
       // duplicate's position and keeps its fromPermanentUpgrade flag.
       if (index >= 0)
         effects.RemoveAll(effect => effect.statusId == status.Key);
-      if (enemy > 0 || keepZero && index >= 0)
+      if (stacks > 0 || keepZero && index >= 0)
         effects.Insert(
           index >= 0 ? index : effects.Count,
-          new() { statusId = status.Key, count = enemy, fromPermanentUpgrade = permanent }
+          new() { statusId = status.Key, count = stacks, fromPermanentUpgrade = permanent }
         );
     }
     return effects?.ToArray() ?? original;

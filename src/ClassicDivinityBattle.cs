@@ -133,29 +133,29 @@ namespace DivineWar
                 BossParts.Add(part, this);
             }
 
-            foreach (ClassicDivinitySettings.ReturningBoss profile in Profile.ReturningBosses)
+            foreach (ClassicDivinitySettings.ReturningBoss boss in Profile.ReturningBosses)
             {
-                CharacterData source = RequireUnit(assets, profile.Source);
+                CharacterData source = RequireUnit(assets, boss.Source);
                 if (source.IsOuterTrainBoss() || !source.IsMiniboss())
-                    throw new InvalidDataException(profile.Source + " must be a boarding miniboss.");
-                CharacterData copy = Copy(source, "returning." + profile.Source,
-                    profile.Attack, profile.Health, profile.Statuses);
+                    throw new InvalidDataException(boss.Source + " must be a boarding miniboss.");
+                CharacterData copy = Copy(source, "returning." + boss.Source,
+                    boss.Attack, boss.Health, boss.Statuses);
                 // These flags are cleared and the boss subtypes are dropped below, so the copy
                 // counts as an ordinary enemy.
                 Set(typeof(CharacterData), copy, "isMiniboss", false);
                 Set(typeof(CharacterData), copy, "isCompanionBoss", false);
-                Set(typeof(CharacterData), copy, "size", profile.Size);
+                Set(typeof(CharacterData), copy, "size", boss.Size);
                 Set(typeof(CharacterData), copy, "subtypeKeys",
                     source.GetSubtypes().Select(type => type.Key)
                         .Where(key => key != "SubtypesData_Boss" &&
                                       key != "SubtypesData_FinalBoss").ToList());
                 RegisterLocalizedText(copy.GetNameKey(), "divinity.returningChosen",
                     "Chosen " + source.Cheat_GetNameEnglish(), source.GetName());
-                Returning.Add(copy, profile);
+                Returning.Add(copy, boss);
                 // From here on, the source key resolves to the returning copy, so the wave checks
                 // and rosters below see the copy. A name that is a returning boss is then rejected
                 // for Chosen eligibility at the check below.
-                assets[profile.Source] = copy;
+                assets[boss.Source] = copy;
             }
 
             foreach (ClassicDivinitySettings.Group group in Profile.Waves.SelectMany(wave => wave))

@@ -278,10 +278,9 @@ internal static class ClassicDivinityCombat
         SaveManager save
     )
     {
-        List<CharacterState> allies = null;
         // The pooled list goes back to the pool when the using block ends, including on the early
         // yield break.
-        using (GenericPools.GetList(out allies))
+        using (GenericPools.GetList(out List<CharacterState> allies))
         {
             for (int floor = 0; floor < attempt.Parts.Length; floor++)
             {

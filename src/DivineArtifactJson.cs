@@ -15,7 +15,7 @@ static class DivineArtifactJson {
         JSONNode rootObject = Object(root);
         // The schema string is only read here and is not checked.
         var table = new DivineArtifactTable { schema = Text(rootObject, "schema") };
-        foreach (JSONNode node in ((JSONArray)Array(rootObject, "entries")).Childs) table.entries.Add(ReadEntry(node));
+        foreach (JSONNode node in Array(rootObject, "entries").Childs) table.entries.Add(ReadEntry(node));
         return table;
     }
     internal static DivineArtifactDefinition ReadDefinition(string json) => ReadEntry(JSON.Parse(json)!);
@@ -52,7 +52,7 @@ static class DivineArtifactJson {
             weight = Number(source, "weight", 1),
             effectClasses = Array(source, "effectClasses").Childs.Select(x => x.Value).ToList()
         };
-        foreach (JSONNode node in ((JSONArray)Array(source, "patches")).Childs) {
+        foreach (JSONNode node in Array(source, "patches").Childs) {
             Object(node);
             entry.patches.Add(new() { effect = Number(node, "effect"), field = Text(node, "field"),
                 expected = Number(node, "expected"), value = Number(node, "value"),

@@ -21,16 +21,16 @@ namespace DivineWar
     /// </summary>
     public sealed class DivineStewardPrototypeEffect : RelicEffectBase, ICardModifierRelicEffect, IRelicEffect, IStatusEffectRelicEffect
     {
-        private readonly RelicEffectAddTempUpgrade cards = new RelicEffectAddTempUpgrade();
+        private readonly RelicEffectAddTempUpgrade inner = new RelicEffectAddTempUpgrade();
         private CardUpgradeData upgrade;
         public override PropDescriptions CreateEditorInspectorDescriptions() => PropDescriptions.DisplayNone;
         public override void Initialize(RelicState s, RelicData d, RelicEffectData e)
         {
-            base.Initialize(s, d, e); cards.Initialize(s, d, e); upgrade = e.GetParamCardUpgradeData();
+            base.Initialize(s, d, e); inner.Initialize(s, d, e); upgrade = e.GetParamCardUpgradeData();
         }
-        public bool ApplyCardStateModifiers(CardState c, RelicManager r, SaveManager s, CardManager m) => cards.ApplyCardStateModifiers(c, r, s, m);
-        public bool GetTooltip(out string title, out string body) => cards.GetTooltip(out title, out body);
-        public StatusEffectStackData[] GetStatusEffects() => cards.GetStatusEffects();
+        public bool ApplyCardStateModifiers(CardState c, RelicManager r, SaveManager s, CardManager m) => inner.ApplyCardStateModifiers(c, r, s, m);
+        public bool GetTooltip(out string title, out string body) => inner.GetTooltip(out title, out body);
+        public StatusEffectStackData[] GetStatusEffects() => inner.GetStatusEffects();
         public override System.Collections.IEnumerator OnCharacterAdded(CharacterState c, CardState card, ICoreGameManagers m)
         {
             if (DivineCardlessHealthEffect.Eligible(c, card) && c.GetSourceCharacterData().GetSubtypes().Any(s => s.Key == "SubtypesData_TrainSteward"))
@@ -222,7 +222,7 @@ namespace DivineWar
                 case "EnemyAttack": effects.Add(Effect("RelicEffectModifyCharacterAttackDamage",-1,Team.Type.Heroes)); break;
                 case "HellBanner":
                     var banner=Effect("RelicEffectEnergyOnUnitSpawned",3); Set(banner,"effectConditions",new List<RelicEffectCondition>{Condition(CardStatistics.TrackedValueType.UnitsKilledByPyre,2)}); effects.Add(banner); break;
-                case "IronCage": var decay=Status(typeof(DivineIronCageEffect).FullName+", DivineWar","dazed",2,0); effects.Add(decay); break;
+                case "IronCage": effects.Add(Status(typeof(DivineIronCageEffect).FullName+", DivineWar","dazed",2,0)); break;
                 case "StunCoal": case "InfusedMallet":
                     // InfusedMallet deals 10 damage and StunCoal applies 1 dazed, each to a random
                     // character.
@@ -236,10 +236,10 @@ namespace DivineWar
                     var conscription=Effect(typeof(DivineConscriptEffect).FullName+", DivineWar",1); Set(conscription,"effectConditions",new List<RelicEffectCondition>{Condition(CardStatistics.TrackedValueType.UnitsKilledByPyre,1,true)});
                     Set(conscription,"paramCardUpgradeData",Upgrade(id+".upgrade.0",10,10,1,-1)); effects.Add(conscription); break;
                 case "StewardPrototype":
-                    var prototype=Effect(typeof(DivineStewardPrototypeEffect).FullName+", DivineWar"); var target=Upgrade(id+".upgrade.0",5,5,0,0);
-                    var mask=New<CardUpgradeMaskData>(); Set(mask,"cardType",CardType.Monster); Set(mask,"requiredSubtypes",new List<string>{"SubtypesData_TrainSteward"}); Set(target,"filters",new List<CardUpgradeMaskData>{mask});
-                    Set(target,"statusEffectUpgrades",new List<StatusEffectStackData>{new StatusEffectStackData{statusId="damage shield",count=2},new StatusEffectStackData{statusId="multistrike",count=1}});
-                    Set(prototype,"paramCardUpgradeData",target); Set(prototype,"paramBool",true); effects.Add(prototype); break;
+                    var prototype=Effect(typeof(DivineStewardPrototypeEffect).FullName+", DivineWar"); var prototypeUpgrade=Upgrade(id+".upgrade.0",5,5,0,0);
+                    var mask=New<CardUpgradeMaskData>(); Set(mask,"cardType",CardType.Monster); Set(mask,"requiredSubtypes",new List<string>{"SubtypesData_TrainSteward"}); Set(prototypeUpgrade,"filters",new List<CardUpgradeMaskData>{mask});
+                    Set(prototypeUpgrade,"statusEffectUpgrades",new List<StatusEffectStackData>{new StatusEffectStackData{statusId="damage shield",count=2},new StatusEffectStackData{statusId="multistrike",count=1}});
+                    Set(prototype,"paramCardUpgradeData",prototypeUpgrade); Set(prototype,"paramBool",true); effects.Add(prototype); break;
                 case "PyrePackage":
                     effects.Add(Effect("RelicEffectIncreasePyreAttackFlat",15)); effects.Add(Effect("RelicEffectIncreasePyreHealthFlat",40));
                     // Armor goes to spawning Monsters of the Pyre subtype, which overrides the
@@ -321,8 +321,8 @@ namespace DivineWar
                 // Returns without marking Ready until the relic list holds at least one non-divine
                 // entry and localization has a language loaded. A later GetAllCollectableRelicData
                 // or GetDataLists call then retries.
-                var list = Plugin.Field<List<CollectableRelicData>>(all, "collectableRelicDatas"); if (list==null || !list.Any(rr=>rr!=null && !DivineArtifactPolicy.IsDivine(rr.GetID())) || LocalizationManager.Sources.Count==0 || LocalizationUtil.GetMainLanguageSource().mLanguages.Count==0) return;
-                var vanillaIds=new HashSet<string>(list.Where(rr=>rr!=null).Select(rr=>rr.GetID()));
+                var list = Plugin.Field<List<CollectableRelicData>>(all, "collectableRelicDatas"); if (list==null || !list.Any(x=>x!=null && !DivineArtifactPolicy.IsDivine(x.GetID())) || LocalizationManager.Sources.Count==0 || LocalizationUtil.GetMainLanguageSource().mLanguages.Count==0) return;
+                var vanillaIds=new HashSet<string>(list.Where(x=>x!=null).Select(x=>x.GetID()));
                 bool ready = true;
                 foreach (var entry in DivineArtifacts.Catalog.Where(e=>e.enabled))
                 {

@@ -19,9 +19,9 @@ namespace DivineWar
         private const string ChildName = "DivineTempleMapArt";
         private const string BaseChildName = "DivineTempleStoneBase";
         private const string UsedChildName = "DivineTempleUsedMarker";
-        private static Sprite sprite, sanctuarySprite, sanctuaryPreviewSprite, sanctuaryMiniSprite,
+        private static Sprite templeSprite, sanctuarySprite, sanctuaryPreviewSprite, sanctuaryMiniSprite,
             templeMiniSprite, boonSprite, hoardSprite, boonMiniSprite, hoardMiniSprite, baseSprite;
-        private static bool loadAttempted, sanctuaryLoadAttempted, sanctuaryPreviewLoadAttempted, sanctuaryMiniLoadAttempted,
+        private static bool templeLoadAttempted, sanctuaryLoadAttempted, sanctuaryPreviewLoadAttempted, sanctuaryMiniLoadAttempted,
             templeMiniLoadAttempted, boonLoadAttempted, hoardLoadAttempted, boonMiniLoadAttempted, hoardMiniLoadAttempted, baseLoadAttempted;
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace DivineWar
             if (kind == TempleKind.Unit)
                 return minimap
                     ? GetSprite("Icon_MiniMap_PactTemple.png", ref templeMiniSprite, ref templeMiniLoadAttempted)
-                    : GetSprite("POI-temple.png", ref sprite, ref loadAttempted);
+                    : GetSprite("POI-temple.png", ref templeSprite, ref templeLoadAttempted);
             if (kind == TempleKind.Boon)
                 return minimap
                     ? GetSprite("Icon_MiniMap_TitansCoins.png", ref boonMiniSprite, ref boonMiniLoadAttempted)
@@ -133,7 +133,7 @@ namespace DivineWar
                     ? GetSprite("POI-titansboon.png", ref hoardSprite, ref hoardLoadAttempted)
                     : temple.Kind == TempleKind.Spell
                         ? GetSprite("POI-sanctuary.png", ref sanctuarySprite, ref sanctuaryLoadAttempted)
-                        : GetSprite("POI-temple.png", ref sprite, ref loadAttempted);
+                        : GetSprite("POI-temple.png", ref templeSprite, ref templeLoadAttempted);
             // If the main art cannot load, the node keeps its native icon.
             if (imageSprite == null) return;
             Sprite baseImage = GetSprite("POI_Map_Portal_Structure.png", ref baseSprite, ref baseLoadAttempted);

@@ -23,12 +23,12 @@ namespace DivineWar
             if(CombatFeederRules.GetAnyFoodUnits(parameters.targets)){
                 RoomState room=target.GetCurrentRoom(false);
                 if(!room) yield break;
-                using(ShinyShoe.GenericPools.GetList(out List<CharacterState> friendlyAlly)){
-                    room.AddCharactersToList(friendlyAlly,Team.Type.Heroes,false,true);
-                    if(!CombatFeederRules.GetAnyFeederUnits(friendlyAlly)) yield break;
+                using(ShinyShoe.GenericPools.GetList(out List<CharacterState> feeders)){
+                    room.AddCharactersToList(feeders,Team.Type.Heroes,false,true);
+                    if(!CombatFeederRules.GetAnyFeederUnits(feeders)) yield break;
                     yield return managers.GetRoomManager().GetRoomUI().SetSelectedRoom(room.GetRoomIndex(),false);
                     ShowCastPopup(eater);
-                    yield return CombatFeederRules.RunFoodRules(managers.GetSaveManager(),combat,managers.GetStatusEffectManager(),new List<CharacterState>{target},friendlyAlly,feedingTriggers,null,eater,Team.Type.Heroes);
+                    yield return CombatFeederRules.RunFoodRules(managers.GetSaveManager(),combat,managers.GetStatusEffectManager(),new List<CharacterState>{target},feeders,feedingTriggers,null,eater,Team.Type.Heroes);
                 }
                 yield break;
             }
